@@ -1,0 +1,56 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace Obrotro.SmartChecks.CheckObjectModel
+{
+    /// <summary>
+    /// This works like SequencePropertyContainer but holds Reference items. One reference is stored
+    /// bare, two or more are stored as the list, and zero is stored as null.
+    /// </summary>
+    public class RefSequencePropertyContainer : CISObject.PropertyContainer<RefSequence>
+    {
+        protected override object ValidateAndConvertToRawValue(ref RefSequence value)
+        {
+            object rawvalue = null;
+            if (value != null)
+            {
+                var tempValueContainer = value;
+                // Count() may enumerate the whole sequence. An empty RefSequence falls through
+                // both branches and yields a null raw value.
+                if (tempValueContainer.Count() == 1)
+
+                {
+                    rawvalue = (tempValueContainer.First());
+                }
+                else if (tempValueContainer.Count() > 1)
+                {
+                    rawvalue = (value);
+                }
+            }
+            return rawvalue;
+        }
+
+        protected override RefSequence ValidateAndConvertToValue(object value)
+        {
+            RefSequence internalValue = null;
+            // A single stored Reference is not an IEnumerable<Reference>, so it fails this test
+            // and reads back as null.
+            if ((value != null) && (typeof(System.Collections.Generic.IEnumerable<Reference>).IsAssignableFrom(value.GetType())) && 0 < ((System.Collections.Generic.IEnumerable<Reference>)value).Count())
+            {
+                var tempValueContainer = new RefSequence();
+                foreach (Reference elem in (System.Collections.Generic.IEnumerable<Reference>)value)
+                {
+                    tempValueContainer.Add(elem);
+                }
+                // Exactly one copied reference gives null rather than a one-item RefSequence.
+                if (1 < tempValueContainer.Count())
+                {
+                    internalValue = tempValueContainer;
+                }
+            }
+            return internalValue;
+        }
+    }
+}

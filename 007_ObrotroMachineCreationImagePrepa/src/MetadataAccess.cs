@@ -1,0 +1,103 @@
+using System;
+using System.Net;
+using System.Net.Http;
+using System.Text;
+
+namespace Obrotro.MachineCreation.ImagePreparation
+{
+    public class MetadataAccess
+    {
+        private static readonly HttpClient Client = new HttpClient();
+
+        private const string MetadataUrl = "http://169.254.169.254";
+        private const string GcpInstanceGuestAttributePath = "/computeMetadata/v1/instance/guest-attributes/hostkeys/";
+        private const string AccessTestKey = "ctxmcs-access";
+        private const string PrepResultKey = "ctxmcs-preparation-result";
+        private const string PrepImageInfoKey = "ctxmcs-image-info";
+
+        private readonly Uri _metadataUri;
+
+        public MetadataAccess(ILogSink logger)
+        {
+            HaveMetadataAccess = false;
+            try
+            {
+                _metadataUri = new Uri(MetadataUrl + GcpInstanceGuestAttributePath);
+                // Added to the shared static client's default headers, so each new instance adds
+                // another Metadata-Flavor value; the metadata server rejects requests without this
+                // header.
+                Client.DefaultRequestHeaders.Add("Metadata-Flavor", "Google");
+
+                if (TestGcpMetadataAccess())
+                {
+                    logger.TraceMessage($"Metadata access on GCP available");
+                }
+            }
+            catch (Exception e)
+            {
+                // Any exception during setup, including an unreachable endpoint, leaves writes
+                // disabled.
+                HaveMetadataAccess = false;
+                logger.TraceMessage($"Failed to initialize metadata access to '{_metadataUri}' exception: {e.Message}");
+            }
+        }
+
+        public bool HaveMetadataAccess { get; private set; }
+        public void SaveResults(ILogSink logger, string preparationResult, string imageInfo)
+        {
+            if (!HaveMetadataAccess)
+            {
+                logger.TraceMessage($"Metadata.SaveResults: No Metadata Access");
+                return;
+            }
+
+            try
+            {
+                // Both keys are written under the same base path; a failure on the first skips the
+                // second, and a false return from WriteData is not reported as a failure.
+                WriteData(PrepResultKey, preparationResult);
+                WriteData(PrepImageInfoKey, imageInfo);
+                logger.TraceMessage("Save preparation results to guest-attributes: OK");
+            }
+            catch (Exception e)
+            {
+                logger.TraceMessage($"Save preparation results to guest-attributes: FAIL - {e.Message}");
+            }
+        }
+
+        private bool WriteData(string key, string value)
+        {
+            // A null value is written as an empty body.
+            using (var content = new StringContent(value ?? string.Empty, Encoding.UTF8, "text/plain"))
+            using (var rm = Client.PutAsync($"{_metadataUri?.ToString()}{key}", content).Result)
+            {
+                if (rm.IsSuccessStatusCode)
+                {
+                    return true;
+                }
+                return false;
+            }
+        }
+
+        private bool CanWriteToMetadata()
+        {
+            return WriteData(AccessTestKey, AccessTestKey);
+        }
+
+        private bool TestGcpMetadataAccess()
+        {
+            using (var rm = Client.GetAsync(_metadataUri).Result)
+            {
+                if (rm.StatusCode == HttpStatusCode.OK)
+                {
+                    // A successful GET only shows the service is reachable; writes are enabled
+                    // only if the test PUT succeeds, and the constructor's log message does not
+                    // reflect this.
+                    HaveMetadataAccess = CanWriteToMetadata();
+                    return true;
+                }
+                return false;
+            }
+        }
+    }
+}

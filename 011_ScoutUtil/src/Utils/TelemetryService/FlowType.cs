@@ -1,0 +1,14 @@
+namespace ScoutUtil.Utils.TelemetryService
+{
+	public enum FlowType
+	{
+        /// <summary>
+        /// None is 0, the default when no flow is set.
+        /// </summary>
+        None,
+        Collect,
+        Reproduce,
+        Schedule,
+        HealthCheck
+    }
+}

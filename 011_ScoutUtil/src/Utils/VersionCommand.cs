@@ -1,0 +1,28 @@
+using System;
+using System.Reflection;
+using System.Diagnostics;
+using System.Collections.Generic;
+
+namespace ScoutUtil.Utils
+{
+    /// <summary>
+    /// Prints the product version of the executing assembly file.
+    /// </summary>
+    public class VersionCommand : AbstractCommand
+    {
+        public VersionCommand(string name, Dictionary<string, string> options) : base(name, options)
+        {
+        }
+
+        public override int Execute()
+        {
+            string dllFilePath = Assembly.GetExecutingAssembly().Location;
+            // Location points to the loaded assembly file; the variable name has no relation to
+            // the value.
+            FileVersionInfo outlookVersion = FileVersionInfo.GetVersionInfo(dllFilePath);
+            Console.WriteLine(outlookVersion.ProductVersion);
+
+            return 0;
+        }
+    }
+}
