@@ -7,7 +7,8 @@ namespace Obrotro.MachineCreation.ImagePreparation
 {
     public class MetadataAccess
     {
-        private static readonly HttpClient Client = new HttpClient();
+        // The metadata server rejects requests without the Metadata-Flavor header; it is set once on the shared client.
+        private static readonly HttpClient Client = new HttpClient { DefaultRequestHeaders = { { "Metadata-Flavor", "Google" } } };
 
         private const string MetadataUrl = "http://169.254.169.254";
         private const string GcpInstanceGuestAttributePath = "/computeMetadata/v1/instance/guest-attributes/hostkeys/";
@@ -17,18 +18,14 @@ namespace Obrotro.MachineCreation.ImagePreparation
 
         private readonly Uri _metadataUri;
 
-        public MetadataAccess(ILogSink logger)
+        public MetadataAccess(ILogSink logger, string metadataUrl = MetadataUrl)
         {
             HaveMetadataAccess = false;
             try
             {
-                _metadataUri = new Uri(MetadataUrl + GcpInstanceGuestAttributePath);
-                // Added to the shared static client's default headers, so each new instance adds
-                // another Metadata-Flavor value; the metadata server rejects requests without this
-                // header.
-                Client.DefaultRequestHeaders.Add("Metadata-Flavor", "Google");
+                _metadataUri = new Uri(metadataUrl + GcpInstanceGuestAttributePath);
 
-                if (TestGcpMetadataAccess())
+                if (TestGcpMetadataAccess() && HaveMetadataAccess)
                 {
                     logger.TraceMessage($"Metadata access on GCP available");
                 }
@@ -54,9 +51,9 @@ namespace Obrotro.MachineCreation.ImagePreparation
             try
             {
                 // Both keys are written under the same base path; a failure on the first skips the
-                // second, and a false return from WriteData is not reported as a failure.
-                WriteData(PrepResultKey, preparationResult);
-                WriteData(PrepImageInfoKey, imageInfo);
+                // second.
+                if (!WriteData(PrepResultKey, preparationResult) || !WriteData(PrepImageInfoKey, imageInfo))
+                    throw new HttpRequestException("the metadata service refused the write");
                 logger.TraceMessage("Save preparation results to guest-attributes: OK");
             }
             catch (Exception e)
@@ -91,8 +88,7 @@ namespace Obrotro.MachineCreation.ImagePreparation
                 if (rm.StatusCode == HttpStatusCode.OK)
                 {
                     // A successful GET only shows the service is reachable; writes are enabled
-                    // only if the test PUT succeeds, and the constructor's log message does not
-                    // reflect this.
+                    // only if the test PUT succeeds.
                     HaveMetadataAccess = CanWriteToMetadata();
                     return true;
                 }
