@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.DirectoryServices;
 using System.Linq;
 using System.Runtime.InteropServices;
@@ -97,7 +98,7 @@ public class NonUiProxies : IAdProxies
     {
         Log.Tracer.TraceEntry(new TC(75, "LookupAccountSid", SourceFile), name ?? "");
 
-        var nameTrim = name.Trim();
+        var nameTrim = (name ?? string.Empty).Trim();
         if (nameTrim.IndexOfAny(new[] { '\\', '@' }) < 0 ||
             nameTrim.EndsWith(@"\", StringComparison.Ordinal) ||
             nameTrim.StartsWith("@", StringComparison.Ordinal))
@@ -206,7 +207,7 @@ public class NonUiProxies : IAdProxies
             {
                 var error = Marshal.GetLastWin32Error();
                 Log.Tracer.TraceError(new TC(157, "ConvertSidToBytes", SourceFile), $"{error}");
-                Marshal.ThrowExceptionForHR(error);
+                throw new Win32Exception(error);
             }
 
             // The length is read from the native SID, so the copy takes exactly the SID bytes. The

@@ -1,4 +1,5 @@
 using System.Collections;
+using System.Linq;
 
 namespace Obrotro.GroupPolicy.Utilities;
 
@@ -203,6 +204,8 @@ public class VersionToken
 
     public override string ToString()
     {
-        return $" Version Storage: {this.VersionStorage} | Scope Storage: {this.ScopeStorage}";
+        return $" Version Storage: {Bits(this.VersionStorage)} | Scope Storage: {Bits(this.ScopeStorage)}";
     }
+
+    private static string Bits(BitArray bits) => new string(bits.Cast<bool>().Select(bit => bit ? '1' : '0').ToArray());
 }
