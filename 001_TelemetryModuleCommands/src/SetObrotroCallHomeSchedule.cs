@@ -90,6 +90,8 @@ namespace TelemetryModule.Commands
 
         protected override void ProcessRecord()
         {
+            // RegistryHelpers.Set writes only into keys that exist; on a fresh machine both are created here.
+            Microsoft.Win32.Registry.LocalMachine.CreateSubKey(@"Software\Obrotro\Telemetry\Schedule").Dispose();
             if (!string.IsNullOrEmpty(AppendHeaders))
             {
                 try

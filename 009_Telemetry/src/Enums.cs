@@ -23,6 +23,9 @@ namespace Telemetry
     {
         CallHome = 0,
         Ceip = 1,
+        Diagnostic = 2,
+        sysinfo = 3,
+        scout_bundle = 4,
     }
 
     public enum CompressionAction

@@ -94,7 +94,7 @@ namespace Telemetry
                     // case-insensitive.
                     fileNames.Add(c.ZipEntryName.ToLower()); // cover upper case cases
                 }
-                catch (NotImplementedException) // zip entry name not implemented
+                catch (NotSupportedException) // zip entry name not supported
                 {
                 }
             }
@@ -162,6 +162,13 @@ namespace Telemetry
                         enabledCollectors.Add(collector);
                     }
                 }
+                catch (DllNotFoundException e)
+                {
+                    // A check that needs a library this platform lacks (msi.dll) skips only this
+                    // collector, and the journal says why.
+                    context.Journal.AddMessage("Packager", "Collector {0} skipped, its data check failed: {1}",
+                        collector.CollectorID, e.Message);
+                }
                 catch (Exception e)
                 {
                     Configuration.Current.DebugWriteError("Exception in Collector " + collector.CollectorID +
@@ -190,13 +197,13 @@ namespace Telemetry
         {
             // The identity and token are captured on the calling thread. Pool threads that run
             // under another identity impersonate it, so every collector runs as the caller.
-            var baseUser = WindowsIdentity.GetCurrent().User;
+            var baseUser = WindowsIdentity.GetCurrent().Name;
             var baseUserToken = WindowsIdentity.GetCurrent().Token;
             Parallel.ForEach(enabledCollectors, c =>
             {
                 try
                 {
-                    if (baseUser.Equals(WindowsIdentity.GetCurrent().User))
+                    if (baseUser.Equals(WindowsIdentity.GetCurrent().Name))
                     {
                         // Each collector gets its own PackageArchiveWriter, but all of them share
                         // one ZipArchive from several threads.

@@ -46,7 +46,7 @@ namespace Telemetry.Collection
                     JavaScriptSerializer deserializer = new JavaScriptSerializer();
 
                     // The JSON is parsed again on every call; a parameter section missing from it
-                    // leaves that property null, and most cases below would then throw.
+                    // reads as disabled, except trace and file, which default to enabled below.
                     var parameters = deserializer.Deserialize<CollectorParameters>(context["Collect"]);
 
                     switch (collectorId)

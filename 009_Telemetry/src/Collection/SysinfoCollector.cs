@@ -1,4 +1,5 @@
 using Obrotro;
+using GarbeRia = Obrotro.GarbeRia;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;

@@ -24,9 +24,9 @@ namespace Telemetry.Journal
         public void AddMessage(String category, String format, params Object[] args)
         {
             // The timestamp and formatting are done outside the lock. The format is a composite
-            // format string, so literal braces in it must be doubled, or string.Format throws
-            // before anything is recorded.
-            var message = DateTime.UtcNow.ToString("o") + " " + string.Format(format, args);
+            // format string only when args are given; without args it is recorded as it is, so
+            // exception text with braces cannot make string.Format throw.
+            var message = DateTime.UtcNow.ToString("o") + " " + (args.Length == 0 ? format : string.Format(format, args));
             lock(_syncRoot)
             {
                 List<String> messages;

@@ -15,7 +15,7 @@ namespace Telemetry.ScoutCollector
         /// Made available through MEF as an ICollector, so no code has to create it directly.
         /// </summary>
         [Export(typeof(ICollector))]
-        public class MachineDataCollector : Telemetry.ScoutCollector.ICollector
+        public class MachineDataCollector : Telemetry.ICollector
         {
             public MachineDataCollector()
             {

@@ -18,9 +18,6 @@ using System.Xml;
 
 using Microsoft.Win32;
 
-using RegMon.ApiWrapper;
-using RegMon.ApiWrapper.Contracts.Clients;
-using RegMon.ApiWrapper.Contracts.Contracts;
 
 using Telemetry;
 using Telemetry.HeaderGeneration;

@@ -4,7 +4,6 @@ using System.IO;
 
 
 using Telemetry.Collection;
-using RuleTable;
 
 namespace Telemetry.Tracing
 {

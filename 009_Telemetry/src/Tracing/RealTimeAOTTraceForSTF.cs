@@ -8,9 +8,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Telemetry;
 using Telemetry.Collection;
-using Telemetry.SendData;
-using Telemetry.UploadLog;
-using ArizonaAOTProvider;
 using System.Xml.Linq;
 
 namespace Telemetry.Tracing

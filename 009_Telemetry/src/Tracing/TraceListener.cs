@@ -1,4 +1,3 @@
-using Obrotro.Telemetry.AotService.Client;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Obrotro.Cis.Utils.Registry;
@@ -16,19 +15,18 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using System.Timers;
 using System.Management.Automation;
-using Obrotro.Cdf.V2.Client;
 
 namespace Telemetry.Tracing
 {
     public class TraceListener : IRunnable, IInterruptable
     {
-        private readonly WppTraceSession _wppTraceSession = new WppTraceSession("Obrotro Telemetry", is64BitProcess: true);
+        private readonly WppTraceSession _wppTraceSession = new WppTraceSession("Obrotro Telemetry", isListenerEnabled: true);
         private readonly ConcurrentDictionary<string, Mutex> mutexDict = new ConcurrentDictionary<string, Mutex>();
         private readonly List<string> wellknownMutexNames = new List<string>() { "Global\\CDFControlInterruptAoTMutex" };
         private System.Timers.Timer resumeWppCollectionTimer;
         private const int RESUME_COLLECTION_TIMER_INTERVAL = 60000;
         private const string CDFControlSessionName = "CDFCONTROL_TRACE_SESSION";
-        private readonly HDXTraceSession _hdxTraceSession = new HDXTraceSession("Obrotro HDX Telemetry", is64BitProcess: true);
+        private readonly HDXTraceSession _hdxTraceSession = new HDXTraceSession("Obrotro HDX Telemetry", isListenerEnabled: true);
 
         private static System.Threading.Timer retrieveSTFConfigureTimer;
 

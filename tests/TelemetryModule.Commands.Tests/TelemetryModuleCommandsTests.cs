@@ -1,0 +1,78 @@
+using System;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+using Xunit;
+
+namespace TelemetryModule.Commands.Tests
+{
+    /// <summary>
+    /// The module's cmdlets as the engine runs them: powershell.exe -Command "..." on a fresh machine.
+    /// </summary>
+    public class TelemetryModuleCommandsTests
+    {
+        private static string[] Values(string output, string name)
+        {
+            return Regex.Matches(output, "^" + name + @"\s+: (.*?)\r?$", RegexOptions.Multiline).Cast<Match>().Select(m => m.Groups[1].Value).ToArray();
+        }
+
+        [Fact]
+        public void ScheduleSetOnFreshMachineThenGetShowsItAndNextUploadAWeekOn()
+        {
+            // Today's weekday at 00:00 has already passed, so the next upload is seven days on.
+            string today = DateTime.Today.DayOfWeek.ToString();
+            var run = PowerShellRun.Run($"Set-ObrotroCallHomeSchedule -UploadFrequency Weekly -DayOfWeek {today} -TimeOfDay 00:00; Get-ObrotroCallHomeSchedule");
+
+            Assert.True(run.ExitCode == 0, run.Errors);
+            Assert.Equal(new[] { "Weekly" }, Values(run.Output, "UploadFrequency"));
+            Assert.Equal(new[] { today }, Values(run.Output, "DayOfWeek"));
+            Assert.Equal(new[] { "00:00:00" }, Values(run.Output, "StartTime"));
+            Assert.Equal(DateTime.Today.AddDays(7), DateTime.Parse(Values(run.Output, "NextUpload").Single(), CultureInfo.CurrentCulture));
+        }
+
+        [Fact]
+        public void EnableDisableAndGetCallHomeAgree()
+        {
+            // The installer creates the token key (with its ACL, which Mono cannot map); here it is made empty.
+            string machine = PowerShellRun.NewMachine();
+            string tokens = Directory.CreateDirectory(Path.Combine(machine, "registry/LocalMachine/software/obrotro/telemetry/tokens")).FullName;
+
+            var run = PowerShellRun.Run("Get-ObrotroCallHome; Enable-ObrotroCallHome -UploadToken \"t0ken\" -Confirm:$false; Get-ObrotroCallHome; Disable-ObrotroCallHome; Get-ObrotroCallHome", machine);
+
+            Assert.True(run.ExitCode == 0, run.Errors);
+            Assert.Equal(new[] { "False", "True", "False" }, Values(run.Output, "IsEnabled"));
+            Assert.Contains("t0ken", File.ReadAllText(Path.Combine(tokens, "values.xml")));
+        }
+
+        [Fact]
+        public void StartTraceCreatesSessionThatLogmanLists()
+        {
+            string machine = PowerShellRun.NewMachine();
+            string ctl = Path.Combine(machine, "Providers.ctl");
+            File.WriteAllLines(ctl, new[] { "# providers", "0a1b2c3d-0000-1111-2222-333344445555  ModuleA", "0A1B2C3D,0000,1111,2222,666677778888 ModuleB" });
+            string etl = Path.Combine(machine, "t.etl");
+
+            var run = PowerShellRun.Run($"Start-ObrotroTrace -Name t1 -Guids '{ctl}' -Level 4 -Max 10 -Output '{etl}'; logman query -n Scout_t1 -ets; logman -ets", machine);
+
+            Assert.True(run.ExitCode == 0, run.Errors);
+            Assert.Contains("The tracing session has started successfully.", run.Output);
+            Assert.Contains("Output Location:      " + etl, run.Output);
+            Assert.Contains("{0a1b2c3d-0000-1111-2222-333344445555}  0xfffffff 4", run.Output);
+            Assert.Contains("{0a1b2c3d-0000-1111-2222-666677778888}  0xfffffff 4", run.Output);
+            Assert.Matches(new Regex(@"^Scout_t1\s+Trace\s+Running", RegexOptions.Multiline), run.Output);
+        }
+
+        [Fact]
+        public void UnknownCommandAndBadParameterValueExitNonZero()
+        {
+            var unknown = PowerShellRun.Run("Get-ObrotroNothing");
+            Assert.NotEqual(0, unknown.ExitCode);
+            Assert.Contains("'Get-ObrotroNothing' is not recognized", unknown.Errors);
+
+            var bad = PowerShellRun.Run("Set-ObrotroCallHomeSchedule -UploadFrequency Monthly");
+            Assert.NotEqual(0, bad.ExitCode);
+            Assert.Contains("Cannot bind parameter 'UploadFrequency'", bad.Errors);
+        }
+    }
+}
