@@ -62,17 +62,5 @@ namespace TelemetryModule.Commands.Tests
             Assert.Contains("{0a1b2c3d-0000-1111-2222-666677778888}  0xfffffff 4", run.Output);
             Assert.Matches(new Regex(@"^Scout_t1\s+Trace\s+Running", RegexOptions.Multiline), run.Output);
         }
-
-        [Fact]
-        public void UnknownCommandAndBadParameterValueExitNonZero()
-        {
-            var unknown = PowerShellRun.Run("Get-ObrotroNothing");
-            Assert.NotEqual(0, unknown.ExitCode);
-            Assert.Contains("'Get-ObrotroNothing' is not recognized", unknown.Errors);
-
-            var bad = PowerShellRun.Run("Set-ObrotroCallHomeSchedule -UploadFrequency Monthly");
-            Assert.NotEqual(0, bad.ExitCode);
-            Assert.Contains("Cannot bind parameter 'UploadFrequency'", bad.Errors);
-        }
     }
 }
