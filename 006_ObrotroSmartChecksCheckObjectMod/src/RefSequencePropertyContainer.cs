@@ -35,8 +35,8 @@ namespace Obrotro.SmartChecks.CheckObjectModel
         protected override RefSequence ValidateAndConvertToValue(object value)
         {
             RefSequence internalValue = null;
-            // A single stored Reference is not an IEnumerable<Reference>, so it fails this test
-            // and reads back as null.
+            // A single stored Reference is not an IEnumerable<Reference>; the else branch below
+            // reads it back as a one-item RefSequence.
             if ((value != null) && (typeof(System.Collections.Generic.IEnumerable<Reference>).IsAssignableFrom(value.GetType())) && 0 < ((System.Collections.Generic.IEnumerable<Reference>)value).Count())
             {
                 var tempValueContainer = new RefSequence();
@@ -44,11 +44,15 @@ namespace Obrotro.SmartChecks.CheckObjectModel
                 {
                     tempValueContainer.Add(elem);
                 }
-                // Exactly one copied reference gives null rather than a one-item RefSequence.
-                if (1 < tempValueContainer.Count())
+                // Exactly one copied reference gives a one-item RefSequence.
+                if (0 < tempValueContainer.Count())
                 {
                     internalValue = tempValueContainer;
                 }
+            }
+            else if (value is Reference)
+            {
+                internalValue = new RefSequence { (Reference)value };
             }
             return internalValue;
         }

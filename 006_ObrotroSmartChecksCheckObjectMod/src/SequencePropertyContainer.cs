@@ -7,8 +7,8 @@ namespace Obrotro.SmartChecks.CheckObjectModel
 {
     /// <summary>
     /// A one-element sequence is stored as that single element, and a longer one is stored as the
-    /// sequence itself. Reading back accepts any IEnumerable&lt;T&gt;, but it yields a Sequence
-    /// only when there are two or more elements.
+    /// sequence itself. Reading back accepts any IEnumerable&lt;T&gt; with elements, or a lone T,
+    /// and yields a Sequence holding them.
     /// </summary>
     public class SequencePropertyContainer<T> : CISObject.PropertyContainer<Sequence<T>>
     {
@@ -36,8 +36,8 @@ namespace Obrotro.SmartChecks.CheckObjectModel
         protected override Sequence<T> ValidateAndConvertToValue(object value)
         {
             Sequence<T> internalValue = null;
-            // A lone T stored by the raw conversion is not an IEnumerable<T>, so it reads back as
-            // null unless T itself is enumerable.
+            // A lone T stored by the raw conversion is not an IEnumerable<T>; the else branch below
+            // reads it back as a one-element Sequence.
             if ((value != null) && (typeof(System.Collections.Generic.IEnumerable<T>).IsAssignableFrom(value.GetType())) && 0 < ((System.Collections.Generic.IEnumerable<T>)value).Count())
             {
                 var tempValueContainer = new Sequence<T>();
@@ -45,12 +45,15 @@ namespace Obrotro.SmartChecks.CheckObjectModel
                 {
                     tempValueContainer.Add(elem);
                 }
-                // A single element copied here is dropped and null is returned, so the value read
-                // back from a stored one-element list is null.
-                if (1 < tempValueContainer.Count())
+                // A stored one-element list reads back as a one-element Sequence.
+                if (0 < tempValueContainer.Count())
                 {
                     internalValue = tempValueContainer;
                 }
+            }
+            else if (value is T)
+            {
+                internalValue = new Sequence<T> { (T)value };
             }
             return internalValue;
         }

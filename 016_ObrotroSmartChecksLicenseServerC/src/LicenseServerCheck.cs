@@ -33,7 +33,7 @@ namespace Obrotro.SmartChecks.LicenseServerCheck
         /// The PowerShell scripts run by runPS are resolved from this directory, so they must be
         /// deployed next to the assembly.
         /// </summary>
-        internal string dllPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\";
+        internal string dllPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + Path.DirectorySeparatorChar;
         internal Dictionary<string, string> mSiteInfo;
         private const int ICMP_ECHO_TIMEOUT = 3000;
         /// <summary>

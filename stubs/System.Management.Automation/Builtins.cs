@@ -3,7 +3,8 @@
 //       -ComputerName writes the remoting error: no WinRM here)
 //   Add-PSSnapin name           (snap-ins are not installed: PSSnapInException error)
 //   Where-Object { $_ -match 'x' }  (also -notmatch, -eq, -ne)
-//   Select-Object -First n
+//   Select-Object -First n, Select-Object -ExpandProperty name (writes that property's value; a
+//       collection value is written item by item)
 //   Out-String
 using System.Collections.Generic;
 using System.Linq;
@@ -60,11 +61,16 @@ namespace System.Management.Automation
     {
         private int count;
         [Parameter] public int? First { get; set; }
+        [Parameter] public string ExpandProperty { get; set; }
         [Parameter(ValueFromPipeline = true)] public PSObject InputObject { get; set; }
 
         protected override void ProcessRecord()
         {
-            if (InputObject != null && (First == null || count++ < First)) WriteObject(InputObject.BaseObject);
+            if (InputObject == null || (First != null && count++ >= First)) return;
+            if (ExpandProperty == null) { WriteObject(InputObject.BaseObject); return; }
+            object value = (InputObject.Properties[ExpandProperty] ?? throw new RuntimeException($"Property \"{ExpandProperty}\" cannot be found.")).Value;
+            if (value is Collections.IEnumerable items && !(value is string)) foreach (object o in items) WriteObject(o);
+            else WriteObject(value);
         }
     }
 

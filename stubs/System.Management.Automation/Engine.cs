@@ -6,7 +6,10 @@
 //  - a program found on PATH (name, then name.exe, in each PATH folder; a path with a folder runs as
 //    given). Mono's Process.Start runs a managed .exe with mono. Output lines are strings, stderr lines
 //    are error records, the exit code goes to $LASTEXITCODE;
-//  - the built-in commands in Builtins.cs.
+//  - the built-in commands in Builtins.cs;
+//  - a path naming an existing .ps1 file: its text runs here in the forms below, and the command's
+//    named arguments become $variables first (as the script's param() block would bind them; the
+//    engine parses no param() block, so such a script has none).
 // Script forms parsed (anything else is a ParseException):
 //  - statements split by ';' or new lines, pipelines split by '|', '#' comments;
 //  - a command name followed by arguments: -Name value, -Switch, -Name:value, 'single' and "double"
@@ -122,6 +125,7 @@ namespace System.Management.Automation
         {
             Type cmdlet = FindCmdlet(name);
             if (cmdlet != null) return RunCmdlet(cmdlet, args, input);
+            if (name.EndsWith(".ps1", StringComparison.OrdinalIgnoreCase) && File.Exists(name)) return RunScriptFile(name, args, input);
             string program = FindOnPath(name);
             if (program != null) return RunNative(program, args, input);
             throw new CommandNotFoundException($"The term '{name}' is not recognized as the name of a cmdlet, function, script file, or operable program. Check the spelling of the name, or if a path was included, verify that the path is correct and try again.");
@@ -146,6 +150,13 @@ namespace System.Management.Automation
             catch (RuntimeException) { throw; }
             catch (Exception e) { throw new RuntimeException(e.Message, e); }
             return output;
+        }
+
+        private List<object> RunScriptFile(string path, List<CommandParameter> args, List<object> input)
+        {
+            if (input != null || args.Any(a => a.Name == null)) throw new ParseException("This PowerShell stand-in passes only named arguments to a script file.");
+            foreach (var a in args) vars[a.Name] = a.Value == NoValue ? new SwitchParameter(true) : a.Value;
+            return RunStatements(Parse(File.ReadAllText(path)));
         }
 
         // ---- native programs ------------------------------------------------------------------
