@@ -12,7 +12,7 @@ namespace Obrotro.UpdateServices.UpdateAgent
     /// fetches the package, checks it, runs the installer and maps its exit code onto the install
     /// manager's state.
     /// </summary>
-    internal class CvadUpdateConfig : Install.IInstallConfig
+    internal class CvadUpdateConfig : IInstallConfig
     {
         private readonly IHttpClientFactory _httpClientFactory;
 

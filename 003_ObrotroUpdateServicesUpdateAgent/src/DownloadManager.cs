@@ -175,6 +175,13 @@ namespace Obrotro.UpdateServices.UpdateAgent
         private static void RestrictAccess(DirectoryInfo directoryInfo)
         {
             CustomLogger.TraceInfo($"RestrictAccess: Entry");
+            // NTFS ACLs exist only on Windows (elsewhere GetAccessControl throws
+            // PlatformNotSupportedException); there the folder keeps its file-system permissions.
+            if (Environment.OSVersion.Platform != PlatformID.Win32NT)
+            {
+                CustomLogger.TraceInfo($"RestrictAccess: no ACLs on this platform, folder permissions left as they are");
+                return;
+            }
             DirectorySecurity directorySecurity = directoryInfo.GetAccessControl();
             bool isCanonicalDacl = false;
             if (directorySecurity != null)
@@ -194,21 +201,20 @@ namespace Obrotro.UpdateServices.UpdateAgent
             {
                 CustomLogger.TraceInfo($"DACL are in Canonical Order. Granting Permissions to LocalSystem/NT Authroity System and Administrator");
                 var system = new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null);
-                // InheritOnly with InheritanceFlags.None gives a rule that applies neither to this
-                // folder nor to its children.
+                // The rules apply to this folder and, by inheritance, to its subfolders and files.
                 directorySecurity.AddAccessRule(new FileSystemAccessRule(
                     system,
                     FileSystemRights.FullControl,
-                    InheritanceFlags.None,
-                    PropagationFlags.InheritOnly,
+                    InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit,
+                    PropagationFlags.None,
                     AccessControlType.Allow));
 
                 var admins = new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null);
                 directorySecurity.AddAccessRule(new FileSystemAccessRule(
                     admins,
                     FileSystemRights.FullControl,
-                    InheritanceFlags.None,
-                    PropagationFlags.InheritOnly,
+                    InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit,
+                    PropagationFlags.None,
                     AccessControlType.Allow));
 
                 // Protecting the DACL without keeping inherited rules cuts off access inherited

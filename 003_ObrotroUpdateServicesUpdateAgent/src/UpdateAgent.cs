@@ -366,12 +366,10 @@ namespace Obrotro.UpdateServices.UpdateAgent
         public bool GetVersion(ComponentConfiguration config, out string version)
         {
             version = null;
-            // This call is outside the try, so an exception from enumeration reaches the caller
-            // instead of the catch below.
-            List<Product> products = MsiSupport.EnumRelatedProducts(config.UpgradeCode);
 
             try
             { 
+                List<Product> products = MsiSupport.EnumRelatedProducts(config.UpgradeCode);
                 // With several products for one upgrade code, the first whose name contains
                 // config.Name wins. If none match, the method falls through to return false and
                 // reports no version.

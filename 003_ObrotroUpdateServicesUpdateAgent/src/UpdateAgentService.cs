@@ -50,7 +50,7 @@ namespace Obrotro.UpdateServices.UpdateAgent
 
         protected override void OnStop()
         {
-
+            _UpdateAgent?.Dispose();
         }
 
         private void StartUpdateAgent()

@@ -237,9 +237,10 @@ namespace Obrotro.UpdateServices.UpdateAgent
                 throw new Exception("Failed to match DDC address in string " + siteAddress);
             }
             var address = regexMatch.Result("${address}");
-            // HTTPS on the default port is always used, whatever scheme or port the site address
-            // gave.
-            updateControllerAddress = "https://" + address;
+            // HTTPS on the default port is used, whatever scheme or port the site address gave,
+            // unless the agent's ControllerScheme / ControllerPort settings name others.
+            var port = RegistryConfiguration.GetSetting(UpdateAgent.Constants.ConfigRegistry, "ControllerPort", 0);
+            updateControllerAddress = RegistryConfiguration.GetSetting(UpdateAgent.Constants.ConfigRegistry, "ControllerScheme", "https") + "://" + address + (port > 0 ? ":" + port : string.Empty);
             privateKey = privateKeyValue;
             customerId = customerIdValue;
             instanceId = instanceIdValue;

@@ -1,0 +1,3 @@
+using System.Runtime.CompilerServices;
+
+[assembly: InternalsVisibleTo("Obrotro.UpdateServices.UpdateAgent.Tests")]

@@ -1,0 +1,16 @@
+// Stands in for the update controller: `mono UpdateController.exe <port> <data folder>` serves
+// http://127.0.0.1:<port>/ from the data folder (see UpdateControllerServer.cs) until the process is ended.
+using System;
+using System.Threading;
+
+class Program
+{
+    static void Main(string[] args)
+    {
+        using (new UpdateControllerServer(int.Parse(args[0]), args[1]))
+        {
+            Console.WriteLine("update controller stand-in listening on http://127.0.0.1:{0}/, data in {1}", args[0], args[1]);
+            Thread.Sleep(Timeout.Infinite);
+        }
+    }
+}
