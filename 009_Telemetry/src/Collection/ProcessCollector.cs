@@ -34,9 +34,9 @@ namespace Telemetry.Collection
         public void Collect(IPackageWriter packageWriter, PackageContext context)
         {
             context.Journal.AddMessage("Process", "Starting process enumeration.");
-            // A process that exits between enumeration and serialization may throw while its name
-            // is read. This query is run lazily, inside Serialize.
-            var processes = Process.GetProcesses().Select(p => new { Name = p.ProcessName, Pid = p.Id });
+            // A process that exits between enumeration and serialization throws while its name is
+            // read; it is left out. This query is run lazily, inside Serialize.
+            var processes = Process.GetProcesses().Select(p => { try { return new { Name = p.ProcessName, Pid = p.Id }; } catch (System.InvalidOperationException) { return null; } }).Where(p => p != null);
             var serializer = new JavaScriptSerializer();
             var json = serializer.Serialize(processes);
             context.Journal.AddMessage("Process", "Process enumeration completed.");
