@@ -150,7 +150,7 @@ namespace Obrotro.Diagnostics.Tracing
     /// A log file of comma-separated fields: time, process id, thread id, module, class, caller,
     /// metadata, message. Fields holding a comma, quote or line break are quoted.
     /// </summary>
-    public class CsvProvider : LogFileProvider
+    public partial class CsvProvider : LogFileProvider
     {
         protected CsvProvider(string fileName, string directory, bool dailyLog)
             : base(fileName, directory, dailyLog, ".csv")

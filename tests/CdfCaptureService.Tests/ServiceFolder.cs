@@ -1,0 +1,104 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Xml.Linq;
+
+namespace CdfCaptureService.Tests
+{
+    /// <summary>
+    /// A private copy of 004's bin/Debug (so each test has its own config, Logs folder and
+    /// replay file) and the ways its start commands are run.
+    /// </summary>
+    internal sealed class ServiceFolder : IDisposable
+    {
+        public ServiceFolder()
+        {
+            var bin = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../004_ObrotroXaxdCdfCaptureService/bin/Debug"));
+            Folder = Path.Combine(Path.GetTempPath(), "cdf-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Folder);
+            foreach (var file in Directory.GetFiles(bin))
+                File.Copy(file, Path.Combine(Folder, Path.GetFileName(file)));
+            File.WriteAllText(Events, string.Empty);
+            SetAppSetting("TraceEvent.ReplayFile", Events);
+        }
+
+        public string Folder { get; }
+
+        public string Events => Path.Combine(Folder, "events.jsonl");
+
+        public string Logs => Path.Combine(Folder, "Logs");
+
+        public void SetAppSetting(string key, string value)
+        {
+            var path = Path.Combine(Folder, "CdfCaptureService.exe.config");
+            var config = XDocument.Load(path);
+            var settings = config.Root.Element("appSettings");
+            settings.Elements("add").Where(e => (string)e.Attribute("key") == key).Remove();
+            settings.Add(new XElement("add", new XAttribute("key", key), new XAttribute("value", value)));
+            config.Save(path);
+        }
+
+        public void AddEvent(string json) => File.AppendAllText(Events, json + "\n");
+
+        public string[] LogFiles(string pattern) => Directory.Exists(Logs) ? Directory.GetFiles(Logs, pattern) : new string[0];
+
+        public string ReadLog(string pattern) => string.Join("\n", LogFiles(pattern).Select(File.ReadAllText));
+
+        /// <summary>
+        /// Runs file with arguments in the folder; stdin gets input; returns the exit code.
+        /// </summary>
+        public int Run(string file, string arguments, out string output, string input = null, int timeoutSeconds = 60)
+        {
+            var start = new ProcessStartInfo(file, arguments)
+            {
+                WorkingDirectory = Folder,
+                UseShellExecute = false,
+                RedirectStandardInput = true,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true,
+            };
+            start.EnvironmentVariables["MONO_IOMAP"] = "all";
+            start.EnvironmentVariables.Remove("TRACEEVENT_REPLAY_FILE");
+            using (var process = Process.Start(start))
+            {
+                var stdout = process.StandardOutput.ReadToEndAsync();
+                var stderr = process.StandardError.ReadToEndAsync();
+                foreach (var key in input ?? string.Empty)
+                {
+                    Thread.Sleep(key == ' ' ? 1000 : 0);
+                    if (key != ' ')
+                        process.StandardInput.Write(key);
+                    process.StandardInput.Flush();
+                }
+                if (!process.WaitForExit(timeoutSeconds * 1000))
+                    process.Kill();
+                output = stdout.Result + stderr.Result;
+                return process.ExitCode;
+            }
+        }
+
+        /// <summary>
+        /// mono-service stops the service on SIGTERM to the pid in its lock file.
+        /// </summary>
+        public void StopMonoService(string lockFile)
+        {
+            if (WaitFor(() => File.Exists(lockFile), 10))
+                Run("kill", File.ReadAllText(lockFile).Trim(), out _);
+        }
+
+        public static bool WaitFor(Func<bool> condition, int seconds = 30)
+        {
+            var end = DateTime.UtcNow.AddSeconds(seconds);
+            while (!condition() && DateTime.UtcNow < end)
+                Thread.Sleep(100);
+            return condition();
+        }
+
+        public void Dispose()
+        {
+            try { Directory.Delete(Folder, true); } catch (IOException) { }
+        }
+    }
+}

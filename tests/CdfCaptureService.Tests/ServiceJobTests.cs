@@ -1,0 +1,136 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading.Tasks;
+using Xunit;
+
+namespace CdfCaptureService.Tests
+{
+    /// <summary>
+    /// The start commands of CdfCaptureService.exe, run as a user runs them (under Mono), with the
+    /// ETW stand-in replaying events.jsonl.
+    /// </summary>
+    public class ServiceJobTests
+    {
+        private const string SampleEvent = "{\"ProviderName\":\"Obrotro-Sample-EventSource\",\"EventName\":\"OrderPlaced\",\"ID\":7,\"Level\":4,\"ProcessID\":4242,\"ThreadID\":7,\"FormattedMessage\":\"Order 17 placed\",\"Payload\":{\"OrderId\":17}}";
+        private const string CdfRecordEvent = "{\"ProviderName\":\"CdfCaptureService\",\"EventName\":\"CdfRecord\",\"Payload\":{\"ModuleName\":\"CdfCaptureService\",\"Class\":\"Error\",\"Level\":1,\"Message\":\"Disk almost full\",\"TC\":\"Drive=C\"}}";
+
+        [Fact]
+        public void Help_PrintsUsage()
+        {
+            using (var service = new ServiceFolder())
+            {
+                Assert.Equal(0, service.Run("mono", "CdfCaptureService.exe /help", out var output));
+                Assert.Contains("Obrotro CDF Capture Service [Version: 1.0.0.0]", output);
+                Assert.Contains("/applyconfig", output);
+            }
+        }
+
+        /// <summary>
+        /// ServiceController is not implemented on Mono, so each verb logs that and exits -1
+        /// before it reaches the named mutex/event handshake.
+        /// </summary>
+        [Theory]
+        [InlineData("/flush")]
+        [InlineData("/rotate")]
+        [InlineData("/applyconfig")]
+        [InlineData("/stop")]
+        public void ControlVerb_WithoutServiceController_LogsAndFails(string verb)
+        {
+            using (var service = new ServiceFolder())
+            {
+                Assert.Equal(255, service.Run("mono", "CdfCaptureService.exe " + verb, out _));
+                Assert.Contains("NotImplementedException", service.ReadLog("CdfCaptureService.Private.*.csv"));
+            }
+        }
+
+        /// <summary>
+        /// /run hosts the service in the console (keys need a terminal: script gives one): F copies
+        /// the live capture to a FLUSH file, S stops the capture and rotates to a STOP file.
+        /// </summary>
+        [Fact]
+        public void RunInConsole_FlushThenStop()
+        {
+            using (var service = new ServiceFolder())
+            {
+                service.AddEvent(SampleEvent);
+                service.AddEvent(CdfRecordEvent);
+                service.Run("script", "-qec \"mono CdfCaptureService.exe /run /noconsole\" /dev/null", out var output, "     f   s");
+                Assert.Contains("Flushing...", output);
+                var flushed = service.ReadLog("*.!---FLUSH---!.csv");
+                Assert.Contains(",Obrotro-Sample-EventSource,Information,0,Order 17 placed,EventID=7;EventName=OrderPlaced", flushed);
+                Assert.Contains(",CdfCaptureService,Error,1,Disk almost full,Drive=C", flushed);
+                Assert.Single(service.LogFiles("*.!---STOP---!.csv"));
+            }
+        }
+
+        /// <summary>
+        /// mono-service starts the service with no arguments; events appended while it runs are
+        /// captured; stopping it rotates the capture to a STOP file.
+        /// </summary>
+        [Fact]
+        public void MonoService_CapturesLiveEvents_StopRotates()
+        {
+            using (var service = new ServiceFolder())
+            {
+                service.AddEvent(SampleEvent);
+                var lockFile = Path.Combine(service.Folder, "service.lock");
+                Assert.Equal(0, service.Run("mono-service", $"-l:{lockFile} -d:{service.Folder} CdfCaptureService.exe", out _));
+                try
+                {
+                    Assert.True(ServiceFolder.WaitFor(() => service.ReadLog("CdfCaptureService.2*.csv").Contains("Order 17 placed")));
+                    service.AddEvent(CdfRecordEvent);
+                    Assert.True(ServiceFolder.WaitFor(() => service.ReadLog("CdfCaptureService.2*.csv").Contains("Disk almost full")));
+                }
+                finally
+                {
+                    service.StopMonoService(lockFile);
+                }
+                Assert.True(ServiceFolder.WaitFor(() => service.LogFiles("*.!---STOP---!.csv").Length == 1));
+                var lines = File.ReadAllLines(service.LogFiles("*.!---STOP---!.csv")[0]).Where(l => !l.StartsWith("0,")).ToArray();
+                Assert.Equal("TraceNumber,Time,ProcessId,ThreadId,Processor,Module,Class,Level,Message,Metadata", lines[0]);
+                Assert.StartsWith("1,", lines[1]);
+                Assert.StartsWith("2,", lines[2]);
+            }
+        }
+
+        /// <summary>
+        /// A native event of a provider with a Splunk filter goes to the HEC (appSettings
+        /// SplunkSender.Default.*) as well as to the CSV; a filtered-out class does not.
+        /// </summary>
+        [Fact]
+        public void MonoService_ForwardsFilteredEventsToSplunk()
+        {
+            using (var service = new ServiceFolder())
+            using (var hec = new LoopbackHec())
+            {
+                File.WriteAllText(Path.Combine(service.Folder, "TraceProviders.json"),
+                    "{\"Version\":\"1.0\",\"SplunkEnabled\":true,\"Providers\":[{\"Name\":\"Obrotro-Sample-EventSource\",\"Capture\":true," +
+                    "\"CaptureFilter\":{\"Class\":4294967295,\"Level\":255},\"SplunkFilter\":{\"Class\":1,\"Level\":255}}]}");
+                service.SetAppSetting("SplunkSender.Default.Token", "hec-token");
+                service.SetAppSetting("SplunkSender.Default.Index", "cdf");
+                service.SetAppSetting("SplunkSender.Default.HostUrl", hec.Url);
+                service.SetAppSetting("CsvSession.UseDefaultWebProxy", "false");
+                service.AddEvent(SampleEvent);
+                service.AddEvent(SampleEvent.Replace("\"Level\":4", "\"Level\":2").Replace("Order 17 placed", "Order 18 failed"));
+                var lockFile = Path.Combine(service.Folder, "service.lock");
+                service.Run("mono-service", $"-l:{lockFile} -d:{service.Folder} CdfCaptureService.exe", out _);
+                try
+                {
+                    Assert.True(ServiceFolder.WaitFor(() => service.ReadLog("CdfCaptureService.2*.csv").Contains("Order 18 failed")));
+                }
+                finally
+                {
+                    service.StopMonoService(lockFile);
+                }
+                Assert.True(ServiceFolder.WaitFor(() => hec.Body.Contains("Order 18 failed")));
+                Assert.Equal("Splunk hec-token", hec.Authorization);
+                Assert.Contains("\"index\":\"cdf\"", hec.Body);
+                Assert.Contains("\"sourcetype\":\"XaXd:CdfCapture.ETW\"", hec.Body);
+                Assert.DoesNotContain("Order 17 placed", hec.Body);
+            }
+        }
+    }
+}
