@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using ScoutUtil.Utils;
 using System.Management.Automation;
 using System.Web.Script.Serialization;
 

@@ -161,7 +161,7 @@ namespace ScoutUtil.Utils
                 {
                     // Assumes the download is a zip; the archive is deleted after extraction.
                     // ExtractToDirectory throws if a file it extracts already exists.
-                    ZipFile.ExtractToDirectory(filePath, folderPath);
+                    System.IO.Compression.ZipFile.ExtractToDirectory(filePath, folderPath);
                     File.Delete(filePath);
                 }
 
@@ -324,7 +324,7 @@ namespace ScoutUtil.Utils
 
                 // Extraction goes to the telemetry data path; CdcZipFullPath may be null, which
                 // throws and lands in the catch.
-                ZipFile.ExtractToDirectory(CdcZipFullPath, Constants.TelemetryDataPath);
+                System.IO.Compression.ZipFile.ExtractToDirectory(CdcZipFullPath, Constants.TelemetryDataPath);
                 var folderName = new DirectoryInfo(CdcZipFullPath).Parent.Name;
                 Logging.Debug($"Removing CDC folder: {folderName}");
                 // Removes a folder named after the zip's parent folder, resolved relative to the

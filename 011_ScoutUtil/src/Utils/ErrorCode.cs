@@ -28,5 +28,13 @@ namespace ScoutUtil.Utils
         HighSystemLoad,
         FileSizeError,
         TaskAlreadyExisted,
+        ErrScript,
+        ErrPathNotFound,
+        ErrTraceFileInvalid,
+        ErrInvalidParameters,
+        ErrInvalidConfig,
+        ErrRemoveSession,
+        ErrCDCRunning,
+        ErrSuccess = Success,
     }
 }

@@ -3,6 +3,7 @@ using ScoutUtil.Utils.Common;
 using ScoutUtil.Utils.TelemetryService;
 using System;
 using System.Collections.Generic;
+using System.Management.Automation;
 using System.Management.Automation.Runspaces;
 
 namespace ScoutUtil.Utils

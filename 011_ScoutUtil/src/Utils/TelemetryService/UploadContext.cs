@@ -8,6 +8,7 @@ using System.Collections.Generic;
 using System.Threading.Tasks;
 using Telemetry;
 using Telemetry.Collection;
+using Telemetry.HeaderGeneration;
 using Telemetry.Journal;
 
 namespace ScoutUtil.Utils.TelemetryService

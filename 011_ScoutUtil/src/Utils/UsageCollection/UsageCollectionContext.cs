@@ -3,7 +3,6 @@ using System.Linq;
 using Newtonsoft.Json;
 using ScoutUtil.Utils.TelemetryService;
 using ScoutUtil.Utils.Common;
-using Microsoft.ApplicationInsights.Channel;
 
 namespace ScoutUtil.Utils.UsageCollection
 {
