@@ -11,8 +11,6 @@ using System.Windows.Input;
 using System.Threading.Tasks;
 using System.Windows.Threading;
 using Newtonsoft.Json;
-using ScoutUI.Classes;
-using ScoutUI.Dialogs;
 using ScoutUI.Pages;
 using ScoutUtil.Utils;
 using System.Windows.Controls;
@@ -21,6 +19,7 @@ using ScoutUtil.Utils.Common;
 using ScoutUtil.Utils.Common;
 using ScoutUtil.Models;
 using ScoutUtil.Utils.TelemetryService;
+using TelemetryService = ScoutUtil.Utils.TelemetryService;
 
 namespace ScoutUI
 {
@@ -74,7 +73,7 @@ namespace ScoutUI
             backPage = page;
             InitializeComponent();
             Loaded += CDFProgress_Loaded;
-            GlobalContext.CurrentPage = ScoutPage.CdcProgressPage;
+            GlobalContext.CurrentPage = ScoutPage.CDFCollecting;
 
             // Ticks every 200 ms on the dispatcher of the thread building the page, so TimerText
             // changes there. The timer is started only after a CDF start succeeds.
@@ -712,7 +711,7 @@ namespace ScoutUI
 
         private void continue_button_Click(object sender, RoutedEventArgs e)
         {
-            GlobalContext.CurrentPage = ScoutPage.HomePage;
+            GlobalContext.CurrentPage = ScoutPage.None;
             // Stopping blocks on Task.WaitAll, so it runs off the UI thread. Disabling the button,
             // together with the Stopped flag, prevents a second stop.
             Task.Run(() =>

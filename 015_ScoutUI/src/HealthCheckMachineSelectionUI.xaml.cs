@@ -984,7 +984,7 @@ namespace ScoutUI
             string failMsg = string.Empty;
             string fix = string.Empty;
             string fetchedPath = string.Empty;
-            bool ret = MachineChecker.CheckTelemetryInstallDir(row.isLocalMachine, row.name, out fetchedPath, out failMsg, out fix);
+            bool ret = MachineChecker.CheckTelemetryInstallDir(row.isLocalMachine, row.name, ref fetchedPath, ref failMsg, ref fix);
             if (ret)
             {
                 row.telemetryInstallLocation = fetchedPath;
@@ -1005,7 +1005,7 @@ namespace ScoutUI
             string failMsg = string.Empty;
             string fix = string.Empty;
             string fetchedPath = string.Empty;
-            bool ret = MachineChecker.CheckLocalAppDataDir(row.isLocalMachine, row.name, out fetchedPath, out failMsg, out fix);
+            bool ret = MachineChecker.CheckLocalAppDataDir(row.isLocalMachine, row.name, ref fetchedPath, ref failMsg, ref fix);
             if (ret)
             {
                 row.localAppDataPath = fetchedPath;
@@ -1024,9 +1024,9 @@ namespace ScoutUI
             string fix = string.Empty;
             // Local rows only test WMI access. Remote rows also need the firewall check, which
             // runs only if the reach test passed.
-            bool isVerified = row.isLocalMachine ? PSUtils.IsWMIReachable(out testResult, out fix, null) :
-                                  PSUtils.IsWMIReachable(out testResult, out fix, row.name)
-                                      && PSUtils.IsWMINoFirewall(out testResult, out fix, row.name);
+            bool isVerified = row.isLocalMachine ? PSUtils.IsWMIReachable(ref testResult, ref fix, null) :
+                                  PSUtils.IsWMIReachable(ref testResult, ref fix, row.name)
+                                      && PSUtils.IsWMINoFirewall(ref testResult, ref fix, row.name);
 
             if (!isVerified)
             {
@@ -1046,14 +1046,14 @@ namespace ScoutUI
         {
             string failMsg = string.Empty;
             string fix = string.Empty;
-            var ret = MachineChecker.Ping(row.isLocalMachine, row.name, out failMsg, out fix);
+            var ret = MachineChecker.Ping(row.isLocalMachine, row.name, ref failMsg, ref fix);
             if (ret == true)
             {
                 //update machine count
 
                 string ccfId = string.Empty;
                 string listOfDDCs = string.Empty;
-                PSUtils.GetMachineInfo(out ccfId, out listOfDDCs, row.name);
+                PSUtils.GetMachineInfo(ref ccfId, ref listOfDDCs, row.name);
                 UsageCollectionContext.OnMachineCount(row.type, ccfId, listOfDDCs);
             }
             else
@@ -1078,7 +1078,7 @@ namespace ScoutUI
             }
 
             string listOfDDCs = "GetListOfDDCs";
-            var roles = PSUtils.GetMachineRoles(row.name, row.isLocalMachine, out listOfDDCs);
+            var roles = PSUtils.GetMachineRoles(row.name, row.isLocalMachine, ref listOfDDCs);
             row.ListOfDDCs = (listOfDDCs == "GetListOfDDCs") ? "" : listOfDDCs;
 
             foreach (InstallationType role in roles)
@@ -1101,7 +1101,7 @@ namespace ScoutUI
         {
             string failMsg = string.Empty;
             string fix = string.Empty;
-            bool ret = MachineChecker.CheckPowershellVersion(row.isLocalMachine, row.name, out failMsg, out fix);
+            bool ret = MachineChecker.CheckPowershellVersion(row.isLocalMachine, row.name, ref failMsg, ref fix);
             if (!ret)
             {
                 Logging.Error(string.Format("Machine {0} failed PowerShell version verification.", row.name));

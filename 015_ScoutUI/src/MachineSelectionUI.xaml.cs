@@ -14,7 +14,6 @@ using ScoutUtil.Models;
 using ScoutUtil.Properties;
 using ScoutUtil.Utils;
 using ScoutUtil.Utils.Common;
-using ScoutUtil.Utils.OnPrem;
 using ScoutUtil.Utils.TelemetryService;
 using Telemetry;
 using System.Windows.Data;
@@ -22,8 +21,8 @@ using System.ComponentModel;
 using System.Diagnostics;
 using ScoutUtil.Utils.Schedule;
 using System.Windows.Documents;
-using ScoutUtil.Services;
 using ScoutUI.DialogControls;
+using TelemetryService = ScoutUtil.Utils.TelemetryService;
 
 namespace ScoutUI
 {
@@ -186,11 +185,11 @@ namespace ScoutUI
 
             // Init the visibility for 'Add Machine'.
             // In InstallationType 'Scout Package Installation', display the 'Add Machine' button.
-            if (((App)Application.Current).installationType == InstallationType.InstallationType_PackageInstallation)
+            if (((App)Application.Current).installationType == InstallationType.PackageInstallation)
             {
                 AddMachineVis = Visibility.Visible;
             }
-            else if (GlobalContext.IsOnStoreFront && GlobalContext.SelectedFlowType == TelemetryService.FlowType.FlowType_Collect)
+            else if (GlobalContext.IsOnStoreFront && GlobalContext.SelectedFlowType == TelemetryService.FlowType.Collect)
             {
                 AddMachineVis = Visibility.Visible;
             }
@@ -229,14 +228,14 @@ namespace ScoutUI
 
             switch (GlobalContext.SelectedFlowType)
             {
-                case TelemetryService.FlowType.FlowType_Collect:
+                case TelemetryService.FlowType.Collect:
                     this.TitleText = ScoutUtil.Properties.Resources.SelectToCollect;
                     break;
-                case TelemetryService.FlowType.FlowType_Trace:
+                case TelemetryService.FlowType.Reproduce:
                     this.TitleText = ScoutUtil.Properties.Resources.SelectToTrace;
                     this.EnableCdcCollection = CdcContext.IsCdcEnabled;
                     break;
-                case TelemetryService.FlowType.FlowType_ManageSchedule:
+                case TelemetryService.FlowType.Schedule:
                     this.TitleText = ScoutUtil.Properties.Resources.SelectToSchedule;
                     break;
                 default:
@@ -316,11 +315,11 @@ namespace ScoutUI
         /// </summary>
         private void updateAddMachineVisibility()
         {
-            if (((App)Application.Current).installationType == InstallationType.InstallationType_PackageInstallation)
+            if (((App)Application.Current).installationType == InstallationType.PackageInstallation)
             {
                 this.AddMachineVis = Visibility.Visible;
             }
-            else if (GlobalContext.IsOnStoreFront && GlobalContext.SelectedFlowType == TelemetryService.FlowType.FlowType_Collect)
+            else if (GlobalContext.IsOnStoreFront && GlobalContext.SelectedFlowType == TelemetryService.FlowType.Collect)
             {
                 this.AddMachineVis = Visibility.Visible;
 
@@ -335,15 +334,15 @@ namespace ScoutUI
 
         private void updateDataGridHeight()
         {
-            if (GlobalContext.SelectedFlowType == TelemetryService.FlowType.FlowType_ManageSchedule)
+            if (GlobalContext.SelectedFlowType == TelemetryService.FlowType.Schedule)
             {
                 dataGrid.Height = 370;
             }
-            else if (GlobalContext.SelectedFlowType == TelemetryService.FlowType.FlowType_Collect && !GlobalContext.IsOnPVS)
+            else if (GlobalContext.SelectedFlowType == TelemetryService.FlowType.Collect && !GlobalContext.IsOnPVS)
             {
                 dataGrid.Height = 370;
             }
-            else if (GlobalContext.SelectedFlowType == TelemetryService.FlowType.FlowType_Trace)
+            else if (GlobalContext.SelectedFlowType == TelemetryService.FlowType.Reproduce)
             {
                 dataGrid.Height = 300;
             }
@@ -357,7 +356,7 @@ namespace ScoutUI
         {
             // For CDC provider installed + Trace flow + CDC enabled + CDC supports Scout UI collection, display CDC column in datagrid.
             if (CdcContext.IsCdcEnabled
-                && GlobalContext.SelectedFlowType == TelemetryService.FlowType.FlowType_Trace
+                && GlobalContext.SelectedFlowType == TelemetryService.FlowType.Reproduce
                 && CdcContext.IsCdcCollectWithUISupported)
             {
                 ToolSettings.Visibility = Visibility.Visible;
@@ -367,7 +366,7 @@ namespace ScoutUI
                 ToolSettings.Visibility = Visibility.Collapsed;
             }
 
-            if (GlobalContext.SelectedFlowType == TelemetryService.FlowType.FlowType_Trace)
+            if (GlobalContext.SelectedFlowType == TelemetryService.FlowType.Reproduce)
             {
                 this.TelemetrySetting_TraceAndReproduce.Visibility = Visibility.Visible;
                 // A Height of 0 in the hidden branch collapses the row, since Hidden alone still
@@ -399,7 +398,7 @@ namespace ScoutUI
 
         private void updateCollectPVSSiteVisibility()
         {
-            if (GlobalContext.IsOnPVS && GlobalContext.SelectedFlowType == TelemetryService.FlowType.FlowType_Collect)
+            if (GlobalContext.IsOnPVS && GlobalContext.SelectedFlowType == TelemetryService.FlowType.Collect)
             {
                 this.CollectPVSSiteRow.Height = GridLength.Auto;
                 this.CollectPVSSiteEle.Visibility = Visibility.Visible;
@@ -526,10 +525,10 @@ namespace ScoutUI
 
             row.ForegroundColor = WindowTextColor.greenSuccess;
 
-            if (GlobalContext.SelectedFlowType == TelemetryService.FlowType.FlowType_ManageSchedule)
+            if (GlobalContext.SelectedFlowType == TelemetryService.FlowType.Schedule)
             {
                 row.statusText = ScheduleUtil.ScheduleMessageCurrentlyIs(row.schedule.frequency, row.schedule.day, row.schedule.hour, row.schedule.minute);
-                if (row.schedule.frequency == ScheduleFrequency.ScheduleFrequency_Stop)
+                if (row.schedule.frequency == ScheduleFrequency.Off)
                 {
                     row.ForegroundColor = WindowTextColor.DefaultTextColor;
                 }
@@ -614,7 +613,7 @@ namespace ScoutUI
             {
                 // Schedule flow skips the local app data and version checks and instead reads the
                 // current schedule, which the success path needs in row.schedule.
-                if (GlobalContext.SelectedFlowType == TelemetryService.FlowType.FlowType_ManageSchedule)
+                if (GlobalContext.SelectedFlowType == TelemetryService.FlowType.Schedule)
                 {
                     return this.CheckMachinePing(row)
                         && this.CheckMachinePowershell(row)
@@ -657,7 +656,7 @@ namespace ScoutUI
         {
             string statusMessage = string.Empty;
             string fixMessage = string.Empty;
-            bool success = LinuxVdaUtil.IsSystemdPortListen(row, out statusMessage, out fixMessage);
+            bool success = LinuxVdaUtil.IsSystemdPortListen(row, ref statusMessage, ref fixMessage);
             if (!success)
             {
                 row.statusText = statusMessage;
@@ -670,7 +669,7 @@ namespace ScoutUI
         {
             string statusMessage = string.Empty;
             string fixMessage = string.Empty;
-            bool success = LinuxVdaUtil.IsTelemetryServiceStart(row, out statusMessage, out fixMessage);
+            bool success = LinuxVdaUtil.IsTelemetryServiceStart(row, ref statusMessage, ref fixMessage);
             if (!success)
             {
                 row.statusText = statusMessage;
@@ -694,8 +693,8 @@ namespace ScoutUI
         {
             string statusText = string.Empty;
             string fix = string.Empty; ;
-            string remoteLocalAppDataPath;
-            bool success = MachineChecker.CheckLocalAppDataDir(row.isLocalMachine, row.name, out remoteLocalAppDataPath, out statusText, out fix);
+            string remoteLocalAppDataPath = string.Empty;
+            bool success = MachineChecker.CheckLocalAppDataDir(row.isLocalMachine, row.name, ref remoteLocalAppDataPath, ref statusText, ref fix);
             if (success)
             {
                 row.localAppDataPath = remoteLocalAppDataPath;
@@ -712,8 +711,8 @@ namespace ScoutUI
         {
             string statusText = string.Empty;
             string fix = string.Empty;
-            string teleInstallLocation;
-            bool success = MachineChecker.CheckTelemetryInstallDir(row.isLocalMachine, row.name, out teleInstallLocation, out statusText, out fix);
+            string teleInstallLocation = string.Empty;
+            bool success = MachineChecker.CheckTelemetryInstallDir(row.isLocalMachine, row.name, ref teleInstallLocation, ref statusText, ref fix);
             if (success)
             {
                 row.telemetryInstallLocation = teleInstallLocation;
@@ -730,7 +729,7 @@ namespace ScoutUI
         {
             string status = string.Empty;
             string fix = string.Empty;
-            bool success = row.isLocalMachine ? PSUtils.IsWMIReachable(out status, out fix) : PSUtils.IsWMIReachable(out status, out fix, row.name);
+            bool success = row.isLocalMachine ? PSUtils.IsWMIReachable(ref status, ref fix) : PSUtils.IsWMIReachable(ref status, ref fix, row.name);
             if (!success)
             {
                 row.statusText = status;
@@ -743,7 +742,7 @@ namespace ScoutUI
         {
             string status = string.Empty;
             string fix = string.Empty;
-            bool isVersionHigher = MachineChecker.CheckTelemetryVersion(row.isLocalMachine, row.name, out status, out fix);
+            bool isVersionHigher = MachineChecker.CheckTelemetryVersion(row.isLocalMachine, row.name, ref status, ref fix);
             // A lower remote version fails the check; telemetryVersionWarn lets the failure path
             // log a version message instead of "can not be reached".
             if (!isVersionHigher)
@@ -763,7 +762,7 @@ namespace ScoutUI
         {
             string status = string.Empty;
             string fix = string.Empty;
-            bool pingSuccess = MachineChecker.Ping(row.isLocalMachine, row.name, out status, out fix);
+            bool pingSuccess = MachineChecker.Ping(row.isLocalMachine, row.name, ref status, ref fix);
             if (!pingSuccess)
             {
                 row.statusText = status;
@@ -777,7 +776,7 @@ namespace ScoutUI
         {
             string status = string.Empty;
             string fix = string.Empty;
-            bool psSuccess = MachineChecker.CheckPowershellVersion(row.isLocalMachine, row.name, out status, out fix);
+            bool psSuccess = MachineChecker.CheckPowershellVersion(row.isLocalMachine, row.name, ref status, ref fix);
 
             if (!psSuccess)
             {
@@ -1039,7 +1038,7 @@ namespace ScoutUI
         {
             if (this.failedCount > 0)
             {
-                setStatusText(GlobalContext.SelectedFlowType, TelemetryService.FlowType.FlowType_ManageSchedule, ScoutUtil.Properties.Resources.StatusMachineFailedVerification, ScoutUtil.Properties.Resources.StatusVerificationFail);
+                setStatusText(GlobalContext.SelectedFlowType, TelemetryService.FlowType.Schedule, ScoutUtil.Properties.Resources.StatusMachineFailedVerification, ScoutUtil.Properties.Resources.StatusVerificationFail);
                 this.StatusImageSrc = "/Images/Icon/Warning.png";
             }
             else if (this.doneCount > 0)
@@ -1105,7 +1104,7 @@ namespace ScoutUI
 
             // Resets the PVS name mode; those setters also reset data[0].nameUI and the
             // site-collection flag.
-            if (GlobalContext.IsOnPVS && GlobalContext.SelectedFlowType == TelemetryService.FlowType.FlowType_Collect)
+            if (GlobalContext.IsOnPVS && GlobalContext.SelectedFlowType == TelemetryService.FlowType.Collect)
             {
                 this.IsCollectPVSSiteChecked = false;
                 this.ShowPVSMachineName = true;

@@ -3,7 +3,7 @@ using System.IO;
 namespace ScoutUtil.Properties
 {
     /// <summary>
-    /// The library's user-visible strings and its two embedded PowerShell scripts (Properties/*.ps1).
+    /// The library's user-visible strings and its embedded PowerShell scripts (Properties/*.ps1).
     /// Public, because ScoutUI reads it from its XAML and code.
     /// </summary>
     public class Resources
@@ -44,8 +44,89 @@ namespace ScoutUtil.Properties
         public static string RowStatusLinuxTelemetryService => "Linux VDA telemetry service is not running.";
         public static string RowFixLinuxTelemetryService => "Start the Linux VDA telemetry service and open port {0}.";
 
+        // Strings that ScoutUI reads (its XAML and code).
+        public static string Applying => "Applying...";
+        public static string ApplyingSchedule => "Applying the upload schedule";
+        public static string ButtonReviewCheck => "Start health check";
+        public static string ButtonReviewCollect => "Start collecting";
+        public static string ButtonReviewSchedule => "Continue";
+        public static string ButtonReviewTrace => "Start tracing";
+        public static string CHC_DiscoveryErrorMessage => "Some machines could not be discovered. Add them manually or check the site and domain settings.";
+        public static string CHC_ScheduleCredentialsError => "The user name or password is not valid. The schedule was not saved.";
+        public static string CHC_ScheduleSettingSelectedSchedule => "Health checks are scheduled to run {0} at {1}.";
+        public static string CHC_ScheduleSettingSelectedScheduleOff => "Scheduled health checks are turned off.";
+        public static string CHC_ScheduleSettingSelectedScheduleRepeat => "Health checks are scheduled to run {0} every {1} {2}, starting at {3}.";
+        public static string CHC_TriggerScriptResetMessage => "The trigger script was reset to its default content.";
+        public static string CHC_TriggerScriptResetTitle => "Trigger script reset";
+        public static string CannotGetSchedule => "Cannot get the upload schedule.";
+        public static string CaptionError => "Error";
+        public static string CaptionWarning => "Warning";
+        public static string CheckPerformanceWarning => "Running health checks can affect the performance of the selected machines.";
+        public static string CollectionStopped => "Collection stopped.";
+        public static string ColumnStatus => "Status";
+        public static string Daily => "Daily";
+        public static string Hour => "hour";
+        public static string Hours => "hours";
+        public static string MachineAlreadyListed => "{0} is already in the list.";
+        public static string MachineNameNotFQDN => "{0} is not a fully qualified domain name.";
+        public static string MachineWithTypeAlreadyListed => "{0} ({1}) is already in the list.";
+        public static string MachineWithoutTypeInstalled => "{0} is not installed on this machine.";
+        public static string OperationFailed => "Operation failed.";
+        public static string PerformanceWarning => "Collecting diagnostic data can affect the performance of the selected machines.";
+        public static string RowActionAgain => "Again";
+        public static string RowActionCancel => "Cancel";
+        public static string RowActionRetry => "Retry";
+        public static string RowFixGetSchedule => "Check that the Obrotro Telemetry Service is running on the machine and try again.";
+        public static string RowStatusCollecting => "Collecting...";
+        public static string RowStatusSuccess => "Succeeded";
+        public static string RowStatusUser => "Canceled by user.";
+        public static string RowStatusVerified => "Verified";
+        public static string RowStatusVerifying => "Verifying...";
+        public static string ScheduleDoneWithExceptions => "Schedule applied with exceptions";
+        public static string ScheduleFailed => "The schedule could not be applied to any machine.";
+        public static string ScheduleSettingError => "The schedule could not be saved.";
+        public static string ScheduleTileTitle => "Upload schedule";
+        public static string SelectToCollect => "Select machines to collect diagnostic data from";
+        public static string SelectToSchedule => "Select machines to schedule uploads for";
+        public static string SelectToTrace => "Select machines to trace";
+        public static string StatusCdfProgress => "Tracing for {0}. Reproduce the issue, then select Continue.";
+        public static string StatusCollectionComplete => "Collection complete.";
+        public static string StatusCollectionFail => "Collection failed on all machines.";
+        public static string StatusCollectionProgress => "Collected from {0} of {1} machines.";
+        public static string StatusCollectionProgress2 => " This may take several minutes.";
+        public static string StatusCollectionProgressError => " Failed on {0} machine(s).";
+        public static string StatusMachineFailedVerification => "Some machines failed verification.";
+        public static string StatusMachineFound => "{0} machines found.";
+        public static string StatusMachineImportInfo => "{0} machine(s) imported.";
+        public static string StatusMachineImportS1F1Warn => "{0} machine imported, {1} machine failed to import.";
+        public static string StatusMachineImportS1FnWarn => "{0} machine imported, {1} machines failed to import.";
+        public static string StatusMachineImportSnF1Warn => "{0} machines imported, {1} machine failed to import.";
+        public static string StatusMachineImportWarn => "{0} machines imported, {1} machines failed to import.";
+        public static string StatusMachineSelection => "{0} machines selected.";
+        public static string StatusPVSCollectionProgress => "Collecting Provisioning Services data: {0}% complete.";
+        public static string StatusPVSSiteSelection => "{0} Provisioning Services servers in the site.";
+        public static string StatusReviewDisk => "Make sure each of the {0} machines has enough free disk space for the collected data.";
+        public static string StatusScheduleDone => "Schedule applied.";
+        public static string StatusScheduleProgress => "Applying the schedule...";
+        public static string StatusSingleFound => "1 machine found.";
+        public static string StatusSingleSelection => "1 machine selected.";
+        public static string StatusUploadError => "The upload token is not valid.";
+        public static string StatusVerificationFail => "Verification failed.";
+        public static string StoreFrontCDFError => "CDF traces are not collected from StoreFront; its own traces are collected instead.";
+        public static string TitleCollectPage => "Collecting diagnostic data";
+        public static string TitleReviewCheck => "Review the health check";
+        public static string TitleReviewCollect => "Review the collection";
+        public static string TitleReviewSchedule => "Review the schedule";
+        public static string TitleReviewTrace => "Review the trace";
+        public static string TitleScheduleSelection => "Choose how scheduled uploads sign in";
+        public static string TitleUploadSelection => "Choose where to upload";
+        public static string WarningCollectionBack => "Collection is in progress. Stop it and go back?";
+
         public static byte[] DetectMachineRole => ReadScript("DetectMachineRole.ps1");
         public static byte[] ChcScheduledTrigger => ReadScript("ChcScheduledTrigger.ps1");
+        public static byte[] StartTrace => ReadScript("StartTrace.ps1");
+        public static byte[] StopTrace => ReadScript("StopTrace.ps1");
+        public static byte[] CollectSFConfigFiles => ReadScript("CollectSFConfigFiles.ps1");
 
         private static byte[] ReadScript(string name)
         {

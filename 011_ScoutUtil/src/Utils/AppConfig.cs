@@ -48,6 +48,15 @@ namespace ScoutUtil.Utils
         public const bool defaultEnableCdcCollection = false;
         public const int defaultMaxVDA = 1000;
 
+        // CDF trace settings read by ScoutUI: the ctl file of extra providers (none by default),
+        // the trace file's maximum size in MB and the trace's maximum duration in minutes.
+        public const string ctlFilePathKey = "ctlFilePath";
+        public const string defaultCtlFilePathValue = "";
+        public const string traceMaxSize = "traceMaxSize";
+        public const int defaultTraceSize = 512;
+        public const string traceMaxDuration = "traceMaxDuration";
+        public const int defaultTraceDuration = 60;
+
         private static readonly object syncRoot = new object();
 
         public static string ConfigFilePath { get; set; } = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), @"Obrotro\Scout\ScoutConfig.xml");
@@ -74,6 +83,11 @@ namespace ScoutUtil.Utils
         public static bool getBoolValue(string key, bool defaultValue)
         {
             return bool.TryParse(getValue(key), out bool value) ? value : defaultValue;
+        }
+
+        public static bool getBoolValue(string key)
+        {
+            return getBoolValue(key, false);
         }
 
         public static int getIntValue(string key, int defaultValue)

@@ -1,5 +1,4 @@
 using ScoutUtil.Utils;
-using ScoutUtil.Utils.ActiveDump;
 using ScoutUtil.Utils.Common;
 using ScoutUtil.Utils.DataMasking;
 using ScoutUtil.Utils.TelemetryService;
@@ -9,6 +8,7 @@ using System.Management.Automation;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Navigation;
+using Common = ScoutUtil.Utils.Common;
 
 namespace ScoutUI.DataMaskingControls
 {

@@ -7,6 +7,7 @@ using System.Windows.Input;
 using ScoutUtil.Utils.Common;
 using ScoutUtil.Utils.UsageCollection;
 using ScoutUtil.Properties;
+using Common = ScoutUtil.Utils.Common;
 
 namespace ScoutUI.DialogControls
 {

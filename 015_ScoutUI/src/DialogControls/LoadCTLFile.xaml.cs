@@ -7,6 +7,7 @@ using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
+using Common = ScoutUtil.Utils.Common;
 
 namespace ScoutUI.DialogControls
 {

@@ -28,7 +28,7 @@ namespace ScoutUI.Pages
             DataContext = viewModel;
             InitializeComponent();
             backPage = page;
-            GlobalContext.CurrentPage = ScoutPage.CDFCompletePage;
+            GlobalContext.CurrentPage = ScoutPage.CDFChooseTag;
             this.Loaded += CDFCompletePage_Loaded;
             // This runs after InitializeComponent, so RadioListContainer exists. It expects at
             // least one RadioButton; an empty list would throw on the index below. With the three
@@ -66,8 +66,8 @@ namespace ScoutUI.Pages
 
         public void OnContinue()
         {
-            // CurrentPage is reset to StartPage, not to a collection page, before the page switch.
-            GlobalContext.CurrentPage = ScoutPage.StartPage;
+            // CurrentPage is reset to None, not to a collection page, before the page switch.
+            GlobalContext.CurrentPage = ScoutPage.None;
             Grid parent = (Grid)this.Parent;
             parent.Children.Clear();
             // The new page gets this page's own back target, not this page, so Back from there

@@ -19,7 +19,7 @@ namespace ScoutUI.Pages
         private UserControl backPage;
         private bool isFromProxyPage;
 
-        public CloudCredentialsPage(UserControl page, CredentialsType credentialsType)
+        public CloudCredentialsPage(UserControl page, CredentialType credentialsType)
         {
             // The credential type picked on the previous page decides the view model's mode.
             CloudCredentialsViewModel viewModel = new CloudCredentialsViewModel(credentialsType);

@@ -9,7 +9,6 @@ using System.Collections.Concurrent;
 using System.Collections.ObjectModel;
 using System.Linq;
 using ScoutUtil.Utils.CloudService;
-using ScoutUtil.Utils.Session;
 using ScoutUI.Views;
 using ScoutUtil.Utils.HealthCheck;
 using System.Collections;
@@ -227,7 +226,7 @@ namespace ScoutUI.Pages
 
             // The local machine is added last, so if it already came from the cache under the same
             // name and type, the cached row stays and is not marked local.
-            if (installationType == InstallationType.DDC || installationType == InstallationType.Storefront) 
+            if (installationType == InstallationType.XDDDC || installationType == InstallationType.StoreFront) 
             {
                 AddMachineInDataList(localMachine, EnvironmentDetector.GetMachineTypeInstallationType(installationType), true, false);
             }

@@ -48,7 +48,7 @@ namespace ScoutUI.Pages
 
             switch (GlobalContext.SelectedFlowType)
             {
-                case FlowType.EnhancedTracing:
+                case FlowType.Reproduce:
                     _warningImageSrc = "../Images/Control/warning-nano-icon.png";
                     _warningText = ScoutUtil.Properties.Resources.PerformanceWarning;
                     _titleText = ScoutUtil.Properties.Resources.TitleReviewTrace;
@@ -202,7 +202,7 @@ namespace ScoutUI.Pages
 
         private void continue_button_Click(object sender, RoutedEventArgs e)
         {
-            if (GlobalContext.SelectedFlowType == FlowType.EnhancedTracing)
+            if (GlobalContext.SelectedFlowType == FlowType.Reproduce)
             {
                 HandleReproduceFlow();
             }

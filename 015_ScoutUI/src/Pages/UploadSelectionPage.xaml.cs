@@ -2,6 +2,7 @@ using ScoutUI.ViewModels;
 using ScoutUtil.Properties;
 using ScoutUtil.Utils.Common;
 using ScoutUtil.Utils.UsageCollection;
+using ScoutUtil.Utils.TelemetryService;
 using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;
@@ -74,11 +75,11 @@ namespace ScoutUI.Pages
             setParent(backPage);
         }
 
-        private void continue_button_Click(CredentialsType currentType)
+        private void continue_button_Click(CredentialType currentType)
         {
             // Only the usage event name depends on the type. Both choices open
             // CloudCredentialsPage, which is given the type.
-            if (currentType == CredentialsType.cloud)
+            if (currentType == CredentialType.Cloud)
             {
                 UsageCollectionContext.OnElementClick("UploadWithObrotroCloudCredential");
             }

@@ -121,7 +121,7 @@ namespace ScoutUI.ViewModels
             {
                 ExecuteAction = OnContinue
             };
-            if (GlobalContext.SelectedFlowType == FlowType.CplSchedule)
+            if (GlobalContext.SelectedFlowType == FlowType.Schedule)
             {
                 CurrentStatus = ActionPageStatus.Scheduling;
                 _pageTitleText = ScoutUtil.Properties.Resources.ApplyingSchedule;
@@ -195,13 +195,13 @@ namespace ScoutUI.ViewModels
                 // row was counted under failedCount by cancelRow, so it lands in the else branch.
                 lock (_lock)
                 {
-                    if (row.status == CollectionStatus.success)
+                    if (row.status == CollectionStatus.done)
                     { doneCount--;}
                     else
                     { failedCount--;}
                 }
 
-                if (GlobalContext.SelectedFlowType == FlowType.CplSchedule)
+                if (GlobalContext.SelectedFlowType == FlowType.Schedule)
                 {
                     CurrentStatus = ActionPageStatus.Scheduling;
                 }
@@ -223,7 +223,7 @@ namespace ScoutUI.ViewModels
         /// </summary>
         private void setCompleteStatus()
         {
-            if (GlobalContext.SelectedFlowType == FlowType.CplSchedule)
+            if (GlobalContext.SelectedFlowType == FlowType.Schedule)
             {
                 CurrentStatus = ActionPageStatus.ScheduleDone;
                 if (this.failedCount > 0)
@@ -267,7 +267,7 @@ namespace ScoutUI.ViewModels
         {
             if (processingCount > 0)
             {
-                if (GlobalContext.SelectedFlowType == FlowType.CplSchedule)
+                if (GlobalContext.SelectedFlowType == FlowType.Schedule)
                 {
                     CurrentStatus = ActionPageStatus.Scheduling;
                     StatusText = ScoutUtil.Properties.Resources.StatusScheduleProgress;
@@ -307,7 +307,7 @@ namespace ScoutUI.ViewModels
             // before CollectOrSchedule reads it.
             Task.Factory.StartNew(() =>
             {
-                if (GlobalContext.SelectedFlowType == FlowType.CplSchedule)
+                if (GlobalContext.SelectedFlowType == FlowType.Schedule)
                 {
                     // A new token source is created on every run. A retried row therefore never
                     // inherits the cancelled token from its previous attempt.
@@ -315,13 +315,13 @@ namespace ScoutUI.ViewModels
                     // In the schedule flow the row action is left empty, so the row has no Cancel
                     // button. cancelRow acts only on rows whose action is Cancel.
                     row.action = string.Empty;
-                    row.status = CollectionStatus.collecting;
+                    row.status = CollectionStatus.inProgress;
                     row.statusText =  ScoutUtil.Properties.Resources.Applying;
                 }
                 else
                 {
                     row.cancelToken = new CancellationTokenSource();
-                    row.status = CollectionStatus.collecting;
+                    row.status = CollectionStatus.inProgress;
                     row.action = ScoutUtil.Properties.Resources.RowActionCancel;
                     row.statusText = ScoutUtil.Properties.Resources.RowStatusCollecting;
                 }
@@ -354,7 +354,7 @@ namespace ScoutUI.ViewModels
             bool success = false;
             try
             {
-                if (GlobalContext.SelectedFlowType == FlowType.CplSchedule)
+                if (GlobalContext.SelectedFlowType == FlowType.Schedule)
                 {
                     success = SetScheduleForMachine(row);
                 }
@@ -406,8 +406,8 @@ namespace ScoutUI.ViewModels
             collectedMachines.GetOrAdd(row.name, row);
             row.IsCollecting = false;
             row.ForegroundColor = WindowTextColor.greenSuccess;
-            row.status = CollectionStatus.success;
-            if (GlobalContext.SelectedFlowType == FlowType.CplSchedule)
+            row.status = CollectionStatus.done;
+            if (GlobalContext.SelectedFlowType == FlowType.Schedule)
             {
                 row.statusText = ScheduleUtil.ScheduleMessageAppliedIs(
                     UploadContext.userSelectedSchedule.frequency, 
@@ -416,7 +416,7 @@ namespace ScoutUI.ViewModels
                     UploadContext.userSelectedSchedule.minute);
                 // When the schedule is disabled, the row uses the default text colour instead of
                 // the success green.
-                if(UploadContext.userSelectedSchedule.frequency == ScheduleFrequency.disabled)
+                if(UploadContext.userSelectedSchedule.frequency == ScheduleFrequency.Off)
                 { 
                     row.ForegroundColor = WindowTextColor.DefaultTextColor;
                 }
@@ -433,7 +433,7 @@ namespace ScoutUI.ViewModels
 
         /// <summary>
         /// Must run on the UI scheduler. Schedule and collection flows share the same ping message
-        /// for remote machines. Only the LogCollection and TraceReproduce flows report a failure
+        /// for remote machines. Only the Collect and Reproduce flows report a failure
         /// metric.
         /// </summary>
         private void SetFailedRowStatus(RowData row)
@@ -445,7 +445,7 @@ namespace ScoutUI.ViewModels
             {
                 row.statusText = ScoutUtil.Properties.Resources.OperationFailed;
             }
-            else if(GlobalContext.SelectedFlowType == FlowType.CplSchedule)
+            else if(GlobalContext.SelectedFlowType == FlowType.Schedule)
             {
                 row.statusText = ScoutUtil.Properties.Resources.RowStatusPing;
             }
@@ -455,11 +455,11 @@ namespace ScoutUI.ViewModels
             }
             row.ForegroundColor = WindowTextColor.redFailure;
             row.StatusImageSource = "../Images/ico-error-16.png";
-            if(GlobalContext.SelectedFlowType == FlowType.LogCollection)
+            if(GlobalContext.SelectedFlowType == FlowType.Collect)
             {
                 UsageCollectionContext.OnCollectLogFailure();
             }
-            else if(GlobalContext.SelectedFlowType == FlowType.TraceReproduce)
+            else if(GlobalContext.SelectedFlowType == FlowType.Reproduce)
             {
                 UsageCollectionContext.OnTraceReproduceFailure();
             }
@@ -484,7 +484,7 @@ namespace ScoutUI.ViewModels
                 UploadContext.journal.AddMessage(this.GetType().Name, "{0} set scheduling starts.", row.name);
                 // With frequency disabled, enabling is skipped and CallSchedulingCmdlet alone
                 // decides the result. When enabling fails, the schedule cmdlet is never run.
-                if (UploadContext.userSelectedSchedule.frequency != ScheduleFrequency.disabled
+                if (UploadContext.userSelectedSchedule.frequency != ScheduleFrequency.Off
                     && !CallEnableSchedulingCmdlet(row))
                 {
                     return false;
@@ -542,18 +542,18 @@ namespace ScoutUI.ViewModels
         {
             // disabled will call single cmdlet function
             string psCmdForDefinedSchedules = string.Empty;
-            if (UploadContext.userSelectedSchedule.frequency == ScheduleFrequency.daily)
+            if (UploadContext.userSelectedSchedule.frequency == ScheduleFrequency.Daily)
             {
                 psCmdForDefinedSchedules = string.Format("Set-ObrotroCallHomeSchedule -UploadFrequency Daily -TimeOfDay {0}",
                     ScheduleUtil.GetTimeOfDay(UploadContext.userSelectedSchedule.hour, UploadContext.userSelectedSchedule.minute));
             }
-            else if (UploadContext.userSelectedSchedule.frequency == ScheduleFrequency.weekly)
+            else if (UploadContext.userSelectedSchedule.frequency == ScheduleFrequency.Weekly)
             {
                 psCmdForDefinedSchedules = string.Format("Set-ObrotroCallHomeSchedule -UploadFrequency Weekly -DayOfWeek {0}  -TimeOfDay {1}",
                     ScheduleUtil.GetDayOfWeekEng(UploadContext.userSelectedSchedule.day),
                     ScheduleUtil.GetTimeOfDay(UploadContext.userSelectedSchedule.hour, UploadContext.userSelectedSchedule.minute));
             }
-            else if (row.schedule.frequency != ScheduleFrequency.disabled)
+            else if (row.schedule.frequency != ScheduleFrequency.Off)
             {
                 psCmdForDefinedSchedules = string.Format("Disable-ObrotroCallHome");
             }
@@ -606,7 +606,7 @@ namespace ScoutUI.ViewModels
 
             // Machines on which CDF tracing failed get a placeholder text file in their zip
             // instead of traces.
-            if(success && GlobalContext.SelectedFlowType == FlowType.TraceReproduce && UploadContext.CDFFailedMachines.Contains(row.name))
+            if(success && GlobalContext.SelectedFlowType == FlowType.Reproduce && UploadContext.CDFFailedMachines.Contains(row.name))
             {
                 ManuallyAddCDFErrorFile(row);
             }
@@ -620,7 +620,7 @@ namespace ScoutUI.ViewModels
             bool success = true;
             // Only the local machine, in the trace flow with an active CDC session and at least
             // one CDC tool, gathers CDC system info. Every other case returns true.
-            if (GlobalContext.SelectedFlowType == FlowType.TraceReproduce && 
+            if (GlobalContext.SelectedFlowType == FlowType.Reproduce && 
                 row.isLocalMachine && 
                 CdcContext.IsCdcEnabled && 
                 CdcContext.CollectToolsCount != 0 &&
@@ -848,7 +848,7 @@ namespace ScoutUI.ViewModels
             // The cmdlet writes to <outputPath>.zip. MoveBundles later looks for <row.name>.zip,
             // .json and .upload.json in that same folder.
             string outputPath = Path.Combine(row.localAppDataPath, "Obrotro", "Scout", "collection", row.name);
-            if (GlobalContext.SelectedFlowType == FlowType.TraceReproduce)
+            if (GlobalContext.SelectedFlowType == FlowType.Reproduce)
             {
                 string cdfTraceFolder = Path.Combine(row.localAppDataPath, @"Obrotro\Scout\CDFTrace");
                 // In the trace flow, CDF traces are attached only when the CDFTrace folder holds
@@ -979,7 +979,7 @@ namespace ScoutUI.ViewModels
         {
             string remotePvsName = (row.isLocalMachine)?null:row.name;
             //get ConsoleTargetDir value
-            string snapInLocation = PSUtils.GetPVSConsoleTargetDir(remotePvsName);
+            string snapInLocation = PSUtils.GetPVSConsoleTargetDir(remotePvsName, CancellationToken.None);
 
             if (string.IsNullOrEmpty(snapInLocation))
             {
@@ -1015,8 +1015,8 @@ namespace ScoutUI.ViewModels
                     }
                     else
                     {
-                        state = PSUtils.GetPVSTaskState(snapInLocation, taskId, remotePvsName);
-                        percentComplete = PSUtils.GetPVSTaskPercentComplete(snapInLocation, taskId, remotePvsName);
+                        state = PSUtils.GetPVSTaskState(snapInLocation, taskId, remotePvsName, CancellationToken.None);
+                        percentComplete = PSUtils.GetPVSTaskPercentComplete(snapInLocation, taskId, remotePvsName, CancellationToken.None);
 
                         // Sets the page-wide status from a worker thread. With several PVS rows,
                         // the last one polled wins.
@@ -1026,7 +1026,7 @@ namespace ScoutUI.ViewModels
 
                     Logging.Debug(row.name + " PVS task state is " + state.ToString() + ", percent complete is " + percentComplete + "%");
 
-                } while (state == PVSCollectionState.Running);
+                } while (state == PVSCollectionState.Started);
 
                 if (state == PVSCollectionState.Cancelled)
                 {
@@ -1043,7 +1043,7 @@ namespace ScoutUI.ViewModels
                     UploadContext.journal.AddMessage(this.GetType().Name, "move {0} PVS bundle success.", row.name);
                     CleanUpTelemetryCmdlet(row);
 
-                    if (GlobalContext.SelectedFlowType == FlowType.TraceReproduce)
+                    if (GlobalContext.SelectedFlowType == FlowType.Reproduce)
                     {
                         ManuallyAddCDFFiles(row);
                     }
@@ -1203,7 +1203,7 @@ namespace ScoutUI.ViewModels
         {
             // move CDC logs to collection folder only after CDF is success
             if (success && 
-                GlobalContext.SelectedFlowType == FlowType.TraceReproduce && 
+                GlobalContext.SelectedFlowType == FlowType.Reproduce && 
                 row.isLocalMachine && 
                 CdcContext.IsCdcEnabled && 
                 CdcContext.CollectToolsCount != 0
@@ -1438,7 +1438,7 @@ namespace ScoutUI.ViewModels
             {
                 MoveCollectionBundles(row, remoteLocalAppDataPath, bundleBaseName, token, ref success);
             }
-            if (row.type == "Provisioning" && GlobalContext.SelectedFlowType == FlowType.TraceReproduce)
+            if (row.type == "Provisioning" && GlobalContext.SelectedFlowType == FlowType.Reproduce)
             {
                 MovePVSBundles(row, remoteLocalAppDataPath, token, ref success);
             }
@@ -1771,7 +1771,7 @@ namespace ScoutUI.ViewModels
         {
             try
             {
-                if (GlobalContext.SelectedFlowType != FlowType.TraceReproduce)
+                if (GlobalContext.SelectedFlowType != FlowType.Reproduce)
                 {
                     return;
                 }
@@ -2167,7 +2167,7 @@ namespace ScoutUI.ViewModels
                 {
                     return;
                 }
-                if (GlobalContext.SelectedFlowType == FlowType.LogCollection || GlobalContext.SelectedFlowType == FlowType.TraceReproduce)
+                if (GlobalContext.SelectedFlowType == FlowType.Collect || GlobalContext.SelectedFlowType == FlowType.Reproduce)
                 {
                 //If there are collection successfully, we need to remove all collected files which are already moved to temp site folder
                 this.CleanTempSiteFolder();
@@ -2198,8 +2198,8 @@ namespace ScoutUI.ViewModels
 
         private void OnStop(object sender)
         { 
-            if (GlobalContext.SelectedFlowType == FlowType.LogCollection) { UsageCollectionContext.OnElementClick("StopCollect");  }
-            if (GlobalContext.SelectedFlowType == FlowType.TraceReproduce) { UsageCollectionContext.OnElementClick("StopTraceReproduce"); }
+            if (GlobalContext.SelectedFlowType == FlowType.Collect) { UsageCollectionContext.OnElementClick("StopCollect");  }
+            if (GlobalContext.SelectedFlowType == FlowType.Reproduce) { UsageCollectionContext.OnElementClick("StopTraceReproduce"); }
             cancelCollections();
         }
 

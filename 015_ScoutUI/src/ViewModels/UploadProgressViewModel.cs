@@ -155,7 +155,7 @@ namespace ScoutUI.ViewModels
                     using (var stream = new FileStream(Path.Combine(UploadContext.collectionFolder, "journal.json"), FileMode.Create))
                         UploadContext.journal.WriteToStream(stream);
 
-                    ZipFile.CreateFromDirectory(UploadContext.collectionFolder, zipFilePath, System.IO.Compression.CompressionLevel.Optimal, false);                                    
+                    System.IO.Compression.ZipFile.CreateFromDirectory(UploadContext.collectionFolder, zipFilePath, System.IO.Compression.CompressionLevel.Optimal, false);                                    
                 }
                 else
                 {                    

@@ -10,11 +10,11 @@ namespace ScoutUI.ViewModels
     /// </summary>
     internal class UploadSelectionViewModel : BaseViewModel
     {
-        private CredentialsType _currentType;
+        private CredentialType _currentType;
 
-        public Action<CredentialsType> DoContinue;
+        public Action<CredentialType> DoContinue;
 
-        public CredentialsType currentType
+        public CredentialType currentType
         {
             get { return _currentType; }
             set { _currentType = value; OnPropertyChanged("currentType"); }
@@ -30,7 +30,7 @@ namespace ScoutUI.ViewModels
             ContinueCommand.ExecuteAction = OnContinue;
 
             // The scheduling flow gets its own title; every other flow uses the upload title.
-            if (GlobalContext.SelectedFlowType == FlowType.UPLOADSCHEDULING)
+            if (GlobalContext.SelectedFlowType == FlowType.Schedule)
             {
                 TitleSelection = ScoutUtil.Properties.Resources.TitleScheduleSelection;
             }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using ScoutUtil.Models;
 
 namespace ScoutUtil.Utils.HealthCheck
 {
@@ -12,14 +13,14 @@ namespace ScoutUtil.Utils.HealthCheck
         public static bool HealthCheckLicenseServerEnabled { get; set; }
         public static bool HealthCheckStoreFrontEnabled { get; set; }
         public static DateTime HealthCheckStartTime { get; set; }
-        public static List<HealthCheckMachine> SelectedHealthCheckMachines { get; set; } = new List<HealthCheckMachine>();
+        public static List<RowHealthCheckReviewData> SelectedHealthCheckMachines { get; set; } = new List<RowHealthCheckReviewData>();
 
         public static void Reset()
         {
             ChcScheduleSettings = new HealthCheckScheduleSettings();
             HealthCheckLicenseServerEnabled = false;
             HealthCheckStoreFrontEnabled = false;
-            SelectedHealthCheckMachines = new List<HealthCheckMachine>();
+            SelectedHealthCheckMachines = new List<RowHealthCheckReviewData>();
         }
     }
 }

@@ -9,6 +9,10 @@ namespace ScoutUtil.Utils.TelemetryService
         Collect,
         Reproduce,
         Schedule,
-        HealthCheck
+        HealthCheck,
+        /// <summary>
+        /// Refreshes the upload schedule shown for each machine (ScoutUI reads it; nothing sets it yet).
+        /// </summary>
+        RefreshSchedule
     }
 }

@@ -12,6 +12,14 @@ namespace ScoutUtil.Utils.TelemetryService
 		PVS,
         XDConnector,
 		SPA,
-        FAS
+        FAS,
+        /// <summary>
+        /// A machine with the full product installed (controller and agent), as ScoutUI tells it.
+        /// </summary>
+        CVAD,
+        /// <summary>
+        /// Scout installed from its own package, on a machine without a product role.
+        /// </summary>
+        PackageInstallation
     }
 }

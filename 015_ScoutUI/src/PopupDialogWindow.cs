@@ -1,0 +1,65 @@
+using System.Collections.Generic;
+using System.Windows;
+using System.Windows.Controls;
+using ScoutUI.DialogControls;
+
+namespace ScoutUI
+{
+    /// <summary>
+    /// Shows a dialog control in a modal window over its owner and returns what the user chose.
+    /// Each dialog control closes its own window (Window.GetWindow(this).Close()).
+    /// </summary>
+    public static class PopupDialogWindow
+    {
+        private static void ShowDialog(Window owner, UserControl content)
+        {
+            Window window = new Window
+            {
+                Content = content,
+                Owner = owner,
+                SizeToContent = SizeToContent.WidthAndHeight,
+                ResizeMode = ResizeMode.NoResize,
+                WindowStartupLocation = owner == null ? WindowStartupLocation.CenterScreen : WindowStartupLocation.CenterOwner,
+                ShowInTaskbar = false,
+                Title = ScoutUtil.Properties.Resources.ObrotroScout
+            };
+            window.ShowDialog();
+        }
+
+        /// <summary>Returns the machine name entered, or null when the user cancelled.</summary>
+        public static string ShowAddMachine(Window owner, List<string> knownMachines)
+        {
+            AddMachine dialog = new AddMachine(new HashSet<string>(knownMachines));
+            ShowDialog(owner, dialog);
+            return dialog.MachineFQDN;
+        }
+
+        public static AddHealthCheckMachine ShowAddHealthCheckMachine(Window owner, List<string> knownMachineIdentities)
+        {
+            AddHealthCheckMachine dialog = new AddHealthCheckMachine(new HashSet<string>(knownMachineIdentities));
+            ShowDialog(owner, dialog);
+            return dialog;
+        }
+
+        public static bool ShowRemoveMachineWarning(Window owner)
+        {
+            RemoveManualMachine dialog = new RemoveManualMachine();
+            ShowDialog(owner, dialog);
+            return dialog.ContinueClicked;
+        }
+
+        public static bool ShowContinueTracingWarning(Window owner)
+        {
+            ContinueTracing dialog = new ContinueTracing();
+            ShowDialog(owner, dialog);
+            return dialog.ContinueClicked;
+        }
+
+        public static LoadCTLFile ShowLoadCTLFilePage(Window owner)
+        {
+            LoadCTLFile dialog = new LoadCTLFile();
+            ShowDialog(owner, dialog);
+            return dialog;
+        }
+    }
+}

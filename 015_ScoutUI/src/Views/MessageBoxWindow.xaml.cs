@@ -1,0 +1,39 @@
+using System;
+using System.Windows;
+using System.Windows.Media.Imaging;
+
+namespace ScoutUI.Views
+{
+    /// <summary>
+    /// A modal question with an icon, a title and a message. ShowDialog gives true for OK.
+    /// </summary>
+    public partial class MessageBoxWindow : Window
+    {
+        public MessageBoxWindow()
+        {
+            InitializeComponent();
+        }
+
+        public string ImagePath
+        {
+            set { messageImage.Source = new BitmapImage(new Uri(value, UriKind.RelativeOrAbsolute)); }
+        }
+
+        public string MessageTitle
+        {
+            get { return messageTitle.Text; }
+            set { messageTitle.Text = value; Title = value; }
+        }
+
+        public string MessageContent
+        {
+            get { return messageContent.Text; }
+            set { messageContent.Text = value; }
+        }
+
+        private void Ok_Click(object sender, RoutedEventArgs e)
+        {
+            DialogResult = true;
+        }
+    }
+}
