@@ -3,6 +3,7 @@ namespace Telemetry.NamedPipeWrapper
     using System;
     using System.IO;
     using System.IO.Pipes;
+    using System.Linq;
     using System.Security.Principal;
     using System.Xml.Serialization;
 
@@ -43,9 +44,6 @@ namespace Telemetry.NamedPipeWrapper
             // on for its access check.
             Pipe = new NamedPipeClientStream(LocalComputer, this.PipeName, PipeDirection.InOut, PipeOptions.Asynchronous, TokenImpersonationLevel.Impersonation);
             Pipe.Connect(mills);
-            // Message read mode can only be set once connected. ReadMessage relies on it for
-            // IsMessageComplete.
-            Pipe.ReadMode = PipeTransmissionMode.Message;
         }
 
         public WireMsg<MsgType> SendRequest<SType>(MsgType msgType, SType obj)
@@ -54,6 +52,8 @@ namespace Telemetry.NamedPipeWrapper
             // unwraps the same two layers.
             byte[] tmpBuffer = Serialize(obj);
             tmpBuffer = Serialize(new WireMsg<MsgType>(msgType, tmpBuffer));
+            // The pipe is in byte mode, so the WireMsg goes after its 4-byte length.
+            tmpBuffer = BitConverter.GetBytes(tmpBuffer.Length).Concat(tmpBuffer).ToArray();
             Pipe.Write(tmpBuffer, 0, tmpBuffer.Length);
             byte[] buffer = ReadMessage();
             WireMsg<MsgType> returnMsg = MessageReceivedEventArgs<MsgType>.Deserialize<WireMsg<MsgType>>(buffer);
@@ -74,15 +74,17 @@ namespace Telemetry.NamedPipeWrapper
             MemoryStream stream = new MemoryStream();
             byte[] buffer = new byte[BufferSize];
 
-            // Reads 1024-byte chunks until the message ends. For example, a 2500-byte reply takes
-            // three reads.
+            // Reads 1024-byte chunks until the length prefix and the whole message it announces
+            // are in. For example, a 2500-byte reply takes three reads.
             do
             {
                 int bytesRead = Pipe.Read(buffer, 0, buffer.Length);
+                if (bytesRead == 0)
+                    throw new EndOfStreamException("The pipe closed before the whole reply arrived.");
                 stream.Write(buffer, 0, bytesRead);
-            } while (!Pipe.IsMessageComplete);
+            } while (stream.Length < 4 || stream.Length - 4 < BitConverter.ToInt32(stream.GetBuffer(), 0));
 
-            return stream.ToArray();
+            return stream.ToArray().Skip(4).ToArray();
         }
 
         public void Dispose()

@@ -103,6 +103,8 @@ namespace Telemetry.NamedPipeWrapper
             // Wrap the serialized payload into a WireMsg.
             var tmpBuffer = Serialize(obj);
             tmpBuffer = Serialize(new WireMsg<TMessageType>(msgType, tmpBuffer));
+            // Byte mode keeps no message boundaries, so the WireMsg goes after its 4-byte length.
+            tmpBuffer = BitConverter.GetBytes(tmpBuffer.Length).Concat(tmpBuffer).ToArray();
             // The write is asynchronous. The stream is passed as state so that SendCallback ends
             // the write on the same instance.
             this.ServerStream.BeginWrite(tmpBuffer, 0, tmpBuffer.Length, SendCallback, this.ServerStream);
@@ -117,20 +119,25 @@ namespace Telemetry.NamedPipeWrapper
         private void CreateServerStream()
         {
             // Everyone gets data, attribute and permission-read rights but not instance creation
-            // or ACL changes. The current user gets full control.
-            var pipeSecurity = new PipeSecurity();
+            // or ACL changes. The current user gets full control. Mono has no pipe ACLs (nor
+            // WindowsIdentity.User), so there the pipe is made without them.
+            PipeSecurity pipeSecurity = null;
+            if (Environment.OSVersion.Platform == PlatformID.Win32NT)
+            {
+                pipeSecurity = new PipeSecurity();
 
-            // Grant Everyone read and write access.
-            pipeSecurity.AddAccessRule(new PipeAccessRule((IdentityReference)new SecurityIdentifier(WellKnownSidType.WorldSid, null), PipeAccessRights.ReadData | PipeAccessRights.WriteData | PipeAccessRights.ReadAttributes | PipeAccessRights.WriteAttributes | PipeAccessRights.ReadExtendedAttributes | PipeAccessRights.WriteExtendedAttributes | PipeAccessRights.ReadPermissions | PipeAccessRights.Synchronize, AccessControlType.Allow));
-            // Grant the current user all rights.
-            pipeSecurity.AddAccessRule(new PipeAccessRule((IdentityReference)System.Security.Principal.WindowsIdentity.GetCurrent().User, PipeAccessRights.FullControl, AccessControlType.Allow));
-            
-            // Message mode makes IsMessageComplete mark message boundaries. Zero buffer sizes
-            // leave the sizes to the system.
+                // Grant Everyone read and write access.
+                pipeSecurity.AddAccessRule(new PipeAccessRule((IdentityReference)new SecurityIdentifier(WellKnownSidType.WorldSid, null), PipeAccessRights.ReadData | PipeAccessRights.WriteData | PipeAccessRights.ReadAttributes | PipeAccessRights.WriteAttributes | PipeAccessRights.ReadExtendedAttributes | PipeAccessRights.WriteExtendedAttributes | PipeAccessRights.ReadPermissions | PipeAccessRights.Synchronize, AccessControlType.Allow));
+                // Grant the current user all rights.
+                pipeSecurity.AddAccessRule(new PipeAccessRule((IdentityReference)System.Security.Principal.WindowsIdentity.GetCurrent().User, PipeAccessRights.FullControl, AccessControlType.Allow));
+            }
+
+            // Byte mode (message mode is not supported on Mono); messages carry a length prefix.
+            // Zero buffer sizes leave the sizes to the system.
             this.ServerStream = new NamedPipeServerStream(
                 this.PipeName,
                 this.PipeDirection, NamedPipeServerStream.MaxAllowedServerInstances,
-                PipeTransmissionMode.Message, PipeOptions.Asynchronous,
+                PipeTransmissionMode.Byte, PipeOptions.Asynchronous,
                 0, 0, pipeSecurity);
         }
 
@@ -140,33 +147,39 @@ namespace Telemetry.NamedPipeWrapper
             var numBytesRead = state.PipeServer.EndRead(ar);
 
             // Zero bytes read means the client has closed. Fragments accumulate in state.Message
-            // until the message is complete, then are dispatched once and cleared.
+            // until a whole length-prefixed message is there, which is then dispatched and removed.
             if (numBytesRead > 0)
             {
                 state.Message.AddRange(state.Buffer.Take(numBytesRead));
 
-                if (state.PipeServer.IsMessageComplete)
+                while (state.Message.Count >= 4 && state.Message.Count - 4 >= BitConverter.ToInt32(state.Message.Take(4).ToArray(), 0))
                 {
-                    this.OnMessageReceived(new MessageReceivedEventArgs<TMessageType>(state.Message.ToArray()));
-                    state.Message.Clear();
+                    var length = BitConverter.ToInt32(state.Message.Take(4).ToArray(), 0);
+                    this.OnMessageReceived(new MessageReceivedEventArgs<TMessageType>(state.Message.Skip(4).Take(length).ToArray()));
+                    state.Message.RemoveRange(0, 4 + length);
                 }
             }
 
-            // Reading continues while the client is connected. After a disconnect the old stream
-            // is closed, and a new instance replaces ServerStream and waits for the next client.
+            // Reading continues while the client is connected. After a disconnect a new instance
+            // replaces ServerStream, the old stream is closed, and the new one waits for the next client.
             if (!this.cancellationToken.IsCancellationRequested &&
                 !state.ExternalCancellationToken.IsCancellationRequested)
             {
-                if (state.PipeServer.IsConnected)
+                // Mono leaves IsConnected true after the client has gone, so a zero-byte read
+                // also ends the connection.
+                if (numBytesRead > 0 && state.PipeServer.IsConnected)
                 {
                     state.PipeServer.BeginRead(state.Buffer, 0, state.Buffer.Length,
                         this.ReadCallback, state);
                     return;
                 }
 
-                state.PipeServer.Close();
-
+                // The new instance is made before the old one closes: on Mono the instances share
+                // one listening socket, which closing the last instance would drop with any client
+                // already waiting on it.
                 this.CreateServerStream();
+
+                state.PipeServer.Close();
 
                 state.PipeServer = this.ServerStream;
                 state.PipeServer.BeginWaitForConnection(this.ConnectionCallback, state);

@@ -5,7 +5,8 @@ namespace Telemetry.Tracing
 {
     /// <summary>
     /// The ETW controller calls (evntrace.h). They exist on Windows only; elsewhere every call
-    /// throws DllNotFoundException, which the trace sessions catch and log.
+    /// throws DllNotFoundException (FillMemory under Mono: EntryPointNotFoundException), which the
+    /// trace sessions and TraceListener catch and log.
     /// </summary>
     internal static class TraceEventNativeMethods
     {

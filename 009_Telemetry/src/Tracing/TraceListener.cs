@@ -278,8 +278,17 @@ namespace Telemetry.Tracing
 
         private bool isTraceSessionExist(string sessionName)
         {
-            EventTracePropertiesWrapper eventTracePropertiesWrapper = new EventTracePropertiesWrapper();
-            return TraceEventNativeMethods.ControlTrace(0UL, sessionName, eventTracePropertiesWrapper.NativePointer, 0U) == 0;
+            try
+            {
+                EventTracePropertiesWrapper eventTracePropertiesWrapper = new EventTracePropertiesWrapper();
+                return TraceEventNativeMethods.ControlTrace(0UL, sessionName, eventTracePropertiesWrapper.NativePointer, 0U) == 0;
+            }
+            catch (TypeLoadException ex)
+            {
+                // No ETW on this system (DllNotFoundException or EntryPointNotFoundException), so no such session.
+                TraceLogging.Error($"Query trace session {sessionName} failed: {ex.Message}");
+                return false;
+            }
         }
 
         private bool ResumeWppCollection()
