@@ -134,11 +134,10 @@ namespace Obrotro.Networking.WebSocket.Hub
                             UpdateVirtualConnections(m_rpcClient, true, rpcHubConnection, request);
                         }
                     }
-                    else
+                    else if (currentConnectionsSnapshot == null)
                     {
-                        // When no gateway cleanup happens, the revision reported is the
-                        // connection's own. This overwrites any value incremented above for a
-                        // non-gateway client.
+                        // A connection that was replaced or not found reports the revision it
+                        // recorded; a removed one keeps the revision incremented above.
                         nexConnectionsRevision = rpcHubConnection.GetConnectionsRevision();
                     }
 

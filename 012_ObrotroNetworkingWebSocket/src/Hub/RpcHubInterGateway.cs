@@ -1164,7 +1164,7 @@ namespace Obrotro.Networking.WebSocket.Hub
       /// not report the group are skipped. This server's count is 0 if the group is missing. For
       /// example, peer loads of 3 and 5 with a local count of 2 give (10, 2).
       /// </summary>
-      internal (int, int) GetTotalGatewayClients(string groupName)
+      internal (int Clients, int Servers) GetTotalGatewayClients(string groupName)
       {
           Log.Hub.TraceEntry("RpcHubInterGateway.GetTotalGatewayClients - [GroupName={0}]", groupName);
           int peersTotal = 0;
