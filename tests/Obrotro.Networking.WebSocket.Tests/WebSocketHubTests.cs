@@ -1,0 +1,232 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Net.WebSockets;
+using System.Threading;
+using System.Threading.Tasks;
+using Obrotro.Networking.WebSocket.Core;
+using Obrotro.Networking.WebSocket.Hub;
+using Obrotro.Networking.WebSocket.Rpc;
+using Xunit;
+
+namespace Obrotro.Networking.WebSocket.Tests
+{
+    public interface ICalculator
+    {
+        Task<int> AddAsync(int a, int b);
+
+        Task FailAsync(string message);
+
+        Task<string> SlowAsync(int milliseconds);
+    }
+
+    public class Calculator : ICalculator
+    {
+        public Task<int> AddAsync(int a, int b) => Task.FromResult(a + b);
+
+        public Task FailAsync(string message) => throw new InvalidOperationException(message);
+
+        public async Task<string> SlowAsync(int milliseconds)
+        {
+            await Task.Delay(milliseconds);
+            return "done";
+        }
+    }
+
+    /// <summary>
+    /// A hub server and a hub client connected to it on 127.0.0.1.
+    /// </summary>
+    internal sealed class Hubs : IDisposable
+    {
+        private static int s_next;
+
+        public Hubs(Action<RpcHubServer> configure = null, RpcHubServerOptions serverOptions = null)
+        {
+            var n = Interlocked.Increment(ref s_next);
+            Url = "http://127.0.0.1:" + FreePort() + "/hub/";
+            Server = RpcHubServer.GetServerInstance("test-server-" + n);
+            Server.AddServices(new RpcService<ICalculator, Calculator>());
+            configure?.Invoke(Server);
+            serverOptions = serverOptions ?? new RpcHubServerOptions();
+            serverOptions.Urls = new[] { Url };
+            Server.StartServerAsync("server-" + n, serverOptions).GetAwaiter().GetResult();
+            ServerHostId = "server-" + n;
+            Client = RpcHubClient.GetClientInstance("test-client-" + n);
+            Client.StartClientAsync("client-" + n, e => Task.FromResult<IEnumerable<RpcHubUriInfo>>(new[] { new RpcHubUriInfo { HostId = ServerHostId, Uri = new Uri(Url) } }),
+                new RpcHubClientOptions(), waitForFirstRun: true).GetAwaiter().GetResult();
+        }
+
+        public string Url { get; }
+
+        public string ServerHostId { get; }
+
+        public RpcHubServer Server { get; }
+
+        public RpcHubClient Client { get; }
+
+        public ICalculator Calculator => Client.TryGetChannelByIndex<ICalculator>(typeof(ICalculator).FullName, out _);
+
+        public static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
+        public void Dispose()
+        {
+            Client.Dispose();
+            Server.Dispose();
+        }
+    }
+
+    public class WebSocketHubTests
+    {
+        [Fact]
+        public async Task ClientConnectsToServerAndCallGetsReply()
+        {
+            using (var hubs = new Hubs())
+            {
+                Assert.Equal(hubs.ServerHostId, hubs.Client.TryGetConnectionByIndex().HostId);
+                Assert.Equal(42, await hubs.Calculator.AddAsync(40, 2));
+                Assert.Single(hubs.Server.Connections);
+            }
+        }
+
+        [Fact]
+        public async Task ExchangePropertiesReachesServerHandlerAndReturnsItsResponse()
+        {
+            using (var hubs = new Hubs(server => server.ServerPropertiesReceivedAsync += e =>
+            {
+                e.Response = new DynamicProperties { { "echo", (string)e.Properties["name"] + "!" } };
+                return Task.CompletedTask;
+            }))
+            {
+                var reply = await hubs.Client.ExchangePropertiesAsync(new DynamicProperties { { "name", "ada" } });
+                Assert.Equal("ada!", reply["echo"]);
+            }
+        }
+
+        [Fact]
+        public async Task FileStreamerCopiesRemoteDirectory()
+        {
+            var source = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "rpcfs-src-" + Guid.NewGuid())).FullName;
+            var target = Path.Combine(Path.GetTempPath(), "rpcfs-dst-" + Guid.NewGuid());
+            try
+            {
+                File.WriteAllText(Path.Combine(source, "a.txt"), "alpha");
+                File.WriteAllBytes(Path.Combine(source, "b.bin"), Enumerable.Range(0, 70000).Select(i => (byte)i).ToArray());
+                var streamer = new RpcFileStreamer();
+                using (var hubs = new Hubs(server => server.AddServices(streamer.Inbound)))
+                {
+                    var connection = hubs.Client.TryGetConnectionByIndex();
+                    var sources = await streamer.GetSourcesAsync(connection, source);
+                    Assert.Equal(new[] { "a.txt", "b.bin" }, sources.Keys.OrderBy(k => k).ToArray());
+                    Assert.Equal(70000, sources["b.bin"].Length);
+
+                    await streamer.ReceiveAsync(connection, source, sources, target);
+                    Assert.Equal("alpha", File.ReadAllText(Path.Combine(target, "a.txt")));
+                    Assert.Equal(File.ReadAllBytes(Path.Combine(source, "b.bin")), File.ReadAllBytes(Path.Combine(target, "b.bin")));
+                }
+            }
+            finally
+            {
+                Directory.Delete(source, true);
+                if (Directory.Exists(target)) Directory.Delete(target, true);
+            }
+        }
+
+        [Fact]
+        public async Task FileStreamerRefusesPathTraversal()
+        {
+            var streamer = new RpcFileStreamer();
+            using (var hubs = new Hubs(server => server.AddServices(streamer.Inbound)))
+            {
+                var sources = new Dictionary<string, RpcFileStreamerFileInfo> { { "../escape.txt", new RpcFileStreamerFileInfo() } };
+                await Assert.ThrowsAsync<InvalidOperationException>(() => streamer.ReceiveAsync(hubs.Client.TryGetConnectionByIndex(), Path.GetTempPath(), sources, Path.GetTempPath()));
+            }
+        }
+
+        [Fact]
+        public async Task SequencedTimerRunsAgainAtSequencerIntervalsUntilDisposed()
+        {
+            int runs = 0;
+            var threeRuns = new TaskCompletionSource<bool>();
+            var timer = new SequencedTimer(new FibonacciIntervalSequencer(TimeSpan.FromMilliseconds(20), TimeSpan.FromMilliseconds(60)));
+            timer.DispatchAsync += e =>
+            {
+                if (Interlocked.Increment(ref runs) == 3) threeRuns.TrySetResult(true);
+                return Task.CompletedTask;
+            };
+            await timer.ScheduleInAsync(TimeSpan.Zero);
+            Assert.Same(threeRuns.Task, await Task.WhenAny(threeRuns.Task, Task.Delay(5000)));
+            timer.Dispose();
+            var afterDispose = Volatile.Read(ref runs);
+            await Task.Delay(200);
+            Assert.Equal(afterDispose, Volatile.Read(ref runs));
+        }
+
+        [Fact]
+        public async Task StopClosesListenerAndClientSeesNewerRevision()
+        {
+            var hubs = new Hubs();
+            var disconnected = new TaskCompletionSource<RpcHubClientDisconnectedEventArgs>();
+            hubs.Client.ClientDisconnectedAsync += e => { disconnected.TrySetResult(e); return Task.CompletedTask; };
+            await hubs.Server.StopAsync();
+
+            Assert.Same(disconnected.Task, await Task.WhenAny(disconnected.Task, Task.Delay(5000)));
+            // Connected at revision 1, removed at revision 2.
+            Assert.Equal(2, disconnected.Task.Result.ConnectionsRevision);
+            Assert.Null(hubs.Client.TryGetConnectionByIndex());
+            using (var socket = new ClientWebSocket())
+            {
+                await Assert.ThrowsAnyAsync<Exception>(() => socket.ConnectAsync(new Uri(hubs.Url.Replace("http:", "ws:")), CancellationToken.None));
+            }
+            await hubs.Client.StopAsync();
+            hubs.Dispose();
+        }
+
+        [Fact]
+        public async Task ServiceExceptionReachesCallerAsForwardedOrKnownException()
+        {
+            using (var hubs = new Hubs())
+            {
+                var forwarded = await Assert.ThrowsAsync<RpcForwardedException>(() => hubs.Calculator.FailAsync("boom"));
+                Assert.Contains("InvalidOperationException: boom", forwarded.Message);
+            }
+            using (var hubs = new Hubs(serverOptions: new RpcHubServerOptions { PassThroughKnownExceptions = true }))
+            {
+                var known = await Assert.ThrowsAsync<InvalidOperationException>(() => hubs.Calculator.FailAsync("boom"));
+                Assert.Equal("boom", known.Message);
+            }
+        }
+
+        [Fact]
+        public async Task ServerRejectsConnectionWithoutHostIdHeader()
+        {
+            using (var hubs = new Hubs())
+            using (var socket = new ClientWebSocket())
+            {
+                await Assert.ThrowsAnyAsync<WebSocketException>(() => socket.ConnectAsync(new Uri(hubs.Url.Replace("http:", "ws:")), CancellationToken.None));
+                Assert.Single(hubs.Server.Connections);
+            }
+        }
+
+        [Fact]
+        public async Task CallPastSendTimeoutIsCanceled()
+        {
+            using (var hubs = new Hubs())
+            {
+                var calculator = hubs.Calculator;
+                RpcContext.CallerSide.SendTimeout = TimeSpan.FromMilliseconds(100);
+                await Assert.ThrowsAsync<TaskCanceledException>(() => calculator.SlowAsync(3000));
+                Assert.Equal("done", await calculator.SlowAsync(1));
+            }
+        }
+    }
+}
