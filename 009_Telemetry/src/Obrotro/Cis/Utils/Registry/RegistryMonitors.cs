@@ -10,34 +10,23 @@ namespace Obrotro.Cis.Utils.Registry
     /// Calls onChange when anything under a registry key (subkeys, values) changes. The key is
     /// read once a second and compared with the last reading; a missing key reads as empty.
     /// </summary>
-    public class RegistryTreeChange
+    public class RegistryTreeChange : RegistryPoller
     {
-        private readonly RegistryKey _hive;
-        private readonly string _path;
         private readonly Action _onChange;
-        private Timer _timer;
         private string _last;
 
         public RegistryTreeChange(string hive, string path, Action onChange)
+            : base(hive, path)
         {
-            _hive = RegistryMonitorHelper.OpenHive(hive);
-            _path = RegistryMonitorHelper.NormalizePath(path);
             _onChange = onChange;
         }
 
-        public void Start()
+        protected override void TakeFirstReading()
         {
             _last = Snapshot();
-            _timer = new Timer(_ => Poll(), null, 1000, 1000);
         }
 
-        public void Stop()
-        {
-            _timer?.Dispose();
-            _timer = null;
-        }
-
-        private void Poll()
+        protected override void Poll()
         {
             var now = Snapshot();
             if (now != _last)
@@ -57,7 +46,7 @@ namespace Obrotro.Cis.Utils.Registry
 
         private static string Describe(RegistryKey key)
         {
-            var text = string.Join(";", key.GetValueNames().Select(n => n + "=" + RegistryMonitorHelper.ValueText(key, n)));
+            var text = string.Join(";", key.GetValueNames().Select(n => n + "=" + ValueText(key, n)));
             foreach (var name in key.GetSubKeyNames())
             {
                 using (var sub = key.OpenSubKey(name))
@@ -73,36 +62,25 @@ namespace Obrotro.Cis.Utils.Registry
     /// Raises the handler for each watched value whose data changed, appeared or vanished; the
     /// values are read once a second.
     /// </summary>
-    public class RegistryValueMonitor
+    public class RegistryValueMonitor : RegistryPoller
     {
-        private readonly RegistryKey _hive;
-        private readonly string _path;
         private readonly List<string> _names;
         private readonly EventHandler<RegistryValueChangedEventArgs> _handler;
-        private Timer _timer;
         private Dictionary<string, string> _last;
 
         public RegistryValueMonitor(string hive, string path, List<string> names, EventHandler<RegistryValueChangedEventArgs> handler)
+            : base(hive, path)
         {
-            _hive = RegistryMonitorHelper.OpenHive(hive);
-            _path = RegistryMonitorHelper.NormalizePath(path);
             _names = names;
             _handler = handler;
         }
 
-        public void Start()
+        protected override void TakeFirstReading()
         {
             _last = Snapshot();
-            _timer = new Timer(_ => Poll(), null, 1000, 1000);
         }
 
-        public void Stop()
-        {
-            _timer?.Dispose();
-            _timer = null;
-        }
-
-        private void Poll()
+        protected override void Poll()
         {
             var now = Snapshot();
             foreach (var name in _names.Where(n => now[n] != _last[n]))
@@ -116,7 +94,7 @@ namespace Obrotro.Cis.Utils.Registry
         {
             using (var key = _hive.OpenSubKey(_path))
             {
-                return _names.ToDictionary(n => n, n => key == null ? null : RegistryMonitorHelper.ValueText(key, n));
+                return _names.ToDictionary(n => n, n => key == null ? null : ValueText(key, n));
             }
         }
     }
@@ -136,22 +114,41 @@ namespace Obrotro.Cis.Utils.Registry
         public string ValueName { get; set; }
     }
 
-    internal static class RegistryMonitorHelper
+    /// <summary>
+    /// Reads a registry key once a second (Poll) after a first reading at Start, until Stop.
+    /// </summary>
+    public abstract class RegistryPoller
     {
-        internal static RegistryKey OpenHive(string hive)
-        {
-            return hive == "HKEY_CURRENT_USER" ? Microsoft.Win32.Registry.CurrentUser : Microsoft.Win32.Registry.LocalMachine;
-        }
+        protected readonly RegistryKey _hive;
+        protected readonly string _path;
+        private Timer _timer;
 
         /// <summary>
         /// Callers write paths as WQL text, with doubled backslashes.
         /// </summary>
-        internal static string NormalizePath(string path)
+        protected RegistryPoller(string hive, string path)
         {
-            return path.Replace(@"\\", @"\");
+            _hive = hive == "HKEY_CURRENT_USER" ? Microsoft.Win32.Registry.CurrentUser : Microsoft.Win32.Registry.LocalMachine;
+            _path = path.Replace(@"\\", @"\");
         }
 
-        internal static string ValueText(RegistryKey key, string name)
+        public void Start()
+        {
+            TakeFirstReading();
+            _timer = new Timer(_ => Poll(), null, 1000, 1000);
+        }
+
+        public void Stop()
+        {
+            _timer?.Dispose();
+            _timer = null;
+        }
+
+        protected abstract void TakeFirstReading();
+
+        protected abstract void Poll();
+
+        protected static string ValueText(RegistryKey key, string name)
         {
             var value = key.GetValue(name);
             if (value == null)
