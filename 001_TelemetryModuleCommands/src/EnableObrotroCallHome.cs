@@ -19,10 +19,12 @@ namespace TelemetryModule.Commands
         {
             if (ShouldProcess("Call home", "Enable"))
             {
-                // The token is stored only when given, so enabling again keeps the one already held.
+                // The token given is a grant, exchanged for an upload token at the next upload; it is
+                // stored only when given, so enabling again keeps the one already held.
                 if (!string.IsNullOrEmpty(UploadToken))
                 {
-                    TokenStore.UploadToken = UploadToken;
+                    TokenStore.DeleteUploadToken();
+                    TokenStore.UploadGrantToken = UploadToken;
                 }
                 RegistryHelpers.ForceSet(CallHomeEnabledValue, 1);
             }

@@ -189,7 +189,7 @@ namespace Telemetry.TokenStorage
         }
 
         /// <summary>
-        /// Opens the HKLM token key, creating it with the restricted ACL on first use. Creating it
+        /// Opens the HKLM token key, creating it (on Windows with the restricted ACL) on first use. Creating it
         /// needs rights to write under HKLM.
         /// </summary>
         static RegistryKey EnsureTokenKey(bool writeable)
@@ -200,8 +200,16 @@ namespace Telemetry.TokenStorage
                 return tokenKey;
             }
 
-            var tokenKeySecurity = CreateRegistrySecurity();
-            tokenKey = Registry.LocalMachine.CreateSubKey(SoftwareObrotroTelemetryTokensName ,RegistryKeyPermissionCheck.Default, tokenKeySecurity);
+            // Mono has no registry ACLs (nor the service account), so there the key is made without them.
+            if (Environment.OSVersion.Platform != PlatformID.Win32NT)
+            {
+                tokenKey = Registry.LocalMachine.CreateSubKey(SoftwareObrotroTelemetryTokensName);
+            }
+            else
+            {
+                var tokenKeySecurity = CreateRegistrySecurity();
+                tokenKey = Registry.LocalMachine.CreateSubKey(SoftwareObrotroTelemetryTokensName ,RegistryKeyPermissionCheck.Default, tokenKeySecurity);
+            }
             // CreateSubKey returns a writable handle, so it is handed back as-is when a writable
             // key was asked for.
             if (writeable) 
