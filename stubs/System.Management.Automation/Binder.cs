@@ -2,7 +2,8 @@
 // pipeline (ValueFromPipeline / ValueFromPipelineByPropertyName) binding with the plain conversions:
 // string to int/enum/TimeSpan/DateTime/any type with Parse, nullable, switch, arrays; bool takes only
 // $true/$false or numbers. -Confirm[:$x] is accepted on SupportsShouldProcess cmdlets (ShouldProcess is
-// always true). Mandatory parameters that are missing are an error (no host to prompt).
+// true), and so is -WhatIf[:$x] (ShouldProcess then writes what it would do and is false). Mandatory
+// parameters that are missing are an error (no host to prompt).
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
@@ -40,7 +41,11 @@ namespace System.Management.Automation
                     else if (k + 1 < args.Count && args[k + 1].Name == null) value = args[++k].Value;
                     else throw new ParameterBindingException($"Missing an argument for parameter '{p.Name}'. Specify a parameter of type '{p.PropertyType}' and try again.");
                 }
-                if (p == null) continue;
+                if (p == null)
+                {
+                    if (string.Equals(a.Name, "WhatIf", StringComparison.OrdinalIgnoreCase)) cmdlet.whatIf = ((SwitchParameter)Convert(value, typeof(SwitchParameter))).IsPresent;
+                    continue;
+                }
                 if (!bound.Add(p)) throw new ParameterBindingException($"Cannot bind parameter because parameter '{p.Name}' is specified more than once.");
                 Set(cmdlet, p, value);
             }
@@ -67,12 +72,12 @@ namespace System.Management.Automation
             }
         }
 
-        /// <summary>Null for an accepted common parameter (Confirm).</summary>
+        /// <summary>Null for an accepted common parameter (Confirm, WhatIf).</summary>
         private PropertyInfo Find(string name)
         {
             var exact = parameters.FirstOrDefault(p => string.Equals(p.Key.Name, name, StringComparison.OrdinalIgnoreCase)).Key;
             if (exact != null) return exact;
-            if (shouldProcess && string.Equals(name, "Confirm", StringComparison.OrdinalIgnoreCase)) return null;
+            if (shouldProcess && (string.Equals(name, "Confirm", StringComparison.OrdinalIgnoreCase) || string.Equals(name, "WhatIf", StringComparison.OrdinalIgnoreCase))) return null;
             var prefix = parameters.Where(p => p.Key.Name.StartsWith(name, StringComparison.OrdinalIgnoreCase)).Select(p => p.Key).ToList();
             if (prefix.Count == 1) return prefix[0];
             if (prefix.Count > 1)

@@ -6,8 +6,16 @@
 //   Select-Object -First n, Select-Object -ExpandProperty name (writes that property's value; a
 //       collection value is written item by item)
 //   Out-String
+//   ConvertTo-Json -Compress [-Depth n]  (as Windows PowerShell 5.1: all input in one JSON text, an array for
+//       more than one object; objects deeper than -Depth (default 2) become their string; enums are numbers and
+//       dates "\/Date(ms)\/"; the indented form without -Compress is not written)
+//   ConvertTo-Csv [-NoTypeInformation]   (a "#TYPE" line unless -NoTypeInformation, the header from the first
+//       object's properties, then one quoted line per object; a null value is left empty)
+using System.Collections;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
+using System.Web.Script.Serialization;
 
 namespace System.Management.Automation
 {
@@ -89,5 +97,61 @@ namespace System.Management.Automation
         {
             if (lines.Count > 0) WriteObject(string.Join(Environment.NewLine, lines) + Environment.NewLine);
         }
+    }
+
+    [Cmdlet("ConvertTo", "Json")]
+    internal sealed class ConvertToJsonCommand : PSCmdlet
+    {
+        private readonly List<object> items = new List<object>();
+        [Parameter(Position = 0, ValueFromPipeline = true)] public object InputObject { get; set; }
+        [Parameter] public int Depth { get; set; } = 2;
+        [Parameter] public SwitchParameter Compress { get; set; }
+
+        protected override void BeginProcessing()
+        {
+            if (!Compress) throw new ParseException("This PowerShell stand-in writes only ConvertTo-Json -Compress.");
+        }
+
+        protected override void ProcessRecord() => items.Add(InputObject);
+
+        protected override void EndProcessing()
+        {
+            if (items.Count > 0) WriteObject(new JavaScriptSerializer().Serialize(items.Count == 1 ? Tree(items[0], 0) : Tree(items, 0)));
+        }
+
+        private object Tree(object o, int depth)
+        {
+            if (o is PSObject p) o = p.BaseObject;
+            if (o == null || o is string || o is DateTime || o is Guid || o is decimal || o is Enum || o.GetType().IsPrimitive) return o;
+            if (depth > Depth) return o.ToString();
+            if (o is IDictionary d) return d.Keys.Cast<object>().ToDictionary(k => k.ToString(), k => Tree(d[k], depth + 1));
+            if (o is IEnumerable e) return e.Cast<object>().Select(x => Tree(x, depth + 1)).ToList();
+            return new PSObject(o).Properties.ToDictionary(x => x.Name, x => Tree(x.Value, depth + 1));
+        }
+    }
+
+    [Cmdlet("ConvertTo", "Csv")]
+    internal sealed class ConvertToCsvCommand : PSCmdlet
+    {
+        private List<string> columns;
+        [Parameter(Position = 0, ValueFromPipeline = true)] public object InputObject { get; set; }
+        [Parameter] public SwitchParameter NoTypeInformation { get; set; }
+
+        protected override void ProcessRecord()
+        {
+            object o = InputObject is PSObject p ? p.BaseObject : InputObject;
+            if (o == null) return;
+            var props = new PSObject(o).Properties.ToList();
+            if (columns == null)
+            {
+                columns = props.Select(x => x.Name).ToList();
+                if (!NoTypeInformation) WriteObject("#TYPE " + o.GetType().FullName);
+                WriteObject(Line(columns));
+            }
+            WriteObject(Line(columns.Select(c => props.FirstOrDefault(x => x.Name == c)?.Value)));
+        }
+
+        private static string Line(IEnumerable<object> values) =>
+            string.Join(",", values.Select(v => v == null ? "" : "\"" + Convert.ToString(v, CultureInfo.InvariantCulture).Replace("\"", "\"\"") + "\""));
     }
 }

@@ -8,6 +8,7 @@ namespace System.Management.Automation
         internal Action<object> output;
         internal PSDataStreams streams;
         internal Engine engine;
+        internal bool whatIf;
 
         protected virtual void BeginProcessing() { }
         protected virtual void ProcessRecord() { }
@@ -23,8 +24,12 @@ namespace System.Management.Automation
         {
             throw new RuntimeException(errorRecord.Exception.Message, errorRecord.Exception) { record = errorRecord };
         }
-        /// <summary>No host can ask: every action is confirmed.</summary>
-        public bool ShouldProcess(string target, string action) => true;
+        /// <summary>No host can ask: every action is confirmed, except under -WhatIf, which only writes what would be done.</summary>
+        public bool ShouldProcess(string target, string action)
+        {
+            if (whatIf) Console.WriteLine($"What if: Performing the operation \"{action}\" on target \"{target}\".");
+            return !whatIf;
+        }
     }
 
     public abstract class PSCmdlet : Cmdlet
