@@ -7,7 +7,7 @@ namespace TelemetryModule.Commands.Tests
     /// <summary>
     /// Runs the stand-in powershell.exe -Command as callers do, with PSModulePath naming the module
     /// folder and logman's stand-in on PATH. Each machine folder holds its own registry
-    /// (MONO_REGISTRY_PATH) and logman sessions, so tests do not see each other's state.
+    /// (MONO_REGISTRY_PATH), logman sessions and temp folder, so tests do not see each other's state.
     /// </summary>
     internal class PowerShellRun
     {
@@ -36,6 +36,7 @@ namespace TelemetryModule.Commands.Tests
             psi.EnvironmentVariables["MONO_REGISTRY_PATH"] = Path.Combine(machine, "registry");
             psi.EnvironmentVariables["LOGMAN_STATE_FILE"] = Path.Combine(machine, "logman.json");
             psi.EnvironmentVariables["MONO_IOMAP"] = "all";
+            psi.EnvironmentVariables["TMPDIR"] = machine;
             using (var process = Process.Start(psi))
             {
                 var errors = process.StandardError.ReadToEndAsync();

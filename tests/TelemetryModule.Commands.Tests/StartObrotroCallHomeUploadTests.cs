@@ -2,6 +2,8 @@ using System;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -41,6 +43,43 @@ namespace TelemetryModule.Commands.Tests
                 Assert.Contains(packager, m => m.Contains(" wmi. System.NotImplementedException"));
                 Assert.Contains(packager, m => m.Contains("Collector trace skipped") && m.Contains("msi.dll"));
             }
+        }
+
+        [Fact]
+        public void UploadsToCisWithOneTokenExchangeAndKeepsThePackageWhenCisIsDown()
+        {
+            var machine = PowerShellRun.NewMachine();
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            Directory.CreateDirectory(Path.Combine(machine, "registry/LocalMachine/software/obrotro/telemetry"));
+            File.WriteAllText(Path.Combine(machine, "registry/LocalMachine/software/obrotro/telemetry/values.xml"),
+                $"<values><value name=\"CisUploadUri\" type=\"string\">http://127.0.0.1:{port}/</value></values>");
+            var cis = Path.Combine(machine, "cis");
+
+            using (new CisServer(port, cis))
+            {
+                var run = PowerShellRun.Run("Enable-ObrotroCallHome -UploadToken 'grant-1' -Confirm:$false; Start-ObrotroCallHomeUpload; Start-ObrotroCallHomeUpload", machine);
+                Assert.True(run.ExitCode == 0, run.Errors);
+            }
+
+            Assert.Single(File.ReadAllLines(Path.Combine(cis, "tokens.txt")));
+            var uploads = Directory.GetDirectories(cis);
+            Assert.Equal(2, uploads.Length);
+            Assert.Contains("\"reason\":\"Manual\"", File.ReadAllText(Path.Combine(uploads[0], "metadata.json")));
+            using (var archive = ZipFile.OpenRead(Path.Combine(uploads[0], "package.zip")))
+            {
+                var header = JObject.Parse(new StreamReader(archive.GetEntry("header.json").Open()).ReadToEnd());
+                Assert.Equal(Environment.MachineName, (string)header["Environment.MachineName"]);
+                var schedule = JObject.Parse(new StreamReader(archive.GetEntry("CallHomeSchedule.json").Open()).ReadToEnd());
+                Assert.Equal(180.0, (double)schedule["StartTime"]["TotalMinutes"]);
+            }
+
+            // The stand-in is gone: the upload fails and the package stays on local disk.
+            Assert.NotEqual(0, PowerShellRun.Run("Start-ObrotroCallHomeUpload", machine).ExitCode);
+            Assert.Single(Directory.GetFiles(Path.Combine(machine, "ObrotroTelemetryService"), "Pkg-*.zip"));
+            Directory.Delete(machine, true);
         }
 
         [Fact]

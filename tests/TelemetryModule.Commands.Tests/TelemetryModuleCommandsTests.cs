@@ -34,9 +34,9 @@ namespace TelemetryModule.Commands.Tests
         [Fact]
         public void EnableDisableAndGetCallHomeAgree()
         {
-            // The installer creates the token key (with its ACL, which Mono cannot map); here it is made empty.
+            // A fresh machine: the token key does not exist yet.
             string machine = PowerShellRun.NewMachine();
-            string tokens = Directory.CreateDirectory(Path.Combine(machine, "registry/LocalMachine/software/obrotro/telemetry/tokens")).FullName;
+            string tokens = Path.Combine(machine, "registry/LocalMachine/software/obrotro/telemetry/tokens");
 
             var run = PowerShellRun.Run("Get-ObrotroCallHome; Enable-ObrotroCallHome -UploadToken \"t0ken\" -Confirm:$false; Get-ObrotroCallHome; Disable-ObrotroCallHome; Get-ObrotroCallHome", machine);
 
