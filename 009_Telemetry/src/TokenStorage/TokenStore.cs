@@ -189,7 +189,7 @@ namespace Telemetry.TokenStorage
         }
 
         /// <summary>
-        /// Opens the HKLM token key, creating it (on Windows with the restricted ACL) on first use. Creating it
+        /// Opens the HKLM token key, creating it with the restricted ACL on first use. Creating it
         /// needs rights to write under HKLM.
         /// </summary>
         static RegistryKey EnsureTokenKey(bool writeable)
