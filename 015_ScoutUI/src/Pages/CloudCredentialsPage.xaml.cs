@@ -55,9 +55,9 @@ namespace ScoutUI.Pages
             }
 
             UserControl page;
-            // The health check flow continues to data collection; every other flow continues to
-            // upload details.
-            if (GlobalContext.SelectedFlowType == FlowType.HealthCheck)
+            // The schedule flow continues to data collection, which applies the schedule with this
+            // token; every other flow continues to upload details.
+            if (GlobalContext.SelectedFlowType == FlowType.Schedule)
             {
                 page = new DataCollectionUI(this);
             }

@@ -80,9 +80,9 @@ namespace ScoutUI.Pages
         private void LoadNextPage()
         {
             UserControl nextPage;
-            // The health check flow goes to data collection; every other flow goes to the upload
-            // details page.
-            if (GlobalContext.SelectedFlowType == FlowType.HealthCheck)
+            // The schedule flow goes to data collection, which applies the schedule; every other
+            // flow goes to the upload details page.
+            if (GlobalContext.SelectedFlowType == FlowType.Schedule)
             {
                 nextPage = new DataCollectionUI(this);
                 SetParent(nextPage);
