@@ -2,6 +2,7 @@ using System.Windows;
 using System.Windows.Controls;
 using ScoutUI.DataMaskingControls;
 using ScoutUI.ViewModels;
+using ScoutUtil.Utils.TelemetryService;
 
 namespace ScoutUI
 {
@@ -23,7 +24,7 @@ namespace ScoutUI
             viewModel.OnMaskBundleCompleted = () => Dispatcher.Invoke(() =>
             {
                 maskingProgress.Visibility = Visibility.Collapsed;
-                maskingDetails.Visibility = Visibility.Visible;
+                maskingDetails.Visibility = UploadContext.IsDataMaskingEnabled ? Visibility.Visible : Visibility.Collapsed;
             });
             viewModel.OnMaskBundleFailure = args => Dispatcher.Invoke(() => SetParent(new DataMaskingError(this, args.ErrorString)));
             viewModel.OnUploadBundleSuccess = args => Dispatcher.Invoke(() => Finish("Upload complete. Upload ID: " + args.UploadID));

@@ -1,6 +1,7 @@
 using System;
 using System.Windows.Media;
 using ScoutUtil.Utils.Common;
+using ScoutUtil.Utils.DataMasking;
 using ScoutUtil.Utils.TelemetryService;
 using ScoutUtil.Utils.UsageCollection;
 
@@ -16,6 +17,7 @@ namespace ScoutUI.ViewModels
         private string _caseNumber;
         private string _description;
         private bool _isReauthorizeVisible;
+        private bool _isDataMaskingChecked;
         public string StatusImageSrc = "../Images/Control/info.png";
         private Brush _uploadBorderBrush;
         private Brush _caseBorderBrush;
@@ -54,6 +56,12 @@ namespace ScoutUI.ViewModels
         {
             get { return _isReauthorizeVisible; }
             set { _isReauthorizeVisible = value; OnPropertyChanged("isReauthorizeVisible"); }
+        }
+
+        public bool IsDataMaskingChecked
+        {
+            get { return _isDataMaskingChecked; }
+            set { _isDataMaskingChecked = value; OnPropertyChanged("IsDataMaskingChecked"); }
         }
 
         public Brush CaseBorderBrush
@@ -104,6 +112,12 @@ namespace ScoutUI.ViewModels
             UploadContext.userInput.uploadName = UploadName;
             UploadContext.userInput.serviceRequest = CaseNumber;
             UploadContext.userInput.description = Description;
+            // Masking runs on the upload only when chosen, with the default replacer kinds.
+            UploadContext.DataMaskingArguments = IsDataMaskingChecked ? new Arguments() : null;
+            if (IsDataMaskingChecked)
+            {
+                UsageCollectionContext.OnElementClick("DataMaskingEnabled");
+            }
             UsageCollectionContext.OnElementClick("AttachCase");
             // OnSubmit must be assigned before the command runs, or invoking it throws.
             OnSubmit();
