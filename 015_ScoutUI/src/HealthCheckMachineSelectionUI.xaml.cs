@@ -655,6 +655,15 @@ namespace ScoutUI
         /// Back clears every selection and the shared selection list before returning to the
         /// previous page.
         /// </summary>
+        /// <summary>
+        /// Opens the health check schedule (its own machine list, schedule and credentials).
+        /// </summary>
+        private void schedule_button_Click(object sender, RoutedEventArgs e)
+        {
+            UsageCollectionContext.OnElementClick("ScheduleButton");
+            new Views.HealthCheckScheduleWindow { Owner = Window.GetWindow(this) }.ShowDialog();
+        }
+
         private void cancel_button_Click(object sender, RoutedEventArgs e)
         {
             clearSelection();
