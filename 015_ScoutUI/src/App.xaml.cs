@@ -1,6 +1,8 @@
 using System.Collections.Generic;
+using System.IO;
 using System.Reflection;
 using System.Windows;
+using ScoutUI.DialogControls;
 using ScoutUtil.Utils;
 using ScoutUtil.Utils.Common;
 using ScoutUtil.Utils.HealthCheck;
@@ -21,6 +23,13 @@ namespace ScoutUI
         protected override void OnStartup(StartupEventArgs e)
         {
             base.OnStartup(e);
+            // An error nothing handled leaves the program where it cannot go on: the exit dialog
+            // says so, with the help link.
+            DispatcherUnhandledException += (sender, args) =>
+            {
+                Logging.Error("ScoutUI cannot go on: " + args.Exception.Message, args.Exception);
+                PopupDialogWindow.ShowMessageDialog(null, ScoutUtil.Properties.Resources.OperationFailed, args.Exception.Message);
+            };
             Logging.Info("ScoutUI started.");
 
             localMachineFQDN = CommonUtil.getLocalMachineFQDN();
@@ -46,11 +55,25 @@ namespace ScoutUI
             GlobalContext.IsCloudHealthCheck = GlobalContext.ShowHealthCheckOnly;
             GlobalContext.Reset();
             HealthCheckBrandingUtil.SetBrandings();
-            UsageCollectionContext.InitCeipCollector("ScoutUI", Assembly.GetExecutingAssembly().GetName().Version.ToString());
+            // The CDC tools column needs the installed CDC tool, whose CDC.ps1 collects the tools
+            // picked in Scout's UI.
+            CdcContext.IsCdcCollectWithUISupported = File.Exists(CdcUtil.CdcScriptPath);
 
             MainWindow window = new MainWindow();
             MainWindow = window;
             window.Show();
+
+            // Usage data is sent only after the user's choice, asked once, before collection
+            // starts; a cancelled dialog leaves it off and asks again next time.
+            if (string.IsNullOrEmpty(AppConfig.getValue(AppConfig.fullyGAToggleKey)))
+            {
+                SendUsageSetting consent = PopupDialogWindow.ShowSendUsageSetting(window);
+                if (consent.ContinueClicked)
+                {
+                    AppConfig.setValue(AppConfig.fullyGAToggleKey, consent.IsChecked.ToString());
+                }
+            }
+            UsageCollectionContext.InitCeipCollector("ScoutUI", Assembly.GetExecutingAssembly().GetName().Version.ToString());
         }
     }
 }

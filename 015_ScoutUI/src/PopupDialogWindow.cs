@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;
 using ScoutUI.DialogControls;
+using ScoutUI.Pages;
 
 namespace ScoutUI
 {
@@ -53,6 +54,23 @@ namespace ScoutUI
             ContinueTracing dialog = new ContinueTracing();
             ShowDialog(owner, dialog);
             return dialog.ContinueClicked;
+        }
+
+        /// <summary>The usage-data consent: ContinueClicked, and IsChecked for sending.</summary>
+        public static SendUsageSetting ShowSendUsageSetting(Window owner)
+        {
+            SendUsageSetting dialog = new SendUsageSetting();
+            ShowDialog(owner, dialog);
+            return dialog;
+        }
+
+        /// <summary>The exit dialog: its Exit ends the program.</summary>
+        public static void ShowMessageDialog(Window owner, string subTitle, string message)
+        {
+            MessageDialog dialog = new MessageDialog();
+            dialog.MesageDialog_SubTitle.Text = subTitle;
+            dialog.MesageDialog_Message.Text = message;
+            ShowDialog(owner, dialog);
         }
 
         public static LoadCTLFile ShowLoadCTLFilePage(Window owner)

@@ -31,8 +31,6 @@ namespace ScoutUI.DialogControls
             InitializeComponent();
 
             // default the user consent for IOCE release based on existence of fullyGAToggleKey
-            this.DataContext = this;
-
             // && binds tighter than ||. Opt in if the toggle key is empty and the region is not
             // EU, or if the toggle reads true. For example, an unset key in the EU region opts
             // out.
@@ -46,6 +44,9 @@ namespace ScoutUI.DialogControls
                 IsTelemetryOptIn = false;
                 IsTelemetryOptOut = true;
             }
+            // Bound after the default is known (the properties raise no change), so the default
+            // radio shows checked and its Checked handler sets IsChecked to match.
+            this.DataContext = this;
             // Collects the radio buttons so the arrow keys can wrap between the first and the
             // last.
             CommonUtil.FindVisualChild<RadioButton>(RadioListContainer, ref lstRadioButton);
