@@ -16,7 +16,8 @@ namespace ScoutUI.Views
 
         public string ImagePath
         {
-            set { messageImage.Source = new BitmapImage(new Uri(value, UriKind.RelativeOrAbsolute)); }
+            // The path names an image resource of this assembly, e.g. "/Images/Alert_32x32.png".
+            set { messageImage.Source = new BitmapImage(new Uri("pack://application:,,,/ScoutUI;component/" + value.TrimStart('/'))); }
         }
 
         public string MessageTitle
