@@ -105,13 +105,14 @@ namespace AotListener.Tests
         {
             using (var run = new ListenerRun())
             {
-                // The product's installer makes the key; RegistryHelpers.Set writes only into existing keys.
-                var aotKey = Path.Combine(Directory.CreateDirectory(Path.Combine(run.TelemetryKey, "aot")).FullName, "values.xml");
+                // A fresh machine has no AOT key yet: the first write makes it.
+                var aotKey = Path.Combine(run.TelemetryKey, "aot", "values.xml");
                 run.Start();
                 var request = new EnableAOTUploadReq { AotDataStoreEndpoint = "http://127.0.0.1:1/aot", Role = Role.StoreFront };
 
                 Assert.True(run.Ask<EnableAOTUploadReq, EnableAOTUploadRsp>(TelemetryServiceMessageTypes.MsgTypeEnableAOTUploadReq, request).Result);
                 var enabled = File.ReadAllText(aotKey);
+                Assert.Contains("EnableAotDataCollection", enabled);
                 Assert.Contains("http://127.0.0.1:1/aot", enabled);
                 Assert.Contains("StoreFront", enabled);
 

@@ -23,6 +23,9 @@ namespace Telemetry.NamedPipeWrapper
 
         private const int BufferSize = 1024;
 
+        // Mono has no message mode: there the pipe is in byte mode and each message carries its length.
+        private static readonly bool MessageMode = Environment.OSVersion.Platform == PlatformID.Win32NT;
+
         /// <summary>
         /// Constructs a new <c>PipeClient</c> to connect to the <c>NamedPipeServerStream</c>
         /// with the specified pipe name.
@@ -44,6 +47,10 @@ namespace Telemetry.NamedPipeWrapper
             // on for its access check.
             Pipe = new NamedPipeClientStream(LocalComputer, this.PipeName, PipeDirection.InOut, PipeOptions.Asynchronous, TokenImpersonationLevel.Impersonation);
             Pipe.Connect(mills);
+            // Message read mode can only be set once connected. ReadMessage relies on it for
+            // IsMessageComplete.
+            if (MessageMode)
+                Pipe.ReadMode = PipeTransmissionMode.Message;
         }
 
         public WireMsg<MsgType> SendRequest<SType>(MsgType msgType, SType obj)
@@ -52,8 +59,9 @@ namespace Telemetry.NamedPipeWrapper
             // unwraps the same two layers.
             byte[] tmpBuffer = Serialize(obj);
             tmpBuffer = Serialize(new WireMsg<MsgType>(msgType, tmpBuffer));
-            // The pipe is in byte mode, so the WireMsg goes after its 4-byte length.
-            tmpBuffer = BitConverter.GetBytes(tmpBuffer.Length).Concat(tmpBuffer).ToArray();
+            // In byte mode the WireMsg goes after its 4-byte length.
+            if (!MessageMode)
+                tmpBuffer = BitConverter.GetBytes(tmpBuffer.Length).Concat(tmpBuffer).ToArray();
             Pipe.Write(tmpBuffer, 0, tmpBuffer.Length);
             byte[] buffer = ReadMessage();
             WireMsg<MsgType> returnMsg = MessageReceivedEventArgs<MsgType>.Deserialize<WireMsg<MsgType>>(buffer);
@@ -74,17 +82,18 @@ namespace Telemetry.NamedPipeWrapper
             MemoryStream stream = new MemoryStream();
             byte[] buffer = new byte[BufferSize];
 
-            // Reads 1024-byte chunks until the length prefix and the whole message it announces
-            // are in. For example, a 2500-byte reply takes three reads.
+            // Reads 1024-byte chunks until the message ends (in byte mode: until the length prefix
+            // and the whole message it announces are in). For example, a 2500-byte reply takes
+            // three reads.
             do
             {
                 int bytesRead = Pipe.Read(buffer, 0, buffer.Length);
                 if (bytesRead == 0)
                     throw new EndOfStreamException("The pipe closed before the whole reply arrived.");
                 stream.Write(buffer, 0, bytesRead);
-            } while (stream.Length < 4 || stream.Length - 4 < BitConverter.ToInt32(stream.GetBuffer(), 0));
+            } while (MessageMode ? !Pipe.IsMessageComplete : (stream.Length < 4 || stream.Length - 4 < BitConverter.ToInt32(stream.GetBuffer(), 0)));
 
-            return stream.ToArray().Skip(4).ToArray();
+            return MessageMode ? stream.ToArray() : stream.ToArray().Skip(4).ToArray();
         }
 
         public void Dispose()

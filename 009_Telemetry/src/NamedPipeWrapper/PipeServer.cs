@@ -24,6 +24,8 @@ namespace Telemetry.NamedPipeWrapper
         CancellationToken cancellationToken;
         private readonly string PipeName;
         private readonly PipeDirection PipeDirection;
+        // Mono has no message mode: there the pipe is in byte mode and each message carries its length.
+        private static readonly bool MessageMode = Environment.OSVersion.Platform == PlatformID.Win32NT;
 
         /// <summary>
         /// The wrapped <see cref="NamedPipeServerStream"/>.
@@ -103,8 +105,9 @@ namespace Telemetry.NamedPipeWrapper
             // Wrap the serialized payload into a WireMsg.
             var tmpBuffer = Serialize(obj);
             tmpBuffer = Serialize(new WireMsg<TMessageType>(msgType, tmpBuffer));
-            // Byte mode keeps no message boundaries, so the WireMsg goes after its 4-byte length.
-            tmpBuffer = BitConverter.GetBytes(tmpBuffer.Length).Concat(tmpBuffer).ToArray();
+            // Byte mode keeps no message boundaries, so there the WireMsg goes after its 4-byte length.
+            if (!MessageMode)
+                tmpBuffer = BitConverter.GetBytes(tmpBuffer.Length).Concat(tmpBuffer).ToArray();
             // The write is asynchronous. The stream is passed as state so that SendCallback ends
             // the write on the same instance.
             this.ServerStream.BeginWrite(tmpBuffer, 0, tmpBuffer.Length, SendCallback, this.ServerStream);
@@ -132,12 +135,12 @@ namespace Telemetry.NamedPipeWrapper
                 pipeSecurity.AddAccessRule(new PipeAccessRule((IdentityReference)System.Security.Principal.WindowsIdentity.GetCurrent().User, PipeAccessRights.FullControl, AccessControlType.Allow));
             }
 
-            // Byte mode (message mode is not supported on Mono); messages carry a length prefix.
-            // Zero buffer sizes leave the sizes to the system.
+            // Message mode makes IsMessageComplete mark message boundaries; without it messages
+            // carry a length prefix. Zero buffer sizes leave the sizes to the system.
             this.ServerStream = new NamedPipeServerStream(
                 this.PipeName,
                 this.PipeDirection, NamedPipeServerStream.MaxAllowedServerInstances,
-                PipeTransmissionMode.Byte, PipeOptions.Asynchronous,
+                MessageMode ? PipeTransmissionMode.Message : PipeTransmissionMode.Byte, PipeOptions.Asynchronous,
                 0, 0, pipeSecurity);
         }
 
@@ -147,16 +150,28 @@ namespace Telemetry.NamedPipeWrapper
             var numBytesRead = state.PipeServer.EndRead(ar);
 
             // Zero bytes read means the client has closed. Fragments accumulate in state.Message
-            // until a whole length-prefixed message is there, which is then dispatched and removed.
+            // until the message is complete (in byte mode: until a whole length-prefixed message is
+            // there), which is then dispatched and removed.
             if (numBytesRead > 0)
             {
                 state.Message.AddRange(state.Buffer.Take(numBytesRead));
 
-                while (state.Message.Count >= 4 && state.Message.Count - 4 >= BitConverter.ToInt32(state.Message.Take(4).ToArray(), 0))
+                if (MessageMode)
                 {
-                    var length = BitConverter.ToInt32(state.Message.Take(4).ToArray(), 0);
-                    this.OnMessageReceived(new MessageReceivedEventArgs<TMessageType>(state.Message.Skip(4).Take(length).ToArray()));
-                    state.Message.RemoveRange(0, 4 + length);
+                    if (state.PipeServer.IsMessageComplete)
+                    {
+                        this.OnMessageReceived(new MessageReceivedEventArgs<TMessageType>(state.Message.ToArray()));
+                        state.Message.Clear();
+                    }
+                }
+                else
+                {
+                    while (state.Message.Count >= 4 && state.Message.Count - 4 >= BitConverter.ToInt32(state.Message.Take(4).ToArray(), 0))
+                    {
+                        var length = BitConverter.ToInt32(state.Message.Take(4).ToArray(), 0);
+                        this.OnMessageReceived(new MessageReceivedEventArgs<TMessageType>(state.Message.Skip(4).Take(length).ToArray()));
+                        state.Message.RemoveRange(0, 4 + length);
+                    }
                 }
             }
 

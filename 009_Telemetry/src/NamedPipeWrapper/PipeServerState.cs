@@ -58,7 +58,8 @@ namespace Telemetry.NamedPipeWrapper
 
         /// <summary>
         /// The currently received message fragment 
-        /// (or entire message once as many bytes as its length prefix gives are in).
+        /// (or entire message if <see cref="PipeServer.IsMessageComplete"/> is true, or in byte mode
+        /// once as many bytes as its length prefix gives are in).
         /// </summary>
         public List<byte> Message { get; private set; }
     }

@@ -188,7 +188,7 @@ namespace Telemetry.Tracing
         /// <summary>
         /// Values that parse as integers are written as numbers, such as the "0" and "1" flags;
         /// everything else is written as a string. A role that happened to be all digits would be
-        /// stored as a number. Failures are logged and not thrown.
+        /// stored as a number. A missing AOT key is created. Failures are logged and not thrown.
         /// </summary>
         private static void SafeUpdateRegistry(string registry, string value)
         {
@@ -197,12 +197,12 @@ namespace Telemetry.Tracing
                 if (int.TryParse(value, out int number))
                 {
                     TraceLogging.Warning($"Updating registry {registry} with value {number}.");
-                    RegistryHelpers.Set(registry, number);
+                    RegistryHelpers.ForceSet(registry, number);
                 }
                 else
                 {
                     TraceLogging.Warning($"Updating registry {registry} with value {value}.");
-                    RegistryHelpers.SetString(registry, value);
+                    RegistryHelpers.ForceSet(registry, value);
                 }
             }
             catch (Exception e)
