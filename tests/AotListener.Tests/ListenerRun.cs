@@ -64,7 +64,9 @@ namespace AotListener.Tests
             if (Process != null && !Process.HasExited)
             {
                 Process.Kill();
+                Process.WaitForExit(30000);
             }
+            Directory.Delete(Machine, true);
         }
     }
 }
