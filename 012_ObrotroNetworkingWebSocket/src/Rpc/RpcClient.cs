@@ -1,7 +1,13 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Specialized;
+using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Security;
+using System.Net.Sockets;
 using System.Net.WebSockets;
+using System.Text;
 using System.Threading.Tasks;
 using Obrotro.Diagnostics.Tracing;
 using Obrotro.Networking.WebSocket.Core;
@@ -67,23 +73,16 @@ namespace Obrotro.Networking.WebSocket.Rpc
             var webSocketUri = uri.Scheme == Uri.UriSchemeHttp || uri.Scheme == Uri.UriSchemeHttps
                 ? new UriBuilder(uri) { Scheme = uri.Scheme == Uri.UriSchemeHttp ? "ws" : "wss", Port = uri.Port }.Uri
                 : uri;
-            var webSocket = new ClientWebSocket();
-            foreach (string name in connectOptions.RequestHeaders)
-            {
-                webSocket.Options.SetRequestHeader(name, connectOptions.RequestHeaders[name]);
-            }
-            if (connectOptions.Proxy != null)
-            {
-                webSocket.Options.Proxy = connectOptions.Proxy;
-            }
+            System.Net.WebSockets.WebSocket webSocket;
             try
             {
-                await webSocket.ConnectAsync(webSocketUri, System.Threading.CancellationToken.None).ConfigureAwait(false);
+                webSocket = connectOptions.Proxy == null
+                    ? await UpgradeAsync(webSocketUri, connectOptions.RequestHeaders).ConfigureAwait(false)
+                    : await ConnectThroughProxyAsync(webSocketUri, connectOptions).ConfigureAwait(false);
             }
             catch (Exception ex)
             {
                 if (connectOptions.TraceExceptions) Log.Rpc.TraceError(new TC(m_tcms), "RpcClient.ConnectAsync - [Uri='{0}'] Error: {1}", uri, ex);
-                webSocket.Dispose();
                 throw;
             }
             var transport = CreateTransport(webSocket);
@@ -109,6 +108,67 @@ namespace Obrotro.Networking.WebSocket.Rpc
             catch
             {
                 transport.Abort();
+                throw;
+            }
+        }
+
+        private static async Task<System.Net.WebSockets.WebSocket> ConnectThroughProxyAsync(Uri uri, ConnectOptions connectOptions)
+        {
+            var webSocket = new ClientWebSocket();
+            foreach (string name in connectOptions.RequestHeaders)
+            {
+                webSocket.Options.SetRequestHeader(name, connectOptions.RequestHeaders[name]);
+            }
+            webSocket.Options.Proxy = connectOptions.Proxy;
+            try
+            {
+                await webSocket.ConnectAsync(uri, System.Threading.CancellationToken.None).ConfigureAwait(false);
+                return webSocket;
+            }
+            catch
+            {
+                webSocket.Dispose();
+                throw;
+            }
+        }
+
+        /// <summary>
+        /// The upgrade handshake over a TcpClient (Mono's ClientWebSocket hides the status of a
+        /// refused upgrade). A refusal throws ConnectionRejectedException with the status text as
+        /// its message, over a WebSocketException over a WebException naming the status code.
+        /// </summary>
+        private static async Task<System.Net.WebSockets.WebSocket> UpgradeAsync(Uri uri, NameValueCollection headers)
+        {
+            var tcpClient = new TcpClient();
+            try
+            {
+                await tcpClient.ConnectAsync(uri.Host, uri.Port).ConfigureAwait(false);
+                Stream stream = tcpClient.GetStream();
+                if (uri.Scheme == "wss")
+                {
+                    var sslStream = new SslStream(stream);
+                    await sslStream.AuthenticateAsClientAsync(uri.Host).ConfigureAwait(false);
+                    stream = sslStream;
+                }
+                var request = new StringBuilder("GET " + uri.PathAndQuery + " HTTP/1.1\r\nHost: " + uri.Authority + "\r\nUpgrade: websocket\r\nConnection: Upgrade\r\nSec-WebSocket-Version: 13\r\nSec-WebSocket-Key: " + Convert.ToBase64String(Guid.NewGuid().ToByteArray()) + "\r\n");
+                foreach (string name in headers)
+                {
+                    request.Append(name).Append(": ").Append(headers[name]).Append("\r\n");
+                }
+                var bytes = Encoding.ASCII.GetBytes(request.Append("\r\n").ToString());
+                await stream.WriteAsync(bytes, 0, bytes.Length).ConfigureAwait(false);
+                var statusLine = (await RpcServer.ReadRequestHeadAsync(stream).ConfigureAwait(false))[0].Split(new[] { ' ' }, 3);
+                if (statusLine[1] != "101")
+                {
+                    var description = statusLine.Length > 2 ? statusLine[2] : string.Empty;
+                    throw new ConnectionRejectedException(description, new WebSocketException("Unable to connect to the remote server",
+                        new WebException("The remote server returned an error: (" + statusLine[1] + ") " + description + ".", null, WebExceptionStatus.ProtocolError, null)));
+                }
+                return WebSocketProtocol.CreateFromStream(stream, false, null, TimeSpan.FromSeconds(30));
+            }
+            catch
+            {
+                tcpClient.Close();
                 throw;
             }
         }

@@ -191,7 +191,7 @@ namespace Obrotro.Networking.WebSocket.Rpc
             await run.ConfigureAwait(false);
         }
 
-        private static async Task<string[]> ReadRequestHeadAsync(Stream stream)
+        internal static async Task<string[]> ReadRequestHeadAsync(Stream stream)
         {
             var head = new StringBuilder();
             var buffer = new byte[1];
