@@ -40,6 +40,7 @@ namespace Obrotro.Networking.WebSocket.Hub
 
         protected internal RpcHubConnection[] m_connections = Array.Empty<RpcHubConnection>();
         protected internal readonly ConcurrentDictionary<string, RpcHubConnection> m_connectionsByHostId = new ConcurrentDictionary<string, RpcHubConnection>(StringComparer.Ordinal);
+        internal readonly ConcurrentDictionary<string, DateTime> m_replacedAtByHostId = new ConcurrentDictionary<string, DateTime>(StringComparer.Ordinal);
         protected long m_connectionsRevision;
         protected internal RpcClient m_rpcClient;
         protected readonly RpcOptions m_rpcOptions = new RpcOptions();
@@ -164,6 +165,10 @@ namespace Obrotro.Networking.WebSocket.Hub
                 rpcClient.Tag = this;
                 rpcClient.Tcms = m_tcms;
                 rpcClient.SendTimeout = m_clientOptions.SendTimeout;
+                rpcClient.RequestOutInspector = m_clientOptions.ClientRequestOutInspector;
+                rpcClient.RequestInInspector = m_clientOptions.ClientRequestInInspector;
+                rpcClient.ReplyOutInspector = m_clientOptions.ClientReplyOutInspector;
+                rpcClient.ReplyInInspector = m_clientOptions.ClientReplyInInspector;
                 rpcClient.RestartedAsync += RpcClient_RestartedAsync;
                 m_rpcClient = rpcClient;
 

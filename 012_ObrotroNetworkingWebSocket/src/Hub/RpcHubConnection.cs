@@ -15,7 +15,6 @@ namespace Obrotro.Networking.WebSocket.Hub
         private readonly RpcHubClient m_owner;
         private string m_replacedBy;
         private long m_connectionsRevision;
-        private DateTime m_replacedAt;
 
         public RpcHubConnection(Version rpcHubVersion, RpcHubClient owner, RpcConnection connection, string hostId, Uri requestUri, DynamicProperties connectionProperties, int connectSequence, DateTime connectTime)
         {
@@ -72,7 +71,7 @@ namespace Obrotro.Networking.WebSocket.Hub
         public void MarkAsReplaced(string replacedByConnectionId, long connectionsRevision)
         {
             m_connectionsRevision = connectionsRevision;
-            m_replacedAt = DateTime.UtcNow;
+            m_owner.m_replacedAtByHostId[HostId] = DateTime.UtcNow;
             Volatile.Write(ref m_replacedBy, replacedByConnectionId);
         }
 
@@ -81,11 +80,11 @@ namespace Obrotro.Networking.WebSocket.Hub
         /// </summary>
         public string GetReplacedBy() => Volatile.Read(ref m_replacedBy);
 
-        public bool TryGetReplacedAt(out DateTime replacedAt)
-        {
-            replacedAt = m_replacedAt;
-            return GetReplacedBy() != null;
-        }
+        /// <summary>
+        /// When this host's connection was last replaced; the connection that replaced it answers
+        /// too, so its owner can refuse a host that keeps replacing itself.
+        /// </summary>
+        public bool TryGetReplacedAt(out DateTime replacedAt) => m_owner.m_replacedAtByHostId.TryGetValue(HostId, out replacedAt);
 
         public long GetConnectionsRevision() => m_connectionsRevision;
 

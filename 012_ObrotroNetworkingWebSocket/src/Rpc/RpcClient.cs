@@ -25,6 +25,10 @@ namespace Obrotro.Networking.WebSocket.Rpc
         protected internal readonly RpcOptions m_options;
         protected internal readonly RpcDispatchThreadPool m_sendQueueThreadPool;
         private string m_tcms = string.Empty;
+        private IRpcRequestOutInspector m_requestOutInspector;
+        private IRpcRequestInInspector m_requestInInspector;
+        private IRpcReplyOutInspector m_replyOutInspector;
+        private IRpcReplyInInspector m_replyInInspector;
 
         public RpcClient(RpcOptions options)
         {
@@ -51,15 +55,19 @@ namespace Obrotro.Networking.WebSocket.Rpc
 
         public bool IsDisposed { get; private set; }
 
-        public IRpcRequestOutInspector RequestOutInspector { get => m_options.RequestOutInspector; set => m_options.RequestOutInspector = value; }
+        /// <summary>
+        /// This client's inspectors; one left unset is the options' inspector (a hub client and a
+        /// hub server that share one RpcOptions keep their own inspectors this way).
+        /// </summary>
+        public IRpcRequestOutInspector RequestOutInspector { get => m_requestOutInspector ?? m_options.RequestOutInspector; set => m_requestOutInspector = value; }
 
-        public IRpcRequestInInspector RequestInInspector { get => m_options.RequestInInspector; set => m_options.RequestInInspector = value; }
+        public IRpcRequestInInspector RequestInInspector { get => m_requestInInspector ?? m_options.RequestInInspector; set => m_requestInInspector = value; }
 
-        public IRpcReplyOutInspector ReplyOutInspector { get => m_options.ReplyOutInspector; set => m_options.ReplyOutInspector = value; }
+        public IRpcReplyOutInspector ReplyOutInspector { get => m_replyOutInspector ?? m_options.ReplyOutInspector; set => m_replyOutInspector = value; }
 
-        public IRpcReplyInInspector ReplyInInspector { get => m_options.ReplyInInspector; set => m_options.ReplyInInspector = value; }
+        public IRpcReplyInInspector ReplyInInspector { get => m_replyInInspector ?? m_options.ReplyInInspector; set => m_replyInInspector = value; }
 
-        internal RpcEncodersFactory EncodersFactory => m_options.EncodersFactory ?? (m_options.EncodersFactory = new RpcEncodersFactory(true, System.IO.Compression.CompressionLevel.NoCompression));
+        internal RpcEncodersFactory EncodersFactory => m_options.EncodersFactory ?? (m_options.EncodersFactory = new RpcEncodersFactory(true, System.IO.Compression.CompressionLevel.NoCompression, m_options));
 
         /// <summary>
         /// Connects to uri; the server's first message carries its accept data. Runs the accepted,
@@ -243,7 +251,7 @@ namespace Obrotro.Networking.WebSocket.Rpc
         /// </summary>
         public Exception InternalConvertResultToException(RpcConnection rpcConnection, IRpcRequestInfo requestInfo, object result)
         {
-            var fault = RpcEncodersFactory.ConvertTo(result, typeof(RpcFault)) as RpcFault ?? new RpcFault { Message = Convert.ToString(result) };
+            var fault = EncodersFactory.ConvertTo(result, typeof(RpcFault)) as RpcFault ?? new RpcFault { Message = Convert.ToString(result) };
             if (fault.PassThrough && fault.ExceptionType != null)
             {
                 var type = typeof(Exception).Assembly.GetType(fault.ExceptionType, false);

@@ -38,7 +38,7 @@ namespace Obrotro.Networking.WebSocket.Rpc
             IsClient = isClient;
             ConnectionId = connectionId;
             m_transport = transport;
-            m_replyInInspector = owner.m_options.ReplyInInspector;
+            m_replyInInspector = owner.ReplyInInspector;
         }
 
         public string ConnectionId { get; }
@@ -198,7 +198,7 @@ namespace Obrotro.Networking.WebSocket.Rpc
 
         private void InspectRequestOut(RpcWorkItem workItem)
         {
-            var inspector = Owner.m_options.RequestOutInspector;
+            var inspector = Owner.RequestOutInspector;
             if (inspector != null)
             {
                 RpcContext._current.Value = workItem;
@@ -266,11 +266,11 @@ namespace Obrotro.Networking.WebSocket.Rpc
                 var parameters = method.GetParameters();
                 for (int i = 0; i < args.Length; i++)
                 {
-                    args[i] = RpcEncodersFactory.ConvertTo(args[i], parameters[i].ParameterType);
+                    args[i] = Owner.EncodersFactory.ConvertTo(args[i], parameters[i].ParameterType);
                 }
                 request.Args = args;
                 RpcContext._current.Value = workItem;
-                var requestIn = Owner.m_options.RequestInInspector;
+                var requestIn = Owner.RequestInInspector;
                 if (requestIn != null)
                 {
                     try { requestIn.OnRequestIn(workItem); } catch (Exception ex) { Log.Rpc.TraceError(new TC(Owner.Tcms), "RpcConnection - OnRequestIn failed. Error: {0}", ex); }
@@ -305,7 +305,7 @@ namespace Obrotro.Networking.WebSocket.Rpc
                 RpcContext._current.Value = null;
                 return;
             }
-            var replyOut = Owner.m_options.ReplyOutInspector;
+            var replyOut = Owner.ReplyOutInspector;
             if (replyOut != null)
             {
                 RpcContext._current.Value = workItem;

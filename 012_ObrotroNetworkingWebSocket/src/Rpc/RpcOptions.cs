@@ -82,7 +82,7 @@ namespace Obrotro.Networking.WebSocket.Rpc
 
         public void CreateDefaultEncodersFactory(bool useJsonEncoding, CompressionLevel compressionLevel)
         {
-            EncodersFactory = new RpcEncodersFactory(useJsonEncoding, compressionLevel);
+            EncodersFactory = new RpcEncodersFactory(useJsonEncoding, compressionLevel, this);
         }
     }
 

@@ -147,11 +147,11 @@ namespace Obrotro.Networking.WebSocket.Rpc
             }
             if (returnType.IsGenericType && returnType.GetGenericTypeDefinition() == typeof(Task<>))
             {
-                return s_castMethod.MakeGenericMethod(returnType.GetGenericArguments()[0]).Invoke(null, new object[] { call });
+                return s_castMethod.MakeGenericMethod(returnType.GetGenericArguments()[0]).Invoke(null, new object[] { Connection, call });
             }
             try
             {
-                return Serialization.RpcEncodersFactory.ConvertTo(call.ConfigureAwait(false).GetAwaiter().GetResult(), returnType);
+                return Connection.Owner.EncodersFactory.ConvertTo(call.ConfigureAwait(false).GetAwaiter().GetResult(), returnType);
             }
             catch (AggregateException ex) when (ex.InnerExceptions.Count == 1)
             {
@@ -159,9 +159,9 @@ namespace Obrotro.Networking.WebSocket.Rpc
             }
         }
 
-        private static async Task<T> CastAsync<T>(Task<object> call)
+        private static async Task<T> CastAsync<T>(RpcConnection connection, Task<object> call)
         {
-            return (T)Serialization.RpcEncodersFactory.ConvertTo(await call.ConfigureAwait(false), typeof(T));
+            return (T)connection.Owner.EncodersFactory.ConvertTo(await call.ConfigureAwait(false), typeof(T));
         }
     }
 }

@@ -1,10 +1,15 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
+using System.Linq;
+using System.Reflection;
 using System.Text;
+using System.Threading.Tasks;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using Newtonsoft.Json.Serialization;
 using Obrotro.Networking.WebSocket.Core;
 
 namespace Obrotro.Networking.WebSocket.Rpc.Serialization
@@ -12,22 +17,33 @@ namespace Obrotro.Networking.WebSocket.Rpc.Serialization
     /// <summary>
     /// Encodes an RpcItem as JSON (type names kept for object slots): a text frame when
     /// useJsonEncoding, otherwise a binary frame of the UTF-8 JSON, deflated unless
-    /// compressionLevel is NoCompression.
+    /// compressionLevel is NoCompression. A type name read from a peer resolves only to a known
+    /// type (see KnownTypesBinder).
     /// </summary>
     public class RpcEncodersFactory
     {
-        internal static readonly JsonSerializerSettings Settings = new JsonSerializerSettings
-        {
-            TypeNameHandling = TypeNameHandling.Auto,
-            Converters = { new DynamicPropertiesConverter() }
-        };
-
-        private static readonly JsonSerializer s_serializer = JsonSerializer.Create(Settings);
+        private readonly JsonSerializerSettings m_settings;
+        private readonly JsonSerializer m_serializer;
 
         public RpcEncodersFactory(bool useJsonEncoding, CompressionLevel compressionLevel)
+            : this(useJsonEncoding, compressionLevel, null)
+        {
+        }
+
+        /// <summary>
+        /// With options, their services' parameter types and known-type lists are known types too.
+        /// </summary>
+        public RpcEncodersFactory(bool useJsonEncoding, CompressionLevel compressionLevel, RpcOptions options)
         {
             UseJsonEncoding = useJsonEncoding;
             CompressionLevel = compressionLevel;
+            m_settings = new JsonSerializerSettings
+            {
+                TypeNameHandling = TypeNameHandling.Auto,
+                SerializationBinder = new KnownTypesBinder(options),
+                Converters = { new DynamicPropertiesConverter(), new SequenceConverter() }
+            };
+            m_serializer = JsonSerializer.Create(m_settings);
         }
 
         public bool UseJsonEncoding { get; }
@@ -36,7 +52,7 @@ namespace Obrotro.Networking.WebSocket.Rpc.Serialization
 
         public byte[] Encode(RpcItem item, out bool isText)
         {
-            var bytes = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(item, Settings));
+            var bytes = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(item, m_settings));
             isText = UseJsonEncoding;
             if (UseJsonEncoding || CompressionLevel == CompressionLevel.NoCompression)
             {
@@ -64,21 +80,108 @@ namespace Obrotro.Networking.WebSocket.Rpc.Serialization
                     count = bytes.Length;
                 }
             }
-            return JsonConvert.DeserializeObject<RpcItem>(Encoding.UTF8.GetString(bytes, 0, count), Settings);
+            return JsonConvert.DeserializeObject<RpcItem>(Encoding.UTF8.GetString(bytes, 0, count), m_settings);
         }
 
         /// <summary>
         /// The value as the given type: as is when it fits, else converted (a JSON number read as
         /// long to int, a string to TimeSpan, a JSON object to its class).
         /// </summary>
-        public static object ConvertTo(object value, Type type)
+        public object ConvertTo(object value, Type type)
         {
             if (type == typeof(void) || value == null || type.IsInstanceOfType(value))
             {
                 return value;
             }
-            var token = value as JToken ?? JToken.FromObject(value, s_serializer);
-            return token.ToObject(type, s_serializer);
+            var token = value as JToken ?? JToken.FromObject(value, m_serializer);
+            return token.ToObject(type, m_serializer);
+        }
+
+        /// <summary>
+        /// Resolves type names only to the library's own types, plain .NET values (primitives,
+        /// enums, string, Uri, System structs), generic collections and arrays of known types, the
+        /// parameter and return types of the options' services and proxies, and the options' known
+        /// types. Any other name is refused before its type is built.
+        /// </summary>
+        private sealed class KnownTypesBinder : DefaultSerializationBinder
+        {
+            private static readonly Assembly[] s_frameworkAssemblies = { typeof(object).Assembly, typeof(Uri).Assembly, typeof(HashSet<>).Assembly };
+            private readonly RpcOptions m_options;
+
+            public KnownTypesBinder(RpcOptions options)
+            {
+                m_options = options;
+            }
+
+            public override Type BindToType(string assemblyName, string typeName)
+            {
+                var type = base.BindToType(assemblyName, typeName);
+                if (!IsKnown(type))
+                {
+                    throw new JsonSerializationException("The type '" + type.AssemblyQualifiedName + "' is not a known type.");
+                }
+                return type;
+            }
+
+            private bool IsKnown(Type type)
+            {
+                if (IsListed(type))
+                {
+                    return true;
+                }
+                if (type.IsArray)
+                {
+                    return IsKnown(type.GetElementType());
+                }
+                if (type.IsGenericType && !type.IsGenericTypeDefinition)
+                {
+                    return IsKnown(type.GetGenericTypeDefinition()) && type.GetGenericArguments().All(IsKnown);
+                }
+                return type.Assembly == typeof(RpcItem).Assembly
+                    || (s_frameworkAssemblies.Contains(type.Assembly)
+                        && (type.IsPrimitive || type.IsEnum || type == typeof(string) || type == typeof(Uri) || (type.IsValueType && type.Namespace == "System") || type.Namespace == "System.Collections.Generic"));
+            }
+
+            private bool IsListed(Type type)
+            {
+                var options = m_options;
+                if (options == null)
+                {
+                    return false;
+                }
+                if (options.EncoderKnownTypes.Contains(type) || options.DecoderKnownTypes.Contains(type))
+                {
+                    return true;
+                }
+                return options.Inbound.Select(s => s.ContractType).Concat(options.Outbound.Select(p => p.ContractType)).Where(t => t != null)
+                    .SelectMany(RpcService.GetOperations)
+                    .SelectMany(m => m.GetParameters().Select(p => p.ParameterType).Concat(new[] { m.ReturnType }))
+                    .Any(t => t == type || (t.IsGenericType && t.GetGenericTypeDefinition() == typeof(Task<>) && t.GetGenericArguments()[0] == type));
+            }
+        }
+
+        /// <summary>
+        /// Writes a LINQ sequence (a Select result and the like) as a plain array, which the peer
+        /// reads into the declared collection type, instead of naming the iterator's private type.
+        /// </summary>
+        private sealed class SequenceConverter : JsonConverter
+        {
+            public override bool CanRead => false;
+
+            public override bool CanConvert(Type objectType) => objectType.Namespace == "System.Linq" && typeof(IEnumerable).IsAssignableFrom(objectType);
+
+            public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer)
+            {
+                var elementType = value.GetType().GetInterfaces().FirstOrDefault(i => i.IsGenericType && i.GetGenericTypeDefinition() == typeof(IEnumerable<>))?.GetGenericArguments()[0] ?? typeof(object);
+                writer.WriteStartArray();
+                foreach (var element in (IEnumerable)value)
+                {
+                    serializer.Serialize(writer, element, elementType);
+                }
+                writer.WriteEndArray();
+            }
+
+            public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer) => throw new NotSupportedException();
         }
 
         private sealed class DynamicPropertiesConverter : JsonConverter
