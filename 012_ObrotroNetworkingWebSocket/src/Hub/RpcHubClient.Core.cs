@@ -153,6 +153,7 @@ namespace Obrotro.Networking.WebSocket.Hub
                 {
                     m_clientOptions = options;
                 }
+                m_isGatewayClient = m_clientOptions.IsGatewayClient;
                 m_getUrisToConnectTo = getUrisToConnectTo;
             }
             m_tcms = BuildTcms();
@@ -160,6 +161,11 @@ namespace Obrotro.Networking.WebSocket.Hub
             using (Log.Hub.TraceEntryExit(new TC(m_tcms), "RpcHubClient.StartClientAsync"))
             {
                 await EnsureStartedAsync().ConfigureAwait(false);
+                if (m_isGatewayClient)
+                {
+                    // The gateway's connection updates reach the client target under the gateway client id.
+                    m_rpcOptions.AddServices(new RpcService<IRpcGatewayClient>(RpcHubClientServiceId) { m_serviceId = RpcGatewayClientServiceId });
+                }
 
                 var rpcClient = CreateInternalRpcClient();
                 rpcClient.Tag = this;
@@ -433,13 +439,32 @@ namespace Obrotro.Networking.WebSocket.Hub
         }
 
         /// <summary>
-        /// The RpcClient of a gateway client.
+        /// The RpcClient of a gateway client: its gateway link carries the frames of the virtual
+        /// connections, which are kept with the client's own connections by ConnectionId.
         /// </summary>
         protected internal class GatewayRpcClient : InternalRpcClient
         {
             public GatewayRpcClient(RpcHubClient rpcHubClient, RpcOptions rpcOptions)
                 : base(rpcHubClient, rpcOptions)
             {
+            }
+
+            internal override RpcWebSocketTransport CreateTransport(System.Net.WebSockets.WebSocket webSocket)
+                => new RpcGatewayTransport(webSocket, m_options.m_sendMultipleAcks, m_sendQueueThreadPool);
+
+            internal override RpcConnection LookupConnectionForForwarding(Guid connectionId)
+            {
+                m_connections.TryGetValue(connectionId.ToString(), out var rpcConnection);
+                return rpcConnection;
+            }
+
+            /// <summary>
+            /// A frame for a virtual connection this client no longer has: the gateway is told, so
+            /// the sending side fails its calls.
+            /// </summary>
+            internal override void HandleGatewayDestinationNotFound(RpcConnection rpcConnection, string destinationId)
+            {
+                rpcConnection.GetChannel<IRpcGatewayServer>(RpcGatewayServerServiceId).DispatchFailedOneWay(new RpcGatewayDispatchFailedRequest { ConnectionId = destinationId });
             }
         }
 

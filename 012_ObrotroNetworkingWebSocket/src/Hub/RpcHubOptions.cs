@@ -30,6 +30,12 @@ namespace Obrotro.Networking.WebSocket.Hub
         /// </summary>
         public int MaxBaseUrisToConnectTo { get; set; }
 
+        /// <summary>
+        /// Connects as a gateway client: the gateway relays this client's virtual connections to
+        /// the servers and gateway clients of its peer gateways.
+        /// </summary>
+        public bool IsGatewayClient { get; set; }
+
         public bool UseJsonEncoding { get; set; } = true;
 
         public CompressionLevel CompressionLevel { get; set; } = CompressionLevel.NoCompression;

@@ -112,6 +112,7 @@ namespace Obrotro.Networking.WebSocket.Rpc
             {
                 (GetTarget(service) as IRpcClientService)?.Connected(service, eventArgs);
             }
+            StartVirtualConnection();
         }
 
         public void OnConnected(RpcServerConnectedEventArgs eventArgs)
@@ -126,6 +127,18 @@ namespace Obrotro.Networking.WebSocket.Rpc
                 var bytesTarget = Owner.m_options.BytesService.CreateTarget(this);
                 m_targets[Owner.m_options.BytesService.ServiceId] = bytesTarget;
                 (bytesTarget as IRpcServerBytesService)?.Connected(eventArgs);
+            }
+            StartVirtualConnection();
+        }
+
+        /// <summary>
+        /// A virtual connection reads the frames its gateway link delivers from the start.
+        /// </summary>
+        private void StartVirtualConnection()
+        {
+            if (Gateway != null)
+            {
+                _ = Task.Run(() => RunAsync());
             }
         }
 
@@ -356,6 +369,10 @@ namespace Obrotro.Networking.WebSocket.Rpc
                         case RpcItemType.BytesFault:
                             OnBytes(item);
                             break;
+                        case RpcItemType.Forward:
+                        case RpcItemType.Forwarded:
+                            await OnRelayedAsync(item).ConfigureAwait(false);
+                            break;
                     }
                 }
             }
@@ -369,6 +386,51 @@ namespace Obrotro.Networking.WebSocket.Rpc
             Interlocked.Exchange(ref m_isClosing, 1);
             m_transport.Abort();
             await OnClosedAsync(exceptionCaught).ConfigureAwait(false);
+        }
+
+        /// <summary>
+        /// A frame relayed over this gateway link. Forward goes on, as Forwarded from this
+        /// connection, to the connection its destination id names; Forwarded goes to the virtual
+        /// connection on this link that its id names. Otherwise the owner's not-found hooks run.
+        /// </summary>
+        private async Task OnRelayedAsync(RpcItem item)
+        {
+            if (!(m_transport is RpcGatewayTransport))
+            {
+                Log.Rpc.TraceWarning(new TC(Owner.Tcms), "RpcConnection.OnRelayedAsync - [ConnectionId='{0}'] Not a gateway link; {1} to '{2}' dropped", ConnectionId, item.ItemType, item.MessageId);
+                return;
+            }
+            try
+            {
+                var target = Guid.TryParse(item.MessageId, out var id) ? Owner.LookupConnectionForForwarding(id) : null;
+                if (item.ItemType == RpcItemType.Forwarded)
+                {
+                    if (target != null && target.Gateway == this)
+                    {
+                        ((RpcVirtualTransport)target.m_transport).Deliver(Tuple.Create(item.Data, item.IsText));
+                    }
+                    else
+                    {
+                        Owner.HandleGatewayDestinationNotFound(this, item.MessageId);
+                    }
+                }
+                else if (target != null && target.Gateway == null && !target.IsClosedOrClosing)
+                {
+                    await target.SendItemAsync(new RpcItem { ItemType = RpcItemType.Forwarded, MessageId = ConnectionId, Data = item.Data, IsText = item.IsText }).ConfigureAwait(false);
+                }
+                else if (Owner is RpcServer server)
+                {
+                    server.HandleInterGatewayNotFound(this, item.MessageId);
+                }
+                else
+                {
+                    Log.Rpc.TraceWarning(new TC(Owner.Tcms), "RpcConnection.OnRelayedAsync - [ConnectionId='{0}'] Destination '{1}' not found", ConnectionId, item.MessageId);
+                }
+            }
+            catch (Exception ex)
+            {
+                Log.Rpc.TraceWarning(new TC(Owner.Tcms), "RpcConnection.OnRelayedAsync - [ConnectionId='{0}'] {1} to '{2}' not relayed: {3}", ConnectionId, item.ItemType, item.MessageId, ex.Message);
+            }
         }
 
         /// <summary>

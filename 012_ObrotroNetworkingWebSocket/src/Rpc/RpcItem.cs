@@ -13,7 +13,9 @@ namespace Obrotro.Networking.WebSocket.Rpc
         Hello,
         Bytes,
         BytesEnd,
-        BytesFault
+        BytesFault,
+        Forward,
+        Forwarded
     }
 
     public enum RpcSemantics
@@ -34,7 +36,9 @@ namespace Obrotro.Networking.WebSocket.Rpc
     }
 
     /// <summary>
-    /// One message on the wire: a request, its reply, the accept data or a chunk of a bytes stream.
+    /// One message on the wire: a request, its reply, the accept data, a chunk of a bytes stream, or
+    /// a frame relayed through a gateway link (Forward: MessageId names the destination connection;
+    /// Forwarded: MessageId names the connection it came from; Data holds the frame).
     /// </summary>
     public class RpcItem
     {
@@ -53,6 +57,11 @@ namespace Obrotro.Networking.WebSocket.Rpc
         public object Result { get; set; }
 
         public byte[] Data { get; set; }
+
+        /// <summary>
+        /// Whether a relayed frame in Data was a text frame.
+        /// </summary>
+        public bool IsText { get; set; }
 
         public TimeSpan MethodTime { get; set; }
 

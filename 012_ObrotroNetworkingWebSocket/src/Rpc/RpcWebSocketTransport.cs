@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.IO;
 using System.Net.WebSockets;
 using System.Threading;
@@ -98,8 +99,10 @@ namespace Obrotro.Networking.WebSocket.Rpc
     }
 
     /// <summary>
-    /// The transport of a gateway's own socket. Relaying frames to other gateways is not
-    /// implemented, so it carries only the gateway's own calls.
+    /// The transport of a gateway link: besides the link's own calls it carries frames relayed for
+    /// virtual connections (RpcItemType.Forward and Forwarded), which the connection routes through
+    /// its owner's LookupConnectionForForwarding. Each frame is sent on its own, so the batching
+    /// and ack settings are not used.
     /// </summary>
     public class RpcGatewayTransport : RpcWebSocketTransport
     {
@@ -110,11 +113,14 @@ namespace Obrotro.Networking.WebSocket.Rpc
     }
 
     /// <summary>
-    /// A connection relayed through a gateway connection. Relaying is not implemented: sends fail.
+    /// A connection relayed through a gateway connection: each frame is sent over the gateway link
+    /// as Forward to DestinationId, and the link delivers the frames Forwarded from it.
     /// </summary>
     public class RpcVirtualTransport : RpcWebSocketTransport
     {
-        private readonly TaskCompletionSource<Tuple<byte[], bool>> m_closed = new TaskCompletionSource<Tuple<byte[], bool>>();
+        private readonly ConcurrentQueue<Tuple<byte[], bool>> m_received = new ConcurrentQueue<Tuple<byte[], bool>>();
+        private readonly SemaphoreSlim m_receivedCount = new SemaphoreSlim(0);
+        private int m_isClosed;
 
         public RpcVirtualTransport(RpcConnection gateway)
             : base(null)
@@ -133,20 +139,38 @@ namespace Obrotro.Networking.WebSocket.Rpc
 
         internal override Task SendAsync(byte[] bytes, bool isText)
         {
-            throw new NotSupportedException("Relaying calls through a gateway is not implemented.");
+            if (Volatile.Read(ref m_isClosed) != 0 || Gateway.IsClosedOrClosing)
+            {
+                throw new IOException("The gateway link of the virtual connection '" + DestinationId + "' is closed.");
+            }
+            return Gateway.SendItemAsync(new RpcItem { ItemType = RpcItemType.Forward, MessageId = DestinationId, Data = bytes, IsText = isText });
         }
 
-        internal override Task<Tuple<byte[], bool>> ReceiveAsync() => m_closed.Task;
+        internal void Deliver(Tuple<byte[], bool> message)
+        {
+            m_received.Enqueue(message);
+            m_receivedCount.Release();
+        }
+
+        internal override async Task<Tuple<byte[], bool>> ReceiveAsync()
+        {
+            await m_receivedCount.WaitAsync().ConfigureAwait(false);
+            m_received.TryDequeue(out var message);
+            return message;
+        }
 
         internal override Task CloseOutputAsync(string description, TimeSpan timeout)
         {
-            m_closed.TrySetResult(null);
+            Abort();
             return Task.CompletedTask;
         }
 
         internal override void Abort()
         {
-            m_closed.TrySetResult(null);
+            if (Interlocked.Exchange(ref m_isClosed, 1) == 0)
+            {
+                Deliver(null);
+            }
         }
     }
 }
