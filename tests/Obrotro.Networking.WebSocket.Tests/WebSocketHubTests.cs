@@ -5,6 +5,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Net.WebSockets;
+using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using Obrotro.Networking.WebSocket.Core;
@@ -43,7 +44,7 @@ namespace Obrotro.Networking.WebSocket.Tests
     {
         private static int s_next;
 
-        public Hubs(Action<RpcHubServer> configure = null, RpcHubServerOptions serverOptions = null)
+        public Hubs(Action<RpcHubServer> configure = null, RpcHubServerOptions serverOptions = null, RpcHubClientOptions clientOptions = null)
         {
             var n = Interlocked.Increment(ref s_next);
             Url = "http://127.0.0.1:" + FreePort() + "/hub/";
@@ -56,7 +57,7 @@ namespace Obrotro.Networking.WebSocket.Tests
             ServerHostId = "server-" + n;
             Client = RpcHubClient.GetClientInstance("test-client-" + n);
             Client.StartClientAsync("client-" + n, e => Task.FromResult<IEnumerable<RpcHubUriInfo>>(new[] { new RpcHubUriInfo { HostId = ServerHostId, Uri = new Uri(Url) } }),
-                new RpcHubClientOptions(), waitForFirstRun: true).GetAwaiter().GetResult();
+                clientOptions ?? new RpcHubClientOptions(), waitForFirstRun: true).GetAwaiter().GetResult();
         }
 
         public string Url { get; }
@@ -226,6 +227,160 @@ namespace Obrotro.Networking.WebSocket.Tests
                 RpcContext.CallerSide.SendTimeout = TimeSpan.FromMilliseconds(100);
                 await Assert.ThrowsAsync<TaskCanceledException>(() => calculator.SlowAsync(3000));
                 Assert.Equal("done", await calculator.SlowAsync(1));
+            }
+        }
+
+        private static RpcHubGetUrisToConnectTo Uris(string hostId, string url) => e => Task.FromResult<IEnumerable<RpcHubUriInfo>>(new[] { new RpcHubUriInfo { HostId = hostId, Uri = new Uri(url) } });
+
+        private static async Task Until(Func<bool> condition)
+        {
+            for (int i = 0; i < 150 && !condition(); i++) await Task.Delay(100);
+            Assert.True(condition());
+        }
+
+        /// <summary>
+        /// Gateway b starts first (it dials the lower id a, which is not up yet); a then wakes b.
+        /// </summary>
+        private static async Task<(RpcHubServer A, RpcHubServer B, string[] Urls, Task[] Meshed)> StartMeshAsync(string n)
+        {
+            var urls = Enumerable.Range(0, 4).Select(i => "http://127.0.0.1:" + Hubs.FreePort() + "/hub/").ToArray();
+            var meshed = new[] { new TaskCompletionSource<bool>(), new TaskCompletionSource<bool>() };
+            var gateways = new RpcHubServer[2];
+            foreach (var i in new[] { 1, 0 })
+            {
+                var hostId = "gw" + "ab"[i] + "-" + n;
+                var interGateway = RpcHubInterGateway.GetInterGatewayInstance("ig-" + hostId);
+                interGateway.MeshChangedAsync += e => { if (e.Nodes == 1) meshed[i].TrySetResult(true); return Task.CompletedTask; };
+                gateways[i] = RpcHubServer.GetServerInstance(hostId).AddServices(new RpcService<ICalculator, Calculator>());
+                await gateways[i].StartServerAsync(hostId, new RpcHubServerOptions { Urls = new[] { urls[i] } }, interGateway, Uris("gw" + "ba"[i] + "-" + n, urls[3 - i]),
+                    new RpcHubInterGatewayOptions { Urls = new[] { urls[2 + i] }, MeshMonitorEnabled = true, MeshMonitorInitialDelay = TimeSpan.Zero, MeshMonitorNodeAddedDelay = TimeSpan.FromMilliseconds(100) });
+            }
+            return (gateways[0], gateways[1], urls, meshed.Select(m => (Task)m.Task).ToArray());
+        }
+
+        [Fact]
+        public async Task TwoGatewaysFormMeshAndMeshChangedFiresOnBoth()
+        {
+            var mesh = await StartMeshAsync("m");
+            try
+            {
+                var both = Task.WhenAll(mesh.Meshed);
+                Assert.Same(both, await Task.WhenAny(both, Task.Delay(15000)));
+                Assert.Equal("gwb-m", mesh.A.InterGateway.Connections.Keys.Single());
+                Assert.Equal("gwa-m", mesh.B.InterGateway.Connections.Keys.Single());
+            }
+            finally
+            {
+                mesh.A.Dispose();
+                mesh.B.Dispose();
+            }
+        }
+
+        [Fact]
+        public async Task GatewayClientsReachPeerGatewayAndItsClientsThroughVirtualConnections()
+        {
+            var mesh = await StartMeshAsync("r");
+            var clientOfA = RpcHubClient.GetClientInstance("gca-r");
+            var clientOfB = RpcHubServer.GetServerInstance("gcb-r").AddServices(new RpcService<ICalculator, Calculator>());
+            try
+            {
+                await Until(() => mesh.A.InterGateway.Connections.Count == 1);
+                await clientOfA.StartClientAsync("gca-r", Uris("gwa-r", mesh.Urls[0]), new RpcHubClientOptions { IsGatewayClient = true }, true);
+                await clientOfB.StartClientAsync("gcb-r", Uris("gwb-r", mesh.Urls[1]), new RpcHubClientOptions { IsGatewayClient = true }, true);
+                await Until(() => mesh.A.Connections.ContainsKey("gcb-r") && clientOfA.Connections.ContainsKey("gwb-r"));
+
+                var virtualToClientOfB = mesh.A.Connections["gcb-r"];
+                Assert.True(virtualToClientOfB.IsVirtual);
+                Assert.Equal(42, await virtualToClientOfB.GetChannel<ICalculator>(typeof(ICalculator).FullName).AddAsync(40, 2));
+                Assert.Equal(5, await clientOfA.Connections["gwb-r"].GetChannel<ICalculator>(typeof(ICalculator).FullName).AddAsync(2, 3));
+                Assert.True(clientOfB.Connections["gwb-r"].IsGatewayClient);
+            }
+            finally
+            {
+                clientOfA.Dispose();
+                clientOfB.Dispose();
+                mesh.A.Dispose();
+                mesh.B.Dispose();
+            }
+        }
+
+        [Fact]
+        public async Task ClientRawBytesRaiseServerBytesReceived()
+        {
+            var received = new TaskCompletionSource<byte[]>();
+            using (var hubs = new Hubs(server => server.BytesReceived += (sender, e) =>
+            {
+                var copy = new MemoryStream();
+                e.Stream.CopyTo(copy);
+                received.TrySetResult(copy.ToArray());
+            }))
+            {
+                var bytes = Enumerable.Range(0, 40000).Select(i => (byte)i).ToArray();
+                await hubs.Client.TryGetConnectionByIndex().Connection.AddSourceStream(Guid.NewGuid().ToString(), new MemoryStream(bytes), null).Task;
+                Assert.Same(received.Task, await Task.WhenAny(received.Task, Task.Delay(5000)));
+                Assert.Equal(bytes, received.Task.Result);
+            }
+        }
+
+        public class Tripwire
+        {
+            public static int Built;
+
+            public Tripwire() => Interlocked.Increment(ref Built);
+        }
+
+        [Fact]
+        public async Task PeerNamingUnknownTypeIsRefusedWhileServersListDecodes()
+        {
+            using (var hubs = new Hubs(server => server.QueryServersListAsync += e =>
+            {
+                e.ServersList = new Dictionary<string, Uri> { { "other", new Uri("http://127.0.0.1:1/hub/") } };
+                e.NewRevision = e.CurrentRevision + 1;
+                return Task.CompletedTask;
+            }))
+            using (var socket = new ClientWebSocket())
+            {
+                var serversList = new TaskCompletionSource<IReadOnlyDictionary<string, Uri>>();
+                hubs.Client.ServersListReceivedAsync += e => { serversList.TrySetResult(e.ServersList); return Task.CompletedTask; };
+
+                socket.Options.SetRequestHeader(RpcHubClient.HostIdHeaderKey, "raw-peer");
+                await socket.ConnectAsync(new Uri(hubs.Url.Replace("http:", "ws:")), CancellationToken.None);
+                var buffer = new ArraySegment<byte>(new byte[65536]);
+                await socket.ReceiveAsync(buffer, CancellationToken.None);
+                var request = "{\"ItemType\":0,\"MessageId\":\"1\",\"ServiceId\":\"" + typeof(ICalculator).FullName + "\",\"OperationId\":\"AddAsync\",\"Args\":[{\"$type\":\"" + typeof(Tripwire).AssemblyQualifiedName + "\"},2]}";
+                await socket.SendAsync(new ArraySegment<byte>(Encoding.UTF8.GetBytes(request)), WebSocketMessageType.Text, true, CancellationToken.None);
+                var closed = Task.Run(async () =>
+                {
+                    try { return (await socket.ReceiveAsync(buffer, CancellationToken.None)).MessageType; }
+                    catch (WebSocketException) { return WebSocketMessageType.Close; }
+                });
+                Assert.Same(closed, await Task.WhenAny(closed, Task.Delay(5000)));
+                Assert.Equal(WebSocketMessageType.Close, closed.Result);
+                Assert.Equal(0, Tripwire.Built);
+
+                Assert.Same(serversList.Task, await Task.WhenAny(serversList.Task, Task.Delay(10000)));
+                Assert.Equal(new Uri("http://127.0.0.1:1/hub/"), serversList.Task.Result["other"]);
+            }
+        }
+
+        private sealed class RequestOutRecorder : IRpcRequestOutInspector
+        {
+            public readonly TaskCompletionSource<string> Seen = new TaskCompletionSource<string>();
+
+            public void OnRequestOut(IRpcInspectorContext context)
+            {
+                if (context.RequestInfo.ServiceId == typeof(ICalculator).FullName) Seen.TrySetResult(context.RequestInfo.OperationId);
+            }
+        }
+
+        [Fact]
+        public async Task ClientRequestInspectorFromOptionsSeesRequest()
+        {
+            var recorder = new RequestOutRecorder();
+            using (var hubs = new Hubs(clientOptions: new RpcHubClientOptions { ClientRequestOutInspector = recorder }))
+            {
+                Assert.Equal(3, await hubs.Calculator.AddAsync(1, 2));
+                Assert.Equal("AddAsync", await recorder.Seen.Task);
             }
         }
     }

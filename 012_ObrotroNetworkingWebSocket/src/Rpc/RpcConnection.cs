@@ -518,7 +518,7 @@ namespace Obrotro.Networking.WebSocket.Rpc
 
         private void OnBytes(RpcItem item)
         {
-            if (!m_targetStreams.TryGetValue(item.MessageId, out var targetStream))
+            if (!m_targetStreams.TryGetValue(item.MessageId, out var targetStream) && (targetStream = AddBytesServiceStream(item)) == null)
             {
                 Log.Rpc.TraceWarning(new TC(Owner.Tcms), "RpcConnection.OnBytes - [ConnectionId='{0}'] No target stream '{1}'", ConnectionId, item.MessageId);
                 return;
@@ -543,6 +543,31 @@ namespace Obrotro.Networking.WebSocket.Rpc
             {
                 targetStream.Completion.TrySetException(ex);
             }
+        }
+
+        /// <summary>
+        /// A stream this side did not open goes to the bytes service: its bytes are gathered, and
+        /// once complete the service's target receives them from the start.
+        /// </summary>
+        private BytesStream AddBytesServiceStream(RpcItem item)
+        {
+            var bytesService = Owner.m_options.BytesService;
+            if (item.ItemType == RpcItemType.BytesFault || bytesService == null || !(GetTarget(bytesService) is IRpcBytesReceiver receiver))
+            {
+                return null;
+            }
+            var targetStream = new BytesStream(item.MessageId, new SegmentedStream());
+            m_targetStreams[item.MessageId] = targetStream;
+            targetStream.Task.ContinueWith(task =>
+            {
+                m_targetStreams.TryRemove(targetStream.Id, out _);
+                if (task.Status == TaskStatus.RanToCompletion)
+                {
+                    targetStream.Stream.Position = 0;
+                    receiver.BytesReceived(this, targetStream.Stream);
+                }
+            }, TaskScheduler.Default);
+            return targetStream;
         }
 
         private sealed class BytesStream : IRpcBytesTargetStream, IRpcBytesSourceStream
