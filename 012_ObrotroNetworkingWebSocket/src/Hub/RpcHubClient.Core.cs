@@ -40,6 +40,7 @@ namespace Obrotro.Networking.WebSocket.Hub
 
         protected internal RpcHubConnection[] m_connections = Array.Empty<RpcHubConnection>();
         protected internal readonly ConcurrentDictionary<string, RpcHubConnection> m_connectionsByHostId = new ConcurrentDictionary<string, RpcHubConnection>(StringComparer.Ordinal);
+        internal readonly ConcurrentDictionary<string, DateTime> m_replacedAtByHostId = new ConcurrentDictionary<string, DateTime>(StringComparer.Ordinal);
         protected long m_connectionsRevision;
         protected internal RpcClient m_rpcClient;
         protected readonly RpcOptions m_rpcOptions = new RpcOptions();
@@ -152,6 +153,7 @@ namespace Obrotro.Networking.WebSocket.Hub
                 {
                     m_clientOptions = options;
                 }
+                m_isGatewayClient = m_clientOptions.IsGatewayClient;
                 m_getUrisToConnectTo = getUrisToConnectTo;
             }
             m_tcms = BuildTcms();
@@ -159,11 +161,20 @@ namespace Obrotro.Networking.WebSocket.Hub
             using (Log.Hub.TraceEntryExit(new TC(m_tcms), "RpcHubClient.StartClientAsync"))
             {
                 await EnsureStartedAsync().ConfigureAwait(false);
+                if (m_isGatewayClient)
+                {
+                    // The gateway's connection updates reach the client target under the gateway client id.
+                    m_rpcOptions.AddServices(new RpcService<IRpcGatewayClient>(RpcHubClientServiceId) { m_serviceId = RpcGatewayClientServiceId });
+                }
 
                 var rpcClient = CreateInternalRpcClient();
                 rpcClient.Tag = this;
                 rpcClient.Tcms = m_tcms;
                 rpcClient.SendTimeout = m_clientOptions.SendTimeout;
+                rpcClient.RequestOutInspector = m_clientOptions.ClientRequestOutInspector;
+                rpcClient.RequestInInspector = m_clientOptions.ClientRequestInInspector;
+                rpcClient.ReplyOutInspector = m_clientOptions.ClientReplyOutInspector;
+                rpcClient.ReplyInInspector = m_clientOptions.ClientReplyInInspector;
                 rpcClient.RestartedAsync += RpcClient_RestartedAsync;
                 m_rpcClient = rpcClient;
 
@@ -428,13 +439,32 @@ namespace Obrotro.Networking.WebSocket.Hub
         }
 
         /// <summary>
-        /// The RpcClient of a gateway client.
+        /// The RpcClient of a gateway client: its gateway link carries the frames of the virtual
+        /// connections, which are kept with the client's own connections by ConnectionId.
         /// </summary>
         protected internal class GatewayRpcClient : InternalRpcClient
         {
             public GatewayRpcClient(RpcHubClient rpcHubClient, RpcOptions rpcOptions)
                 : base(rpcHubClient, rpcOptions)
             {
+            }
+
+            internal override RpcWebSocketTransport CreateTransport(System.Net.WebSockets.WebSocket webSocket)
+                => new RpcGatewayTransport(webSocket, m_options.m_sendMultipleAcks, m_sendQueueThreadPool);
+
+            internal override RpcConnection LookupConnectionForForwarding(Guid connectionId)
+            {
+                m_connections.TryGetValue(connectionId.ToString(), out var rpcConnection);
+                return rpcConnection;
+            }
+
+            /// <summary>
+            /// A frame for a virtual connection this client no longer has: the gateway is told, so
+            /// the sending side fails its calls.
+            /// </summary>
+            internal override void HandleGatewayDestinationNotFound(RpcConnection rpcConnection, string destinationId)
+            {
+                rpcConnection.GetChannel<IRpcGatewayServer>(RpcGatewayServerServiceId).DispatchFailedOneWay(new RpcGatewayDispatchFailedRequest { ConnectionId = destinationId });
             }
         }
 

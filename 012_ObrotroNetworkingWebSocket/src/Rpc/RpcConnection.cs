@@ -38,7 +38,7 @@ namespace Obrotro.Networking.WebSocket.Rpc
             IsClient = isClient;
             ConnectionId = connectionId;
             m_transport = transport;
-            m_replyInInspector = owner.m_options.ReplyInInspector;
+            m_replyInInspector = owner.ReplyInInspector;
         }
 
         public string ConnectionId { get; }
@@ -112,6 +112,7 @@ namespace Obrotro.Networking.WebSocket.Rpc
             {
                 (GetTarget(service) as IRpcClientService)?.Connected(service, eventArgs);
             }
+            StartVirtualConnection();
         }
 
         public void OnConnected(RpcServerConnectedEventArgs eventArgs)
@@ -126,6 +127,18 @@ namespace Obrotro.Networking.WebSocket.Rpc
                 var bytesTarget = Owner.m_options.BytesService.CreateTarget(this);
                 m_targets[Owner.m_options.BytesService.ServiceId] = bytesTarget;
                 (bytesTarget as IRpcServerBytesService)?.Connected(eventArgs);
+            }
+            StartVirtualConnection();
+        }
+
+        /// <summary>
+        /// A virtual connection reads the frames its gateway link delivers from the start.
+        /// </summary>
+        private void StartVirtualConnection()
+        {
+            if (Gateway != null)
+            {
+                _ = Task.Run(() => RunAsync());
             }
         }
 
@@ -198,7 +211,7 @@ namespace Obrotro.Networking.WebSocket.Rpc
 
         private void InspectRequestOut(RpcWorkItem workItem)
         {
-            var inspector = Owner.m_options.RequestOutInspector;
+            var inspector = Owner.RequestOutInspector;
             if (inspector != null)
             {
                 RpcContext._current.Value = workItem;
@@ -266,11 +279,11 @@ namespace Obrotro.Networking.WebSocket.Rpc
                 var parameters = method.GetParameters();
                 for (int i = 0; i < args.Length; i++)
                 {
-                    args[i] = RpcEncodersFactory.ConvertTo(args[i], parameters[i].ParameterType);
+                    args[i] = Owner.EncodersFactory.ConvertTo(args[i], parameters[i].ParameterType);
                 }
                 request.Args = args;
                 RpcContext._current.Value = workItem;
-                var requestIn = Owner.m_options.RequestInInspector;
+                var requestIn = Owner.RequestInInspector;
                 if (requestIn != null)
                 {
                     try { requestIn.OnRequestIn(workItem); } catch (Exception ex) { Log.Rpc.TraceError(new TC(Owner.Tcms), "RpcConnection - OnRequestIn failed. Error: {0}", ex); }
@@ -305,7 +318,7 @@ namespace Obrotro.Networking.WebSocket.Rpc
                 RpcContext._current.Value = null;
                 return;
             }
-            var replyOut = Owner.m_options.ReplyOutInspector;
+            var replyOut = Owner.ReplyOutInspector;
             if (replyOut != null)
             {
                 RpcContext._current.Value = workItem;
@@ -356,6 +369,10 @@ namespace Obrotro.Networking.WebSocket.Rpc
                         case RpcItemType.BytesFault:
                             OnBytes(item);
                             break;
+                        case RpcItemType.Forward:
+                        case RpcItemType.Forwarded:
+                            await OnRelayedAsync(item).ConfigureAwait(false);
+                            break;
                     }
                 }
             }
@@ -369,6 +386,51 @@ namespace Obrotro.Networking.WebSocket.Rpc
             Interlocked.Exchange(ref m_isClosing, 1);
             m_transport.Abort();
             await OnClosedAsync(exceptionCaught).ConfigureAwait(false);
+        }
+
+        /// <summary>
+        /// A frame relayed over this gateway link. Forward goes on, as Forwarded from this
+        /// connection, to the connection its destination id names; Forwarded goes to the virtual
+        /// connection on this link that its id names. Otherwise the owner's not-found hooks run.
+        /// </summary>
+        private async Task OnRelayedAsync(RpcItem item)
+        {
+            if (!(m_transport is RpcGatewayTransport))
+            {
+                Log.Rpc.TraceWarning(new TC(Owner.Tcms), "RpcConnection.OnRelayedAsync - [ConnectionId='{0}'] Not a gateway link; {1} to '{2}' dropped", ConnectionId, item.ItemType, item.MessageId);
+                return;
+            }
+            try
+            {
+                var target = Guid.TryParse(item.MessageId, out var id) ? Owner.LookupConnectionForForwarding(id) : null;
+                if (item.ItemType == RpcItemType.Forwarded)
+                {
+                    if (target != null && target.Gateway == this)
+                    {
+                        ((RpcVirtualTransport)target.m_transport).Deliver(Tuple.Create(item.Data, item.IsText));
+                    }
+                    else
+                    {
+                        Owner.HandleGatewayDestinationNotFound(this, item.MessageId);
+                    }
+                }
+                else if (target != null && target.Gateway == null && !target.IsClosedOrClosing)
+                {
+                    await target.SendItemAsync(new RpcItem { ItemType = RpcItemType.Forwarded, MessageId = ConnectionId, Data = item.Data, IsText = item.IsText }).ConfigureAwait(false);
+                }
+                else if (Owner is RpcServer server)
+                {
+                    server.HandleInterGatewayNotFound(this, item.MessageId);
+                }
+                else
+                {
+                    Log.Rpc.TraceWarning(new TC(Owner.Tcms), "RpcConnection.OnRelayedAsync - [ConnectionId='{0}'] Destination '{1}' not found", ConnectionId, item.MessageId);
+                }
+            }
+            catch (Exception ex)
+            {
+                Log.Rpc.TraceWarning(new TC(Owner.Tcms), "RpcConnection.OnRelayedAsync - [ConnectionId='{0}'] {1} to '{2}' not relayed: {3}", ConnectionId, item.ItemType, item.MessageId, ex.Message);
+            }
         }
 
         /// <summary>
@@ -456,7 +518,7 @@ namespace Obrotro.Networking.WebSocket.Rpc
 
         private void OnBytes(RpcItem item)
         {
-            if (!m_targetStreams.TryGetValue(item.MessageId, out var targetStream))
+            if (!m_targetStreams.TryGetValue(item.MessageId, out var targetStream) && (targetStream = AddBytesServiceStream(item)) == null)
             {
                 Log.Rpc.TraceWarning(new TC(Owner.Tcms), "RpcConnection.OnBytes - [ConnectionId='{0}'] No target stream '{1}'", ConnectionId, item.MessageId);
                 return;
@@ -481,6 +543,31 @@ namespace Obrotro.Networking.WebSocket.Rpc
             {
                 targetStream.Completion.TrySetException(ex);
             }
+        }
+
+        /// <summary>
+        /// A stream this side did not open goes to the bytes service: its bytes are gathered, and
+        /// once complete the service's target receives them from the start.
+        /// </summary>
+        private BytesStream AddBytesServiceStream(RpcItem item)
+        {
+            var bytesService = Owner.m_options.BytesService;
+            if (item.ItemType == RpcItemType.BytesFault || bytesService == null || !(GetTarget(bytesService) is IRpcBytesReceiver receiver))
+            {
+                return null;
+            }
+            var targetStream = new BytesStream(item.MessageId, new SegmentedStream());
+            m_targetStreams[item.MessageId] = targetStream;
+            targetStream.Task.ContinueWith(task =>
+            {
+                m_targetStreams.TryRemove(targetStream.Id, out _);
+                if (task.Status == TaskStatus.RanToCompletion)
+                {
+                    targetStream.Stream.Position = 0;
+                    receiver.BytesReceived(this, targetStream.Stream);
+                }
+            }, TaskScheduler.Default);
+            return targetStream;
         }
 
         private sealed class BytesStream : IRpcBytesTargetStream, IRpcBytesSourceStream
