@@ -26,11 +26,11 @@ namespace ScoutCLI.Tests
         }
 
         [Fact]
-        public void VersionPrintsAVersion()
+        public void VersionPrintsTheStampedVersion()
         {
             var run = new ScoutCLIRun().Run("-v");
             Assert.Equal(0, run.ExitCode);
-            Assert.Matches(@"^\d+\.\d+\.\d+\.\d+\s*$", run.Output);
+            Assert.Equal(typeof(ScoutCLITests).Assembly.GetName().Version.ToString(), run.Output.Trim());
         }
 
         [Fact]
@@ -57,6 +57,19 @@ namespace ScoutCLI.Tests
             Assert.True(run.ExitCode == 0, run.Output);
             Assert.Contains("\"Name\":\"Scout_t1\"", run.LogmanState);
             Assert.Contains("11111111-2222-3333-4444-555555555555", run.LogmanState);
+        }
+
+        [Fact]
+        public void StartTraceTakesPathsWithSpaces()
+        {
+            var run = new ScoutCLIRun();
+            string dir = Directory.CreateDirectory(Path.Combine(run.Machine, "my dir")).FullName;
+            File.WriteAllText(Path.Combine(dir, "my.ctl"), "11111111-2222-3333-4444-555555555555 A\n66666666-7777-8888-9999-000000000000 B\n");
+            run.Run($"starttrace -n s1 -g \"{dir}/my.ctl\" -o \"{dir}/s1.etl\"");
+            Assert.True(run.ExitCode == 0, run.Output);
+            run.Run("listsession -n s1");
+            Assert.Contains("66666666-7777-8888-9999-000000000000", run.Output);
+            Assert.Contains("11111111-2222-3333-4444-555555555555", run.Output);
         }
 
         [Fact]

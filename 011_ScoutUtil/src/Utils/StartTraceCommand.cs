@@ -69,13 +69,12 @@ namespace ScoutUtil.Utils
             commandString = "Start-ObrotroTrace"; 
             if (!string.IsNullOrEmpty(name))
             {
-                // Only the name is quoted and escaped; the guids, level, max and output values are
-                // inserted raw.
+                // The name and the two paths are quoted and escaped; level and max are inserted raw.
                 commandString = $"{commandString} -Name \"{EscapeForPowerShell(name)}\"";
             }
             if (!string.IsNullOrEmpty(providersFile))
             {
-                commandString = $"{commandString} -Guids {providersFile}";
+                commandString = $"{commandString} -Guids \"{EscapeForPowerShell(providersFile)}\"";
             }
             if (!string.IsNullOrEmpty(level))
             {
@@ -87,7 +86,7 @@ namespace ScoutUtil.Utils
             }
             if (!string.IsNullOrEmpty(output))
             {
-                commandString = $"{commandString} -Output {output}";
+                commandString = $"{commandString} -Output \"{EscapeForPowerShell(output)}\"";
             }
 
             return commandString;
