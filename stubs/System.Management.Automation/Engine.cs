@@ -8,8 +8,9 @@
 //    are error records, the exit code goes to $LASTEXITCODE;
 //  - the built-in commands in Builtins.cs;
 //  - a path naming an existing .ps1 file: its text runs here in the forms below, and the command's
-//    named arguments become $variables first (as the script's param() block would bind them; the
-//    engine parses no param() block, so such a script has none).
+//    named arguments (-Name value, -Name:value, a lone -Switch) become $variables first, with
+//    $PSScriptRoot the script's folder (as the script's param() block would bind them; the engine
+//    parses no param() block, so such a script has none).
 // Script forms parsed (anything else is a ParseException):
 //  - statements split by ';' or new lines, pipelines split by '|', '#' comments;
 //  - a command name followed by arguments: -Name value, -Switch, -Name:value, 'single' and "double"
@@ -154,8 +155,12 @@ namespace System.Management.Automation
 
         private List<object> RunScriptFile(string path, List<CommandParameter> args, List<object> input)
         {
-            if (input != null || args.Any(a => a.Name == null)) throw new ParseException("This PowerShell stand-in passes only named arguments to a script file.");
-            foreach (var a in args) vars[a.Name] = a.Value == NoValue ? new SwitchParameter(true) : a.Value;
+            // -Name value comes from script text as a name without a value followed by that value.
+            bool Paired(int k) => args[k].Value == NoValue && k + 1 < args.Count && args[k + 1].Name == null;
+            if (input != null || args.Where((a, k) => a.Name == null && (k == 0 || !Paired(k - 1))).Any()) throw new ParseException("This PowerShell stand-in passes only named arguments to a script file.");
+            vars["PSScriptRoot"] = Path.GetDirectoryName(Path.GetFullPath(path));
+            for (int k = 0; k < args.Count; k++)
+                vars[args[k].Name] = Paired(k) ? args[++k].Value : args[k].Value == NoValue ? new SwitchParameter(true) : args[k].Value;
             return RunStatements(Parse(File.ReadAllText(path)));
         }
 
