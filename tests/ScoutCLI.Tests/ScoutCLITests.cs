@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -116,6 +117,32 @@ namespace ScoutCLI.Tests
             Assert.Equal(22, run.ExitCode); // ErrorCode.ErrInvalidParameters: -config is required
             run.Run("stopcdc");
             Assert.Equal(20, run.ExitCode); // ErrorCode.ErrPathNotFound: the CDC tool is not installed
+        }
+
+        [Fact]
+        public void StartAndStopCdcLeaveTheToolsOutputInLogsLocation()
+        {
+            var run = new ScoutCLIRun();
+            string cdc = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Obrotro/TelemetryService/CDC");
+            bool created = !Directory.Exists(cdc);
+            Directory.CreateDirectory(cdc);
+            File.Copy(Path.Combine(ScoutCLIRun.Root, "stubs/CDC/bin/Debug/CDC.ps1"), Path.Combine(cdc, "CDC.ps1"), true);
+            string config = Path.Combine(run.Machine, "cdc.json"), logs = Path.Combine(run.Machine, "cdc logs");
+            try
+            {
+                File.WriteAllText(config, "{\"CollectPerfmon\":false,\"CollectCDF\":false,\"CollectReceiverLogs\":false}");
+                Assert.Equal(23, run.Run($"startcdc -config {config} -p \"{logs}\"").ExitCode); // ErrInvalidConfig: no tools
+                File.WriteAllText(config, "{\"CollectPerfmon\":true,\"CollectCDF\":false,\"CollectReceiverLogs\":false}");
+                run.Run($"startcdc -config {config} -p \"{logs}\"");
+                Assert.True(run.ExitCode == 0, run.Output);
+                run.Run("stopcdc");
+                Assert.True(run.ExitCode == 0, run.Output);
+                Assert.Contains("Perfmon stopped", File.ReadAllText(Path.Combine(logs, "Perfmon.log")));
+            }
+            finally
+            {
+                if (created) Directory.Delete(cdc, true); // a tool still running ends when its state file is gone
+            }
         }
 
         [Fact]
