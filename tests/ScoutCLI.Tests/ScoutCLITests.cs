@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -26,11 +27,11 @@ namespace ScoutCLI.Tests
         }
 
         [Fact]
-        public void VersionPrintsAVersion()
+        public void VersionPrintsTheStampedVersion()
         {
             var run = new ScoutCLIRun().Run("-v");
             Assert.Equal(0, run.ExitCode);
-            Assert.Matches(@"^\d+\.\d+\.\d+\.\d+\s*$", run.Output);
+            Assert.Equal(typeof(ScoutCLITests).Assembly.GetName().Version.ToString(), run.Output.Trim());
         }
 
         [Fact]
@@ -57,6 +58,19 @@ namespace ScoutCLI.Tests
             Assert.True(run.ExitCode == 0, run.Output);
             Assert.Contains("\"Name\":\"Scout_t1\"", run.LogmanState);
             Assert.Contains("11111111-2222-3333-4444-555555555555", run.LogmanState);
+        }
+
+        [Fact]
+        public void StartTraceTakesPathsWithSpaces()
+        {
+            var run = new ScoutCLIRun();
+            string dir = Directory.CreateDirectory(Path.Combine(run.Machine, "my dir")).FullName;
+            File.WriteAllText(Path.Combine(dir, "my.ctl"), "11111111-2222-3333-4444-555555555555 A\n66666666-7777-8888-9999-000000000000 B\n");
+            run.Run($"starttrace -n s1 -g \"{dir}/my.ctl\" -o \"{dir}/s1.etl\"");
+            Assert.True(run.ExitCode == 0, run.Output);
+            run.Run("listsession -n s1");
+            Assert.Contains("66666666-7777-8888-9999-000000000000", run.Output);
+            Assert.Contains("11111111-2222-3333-4444-555555555555", run.Output);
         }
 
         [Fact]
@@ -103,6 +117,32 @@ namespace ScoutCLI.Tests
             Assert.Equal(22, run.ExitCode); // ErrorCode.ErrInvalidParameters: -config is required
             run.Run("stopcdc");
             Assert.Equal(20, run.ExitCode); // ErrorCode.ErrPathNotFound: the CDC tool is not installed
+        }
+
+        [Fact]
+        public void StartAndStopCdcLeaveTheToolsOutputInLogsLocation()
+        {
+            var run = new ScoutCLIRun();
+            string cdc = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Obrotro/TelemetryService/CDC");
+            bool created = !Directory.Exists(cdc);
+            Directory.CreateDirectory(cdc);
+            File.Copy(Path.Combine(ScoutCLIRun.Root, "stubs/CDC/bin/Debug/CDC.ps1"), Path.Combine(cdc, "CDC.ps1"), true);
+            string config = Path.Combine(run.Machine, "cdc.json"), logs = Path.Combine(run.Machine, "cdc logs");
+            try
+            {
+                File.WriteAllText(config, "{\"CollectPerfmon\":false,\"CollectCDF\":false,\"CollectReceiverLogs\":false}");
+                Assert.Equal(23, run.Run($"startcdc -config {config} -p \"{logs}\"").ExitCode); // ErrInvalidConfig: no tools
+                File.WriteAllText(config, "{\"CollectPerfmon\":true,\"CollectCDF\":false,\"CollectReceiverLogs\":false}");
+                run.Run($"startcdc -config {config} -p \"{logs}\"");
+                Assert.True(run.ExitCode == 0, run.Output);
+                run.Run("stopcdc");
+                Assert.True(run.ExitCode == 0, run.Output);
+                Assert.Contains("Perfmon stopped", File.ReadAllText(Path.Combine(logs, "Perfmon.log")));
+            }
+            finally
+            {
+                if (created) Directory.Delete(cdc, true); // a tool still running ends when its state file is gone
+            }
         }
 
         [Fact]
