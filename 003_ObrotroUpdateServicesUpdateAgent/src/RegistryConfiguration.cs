@@ -22,10 +22,10 @@ namespace Obrotro.UpdateServices.UpdateAgent
         }
         public static void SetSetting<T>(string keyName, string valueName, T value)
         {
-            // The key is opened writable and never closed, so the handle stays open until it is
-            // finalized.
-            var subKey = Registry.LocalMachine.CreateSubKey(keyName, true);
-            subKey.SetValue(valueName, value);
+            using (var subKey = Registry.LocalMachine.CreateSubKey(keyName, true))
+            {
+                subKey.SetValue(valueName, value);
+            }
         }
     }
 }
