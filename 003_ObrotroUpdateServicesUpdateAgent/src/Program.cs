@@ -32,14 +32,13 @@ namespace Obrotro.UpdateServices.UpdateAgent
                     System.IO.Directory.CreateDirectory(debugLogFolder);
 
                     var instrumentationPathPrefix = Path.Combine(debugLogFolder, "VdaUpdateServiceLogs.csv");
-                    // The name ends in .csv, so the CSV provider is always chosen; directory is
-                    // given the full file path.
+                    // The name ends in .csv, so the CSV provider is always chosen.
                     var traceProvider = Path.GetExtension(instrumentationPathPrefix).Equals(".csv", System.StringComparison.OrdinalIgnoreCase)
                         ? CsvProvider.Create(fileName: Path.GetFileNameWithoutExtension(instrumentationPathPrefix),
-                           directory: instrumentationPathPrefix,
+                           directory: debugLogFolder,
                            dailyLog: true)
                         : LogFileProvider.Create(fileName: Path.GetFileNameWithoutExtension(instrumentationPathPrefix),
-                           directory: instrumentationPathPrefix,
+                           directory: debugLogFolder,
                            dailyLog: true);
                     // Every provider request returns this one daily CSV provider, whatever type or
                     // module is asked for.
