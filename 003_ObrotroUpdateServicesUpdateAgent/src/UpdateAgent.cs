@@ -192,6 +192,19 @@ namespace Obrotro.UpdateServices.UpdateAgent
         }
 
         /// <summary>
+        /// Waits up to the given time for a running updater (or keydata) tick to end; true when none runs.
+        /// </summary>
+        public bool WaitForRunningTick(TimeSpan timeout)
+        {
+            if (!Monitor.TryEnter(m_timerLockUpdater, timeout))
+            {
+                return false;
+            }
+            Monitor.Exit(m_timerLockUpdater);
+            return true;
+        }
+
+        /// <summary>
         /// Gets called when Reporter timer ticks
         /// </summary>
         ///<remarks>

@@ -3,6 +3,7 @@ using Microsoft.Extensions.DependencyInjection;
 using System;
 using System.Diagnostics.CodeAnalysis;
 using System.ServiceProcess;
+using System.Threading;
 
 namespace Obrotro.UpdateServices.UpdateAgent
 {
@@ -51,6 +52,18 @@ namespace Obrotro.UpdateServices.UpdateAgent
         protected override void OnStop()
         {
             _UpdateAgent?.Dispose();
+            // A running tick (a download retry, a status report) gets a bounded time to end. Mono
+            // waits at exit for every thread and the tick cannot end there, so past that time the
+            // process ends without it, as it does on Windows.
+            var agent = _UpdateAgent;
+            new Thread(() =>
+            {
+                if (agent != null && !agent.WaitForRunningTick(TimeSpan.FromSeconds(5)))
+                {
+                    CustomLogger.TraceWarn("The running update check did not end in time; the process ends without it.");
+                    Environment.Exit(0);
+                }
+            }).Start();
         }
 
         private void StartUpdateAgent()
