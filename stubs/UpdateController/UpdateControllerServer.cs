@@ -1,10 +1,12 @@
 // Stands in for the update controller (the cloud VDA update service) and the CDN that the update agent
 // (003/013) calls at <scheme>://<host>[:port]/obrotro/vdaupdateservice/api. Loopback only: listens on
-// http://127.0.0.1:<port>/. Works from a data folder:
+// http://127.0.0.1:<port>/ and, given an https port, the same on https://127.0.0.1:<https port>/ with a
+// self-signed certificate for 127.0.0.1 that it makes at start. Works from a data folder:
 //   schedule.json   an UpgradeInfo served to every registered machine until that machine reports a state for
 //                   its UpgradeId (absent: no schedule, 204)
 //   cdn/<path>      files served at GET /cdn/<path> (the query, e.g. a SAS token, is ignored)
 //   received.jsonl  written: one JSON line per call it accepted (method, path, machine, body)
+//   https.pem       written: the https certificate (PEM), for a client to trust
 // API (every call needs an Authorization header and X-Obrotro-CustomerId, else 401):
 //   GET  /machines/{sid}                               registers the SID once, 200 "<machine id>"
 //   POST /machines/{id}/AdditionalComponentVersions    stores the body, 200 (404 for an unknown id)
@@ -17,13 +19,25 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Security;
+using System.Net.Sockets;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading;
+using Org.BouncyCastle.Asn1.X509;
+using Org.BouncyCastle.Crypto;
+using Org.BouncyCastle.Crypto.Generators;
+using Org.BouncyCastle.Crypto.Operators;
+using Org.BouncyCastle.Math;
+using Org.BouncyCastle.Pkcs;
+using Org.BouncyCastle.Security;
+using Org.BouncyCastle.X509;
 
 public class UpdateControllerServer : IDisposable
 {
     private const string ApiPrefix = "/obrotro/vdaupdateservice/api";
     private readonly HttpListener m_listener = new HttpListener();
+    private TcpListener m_httpsListener;
     private readonly string m_dataFolder;
     private readonly Dictionary<string, string> m_machineIds = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
     private readonly HashSet<string> m_reported = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
@@ -34,12 +48,21 @@ public class UpdateControllerServer : IDisposable
     /// </summary>
     public List<string> Received { get; } = new List<string>();
 
-    public UpdateControllerServer(int port, string dataFolder)
+    public UpdateControllerServer(int port, string dataFolder, int httpsPort = 0)
     {
         m_dataFolder = dataFolder;
         m_listener.Prefixes.Add($"http://127.0.0.1:{port}/");
         m_listener.Start();
         new Thread(Serve) { IsBackground = true }.Start();
+        if (httpsPort > 0)
+        {
+            var certificate = MakeCertificate();
+            File.WriteAllText(Path.Combine(dataFolder, "https.pem"), "-----BEGIN CERTIFICATE-----\n" +
+                Convert.ToBase64String(certificate.RawData, Base64FormattingOptions.InsertLineBreaks) + "\n-----END CERTIFICATE-----\n");
+            m_httpsListener = new TcpListener(IPAddress.Loopback, httpsPort);
+            m_httpsListener.Start();
+            new Thread(() => ServeHttps(certificate)) { IsBackground = true }.Start();
+        }
     }
 
     /// <summary>
@@ -53,7 +76,108 @@ public class UpdateControllerServer : IDisposable
         }
     }
 
-    public void Dispose() => m_listener.Close();
+    public void Dispose()
+    {
+        m_listener.Close();
+        m_httpsListener?.Stop();
+    }
+
+    /// <summary>
+    /// A self-signed certificate (with its key) for 127.0.0.1, valid for 30 days.
+    /// </summary>
+    private static X509Certificate2 MakeCertificate()
+    {
+        var random = new SecureRandom();
+        var generator = new RsaKeyPairGenerator();
+        generator.Init(new KeyGenerationParameters(random, 2048));
+        var keys = generator.GenerateKeyPair();
+        var name = new X509Name("CN=127.0.0.1");
+        var builder = new X509V3CertificateGenerator();
+        builder.SetSerialNumber(BigInteger.ValueOf(DateTime.UtcNow.Ticks));
+        builder.SetIssuerDN(name);
+        builder.SetSubjectDN(name);
+        builder.SetNotBefore(DateTime.UtcNow.AddDays(-1));
+        builder.SetNotAfter(DateTime.UtcNow.AddDays(30));
+        builder.SetPublicKey(keys.Public);
+        builder.AddExtension(X509Extensions.SubjectAlternativeName, false, new GeneralNames(new GeneralName(GeneralName.IPAddress, "127.0.0.1")));
+        var certificate = builder.Generate(new Asn1SignatureFactory("SHA256WITHRSA", keys.Private, random));
+        var store = new Pkcs12StoreBuilder().Build();
+        store.SetKeyEntry("key", new AsymmetricKeyEntry(keys.Private), new[] { new X509CertificateEntry(certificate) });
+        using (var pfx = new MemoryStream())
+        {
+            store.Save(pfx, new char[0], random);
+            return new X509Certificate2(pfx.ToArray(), string.Empty, X509KeyStorageFlags.Exportable);
+        }
+    }
+
+    /// <summary>
+    /// HTTP/1.1 over TLS, one request per connection (Content-Length bodies), answered by Handle.
+    /// </summary>
+    private void ServeHttps(X509Certificate2 certificate)
+    {
+        while (true)
+        {
+            TcpClient client;
+            try
+            {
+                client = m_httpsListener.AcceptTcpClient();
+            }
+            catch (Exception)
+            {
+                return;
+            }
+            new Thread(() =>
+            {
+                try
+                {
+                    using (client)
+                    using (var tls = new SslStream(client.GetStream()))
+                    {
+                        tls.AuthenticateAsServer(certificate);
+                        var head = new List<string>();
+                        for (var line = ReadLine(tls); !string.IsNullOrEmpty(line); line = ReadLine(tls))
+                        {
+                            head.Add(line);
+                        }
+                        var headers = new System.Collections.Specialized.NameValueCollection(StringComparer.OrdinalIgnoreCase);
+                        foreach (var header in head.Skip(1).Select(h => h.Split(new[] { ':' }, 2)).Where(h => h.Length == 2))
+                        {
+                            headers[header[0].Trim()] = header[1].Trim();
+                        }
+                        var body = new byte[int.Parse(headers["Content-Length"] ?? "0")];
+                        for (int read = 0, n; read < body.Length && (n = tls.Read(body, read, body.Length - read)) > 0; read += n) { }
+                        var request = head[0].Split(' ');
+                        var path = request[1].Split('?')[0];
+                        byte[] content;
+                        int status;
+                        lock (m_lock)
+                        {
+                            status = Handle(request[0], path, headers, Encoding.UTF8.GetString(body), out content);
+                        }
+                        var answer = Encoding.ASCII.GetBytes($"HTTP/1.1 {status} {(HttpStatusCode)status}\r\nContent-Type: application/json\r\n" +
+                            $"Content-Length: {content.Length}\r\nConnection: close\r\n\r\n");
+                        tls.Write(answer, 0, answer.Length);
+                        tls.Write(content, 0, content.Length);
+                        Console.WriteLine("{0} https {1} -> {2}", request[0], path, status);
+                    }
+                }
+                catch (Exception ex)
+                {
+                    Console.WriteLine("https: " + ex.Message);
+                }
+            }) { IsBackground = true }.Start();
+        }
+    }
+
+    private static string ReadLine(Stream stream)
+    {
+        var line = new StringBuilder();
+        for (int c = stream.ReadByte(); c >= 0 && c != '\n'; c = stream.ReadByte())
+        {
+            line.Append((char)c);
+        }
+        return line.ToString().TrimEnd('\r');
+    }
 
     private void Serve()
     {
