@@ -77,10 +77,19 @@ namespace Obrotro.UpdateServices.UpdateAgent.Tests
 
         /// <summary>
         /// Starts the service exe under mono-service, waits until done() or 60 s, stops it with
-        /// SIGTERM (the service's OnStop) and returns its trace output.
+        /// SIGTERM (the service's OnStop) and returns its trace output. Certificates given as PEM are
+        /// trusted for this run only, in a user store of its own (cert-sync --user).
         /// </summary>
-        public static string RunService(Func<bool> done)
+        public static string RunService(Func<bool> done, string trustedPem = null)
         {
+            var configHome = NewFolder();
+            if (trustedPem != null)
+            {
+                File.WriteAllText(Path.Combine(configHome, "trusted.pem"), trustedPem);
+                var sync = new ProcessStartInfo("cert-sync", "--quiet --user trusted.pem") { UseShellExecute = false, WorkingDirectory = configHome };
+                sync.EnvironmentVariables["XDG_CONFIG_HOME"] = configHome;
+                Process.Start(sync).WaitForExit(30000);
+            }
             var exe = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..",
                 "003_ObrotroUpdateServicesUpdateAgent", "bin", "Debug", "Obrotro.UpdateServices.UpdateAgent.exe"));
             var lockFile = Path.Combine(Path.GetTempPath(), "ua-tests-" + Guid.NewGuid().ToString("N") + ".lock");
@@ -92,6 +101,7 @@ namespace Obrotro.UpdateServices.UpdateAgent.Tests
             };
             startInfo.EnvironmentVariables["MONO_IOMAP"] = "all";
             startInfo.EnvironmentVariables["MONO_TRACE_LISTENER"] = "Console.Out";
+            startInfo.EnvironmentVariables["XDG_CONFIG_HOME"] = configHome;
             var output = new StringBuilder();
             using (var service = Process.Start(startInfo))
             {
@@ -109,6 +119,7 @@ namespace Obrotro.UpdateServices.UpdateAgent.Tests
                 }
                 service.WaitForExit();
             }
+            Directory.Delete(configHome, true);
             lock (output) return output.ToString();
         }
     }

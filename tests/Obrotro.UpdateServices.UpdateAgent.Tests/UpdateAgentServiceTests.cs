@@ -17,13 +17,15 @@ namespace Obrotro.UpdateServices.UpdateAgent.Tests
     /// </summary>
     public class UpdateAgentServiceTests : IDisposable
     {
+        private static readonly X509Certificate2 Signer = new X509Certificate2(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "TestData", "metadata-signer.pfx"), "test");
         private readonly int m_port = AgentHost.FreePort();
+        private readonly int m_httpsPort = AgentHost.FreePort();
         private readonly string m_data = AgentHost.NewFolder();
         private readonly UpdateControllerServer m_controller;
 
         public UpdateAgentServiceTests()
         {
-            m_controller = new UpdateControllerServer(m_port, m_data);
+            m_controller = new UpdateControllerServer(m_port, m_data, m_httpsPort);
             AgentHost.SetUp(m_port);
         }
 
@@ -48,22 +50,7 @@ namespace Obrotro.UpdateServices.UpdateAgent.Tests
         [Fact]
         public void Schedule_SignedByUntrustedCertificate_IsReportedAsError()
         {
-            var signer = new X509Certificate2(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "TestData", "metadata-signer.pfx"), "test");
-            var installers = new[] { new Installer { PackageName = "VDAServerSetup_2212.exe", DownloadPath = "vda/VDAServerSetup_2212.exe", PackageHash = "00", PackageVersion = "2212.0.0.1" } }.ToList();
-            var schedule = new UpgradeInfo
-            {
-                UpgradeId = "upgrade-1",
-                ReleaseVersion = "2212.0.0.1",
-                ComponentType = ComponentType.VDA,
-                DownloadLink = $"http://127.0.0.1:{m_port}/cdn",
-                PublicKeyCert = Convert.ToBase64String(signer.RawData),
-                VDAPackageInfo = new VDAPackageInfo
-                {
-                    Installers = installers,
-                    Signature = Convert.ToBase64String(signer.GetRSAPrivateKey().SignData(Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(installers)), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1))
-                }
-            };
-            File.WriteAllText(Path.Combine(m_data, "schedule.json"), JsonConvert.SerializeObject(schedule));
+            WriteVdaSchedule($"http://127.0.0.1:{m_port}/cdn", new byte[1], null);
 
             AgentHost.RunService(() => m_controller.Calls("PUT", "/schedules/upgrade-1/state").Any());
 
@@ -71,6 +58,61 @@ namespace Obrotro.UpdateServices.UpdateAgent.Tests
             Assert.Contains("\"State\":" + (int)MachineScheduleState.Error, state);
             Assert.Contains("Unable to perform upgrade validation checks", state);
             Assert.Equal("Idle", UpdateAgent.State);
+        }
+
+        [Fact]
+        public void StopRightAfterReport_KeepsState_AndNextStartFetchesSchedules()
+        {
+            WriteVdaSchedule($"http://127.0.0.1:{m_port}/cdn", new byte[1], null);
+            AgentHost.RunService(() => m_controller.Calls("PUT", "/schedules/upgrade-1/state").Any(), TrustedPem());
+            int fetched = m_controller.Calls("GET /", "/schedules ").Length;
+
+            var output = AgentHost.RunService(() => m_controller.Calls("GET /", "/schedules ").Length > fetched, TrustedPem());
+
+            Assert.True(m_controller.Calls("GET /", "/schedules ").Length > fetched);
+            Assert.DoesNotContain("NullReferenceException", output);
+        }
+
+        [Fact]
+        public void VdaPackage_DownloadedOverHttps_FailsOnlyAtSignatureCheck()
+        {
+            var package = File.ReadAllBytes(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "TestData", "VDAServerSetup_signed.exe"));
+            WriteVdaSchedule($"https://127.0.0.1:{m_httpsPort}/cdn", package, "F4FCD0784B624A3A477EF3BADF3632932ECEF1DE");
+
+            AgentHost.RunService(() => m_controller.Calls("PUT", "/schedules/upgrade-1/state").Any(), TrustedPem());
+
+            var state = m_controller.Calls("PUT", "/schedules/upgrade-1/state").Single();
+            Assert.Contains("\"State\":" + (int)MachineScheduleState.UpgradeFailure, state);
+            Assert.Contains("Package validation failed. Certificate validation failed (failure type: Signature).", state);
+        }
+
+        private string TrustedPem() => File.ReadAllText(Path.Combine(m_data, "https.pem")) +
+            "-----BEGIN CERTIFICATE-----\n" + Convert.ToBase64String(Signer.RawData) + "\n-----END CERTIFICATE-----\n";
+
+        /// <summary>
+        /// A VDA 2212 schedule whose metadata Signer signs, with the package put in the stand-in's cdn/.
+        /// </summary>
+        private void WriteVdaSchedule(string downloadLink, byte[] package, string thumbprint)
+        {
+            Directory.CreateDirectory(Path.Combine(m_data, "cdn", "vda"));
+            File.WriteAllBytes(Path.Combine(m_data, "cdn", "vda", "VDAServerSetup_2212.exe"), package);
+            var hash = BitConverter.ToString(SHA256.Create().ComputeHash(package)).Replace("-", "");
+            var installers = new[] { new Installer { PackageName = "VDAServerSetup_2212.exe", DownloadPath = "vda/VDAServerSetup_2212.exe", PackageHash = hash, PackageVersion = "2212.0.0.1", Thumbprint = thumbprint } }.ToList();
+            var schedule = new UpgradeInfo
+            {
+                UpgradeId = "upgrade-1",
+                ReleaseVersion = "2212.0.0.1",
+                ComponentType = ComponentType.VDA,
+                DownloadLink = downloadLink,
+                SASToken = "sig=x",
+                PublicKeyCert = Convert.ToBase64String(Signer.RawData),
+                VDAPackageInfo = new VDAPackageInfo
+                {
+                    Installers = installers,
+                    Signature = Convert.ToBase64String(Signer.GetRSAPrivateKey().SignData(Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(installers)), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1))
+                }
+            };
+            File.WriteAllText(Path.Combine(m_data, "schedule.json"), JsonConvert.SerializeObject(schedule));
         }
     }
 }
