@@ -52,9 +52,10 @@ namespace Obrotro.UpdateServices.UpdateAgent
         protected override void OnStop()
         {
             _UpdateAgent?.Dispose();
-            // A running tick (a download retry, a status report) gets a bounded time to end. Mono
-            // waits at exit for every thread and the tick cannot end there, so past that time the
-            // process ends without it, as it does on Windows.
+            // A running tick (a download retry, a status report) gets a bounded time to end, on a
+            // thread of its own so that the service host finishes stopping (mono-service removes its
+            // lock file) meanwhile. Mono waits at exit for every thread and the tick cannot end
+            // there, so past that time the process ends without it, as it does on Windows.
             var agent = _UpdateAgent;
             new Thread(() =>
             {
