@@ -116,7 +116,8 @@ namespace Obrotro.Diagnostics.Tracing
 
         /// <summary>
         /// Closes the file, runs action (which may copy or move it), then reopens: the same file
-        /// when action returns true and the file is still there, else a new file.
+        /// when action returns true and the file is still there, else (after raising ArchiveFile)
+        /// a new file.
         /// </summary>
         public void CloseAndReopen(Func<bool> action)
         {
@@ -127,6 +128,10 @@ namespace Obrotro.Diagnostics.Tracing
                 try
                 {
                     same = action();
+                    if (!same)
+                    {
+                        ArchiveFile?.Invoke(this, EventArgs.Empty);
+                    }
                 }
                 finally
                 {
