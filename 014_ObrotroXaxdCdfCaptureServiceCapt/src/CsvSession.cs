@@ -306,9 +306,8 @@ namespace Obrotro.Xaxd.CdfCapture.Service.CaptureSessions
                                                     {
                                                         archivingFilePathName = RotateCloseAndReopenAction(rotateArchiving, rotateArchivingFormat);
                                                         // Returning false here, unlike the true returned in
-                                                        // Flush, is handed to CloseAndReopen; the two paths
-                                                        // differ only in this flag and in moving rather than
-                                                        // copying the file.
+                                                        // Flush, makes CloseAndReopen open a new file and raise
+                                                        // ArchiveFile, which wakes the archiver for the moved file.
                                                         return false;
                                                     });
                     }
@@ -960,8 +959,7 @@ namespace Obrotro.Xaxd.CdfCapture.Service.CaptureSessions
                                             // stale file with that name would make File.Move fail.
                                             File.Delete(uploadingFilePathName);
 
-                                            string[] fileName = filePathName.Split(new [] {'\\'});
-                                            string zipFileName = fileName[fileName.Length - 1];
+                                            string zipFileName = Path.GetFileName(filePathName);
 
                                             // determine custom name components
                                             DateTime logCreation = File.GetCreationTime(@"C:\Logs\EnvironmentDescriptor.log");
