@@ -338,6 +338,6 @@ namespace Obrotro.Xaxd.CdfCapture.Service.CaptureSessions
             }
         }
 
-        public const string TraceProvidersNewJsonFileName = @"C:\Program Files\Obrotro\CdfCaptureService\TraceProviders.new.json";   // Provider's new configurations file
+        public static readonly string TraceProvidersNewJsonFileName = Path.Combine(Path.GetDirectoryName(System.Reflection.Assembly.GetEntryAssembly().Location), "TraceProviders.new.json");   // Provider's new configurations file, beside the exe where TraceProvidersInfo reads it
     }
 }
