@@ -35,6 +35,7 @@ namespace Obrotro.Xaxd.CdfCapture.Service
         /// control manager started it, and the else branch runs ServiceBase.Run.
         /// </summary>
         private static int MainWithAssemblyResolve(string[] args) {
+            SetupDebuggerSupport();
             ServiceCommandLine.Instance.ProcessArgs(args);
             s_userInteractive = (args.Length > 0);
             // The console trace provider is chosen only for an interactive debug or run session
