@@ -6,7 +6,8 @@
 //    "FormattedMessage":"text","Payload":{"Class":"Error","Message":"text"}}
 // Optional: ProviderGuid (else the GUID ETW derives from ProviderName), Task, TaskName, Opcode,
 // OpcodeName, Keywords, ProcessorNumber, ActivityID, Channel. Level is a number or a name. Events
-// of the providers enabled on the session pass (level, and keywords when both sides set some).
+// of the providers enabled on the session pass (level, and keywords when both sides set some). A
+// line that does not parse is skipped.
 // Then, as a live session does, it follows lines appended to the file until the session is
 // stopped or disposed. A line is delivered once per session name in this process, so a session
 // started again under the same name goes on where the last one stopped. With no file it only
@@ -55,7 +56,15 @@ namespace Microsoft.Diagnostics.Tracing
                     {
                         if (string.IsNullOrWhiteSpace(line))
                             continue;
-                        var traceEvent = TraceEvent.FromJson((IDictionary<string, object>)s_json.DeserializeObject(line), this, _index++);
+                        TraceEvent traceEvent;
+                        try
+                        {
+                            traceEvent = TraceEvent.FromJson((IDictionary<string, object>)s_json.DeserializeObject(line), this, _index++);
+                        }
+                        catch (Exception)
+                        {
+                            continue;
+                        }
                         if (_session.Passes(traceEvent))
                             Dispatch(traceEvent);
                     }
