@@ -199,7 +199,6 @@ namespace Obrotro.Diagnostics.Tracing
                 {
                 }
             }
-            fields["Message"] = messageValue;
             if (!string.IsNullOrEmpty(Version))
             {
                 fields["Version"] = Version;
@@ -209,6 +208,7 @@ namespace Obrotro.Diagnostics.Tracing
             {
                 (PropertiesWrapperExclude != null && PropertiesWrapperExclude.Contains(item.Key) ? fields : wrapped)[item.Key] = item.Value;
             }
+            fields["Message"] = messageValue;
             if (!string.IsNullOrEmpty(PropertiesWrapper))
             {
                 fields[PropertiesWrapper] = wrapped;
