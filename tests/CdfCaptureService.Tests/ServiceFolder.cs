@@ -60,6 +60,7 @@ namespace CdfCaptureService.Tests
                 RedirectStandardError = true,
             };
             start.EnvironmentVariables["MONO_IOMAP"] = "all";
+            start.EnvironmentVariables["MONO_REGISTRY_PATH"] = Path.Combine(Folder, "registry");
             start.EnvironmentVariables.Remove("TRACEEVENT_REPLAY_FILE");
             using (var process = Process.Start(start))
             {

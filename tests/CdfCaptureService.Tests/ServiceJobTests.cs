@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
@@ -63,6 +64,83 @@ namespace CdfCaptureService.Tests
                 Assert.Contains(",Obrotro-Sample-EventSource,Information,0,Order 17 placed,EventID=7;EventName=OrderPlaced", flushed);
                 Assert.Contains(",CdfCaptureService,Error,1,Disk almost full,Drive=C", flushed);
                 Assert.Single(service.LogFiles("*.!---STOP---!.csv"));
+            }
+        }
+
+        /// <summary>
+        /// R with compression zips the rotated file (the archiver is woken) and capture goes on.
+        /// </summary>
+        [Fact]
+        public void RunInConsole_RotateWithCompression_ZipsAndGoesOn()
+        {
+            using (var service = new ServiceFolder())
+            {
+                service.SetAppSetting("TraceProvider.Csv.CompressionLevel", "Optimal");
+                service.AddEvent(SampleEvent);
+                service.AddEvent(CdfRecordEvent);
+                Task.Delay(9000).ContinueWith(t => service.AddEvent(SampleEvent.Replace("Order 17", "Order 19")));
+                service.Run("script", "-qec \"mono CdfCaptureService.exe /run /noconsole\" /dev/null", out var output, "    r          \u001b  ", 40);
+                Assert.Contains("Done.", output);
+                string Unzip(string pattern) { using (var zip = ZipFile.OpenRead(Assert.Single(service.LogFiles(pattern)))) using (var reader = new StreamReader(zip.Entries[0].Open())) return reader.ReadToEnd(); }
+                Assert.Contains("Disk almost full", Unzip("*.!---ROTATE---!.zip"));
+                Assert.Contains("Order 19 placed", Unzip("*.!---STOP---!.zip"));
+            }
+        }
+
+        /// <summary>
+        /// A provider that a DataStore "ddc" config adds (written to TraceProviders.new.json beside
+        /// the exe) is captured after the reader's first timed poll (60 s).
+        /// </summary>
+        [Fact]
+        public void MonoService_AppliesDataStoreProviderConfig()
+        {
+            using (var service = new ServiceFolder())
+            {
+                var store = Path.Combine(service.Folder, "store");
+                foreach (var node in new[] { new[] { "splunk", "{}" }, new[] { "ddc", "{\"Providers\":[{\"Name\":\"Obrotro-Other\",\"Capture\":true,\"CaptureFilter\":{\"Class\":4294967295,\"Level\":255}}]}" } })
+                {
+                    Directory.CreateDirectory(Path.Combine(store, "services/xdcdfcaptureservice", node[0]));
+                    File.WriteAllText(Path.Combine(store, "services/xdcdfcaptureservice", node[0], "values.json"), node[1]);
+                    File.WriteAllText(Path.Combine(store, "services/xdcdfcaptureservice", node[0], "revision.txt"), "5");
+                }
+                service.SetAppSetting("Site", "ObrotroCloud");
+                service.SetAppSetting("CsvSession.ReadDataStore", "true");
+                service.SetAppSetting("DataStoreClient.Folder", store);
+                var lockFile = Path.Combine(service.Folder, "service.lock");
+                service.Run("mono-service", $"-l:{lockFile} -d:{service.Folder} CdfCaptureService.exe", out _);
+                try
+                {
+                    Assert.True(ServiceFolder.WaitFor(() => File.Exists(Path.Combine(service.Folder, "TraceProviders.new.json")), 90));
+                    service.AddEvent("{\"ProviderName\":\"Obrotro-Other\",\"EventName\":\"Ping\",\"FormattedMessage\":\"Other provider\"}");
+                    Assert.True(ServiceFolder.WaitFor(() => service.ReadLog("CdfCaptureService.2*.csv").Contains(",Obrotro-Other,Information,0,Other provider,")));
+                }
+                finally
+                {
+                    service.StopMonoService(lockFile);
+                }
+            }
+        }
+
+        /// <summary>
+        /// A replay line that does not parse is skipped; the lines after it are captured.
+        /// </summary>
+        [Fact]
+        public void MonoService_SkipsMalformedReplayLine()
+        {
+            using (var service = new ServiceFolder())
+            {
+                service.AddEvent("{\"ProviderName\":\"Obrotro-Sample-EventSource\", broken");
+                service.AddEvent(SampleEvent);
+                var lockFile = Path.Combine(service.Folder, "service.lock");
+                service.Run("mono-service", $"-l:{lockFile} -d:{service.Folder} CdfCaptureService.exe", out _);
+                try
+                {
+                    Assert.True(ServiceFolder.WaitFor(() => service.ReadLog("CdfCaptureService.2*.csv").Contains("Order 17 placed")));
+                }
+                finally
+                {
+                    service.StopMonoService(lockFile);
+                }
             }
         }
 
