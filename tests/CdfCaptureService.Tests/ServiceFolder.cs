@@ -81,12 +81,16 @@ namespace CdfCaptureService.Tests
         }
 
         /// <summary>
-        /// mono-service stops the service on SIGTERM to the pid in its lock file.
+        /// mono-service stops the service on SIGTERM to the pid in its lock file; waits until it has
+        /// ended (its /proc cmdline is gone or empty), so nothing writes to the folder afterwards.
         /// </summary>
         public void StopMonoService(string lockFile)
         {
-            if (WaitFor(() => File.Exists(lockFile), 10))
-                Run("kill", File.ReadAllText(lockFile).Trim(), out _);
+            if (!WaitFor(() => File.Exists(lockFile), 10))
+                return;
+            var pid = File.ReadAllText(lockFile).Trim();
+            Run("kill", pid, out _);
+            WaitFor(() => !File.Exists($"/proc/{pid}/cmdline") || File.ReadAllText($"/proc/{pid}/cmdline").Length == 0);
         }
 
         public static bool WaitFor(Func<bool> condition, int seconds = 30)
