@@ -61,6 +61,16 @@ namespace Obrotro.Networking.WebSocket.Hub
         private RpcHubGetUrisToConnectTo m_getUrisToConnectTo;
         private int m_roundRobin;
 
+        /// <summary>
+        /// Mono closes NetworkChange's netlink socket when its last handler goes, yet that socket's
+        /// SafeSocketHandle closes the fd number again when finalized, by then another file's or
+        /// socket's. A handler that never goes keeps the socket open for the process.
+        /// </summary>
+        static RpcHubClient()
+        {
+            NetworkChange.NetworkAddressChanged += (sender, eventArgs) => { };
+        }
+
         protected RpcHubClient(string instanceName)
         {
             InstanceName = instanceName ?? throw new ArgumentNullException(nameof(instanceName));
