@@ -23,9 +23,6 @@ namespace Telemetry.NamedPipeWrapper
 
         private const int BufferSize = 1024;
 
-        // Mono has no message mode: there the pipe is in byte mode and each message carries its length.
-        private static readonly bool MessageMode = Environment.OSVersion.Platform == PlatformID.Win32NT;
-
         /// <summary>
         /// Constructs a new <c>PipeClient</c> to connect to the <c>NamedPipeServerStream</c>
         /// with the specified pipe name.
@@ -49,7 +46,7 @@ namespace Telemetry.NamedPipeWrapper
             Pipe.Connect(mills);
             // Message read mode can only be set once connected. ReadMessage relies on it for
             // IsMessageComplete.
-            if (MessageMode)
+            if (PipeMode.Message)
                 Pipe.ReadMode = PipeTransmissionMode.Message;
         }
 
@@ -59,9 +56,7 @@ namespace Telemetry.NamedPipeWrapper
             // unwraps the same two layers.
             byte[] tmpBuffer = Serialize(obj);
             tmpBuffer = Serialize(new WireMsg<MsgType>(msgType, tmpBuffer));
-            // In byte mode the WireMsg goes after its 4-byte length.
-            if (!MessageMode)
-                tmpBuffer = BitConverter.GetBytes(tmpBuffer.Length).Concat(tmpBuffer).ToArray();
+            tmpBuffer = PipeMode.Frame(tmpBuffer);
             Pipe.Write(tmpBuffer, 0, tmpBuffer.Length);
             byte[] buffer = ReadMessage();
             WireMsg<MsgType> returnMsg = MessageReceivedEventArgs<MsgType>.Deserialize<WireMsg<MsgType>>(buffer);
@@ -91,9 +86,9 @@ namespace Telemetry.NamedPipeWrapper
                 if (bytesRead == 0)
                     throw new EndOfStreamException("The pipe closed before the whole reply arrived.");
                 stream.Write(buffer, 0, bytesRead);
-            } while (MessageMode ? !Pipe.IsMessageComplete : (stream.Length < 4 || stream.Length - 4 < BitConverter.ToInt32(stream.GetBuffer(), 0)));
+            } while (PipeMode.Message ? !Pipe.IsMessageComplete : (stream.Length < 4 || stream.Length - 4 < BitConverter.ToInt32(stream.GetBuffer(), 0)));
 
-            return MessageMode ? stream.ToArray() : stream.ToArray().Skip(4).ToArray();
+            return PipeMode.Message ? stream.ToArray() : stream.ToArray().Skip(4).ToArray();
         }
 
         public void Dispose()

@@ -24,8 +24,6 @@ namespace Telemetry.NamedPipeWrapper
         CancellationToken cancellationToken;
         private readonly string PipeName;
         private readonly PipeDirection PipeDirection;
-        // Mono has no message mode: there the pipe is in byte mode and each message carries its length.
-        private static readonly bool MessageMode = Environment.OSVersion.Platform == PlatformID.Win32NT;
 
         /// <summary>
         /// The wrapped <see cref="NamedPipeServerStream"/>.
@@ -106,8 +104,7 @@ namespace Telemetry.NamedPipeWrapper
             var tmpBuffer = Serialize(obj);
             tmpBuffer = Serialize(new WireMsg<TMessageType>(msgType, tmpBuffer));
             // Byte mode keeps no message boundaries, so there the WireMsg goes after its 4-byte length.
-            if (!MessageMode)
-                tmpBuffer = BitConverter.GetBytes(tmpBuffer.Length).Concat(tmpBuffer).ToArray();
+            tmpBuffer = PipeMode.Frame(tmpBuffer);
             // The write is asynchronous. The stream is passed as state so that SendCallback ends
             // the write on the same instance.
             this.ServerStream.BeginWrite(tmpBuffer, 0, tmpBuffer.Length, SendCallback, this.ServerStream);
@@ -140,7 +137,7 @@ namespace Telemetry.NamedPipeWrapper
             this.ServerStream = new NamedPipeServerStream(
                 this.PipeName,
                 this.PipeDirection, NamedPipeServerStream.MaxAllowedServerInstances,
-                MessageMode ? PipeTransmissionMode.Message : PipeTransmissionMode.Byte, PipeOptions.Asynchronous,
+                PipeMode.Message ? PipeTransmissionMode.Message : PipeTransmissionMode.Byte, PipeOptions.Asynchronous,
                 0, 0, pipeSecurity);
         }
 
@@ -156,7 +153,7 @@ namespace Telemetry.NamedPipeWrapper
             {
                 state.Message.AddRange(state.Buffer.Take(numBytesRead));
 
-                if (MessageMode)
+                if (PipeMode.Message)
                 {
                     if (state.PipeServer.IsMessageComplete)
                     {
