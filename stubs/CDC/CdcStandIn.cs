@@ -65,10 +65,11 @@ namespace CdcStandIn
             foreach (string tool in tools)
             {
                 string output = Path.Combine(logs, tool + ".log");
+                bool Stopped() => File.Exists(output) && File.ReadAllText(output).Contains(tool + " stopped");
                 if (stop)
                 {
-                    for (int i = 0; i < 100 && !(File.Exists(output) && File.ReadAllText(output).Contains(tool + " stopped")); i++) Thread.Sleep(100);
-                    Say(File.Exists(output) && File.ReadAllText(output).Contains(tool + " stopped") ? $"Stopped {tool}: {output}" : $"{tool} did not stop: {output}");
+                    for (int i = 0; i < 100 && !Stopped(); i++) Thread.Sleep(100);
+                    Say(Stopped() ? $"Stopped {tool}: {output}" : $"{tool} did not stop: {output}");
                     continue;
                 }
                 string command = $"Invoke-CdcStandInTool -Name '{tool.Replace("'", "''")}' -OutputPath '{output.Replace("'", "''")}' -StatePath '{state.Replace("'", "''")}'";
