@@ -107,6 +107,7 @@ namespace Obrotro.Networking.WebSocket.Rpc.Serialization
         {
             private static readonly Assembly[] s_frameworkAssemblies = { typeof(object).Assembly, typeof(Uri).Assembly, typeof(HashSet<>).Assembly };
             private readonly RpcOptions m_options;
+            private Tuple<RpcService[], RpcProxy[], HashSet<Type>> m_serviceTypes;
 
             public KnownTypesBinder(RpcOptions options)
             {
@@ -153,10 +154,28 @@ namespace Obrotro.Networking.WebSocket.Rpc.Serialization
                 {
                     return true;
                 }
-                return options.Inbound.Select(s => s.ContractType).Concat(options.Outbound.Select(p => p.ContractType)).Where(t => t != null)
+                return ServiceTypes(options).Contains(type);
+            }
+
+            /// <summary>
+            /// The parameter and return types (and a Task's result type) of the options' services and
+            /// proxies, worked out again only when the options' service or proxy list is replaced.
+            /// </summary>
+            private HashSet<Type> ServiceTypes(RpcOptions options)
+            {
+                var inbound = options.Inbound;
+                var outbound = options.Outbound;
+                var cached = m_serviceTypes;
+                if (cached != null && cached.Item1 == inbound && cached.Item2 == outbound)
+                {
+                    return cached.Item3;
+                }
+                var types = new HashSet<Type>(inbound.Select(s => s.ContractType).Concat(outbound.Select(p => p.ContractType)).Where(t => t != null)
                     .SelectMany(RpcService.GetOperations)
                     .SelectMany(m => m.GetParameters().Select(p => p.ParameterType).Concat(new[] { m.ReturnType }))
-                    .Any(t => t == type || (t.IsGenericType && t.GetGenericTypeDefinition() == typeof(Task<>) && t.GetGenericArguments()[0] == type));
+                    .SelectMany(t => t.IsGenericType && t.GetGenericTypeDefinition() == typeof(Task<>) ? new[] { t, t.GetGenericArguments()[0] } : new[] { t }));
+                m_serviceTypes = Tuple.Create(inbound, outbound, types);
+                return types;
             }
         }
 
