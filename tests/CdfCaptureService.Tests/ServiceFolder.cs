@@ -80,12 +80,20 @@ namespace CdfCaptureService.Tests
             }
         }
 
+        private string LockFile => Path.Combine(Folder, "service.lock");
+
+        /// <summary>
+        /// Starts the service under mono-service, its lock file in the folder; returns mono-service's exit code.
+        /// </summary>
+        public int StartMonoService() => Run("mono-service", $"-l:{LockFile} -d:{Folder} CdfCaptureService.exe", out _);
+
         /// <summary>
         /// mono-service stops the service on SIGTERM to the pid in its lock file; waits until it has
         /// ended (its /proc cmdline is gone or empty), so nothing writes to the folder afterwards.
         /// </summary>
-        public void StopMonoService(string lockFile)
+        public void StopMonoService()
         {
+            var lockFile = LockFile;
             if (!WaitFor(() => File.Exists(lockFile), 10))
                 return;
             var pid = File.ReadAllText(lockFile).Trim();

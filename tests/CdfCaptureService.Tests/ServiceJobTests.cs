@@ -106,8 +106,7 @@ namespace CdfCaptureService.Tests
                 service.SetAppSetting("Site", "ObrotroCloud");
                 service.SetAppSetting("CsvSession.ReadDataStore", "true");
                 service.SetAppSetting("DataStoreClient.Folder", store);
-                var lockFile = Path.Combine(service.Folder, "service.lock");
-                service.Run("mono-service", $"-l:{lockFile} -d:{service.Folder} CdfCaptureService.exe", out _);
+                service.StartMonoService();
                 try
                 {
                     Assert.True(ServiceFolder.WaitFor(() => File.Exists(Path.Combine(service.Folder, "TraceProviders.new.json")), 90));
@@ -116,7 +115,7 @@ namespace CdfCaptureService.Tests
                 }
                 finally
                 {
-                    service.StopMonoService(lockFile);
+                    service.StopMonoService();
                 }
             }
         }
@@ -131,15 +130,14 @@ namespace CdfCaptureService.Tests
             {
                 service.AddEvent("{\"ProviderName\":\"Obrotro-Sample-EventSource\", broken");
                 service.AddEvent(SampleEvent);
-                var lockFile = Path.Combine(service.Folder, "service.lock");
-                service.Run("mono-service", $"-l:{lockFile} -d:{service.Folder} CdfCaptureService.exe", out _);
+                service.StartMonoService();
                 try
                 {
                     Assert.True(ServiceFolder.WaitFor(() => service.ReadLog("CdfCaptureService.2*.csv").Contains("Order 17 placed")));
                 }
                 finally
                 {
-                    service.StopMonoService(lockFile);
+                    service.StopMonoService();
                 }
             }
         }
@@ -154,8 +152,7 @@ namespace CdfCaptureService.Tests
             using (var service = new ServiceFolder())
             {
                 service.AddEvent(SampleEvent);
-                var lockFile = Path.Combine(service.Folder, "service.lock");
-                Assert.Equal(0, service.Run("mono-service", $"-l:{lockFile} -d:{service.Folder} CdfCaptureService.exe", out _));
+                Assert.Equal(0, service.StartMonoService());
                 try
                 {
                     Assert.True(ServiceFolder.WaitFor(() => service.ReadLog("CdfCaptureService.2*.csv").Contains("Order 17 placed")));
@@ -164,7 +161,7 @@ namespace CdfCaptureService.Tests
                 }
                 finally
                 {
-                    service.StopMonoService(lockFile);
+                    service.StopMonoService();
                 }
                 Assert.True(ServiceFolder.WaitFor(() => service.LogFiles("*.!---STOP---!.csv").Length == 1));
                 var lines = File.ReadAllLines(service.LogFiles("*.!---STOP---!.csv")[0]).Where(l => !l.StartsWith("0,")).ToArray();
@@ -193,15 +190,14 @@ namespace CdfCaptureService.Tests
                 service.SetAppSetting("CsvSession.UseDefaultWebProxy", "false");
                 service.AddEvent(SampleEvent);
                 service.AddEvent(SampleEvent.Replace("\"Level\":4", "\"Level\":2").Replace("Order 17 placed", "Order 18 failed"));
-                var lockFile = Path.Combine(service.Folder, "service.lock");
-                service.Run("mono-service", $"-l:{lockFile} -d:{service.Folder} CdfCaptureService.exe", out _);
+                service.StartMonoService();
                 try
                 {
                     Assert.True(ServiceFolder.WaitFor(() => service.ReadLog("CdfCaptureService.2*.csv").Contains("Order 18 failed")));
                 }
                 finally
                 {
-                    service.StopMonoService(lockFile);
+                    service.StopMonoService();
                 }
                 Assert.True(ServiceFolder.WaitFor(() => hec.Body.Contains("Order 18 failed")));
                 Assert.Equal("Splunk hec-token", hec.Authorization);
