@@ -31,13 +31,12 @@ namespace Obrotro.SmartChecks.StoreFrontCheck
         {
             Logger.TraceInformation("Performing Convert Begin");
 
-            // First() throws on an empty collection, so the null check below only catches a null
-            // first element.
-            var checkStatus = checkStatusCollection.First();
-            // A null status is only logged; GenerateAlerts then dereferences it and throws.
+            // An empty collection or a null first status gives an empty result.
+            var checkStatus = checkStatusCollection.FirstOrDefault();
             if (checkStatus == null)
             {
                 Logger.TraceInformation("checkStatus is empty");
+                return new Result();
             }
             var result = this.GenerateAlerts(checkStatus);
 

@@ -36,10 +36,10 @@ namespace Obrotro.SmartChecks.CheckObjectModel
             this.AddProperty(PROPERTY_NAME_NAME, mNamePropertyContainer = new NonWhiteSpaceStringPropertyContainer(), isKeyProperty: false, isRequiredProperty: false);
 
             // The setters run after registration because they write into containers created only
-            // by the AddProperty calls above. A default Guid passed here is stored as given.
-            this.Id = id;
-            this.ConfigId = configId;
-            this.BrokerId = brokerId;
+            // by the AddProperty calls above. A default Guid passed here is stored as none.
+            this.Id = id == Guid.Empty ? null : id;
+            this.ConfigId = configId == Guid.Empty ? null : configId;
+            this.BrokerId = brokerId == Guid.Empty ? null : brokerId;
         }
 
         public Guid? Id

@@ -116,7 +116,7 @@ public class NonUiProxies : IAdProxies
         var domainCount = domain.Capacity;
 
         // try asking Windows with pre-set capacities - all will be fine in most cases
-        if (NativeMethods.LookupAccountName(null, name, sid, ref sidCount, domain, ref domainCount, out var _))
+        if (NativeMethods.LookupAccountName(null, nameTrim, sid, ref sidCount, domain, ref domainCount, out var _))
         {
             var sidString = ConvertSidToString(sid);
             Log.Tracer.TraceExit(new TC(93, "LookupAccountSid", SourceFile), sidString ?? "");
@@ -135,7 +135,7 @@ public class NonUiProxies : IAdProxies
         // amend the counts and recapacitate the objects
         sid = new byte[sidCount];
         domain.EnsureCapacity(domainCount);
-        if (NativeMethods.LookupAccountName(null, name, sid, ref sidCount, domain, ref domainCount, out var _))
+        if (NativeMethods.LookupAccountName(null, nameTrim, sid, ref sidCount, domain, ref domainCount, out var _))
         {
             var sidString = ConvertSidToString(sid);
             Log.Tracer.TraceExit(new TC(110, "LookupAccountSid", SourceFile), sidString ?? "");

@@ -404,9 +404,9 @@ namespace Obrotro.SmartChecks.LicenseServerCheck
                 if (returnResult["Result"] == "Success")
                 {
                     data.StartName = returnResult["StartName"];
-                    // Only the suffix is compared, so any account name ending in LOCALSERVICE
-                    // passes, whatever domain prefix it has.
-                    if (data.StartName.EndsWith("LOCALSERVICE"))
+                    // Only the suffix is compared, ignoring case, so any account name ending in
+                    // LOCALSERVICE passes, whatever domain prefix it has.
+                    if (data.StartName.EndsWith("LOCALSERVICE", StringComparison.OrdinalIgnoreCase))
                     {
                         data.CheckServiceRunAsLocalServiceStatus = LSCheckStatus.PASSED;
                         Logger.TraceInformation("Service run as local service");
@@ -443,10 +443,10 @@ namespace Obrotro.SmartChecks.LicenseServerCheck
                 Dictionary<string, string> returnResult = (Dictionary<string, string>)results[0].BaseObject;
                 if (returnResult["Result"] == "Success")
                 {
-                    // Int32.Parse throws on empty or non-numeric text. The delta is compared as
-                    // given, so a negative value always passes.
+                    // Int32.Parse throws on empty or non-numeric text. The size of the delta is
+                    // compared, so a server behind fails like one ahead.
                     data.TimeDelta = Int32.Parse(returnResult["TimeDelta"]);
-                    if (data.TimeDelta <= MAX_TIME_DIFFERENCE)
+                    if (-MAX_TIME_DIFFERENCE <= data.TimeDelta && data.TimeDelta <= MAX_TIME_DIFFERENCE)
                     {
                         data.CheckTimeDiffStatus = LSCheckStatus.PASSED;
                         Logger.TraceInformation("Time diff is acceptable");

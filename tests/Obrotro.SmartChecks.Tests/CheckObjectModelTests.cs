@@ -29,6 +29,7 @@ namespace Obrotro.SmartChecks.Tests
             Assert.Equal(broker, site.BrokerId);
             Assert.Equal(broker, site["brokerId"]);
             Assert.True(new XdSite(null, null, broker).Equals(site));
+            Assert.True(new XdSite(Guid.Empty, null, broker).Equals(site));
             Assert.False(new XdSite(Guid.NewGuid(), null, broker).Equals(site));
             Assert.Equal(catalog, mcat.Id);
             Assert.Equal(broker, mcat.XdSiteBrokerId);

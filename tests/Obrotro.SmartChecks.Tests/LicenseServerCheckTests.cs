@@ -106,8 +106,11 @@ namespace Obrotro.SmartChecks.Tests
             Assert.Equal(new[] { "Get Config Site Failed:failed here" }, status.Errors);
         }
 
-        [Fact]
-        public void LateClockAndExpiredSubscriptionFail()
+        [Theory]
+        [InlineData("301", "LocalSystem", LSCheckStatus.FAILED, LSCheckStatus.FAILED)]
+        [InlineData("-600", @"NT AUTHORITY\LocalService", LSCheckStatus.FAILED, LSCheckStatus.PASSED)]
+        [InlineData("-300", @"NT AUTHORITY\LOCALSERVICE", LSCheckStatus.PASSED, LSCheckStatus.PASSED)]
+        public void ClockAndAccountAreCheckedAndExpiredSubscriptionFails(string timeDelta, string startName, LSCheckStatus clock, LSCheckStatus account)
         {
             var ls = new TcpListener(IPAddress.Loopback, 0);
             var web = new TcpListener(IPAddress.Loopback, 0);
@@ -120,8 +123,8 @@ namespace Obrotro.SmartChecks.Tests
                     "LicenseServerUri", "https://127.0.0.1:" + ((IPEndPoint)web.LocalEndpoint).Port + "/", "ProductCode", "XDT", "ProductEdition", "PLT", "LicensingModel", "UserDevice");
                 check.Answers["GetGracePeriod.ps1"] = Answer("Success", "LicensingGracePeriodActive", "True", "LicensingGraceHoursLeft", "");
                 check.Answers["CheckVendorDaemonStatus.ps1"] = Answer("Error");
-                check.Answers["CheckTimeDiff.ps1"] = Answer("Success", "TimeDelta", "301");
-                check.Answers["CheckServiceRunAsLocalService.ps1"] = Answer("Success", "StartName", "LocalSystem");
+                check.Answers["CheckTimeDiff.ps1"] = Answer("Success", "TimeDelta", timeDelta);
+                check.Answers["CheckServiceRunAsLocalService.ps1"] = Answer("Success", "StartName", startName);
                 check.Answers["CheckOptFile.ps1"] = Answer("Success", "OptFilePresent", "False");
                 check.Answers["GetInstalledLSVersion.ps1"] = Answer("Error");
                 check.Answers["CheckLicInventory.ps1"] = new Dictionary<string, object>
@@ -135,8 +138,8 @@ namespace Obrotro.SmartChecks.Tests
                 var data = (PayloadData)check.Run().Data;
 
                 Assert.Equal(0, data.GraceHoursLeft);
-                Assert.Equal(LSCheckStatus.FAILED, data.CheckTimeDiffStatus);
-                Assert.Equal(LSCheckStatus.FAILED, data.CheckServiceRunAsLocalServiceStatus);
+                Assert.Equal(clock, data.CheckTimeDiffStatus);
+                Assert.Equal(account, data.CheckServiceRunAsLocalServiceStatus);
                 Assert.Equal(LSCheckStatus.FAILED, data.CheckSADateExpiredStatus);
                 Assert.Contains("LicensesAvailable: 0\n", data.ExpiredLicenseInfo);
             }

@@ -57,5 +57,12 @@ namespace Obrotro.SmartChecks.Tests
             Assert.Null(result.Alerts);
             Assert.Empty(result);
         }
+
+        [Fact]
+        public void AnEmptyRunGivesAnEmptyResult()
+        {
+            Assert.Empty(new StoreFrontCheckOP().Convert(new CheckStatus[0]));
+            Assert.Empty(new StoreFrontCheckOP().Convert(new CheckStatus[] { null }));
+        }
     }
 }
