@@ -18,12 +18,16 @@ namespace ScoutCLI.Tests
             return path;
         }
 
-        [Fact]
-        public void NoArgumentsPrintsUsage()
+        [Theory]
+        [InlineData("")]
+        [InlineData("stopcdc -h")]
+        [InlineData("starttrace -help -n h1")]
+        public void NoArgumentsOrHelpPrintsUsageAndRunsNothing(string arguments)
         {
-            var run = new ScoutCLIRun().Run("");
+            var run = new ScoutCLIRun().Run(arguments);
             Assert.Equal(0, run.ExitCode);
             Assert.Contains("Usage:", run.Output);
+            Assert.Equal("", run.LogmanState);
         }
 
         [Fact]
@@ -132,11 +136,20 @@ namespace ScoutCLI.Tests
             {
                 File.WriteAllText(config, "{\"CollectPerfmon\":false,\"CollectCDF\":false,\"CollectReceiverLogs\":false}");
                 Assert.Equal(23, run.Run($"startcdc -config {config} -p \"{logs}\"").ExitCode); // ErrInvalidConfig: no tools
-                File.WriteAllText(config, "{\"CollectPerfmon\":true,\"CollectCDF\":false,\"CollectReceiverLogs\":false}");
-                run.Run($"startcdc -config {config} -p \"{logs}\"");
+                // The help's example with the config inside the -p folder: the config survives the clearing.
+                string dir = Path.Combine(run.Machine, "cdc"), inside = Path.Combine(dir, "tools.json");
+                Directory.CreateDirectory(dir);
+                File.WriteAllText(inside, "{\"CollectPerfmon\":true,\"CollectCDF\":false,\"CollectReceiverLogs\":false}");
+                run.Run($"startcdc -config {inside} -p {dir}");
                 Assert.True(run.ExitCode == 0, run.Output);
-                run.Run("stopcdc");
+                Assert.True(run.Run("stopcdc").ExitCode == 0, run.Output);
+                Assert.True(File.Exists(inside));
+                Assert.Contains("Perfmon stopped", File.ReadAllText(Path.Combine(dir, "Perfmon.log")));
+                // Without -p the config's own LogsLocation is kept.
+                File.WriteAllText(config, "{\"CollectPerfmon\":true,\"CollectCDF\":false,\"CollectReceiverLogs\":false,\"LogsLocation\":\"" + logs + "\"}");
+                run.Run($"startcdc -config {config}");
                 Assert.True(run.ExitCode == 0, run.Output);
+                Assert.True(run.Run("stopcdc").ExitCode == 0, run.Output);
                 Assert.Contains("Perfmon stopped", File.ReadAllText(Path.Combine(logs, "Perfmon.log")));
             }
             finally

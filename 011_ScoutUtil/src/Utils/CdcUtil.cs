@@ -177,7 +177,7 @@ namespace ScoutUtil.Utils
         }
 
         /// <summary>
-        /// Over 2 GB of top-level files, a fresh CDCLogs.zip is written next to existingZipFile
+        /// Over 2 GB of files, a fresh CDCLogs.zip is written next to existingZipFile
         /// instead of updating that archive.
         /// </summary>
         public static void ZipDirectoryToExistingFile(string existingZipFile, string directoryName)
@@ -215,7 +215,7 @@ namespace ScoutUtil.Utils
                     try
                     {
                         Logging.Debug($"Zipping folder {directoryName} to {stream}: ");
-                        ZipAllFilesAndSubDirectories(directoryName, archive, 0);
+                        ZipAllFilesAndSubDirectories(directoryName, archive, "CDCLogs");
                     }
                     catch (Exception e)
                     {
@@ -226,15 +226,14 @@ namespace ScoutUtil.Utils
         }
 
         /// <summary>
-        /// Only counts files directly in the folder, not in subfolders; a missing folder counts as
-        /// not larger.
+        /// Counts the files in the folder and its subfolders; a missing folder counts as not larger.
         /// </summary>
         private static bool IsLargerThanMaxValue(string directoryName)
         {
             if (Directory.Exists(directoryName))
             {
                 var logsPath = new DirectoryInfo(directoryName);
-                var size = logsPath.EnumerateFiles().Sum(file => file.Length);
+                var size = logsPath.EnumerateFiles("*", SearchOption.AllDirectories).Sum(file => file.Length);
                 Logging.Debug($"Directory {directoryName} size is: {size.ToString()}");
                 // Threshold is Int32.MaxValue bytes, about 2 GB.
                 if (size > Int32.MaxValue)
@@ -247,10 +246,9 @@ namespace ScoutUtil.Utils
         }
 
         /// <summary>
-        /// Every entry goes under a "CDCLogs" root; below the top level only the file's immediate
-        /// parent folder name is kept, so deeper paths flatten to one level.
+        /// Every entry goes under a "CDCLogs" root, keeping its path relative to the CDC folder.
         /// </summary>
-        private static void ZipAllFilesAndSubDirectories(string sourceDirectory, ZipArchive archive, int leval)
+        private static void ZipAllFilesAndSubDirectories(string sourceDirectory, ZipArchive archive, string entryBasePath)
         {
             try
             {
@@ -259,19 +257,9 @@ namespace ScoutUtil.Utils
                 {
                     if (File.Exists(eachFile))
                     {
-                        Logging.Debug("Coying file: " + eachFile + ", Current leval: " + leval);
-                        var entryName = "";
-                        // E.g. level 0 "a.txt" gives CDCLogs\a.txt; "x\y\b.txt" gives
-                        // CDCLogs\y\b.txt.
-                        if (leval > 0)
-                        {
-                            var newFileInfo = new FileInfo(eachFile);
-                            entryName = Path.Combine("CDCLogs", newFileInfo.Directory.Name, Path.GetFileName(eachFile));
-                        }
-                        else
-                        {
-                            entryName = Path.Combine("CDCLogs", Path.GetFileName(eachFile));
-                        }
+                        Logging.Debug("Coying file: " + eachFile);
+                        // E.g. "a.txt" gives CDCLogs\a.txt; "x\y\b.txt" gives CDCLogs\x\y\b.txt.
+                        var entryName = Path.Combine(entryBasePath, Path.GetFileName(eachFile));
 
                         Logging.Debug("Entry file: " + entryName);
                         try
@@ -288,10 +276,7 @@ namespace ScoutUtil.Utils
                 var directoryLists = Directory.GetDirectories(sourceDirectory);
                 foreach (var eachDirectory in directoryLists)
                 {
-                    // leval keeps growing across sibling folders instead of matching depth; only
-                    // whether it is above zero is used.
-                    leval++;
-                    ZipAllFilesAndSubDirectories(eachDirectory, archive, leval);
+                    ZipAllFilesAndSubDirectories(eachDirectory, archive, Path.Combine(entryBasePath, Path.GetFileName(eachDirectory)));
                 }
             }
             catch (OutOfMemoryException e)

@@ -42,9 +42,8 @@ namespace ScoutUtil.Utils
         {
             get
             {
-                // Help and version only apply with no subcommand; for example, "starttrace -h"
-                // runs StartTrace.
-                return ((string.IsNullOrEmpty(mSubcomamnd) && (mOptions.ContainsKey("-help") || mOptions.ContainsKey("-h"))));
+                // Help applies whatever the subcommand; for example, "starttrace -h" shows the usage.
+                return (mOptions.ContainsKey("-help") || mOptions.ContainsKey("-h"));
             }
         }
 

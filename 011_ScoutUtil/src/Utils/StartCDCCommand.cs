@@ -47,8 +47,7 @@ namespace ScoutUtil.Utils
         {
             if (string.IsNullOrEmpty(Path))
             {
-                // A missing path is allowed here; StartCDC then stores an empty string as
-                // LogsLocation.
+                // A missing path is allowed here; StartCDC then keeps the config's LogsLocation.
                 return true;
             }
 
@@ -96,13 +95,6 @@ namespace ScoutUtil.Utils
         {
             string sCDCDirPath = outputPath;
 
-            // Any existing output folder is deleted recursively before each run, together with all
-            // its contents.
-            if (Directory.Exists(sCDCDirPath))
-            {
-                Directory.Delete(sCDCDirPath, true);
-            }
-
             Dictionary<string, object> configData = JsonConvert.DeserializeObject<Dictionary<string, object>>(File.ReadAllText(configFile));
             // Counts keys starting with "Collect" whose value reads "true" in any case. For
             // example, CollectA=true, CollectB=false and CollectC=TRUE give 2.
@@ -123,9 +115,21 @@ namespace ScoutUtil.Utils
                 return false;
             }
             
-            configData["LogsLocation"] = sCDCDirPath;
+            // Once the config is read and checked, any existing output folder is deleted
+            // recursively with all its contents; a config inside it is written back below.
+            if (Directory.Exists(sCDCDirPath))
+            {
+                Directory.Delete(sCDCDirPath, true);
+            }
+
+            // Without -p the config keeps its own LogsLocation.
+            if (!string.IsNullOrEmpty(sCDCDirPath))
+            {
+                configData["LogsLocation"] = sCDCDirPath;
+            }
             string sUpdatedConfig = JsonConvert.SerializeObject(configData, Formatting.Indented);
             // Overwrites the caller's config file in place with the new LogsLocation.
+            new FileInfo(configFile).Directory.Create();
             File.WriteAllText(configFile, sUpdatedConfig);
 
             return true;
@@ -231,8 +235,8 @@ namespace ScoutUtil.Utils
                     return (int)ErrorCode.ErrPathNotFound;
                 }
 
-                // This check runs after the script path check but before the output folder is
-                // deleted.
+                // This check runs after the script path check but before the config is read and
+                // the output folder deleted.
                 if(IsCdcTaskRunning())
                 {
                     Console.WriteLine("There is already one CDC task running, please stop it firstly.");

@@ -109,7 +109,7 @@ namespace ScoutUtil.Utils
                 return (int)errorCode;
             }
 
-            if (!long.TryParse(result.Trim(), out long size))
+            if (!long.TryParse(result.Trim(), out long length))
             {
                 Console.WriteLine("Failed to retrieve the size of the remote trace file.");
                 return (int)ErrorCode.ErrTraceFileInvalid;
@@ -118,9 +118,9 @@ namespace ScoutUtil.Utils
             // Unit conversion.
             string[] sizeUnits = { "B", "KB", "MB", "GB", "TB" };
             int unitIndex = 0;
+            double size = length;
             
-            // Integer division truncates, so N2 always prints .00. For example, 1,572,864 bytes
-            // become 1 MB, not 1.50 MB.
+            // Divides as a double, so 1,572,864 bytes print 1.50 MB.
             while (size >= 1024 && unitIndex < sizeUnits.Length - 1)
             {
                 size /= 1024;
