@@ -151,7 +151,7 @@ namespace ScoutUI.Pages
             error += HealthCheckScheduleUtil.SaveSettings(HealthCheckContext.ChcScheduleSettings, null);
             // The password is read from the PasswordBox here because a PasswordBox cannot be bound
             // through the view model.
-            error += HealthCheckScheduleUtil.SaveScheduleTaskUI(HealthCheckContext.ChcScheduleSettings, vm.UserName, this.PasswordBox.Password, false);
+            error += HealthCheckScheduleUtil.SaveScheduleTaskUI(HealthCheckContext.ChcScheduleSettings, vm.UserName, this.PasswordBox.Password, IsOffSelected);
             fillSaveResult(error);
 
             return error;
@@ -170,15 +170,17 @@ namespace ScoutUI.Pages
                     return;
                 }
 
-                // The message always uses the daily wording and the daily hour box, even when the
-                // weekly tab was saved.
+                // The weekly tab is worded with its day and its own hour box, the daily tab with the daily hour box.
+                bool weekly = vm.SelectedTabIndex == 1;
+                string frequency = weekly ? "Weekly on " + Day_Setting.Text : ScoutUtil.Properties.Resources.Daily;
+                string hour = weekly ? Hour_Setting.Text : Daily_Hour_Setting.Text;
                 if (vm.IsRepeatAfterChecked)
                 {
-                    SaveMessage = string.Format(ScoutUtil.Properties.Resources.CHC_ScheduleSettingSelectedScheduleRepeat, ScoutUtil.Properties.Resources.Daily, vm.RepeatAfter, vm.RepeatAfter == 1 ? ScoutUtil.Properties.Resources.Hour : ScoutUtil.Properties.Resources.Hours, Daily_Hour_Setting.Text);
+                    SaveMessage = string.Format(ScoutUtil.Properties.Resources.CHC_ScheduleSettingSelectedScheduleRepeat, frequency, vm.RepeatAfter, vm.RepeatAfter == 1 ? ScoutUtil.Properties.Resources.Hour : ScoutUtil.Properties.Resources.Hours, hour);
                 }
                 else
                 {
-                    SaveMessage = string.Format(ScoutUtil.Properties.Resources.CHC_ScheduleSettingSelectedSchedule, ScoutUtil.Properties.Resources.Daily, Daily_Hour_Setting.Text);
+                    SaveMessage = string.Format(ScoutUtil.Properties.Resources.CHC_ScheduleSettingSelectedSchedule, frequency, hour);
                 }
             }
             else

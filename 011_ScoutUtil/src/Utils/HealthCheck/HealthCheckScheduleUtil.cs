@@ -566,20 +566,24 @@ namespace ScoutUtil.Utils.HealthCheck
 
         public static string SaveScheduleTaskUI(HealthCheckScheduleSettings settings, string userName, string password, bool disableTask = false)
         {
+            // Off removes the scheduled task instead of registering one.
+            if (disableTask)
+            {
+                var offTask = new HealthCheckScheduleTask { TaskName = HealthCheckConstants.ChcScheduleTaskName };
+                offTask.DeleteInTaskScheduler();
+                return getMessage(offTask);
+            }
             HealthCheckSchedueType scheduleType;
             switch (settings.FrequencyIndex)
             {
                 case 0:
-                    scheduleType = HealthCheckSchedueType.Once;
+                    scheduleType = HealthCheckSchedueType.Daily;
                     break;
                 case 1:
                     // A weekly choice maps day index to a single flag bit: index 0 gives 1, index
                     // 3 gives 8. This relies on the enum's weekday values being powers of two in
                     // that order.
                     scheduleType = (HealthCheckSchedueType)Math.Pow(2, settings.DayIndex);
-                    break;
-                case 2:
-                    scheduleType = HealthCheckSchedueType.Daily;
                     break;
                 // An unknown frequency index falls back to a one-time schedule.
                 default:
