@@ -87,14 +87,8 @@ namespace ScoutUI.ViewModels
 
         public void Report(int value)
         {
-            //for data masking, the bundle uploading is delayed
-            //and is triggered after the data masking completed
-            if (UploadContext.IsDataMaskingEnabled)
-            {
-                OnMaskBundleProgress();
-                return;
-            }
-
+            // Masking progress comes through the callback handed to DoDataMasking; these are the
+            // upload's own percentages.
             UploadProgressValue = value;
             // A reported value of 42 shows as "42%".
             UploadProgressMessage = string.Format("{0}%", value);
@@ -164,7 +158,7 @@ namespace ScoutUI.ViewModels
 
                 string error = string.Empty;
                 // Masking runs off the UI thread. An empty string means success; any other text is
-                // the error. Upload continues in both cases.
+                // the error, which shows on the masking panel and stops the upload.
                 await Task.Run(() => error = UploadContext.DoDataMasking(zipFilePath, true, OnMaskBundleProgress));
                 if (error == string.Empty)
                 {
@@ -173,6 +167,7 @@ namespace ScoutUI.ViewModels
                 else
                 {
                     OnMaskBundleFailure(new MaskBundleFailureEventArgs { ErrorString = error });
+                    return;
                 }
                 // Get zip file length
                 var fileLength = new FileInfo(zipFilePath).Length;

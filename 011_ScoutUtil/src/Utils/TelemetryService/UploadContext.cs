@@ -120,10 +120,15 @@ namespace ScoutUtil.Utils.TelemetryService
                 DataMaskingArguments.ZipFilePath = sourceZipPath;
                 var dataContext = new DataContext(DataMaskingArguments, progress);
                 var errors = Worker.Mask(dataContext);
-                // Any non-empty error text stops masking before the bundle is saved.
+                // Any non-empty error text stops masking before the bundle is saved; for uploads
+                // the unmasked source zip is deleted, so it cannot be sent by mistake.
                 if (errors != string.Empty)
                 {
                     Logging.Error("Error(s) occured when masking files.");
+                    if (isUpload)
+                    {
+                        System.IO.File.Delete(sourceZipPath);
+                    }
                     return errors;
                 }
                 MaskedBundle = dataContext.Bundle;
