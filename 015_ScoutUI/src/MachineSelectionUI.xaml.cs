@@ -201,9 +201,6 @@ namespace ScoutUI
             // change notice; the Loaded handler sets the element directly anyway.
             InitializeComponent();
 
-            // Set the UI bindings
-            DataContext = this;
-
             // Start the machine detection
             this.machineUtil.LocalMachineName = ((App)Application.Current).localMachineFQDN;
             this.machineUtil.InstallationType = ((App)Application.Current).installationType;
@@ -241,6 +238,9 @@ namespace ScoutUI
                 default:
                     break;
             }
+
+            // Set the UI bindings after EnableCdcCollection, which its OneTime binding reads once.
+            DataContext = this;
 
             dataGrid.Sorting += this.DataGridSortingHandle;
 
@@ -941,7 +941,7 @@ namespace ScoutUI
                 // IsDeleted must be set so an in-flight check result for this row is ignored.
                 removingMachine.IsDeleted = true;
 
-                AppConfig.RemoveOneMachine(removingMachine.name, "", "manuallyAddedMachines");
+                AppConfig.RemoveOneMachine(removingMachine.name, removingMachine.type, "manuallyAddedMachines");
 
                 this.machineUtil.KnownMachines.TryRemove(removingMachine.name);
 

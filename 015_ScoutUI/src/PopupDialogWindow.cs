@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;
@@ -27,17 +28,17 @@ namespace ScoutUI
             window.ShowDialog();
         }
 
-        /// <summary>Returns the machine name entered, or null when the user cancelled.</summary>
+        /// <summary>Returns the machine name accepted, or null when the user cancelled or closed the window.</summary>
         public static string ShowAddMachine(Window owner, List<string> knownMachines)
         {
-            AddMachine dialog = new AddMachine(new HashSet<string>(knownMachines));
+            AddMachine dialog = new AddMachine(new HashSet<string>(knownMachines, StringComparer.OrdinalIgnoreCase));
             ShowDialog(owner, dialog);
             return dialog.MachineFQDN;
         }
 
         public static AddHealthCheckMachine ShowAddHealthCheckMachine(Window owner, List<string> knownMachineIdentities)
         {
-            AddHealthCheckMachine dialog = new AddHealthCheckMachine(new HashSet<string>(knownMachineIdentities));
+            AddHealthCheckMachine dialog = new AddHealthCheckMachine(new HashSet<string>(knownMachineIdentities, StringComparer.OrdinalIgnoreCase));
             ShowDialog(owner, dialog);
             return dialog;
         }

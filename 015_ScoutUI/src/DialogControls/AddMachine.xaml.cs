@@ -14,8 +14,8 @@ namespace ScoutUI.DialogControls
     public partial class AddMachine : UserControl, INotifyPropertyChanged
     {
         /// <summary>
-        /// Read by the caller after close. It is null after Cancel and holds the typed text once
-        /// Continue is pressed, even if validation then rejects it.
+        /// Read by the caller after close. It is set only when Continue accepts the typed name, so
+        /// it stays null after Cancel, a rejected name or closing the window.
         /// </summary>
         public string MachineFQDN;
         /// <summary>
@@ -87,31 +87,32 @@ namespace ScoutUI.DialogControls
 
         private void OnContinue(object sender, System.Windows.RoutedEventArgs e)
         {
-            MachineFQDN = machineNameBox.Text;
+            string machineName = machineNameBox.Text;
 
             // Only checks for a dot. "host1" splits into one part and is rejected, while
             // "host1.corp.local" passes.
-            var machineFQDNParts = MachineFQDN.Split('.');
+            var machineFQDNParts = machineName.Split('.');
             if (machineFQDNParts.Length == 1)
             {
-                Common.Logging.Info("Machine Name is not FQDN: " + MachineFQDN);
+                Common.Logging.Info("Machine Name is not FQDN: " + machineName);
                 // Stays disabled until the text changes again. Any edit re-enables Continue and
                 // clears the warning.
                 IsContinueEnabled = false;
-                WarningText = string.Format(ScoutUtil.Properties.Resources.MachineNameNotFQDN, MachineFQDN);
+                WarningText = string.Format(ScoutUtil.Properties.Resources.MachineNameNotFQDN, machineName);
                 FocusWarningText();
                 return;
             }
 
-            if (this.KnownMachineNames.Contains(MachineFQDN))
+            if (this.KnownMachineNames.Contains(machineName))
             {
-                Common.Logging.Info("Machine Name Already Added: " + MachineFQDN);
+                Common.Logging.Info("Machine Name Already Added: " + machineName);
                 IsContinueEnabled = false;
-                WarningText = string.Format(ScoutUtil.Properties.Resources.MachineAlreadyListed, this.MachineFQDN);
+                WarningText = string.Format(ScoutUtil.Properties.Resources.MachineAlreadyListed, machineName);
                 FocusWarningText();
                 return;
             }
-                
+
+            MachineFQDN = machineName;
             UsageCollectionContext.OnElementClick("AddMachine");
 
             Window.GetWindow(this).Close();
