@@ -5,7 +5,7 @@
 $maxSize = __MAXSIZE_PLACEHOLDER__
 $maxDuration = __MAXDURATION_PLaceHOLDER__
 $ctlLocations = __CTLLOCATIONS_PLACEHOLDER__
-$folder = Join-Path $env:LOCALAPPDATA 'Obrotro\Scout\CDF'
+$folder = Join-Path $env:LOCALAPPDATA 'Obrotro\Scout\CDFTrace'
 New-Item -ItemType Directory -Force -Path $folder | Out-Null
 $providers = Join-Path $folder 'CDFControl.ctl'
 $ctlLocations | Where-Object { $_ -and (Test-Path $_) } | ForEach-Object { Get-Content $_ } | Set-Content $providers

@@ -32,6 +32,8 @@ namespace ScoutUI.ViewModels
     class DataCollectionViewModel : BaseViewModel, IProgress<int>
     {
         private const string CDFSysInfoCSV = "SysInfo.csv";
+        // The trace file that StartTrace.ps1 writes into the CDFTrace folder.
+        private const string CDFControlTrace = "CDFControl.etl";
         public class OneMachine
         {
             public string fqdn;
@@ -1273,14 +1275,15 @@ namespace ScoutUI.ViewModels
             return success;
         }
         /// <summary>
-        /// Moves the CDF trace file and SysInfo.csv into the site folder. The CSV is prefixed with
-        /// the row name so that machines do not collide, and Test-Path makes a missing file a
-        /// no-op. The first failed move sets success to false and stops.
+        /// Moves the CDF trace file and SysInfo.csv into the site folder. The trace is saved under
+        /// the row name and the chosen tag, the CSV is prefixed with the row name so that machines
+        /// do not collide, and Test-Path makes a missing file a no-op. The first failed move sets
+        /// success to false and stops.
         /// </summary>
         private void MovePVSBundles(RowData row, string remoteLocalAppDataPath, CancellationToken token, ref bool success)
         {
             var CDFFileName = UploadContext.CDFFileNameWithTag(row.name, UploadContext.CdfResultType);
-            foreach (string fileName in new string[] { CDFFileName, CDFSysInfoCSV })
+            foreach (string fileName in new string[] { CDFControlTrace, CDFSysInfoCSV })
             {
                 string sourcePath = "";
                 if (row.isLocalMachine)
@@ -1292,7 +1295,7 @@ namespace ScoutUI.ViewModels
                     sourcePath = string.Format(@"\\{0}\{1}\Obrotro\Scout\CDFTrace\{2}", row.name, remoteLocalAppDataPath, fileName);
                 }
 
-                string destPath = Path.Combine(UploadContext.collectionFolder, this.XenDesktopSiteName, (fileName.Equals(CDFSysInfoCSV))? (row.name + fileName) : fileName);
+                string destPath = Path.Combine(UploadContext.collectionFolder, this.XenDesktopSiteName, (fileName.Equals(CDFSysInfoCSV))? (row.name + fileName) : CDFFileName);
                 string runCommand = string.Format("if ( Test-Path \"{0}\" ) {{ Move-Item \"{0}\" \"{1}\" }}", sourcePath, destPath);
                 if (File.Exists(destPath))
                 {
@@ -1369,7 +1372,8 @@ namespace ScoutUI.ViewModels
                 {
                     Logging.Info("Source file:" + sourceFile);
                     string destFolder = Path.Combine(UploadContext.collectionFolder, this.XenDesktopSiteName);
-                    string destPath = Path.Combine(destFolder, bundleBaseName + ext);
+                    // A PVS server's bundle is read under its short name and saved under the row's name.
+                    string destPath = Path.Combine(destFolder, (row.type == "Provisioning" ? row.name : bundleBaseName) + ext);
                     if (!Directory.Exists(destFolder))
                     {
                         Directory.CreateDirectory(destFolder);
@@ -1420,7 +1424,7 @@ namespace ScoutUI.ViewModels
             {
                 if (row.type == "Provisioning")
                 {
-                    /* remove the '.dom' for PVS bundle name */
+                    /* the PVS bundle is read under the short name (no '.dom') */
                     bundleBaseName = row.name.Split('.')[0];
                 }
                 else
