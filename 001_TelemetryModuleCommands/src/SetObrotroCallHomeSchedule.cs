@@ -94,18 +94,21 @@ namespace TelemetryModule.Commands
             Microsoft.Win32.Registry.LocalMachine.CreateSubKey(@"Software\Obrotro\Telemetry\Schedule").Dispose();
             if (!string.IsNullOrEmpty(AppendHeaders))
             {
+                bool parsed = false;
                 try
                 {
                     JavaScriptSerializer serializer = new JavaScriptSerializer();
                     serializer.Deserialize<System.Collections.Generic.Dictionary<string, object>>(AppendHeaders);
+                    parsed = true;
                 }
                 catch (Exception)
                 {
-                    // The value is still written below even when it fails to parse; this only
-                    // reports the problem as a non-terminating error.
+                    // A value that fails to parse is not written; this reports the problem as a
+                    // non-terminating error.
                     WriteError(new ErrorRecord(new ArgumentException("The AppendHeaders is not in a valid format"), "BadAppendHeaders", ErrorCategory.InvalidArgument, AppendHeaders));
                 }
-                RegistryHelpers.Set(AppendHeadersValue, AppendHeaders);
+                if (parsed)
+                    RegistryHelpers.Set(AppendHeadersValue, AppendHeaders);
             }
             // Parameters are stored first so that the reads below pick up either the new value or
             // the one already in the registry.
