@@ -222,18 +222,6 @@ namespace TelemetryModule.Commands
         #endregion
 
         #region CDF/AOT Tracing
-        private bool RegistryKeyExists(String keyPath)
-        {
-            try
-            {
-                using (RegistryKey subKey = Registry.LocalMachine.OpenSubKey(keyPath))
-                    return subKey != null;
-            }
-            catch
-            {
-                return false;
-            }
-        }
         public string GetIcaClientInstallPath()
         {
             string[] keyPaths = {
@@ -246,19 +234,12 @@ namespace TelemetryModule.Commands
             {
                 foreach (string keyPath in keyPaths)
                 {
-                    if (RegistryKeyExists(keyPath))
-                    {
-                        // Each path is opened under HKEY_LOCAL_MACHINE even though it is written
-                        // with a hive prefix, so the full string is treated as a subkey path.
-                        using (RegistryKey subKey = Registry.LocalMachine.OpenSubKey(keyPath))
-                        {
-                            Object pathObj = subKey?.GetValue("InstallFolder");
+                    // Each path names its hive; a missing key gives null.
+                    Object pathObj = Registry.GetValue(keyPath, "InstallFolder", null);
 
-                            if (pathObj != null)
-                            {
-                                return pathObj.ToString();
-                            }
-                        }
+                    if (pathObj != null)
+                    {
+                        return pathObj.ToString();
                     }
                 }
             }
