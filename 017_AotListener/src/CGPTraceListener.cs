@@ -99,7 +99,12 @@ namespace AotListener
             while (true)
             {
                 string line = Console.ReadLine();
-                if (line == "exit")
+                if (line == null)
+                {
+                    // End of input: stop reading; the pipe and the owner-exit handling go on.
+                    System.Threading.Thread.Sleep(System.Threading.Timeout.Infinite);
+                }
+                else if (line == "exit")
                 {
                     listener.Stop();
                     break;
