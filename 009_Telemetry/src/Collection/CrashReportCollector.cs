@@ -102,9 +102,7 @@ namespace Telemetry.Collection
             }
             catch (Exception e)
             {
-                // This message is passed as the collector id argument, with the exception text as
-                // the message.
-                context.Journal.AddMessage("An exception occurred while collecting crash dumps: {0}", e.ToString());
+                context.Journal.AddMessage("Crash dumps", "An exception occurred while collecting crash dumps: {0}", e.ToString());
             }
             context.Journal.AddMessage("Crash dumps", "Crash dump collection completed.");
         }

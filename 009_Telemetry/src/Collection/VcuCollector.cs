@@ -134,9 +134,7 @@ namespace Telemetry.Collection
             }
             catch (Exception e)
             {
-                // This message is passed as the collector id argument, with the exception text as
-                // the message.
-                context.Journal.AddMessage("An exception occurred while collecting VDA Cleanup Utility output: {0}", e.ToString());
+                context.Journal.AddMessage(this.CollectorID, "An exception occurred while collecting VDA Cleanup Utility output: {0}", e.ToString());
             }
             context.Journal.AddMessage(this.CollectorID, "completed writing VDA Cleanup Utility output.");
         }
