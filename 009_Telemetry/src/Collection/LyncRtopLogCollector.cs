@@ -134,7 +134,7 @@ namespace Telemetry.Collection
             var lyncLogFolders = new List<string>();
             foreach (var profile in _targetUserProfiles)
             {
-                lyncLogFolders.AddRange(LyncLogFolders.Select(folder => Path.Combine(profile, @"Obrotro\TelemetryService\ObrotroAOT", folder)).Where(Directory.Exists));
+                lyncLogFolders.AddRange(LyncLogFolders.Select(folder => Path.Combine(profile, @"AppData\Local", folder)).Where(Directory.Exists));
             }
 
             foreach (var folder in lyncLogFolders)
@@ -159,7 +159,7 @@ namespace Telemetry.Collection
 
         private void InitRtopLogList()
         {
-            var tempFolders = _targetUserProfiles.Select(profile => Path.Combine(profile, @"Obrotro\TelemetryService\ObrotroAOT", Temp)).ToList();
+            var tempFolders = _targetUserProfiles.Select(profile => Path.Combine(profile, @"AppData\Local", Temp)).ToList();
             var connectorFolders = tempFolders.Select(f => Path.Combine(f, "Obrotro")).Where(Directory.Exists).ToList();
 
             var nonRDSSHFolder = new List<string>();
