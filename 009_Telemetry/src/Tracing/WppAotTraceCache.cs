@@ -4,9 +4,13 @@ namespace Telemetry.Tracing
 {
     public class WppAotTraceCache : AotTraceCache
     {
+        private readonly uint _constructorTraceSizeInMB;
+
         public WppAotTraceCache(string cacheLocation, string filePrefix = "AOTTrace", uint maxTraceSizeInMB = 100)
             : base(cacheLocation, filePrefix, maxTraceSizeInMB)
-        { }
+        {
+            _constructorTraceSizeInMB = maxTraceSizeInMB;
+        }
 
         /// <summary>
         /// Uses the configured persist directory if there is one and creates it when missing.
@@ -33,9 +37,9 @@ namespace Telemetry.Tracing
         public override void SetMaxTraceSizeBytes()
         {
             var traceParams = ListenerParameterParser.GetTraceParams();
-            // The size setting can only raise the limit, never lower it below the constructor
-            // value. Bytes are cut down to whole MB, e.g. 157286400 gives 150.
-            if (traceParams != null && (traceParams.maxSizeBytes.HasValue && traceParams.maxSizeBytes / 1024 / 1024 > _maxTraceSizeInMB))
+            // The size setting replaces the limit unless it is below the constructor value.
+            // Bytes are cut down to whole MB, e.g. 157286400 gives 150.
+            if (traceParams != null && (traceParams.maxSizeBytes.HasValue && traceParams.maxSizeBytes / 1024 / 1024 >= _constructorTraceSizeInMB))
             {
                 _maxTraceSizeInMB = (uint)(traceParams.maxSizeBytes / 1024 / 1024);
             }
