@@ -48,15 +48,18 @@ namespace AotListener.Tests
         }
 
         [Fact]
-        public void ExitsWithThreeWhenOwnerExits()
+        public void ExitsWithThreeWhenOwnerExitsAndStaysIdleAfterItsInputEnds()
         {
             using (var owner = Process.Start("sleep", "30"))
             using (var run = new ListenerRun().Start("-ownerProcessId " + owner.Id))
             {
-                run.Ask<ResumeAOTTraceReq, ResumeAOTTraceRsp>(TelemetryServiceMessageTypes.MsgTypeResumeAOTTraceReq, new ResumeAOTTraceReq());
+                // Its input ends first: it stays idle (writes nothing) and still serves the pipe.
+                run.Process.StandardInput.Close();
+                Assert.True(run.Ask<ResumeAOTTraceReq, ResumeAOTTraceRsp>(TelemetryServiceMessageTypes.MsgTypeResumeAOTTraceReq, new ResumeAOTTraceReq()).Result);
                 owner.Kill();
                 Assert.True(run.Process.WaitForExit(30000));
                 Assert.Equal(3, run.Process.ExitCode);
+                Assert.Equal("", run.Process.StandardOutput.ReadToEnd());
             }
         }
 

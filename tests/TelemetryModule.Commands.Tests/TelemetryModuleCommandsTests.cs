@@ -32,6 +32,22 @@ namespace TelemetryModule.Commands.Tests
         }
 
         [Fact]
+        public void RefusedAppendHeadersIsNotStoredAndTheNextUploadMakesItsPackage()
+        {
+            string machine = PowerShellRun.NewMachine();
+            string zip = Path.Combine(machine, "pkg.zip");
+
+            var set = PowerShellRun.Run("Set-ObrotroCallHomeSchedule -AppendHeaders 'Site=Lab1'", machine);
+            var upload = PowerShellRun.Run($"Start-ObrotroCallHomeUpload -OutputPath '{zip}'", machine);
+
+            Assert.Equal(1, set.ExitCode);
+            Assert.Contains("The AppendHeaders is not in a valid format", set.Errors);
+            Assert.True(upload.ExitCode == 0, upload.Errors);
+            Assert.True(File.Exists(zip));
+            Directory.Delete(machine, true);
+        }
+
+        [Fact]
         public void EnableDisableAndGetCallHomeAgree()
         {
             // A fresh machine: the token key does not exist yet.
@@ -52,8 +68,13 @@ namespace TelemetryModule.Commands.Tests
             string ctl = Path.Combine(machine, "Providers.ctl");
             File.WriteAllLines(ctl, new[] { "# providers", "0a1b2c3d-0000-1111-2222-333344445555  ModuleA", "0A1B2C3D,0000,1111,2222,666677778888 ModuleB" });
             string etl = Path.Combine(machine, "t.etl");
+            // Without -Guids, t2 takes the providers of the ICA Client's .ctl in its InstallFolder (HKLM).
+            string ica = Directory.CreateDirectory(Path.Combine(machine, "ica")).FullName;
+            File.WriteAllText(Path.Combine(ica, "IcaClientTraceProviders.ctl"), "0a1b2c3d-0000-1111-2222-abcdefabcdef  IcaModule");
+            string icaKey = Directory.CreateDirectory(Path.Combine(machine, "registry/LocalMachine/software/obrotro/install/ica client")).FullName;
+            File.WriteAllText(Path.Combine(icaKey, "values.xml"), "<values><value name=\"InstallFolder\" type=\"string\">" + ica + "</value></values>");
 
-            var run = PowerShellRun.Run($"Start-ObrotroTrace -Name t1 -Guids '{ctl}' -Level 4 -Max 10 -Output '{etl}'; logman query -n Scout_t1 -ets; logman -ets", machine);
+            var run = PowerShellRun.Run($"Start-ObrotroTrace -Name t1 -Guids '{ctl}' -Level 4 -Max 10 -Output '{etl}'; logman query -n Scout_t1 -ets; logman -ets; Start-ObrotroTrace -Name t2; logman query -n Scout_t2 -ets", machine);
 
             Assert.True(run.ExitCode == 0, run.Errors);
             Assert.Contains("The tracing session has started successfully.", run.Output);
@@ -61,6 +82,7 @@ namespace TelemetryModule.Commands.Tests
             Assert.Contains("{0a1b2c3d-0000-1111-2222-333344445555}  0xfffffff 4", run.Output);
             Assert.Contains("{0a1b2c3d-0000-1111-2222-666677778888}  0xfffffff 4", run.Output);
             Assert.Matches(new Regex(@"^Scout_t1\s+Trace\s+Running", RegexOptions.Multiline), run.Output);
+            Assert.Contains("{0a1b2c3d-0000-1111-2222-abcdefabcdef}  0xfffffff 16", run.Output);
         }
     }
 }
