@@ -92,6 +92,29 @@ namespace AotListener.Tests
         }
 
         [Fact]
+        public void WppCacheLimitCanBeLoweredFrom300To200MB()
+        {
+            using (var run = new ListenerRun())
+            {
+                // Three 100 MB traces (sparse): 300 MB keeps them all, 200 MB drops the oldest.
+                var traces = new[] { "20250101000000001", "20250101000000002", "20250101000000003" }.Select(stamp => SeedTrace(run.Cache, stamp, DateTime.UtcNow)).ToArray();
+                foreach (var trace in traces)
+                {
+                    using (var file = File.OpenWrite(trace)) file.SetLength(100L << 20);
+                }
+                run.Start(trace: "\"enabled\":true,\"maxSizeBytes\":" + (300 << 20));
+                Assert.True(run.Ask<ResumeAOTTraceReq, ResumeAOTTraceRsp>(TelemetryServiceMessageTypes.MsgTypeResumeAOTTraceReq, new ResumeAOTTraceReq()).Result);
+                Assert.True(traces.All(File.Exists));
+
+                // Resume starts collection again: it re-reads the setting and cleans the cache.
+                run.WriteSettings("\"enabled\":true,\"maxSizeBytes\":" + (200 << 20));
+                Assert.True(run.Ask<ResumeAOTTraceReq, ResumeAOTTraceRsp>(TelemetryServiceMessageTypes.MsgTypeResumeAOTTraceReq, new ResumeAOTTraceReq()).Result);
+                Assert.Equal(new[] { false, true, true }, traces.Select(File.Exists).ToArray());
+                Assert.Equal(0, run.Exit());
+            }
+        }
+
+        [Fact]
         public void InterruptAndResumeAreAnsweredOneClientAfterAnother()
         {
             using (var run = new ListenerRun().Start())

@@ -23,12 +23,18 @@ namespace AotListener.Tests
 
         internal string TelemetryKey => Path.Combine(Machine, "registry/LocalMachine/software/obrotro/telemetry");
 
-        internal ListenerRun Start(string arguments = "")
+        /// <summary>Writes the registry values; trace is the start of DefaultListen's trace section (the listener re-reads it).</summary>
+        internal void WriteSettings(string trace = "\"enabled\":true")
         {
             Directory.CreateDirectory(TelemetryKey);
             File.WriteAllText(Path.Combine(TelemetryKey, "values.xml"),
                 "<values><value name=\"AotProcessNamedPipeName\" type=\"string\">" + PipeName + "</value>" +
-                "<value name=\"DefaultListen\" type=\"string\">" + SecurityElement.Escape("{\"trace\":{\"enabled\":true,\"hdxEnabled\":true,\"persistDirectory\":\"" + Cache + "\"}}") + "</value></values>");
+                "<value name=\"DefaultListen\" type=\"string\">" + SecurityElement.Escape("{\"trace\":{" + trace + ",\"hdxEnabled\":true,\"persistDirectory\":\"" + Cache + "\"}}") + "</value></values>");
+        }
+
+        internal ListenerRun Start(string arguments = "", string trace = "\"enabled\":true")
+        {
+            WriteSettings(trace);
             var psi = new ProcessStartInfo("mono", "\"" + Exe + "\" " + arguments)
             {
                 UseShellExecute = false,

@@ -85,6 +85,55 @@ namespace Telemetry.Tests
         }
 
         [Fact]
+        public void CrashDumpFailureIsJournaledUnderCrashDumps()
+        {
+            var programData = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "crash-" + Guid.NewGuid().ToString("N"))).FullName;
+            File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(programData, "Obrotro", "CDF")).FullName, "a.dmp"), "dump");
+            var saved = Environment.GetEnvironmentVariable("ProgramData");
+            var context = ManualContext();
+            var zip = new ZipArchive(new MemoryStream(), ZipArchiveMode.Create);
+            zip.Dispose();
+            try
+            {
+                // The archive is already closed, so writing the dump fails.
+                Environment.SetEnvironmentVariable("ProgramData", programData);
+                new CrashReportCollector().Collect(new PackageArchiveWriter(zip), context);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("ProgramData", saved);
+                Directory.Delete(programData, true);
+            }
+            Assert.Contains(context.Journal["Crash dumps"], m => m.Contains("An exception occurred while collecting crash dumps: System.ObjectDisposedException"));
+        }
+
+        [Fact]
+        public void SfbCollectorFindsLogsUnderAppDataLocal()
+        {
+            // A profile laid out as on Windows: Lync logs and the Temp folder under AppData\Local. The profile
+            // lookup needs WMI, so the profile is given to the collector's list directly.
+            var profile = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "sfb-" + Guid.NewGuid().ToString("N"))).FullName;
+            var tracing = Directory.CreateDirectory(Path.Combine(profile, "AppData/Local/Microsoft/Office/16.0/Lync/Tracing")).FullName;
+            File.WriteAllText(Path.Combine(tracing, "a.UccApilog"), "log");
+            Directory.CreateDirectory(Path.Combine(profile, "AppData/Local/Temp"));
+            var collector = new LyncRtopLogCollector();
+            var flags = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic;
+            try
+            {
+                ((System.Collections.Generic.List<string>)typeof(LyncRtopLogCollector).GetField("_targetUserProfiles", flags).GetValue(collector)).Add(profile);
+                typeof(LyncRtopLogCollector).GetMethod("InitLyncLogList", flags).Invoke(collector, null);
+                typeof(LyncRtopLogCollector).GetMethod("InitRtopLogList", flags).Invoke(collector, null);
+
+                var lyncLogs = (System.Collections.Generic.List<string>)typeof(LyncRtopLogCollector).GetField("_lyncLogList", flags).GetValue(collector);
+                Assert.Equal("a.UccApilog", Path.GetFileName(lyncLogs.Single()));
+            }
+            finally
+            {
+                Directory.Delete(profile, true);
+            }
+        }
+
+        [Fact]
         public void JournalKeepsExceptionTextWithBraces()
         {
             var journal = new CollectionJournal();
