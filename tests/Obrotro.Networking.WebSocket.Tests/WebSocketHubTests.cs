@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -22,6 +23,8 @@ namespace Obrotro.Networking.WebSocket.Tests
         Task FailAsync(string message);
 
         Task<string> SlowAsync(int milliseconds);
+
+        Task<string> EchoHeaderAsync(string key, int milliseconds);
     }
 
     public class Calculator : ICalculator
@@ -34,6 +37,18 @@ namespace Obrotro.Networking.WebSocket.Tests
         {
             await Task.Delay(milliseconds);
             return "done";
+        }
+
+        /// <summary>
+        /// Returns the request header key, sends it back with "!" as a reply header, after a delay.
+        /// </summary>
+        public async Task<string> EchoHeaderAsync(string key, int milliseconds)
+        {
+            var dispatchSide = RpcContext.Current.DispatchSide;
+            var value = dispatchSide.GetInboundRequestHeader(key);
+            dispatchSide.SetOutboundReplyHeader(key, value + "!");
+            await Task.Delay(milliseconds);
+            return value;
         }
     }
 
@@ -381,6 +396,173 @@ namespace Obrotro.Networking.WebSocket.Tests
             {
                 Assert.Equal(3, await hubs.Calculator.AddAsync(1, 2));
                 Assert.Equal("AddAsync", await recorder.Seen.Task);
+            }
+        }
+            [Fact]
+        public async Task StoppedGatewayFreesInterGatewayPortAndPeerSeesLinkGo()
+        {
+            var mesh = await StartMeshAsync("s");
+            try
+            {
+                await Until(() => mesh.B.InterGateway.Connections.Count == 1);
+                await mesh.A.StopAsync();
+                using (var probe = new TcpClient())
+                {
+                    await Assert.ThrowsAnyAsync<SocketException>(() => probe.ConnectAsync(IPAddress.Loopback, new Uri(mesh.Urls[2]).Port));
+                }
+                await Until(() => mesh.B.InterGateway.Connections.Count == 0);
+            }
+            finally
+            {
+                mesh.A.Dispose();
+                mesh.B.Dispose();
+            }
+        }
+
+        [Fact]
+        public async Task PropertiesAlternateOverConnectionsOfHubThatIsServerAndClient()
+        {
+            var received = new ConcurrentQueue<string>();
+            Func<string, RpcHubClientPropertiesReceivedEventArgs, Task> record = (peer, e) =>
+            {
+                received.Enqueue(peer + " " + e.Properties["kind"]);
+                e.Response = new DynamicProperties { { "from", peer } };
+                return Task.CompletedTask;
+            };
+            using (var upstream = new Hubs(server => server.ServerPropertiesReceivedAsync += e => record("upstream", e)))
+            using (var hubs = new Hubs())
+            {
+                hubs.Client.ClientPropertiesReceivedAsync += e => record("client", e);
+                await hubs.Server.StartClientAsync(hubs.ServerHostId, Uris(upstream.ServerHostId, upstream.Url), new RpcHubClientOptions(), true);
+
+                var first = await hubs.Server.ExchangePropertiesAsync(new DynamicProperties { { "kind", "exchange" } });
+                var second = await hubs.Server.ExchangePropertiesAsync(new DynamicProperties { { "kind", "exchange" } });
+                Assert.Equal(new[] { "client", "upstream" }, new[] { (string)first["from"], (string)second["from"] }.OrderBy(f => f));
+                hubs.Server.SendPropertiesOneWay(new DynamicProperties { { "kind", "one-way" } });
+                hubs.Server.SendPropertiesOneWay(new DynamicProperties { { "kind", "one-way" } });
+                await Until(() => received.Count == 4);
+                Assert.Equal(new[] { "client exchange", "client one-way", "upstream exchange", "upstream one-way" }, received.OrderBy(r => r, StringComparer.Ordinal));
+            }
+        }
+
+        [Fact]
+        public void CollectedInstanceNameCanBeUsedAgain()
+        {
+            // Made on a thread of its own, and IsAlive (which reads Target) is read only after the
+            // collections, so no stack slot of this thread keeps the instance alive.
+            WeakReference weak = null;
+            var thread = new Thread(() => weak = new WeakReference(RpcHubClient.GetClientInstance("collected"), true));
+            thread.Start();
+            thread.Join();
+            for (int i = 0; i < 3; i++)
+            {
+                GC.Collect();
+                GC.WaitForPendingFinalizers();
+            }
+            Assert.False(weak.IsAlive);
+            var again = RpcHubClient.GetClientInstance("collected");
+            Assert.Equal("collected", again.InstanceName);
+            again.Dispose();
+        }
+
+        [Fact]
+        public async Task ForcedLowerRevisionRefreshesAndUndeliveredRevisionRestartsWithOneTimer()
+        {
+            long providerRevision = 5;
+            int queries = 0;
+            using (var hubs = new Hubs(server => server.QueryServersListAsync += e =>
+            {
+                Interlocked.Increment(ref queries);
+                if (Interlocked.Read(ref providerRevision) > e.CurrentRevision)
+                {
+                    e.ServersList = new Dictionary<string, Uri> { { "other", new Uri("http://127.0.0.1:1/hub/") } };
+                    e.NewRevision = Interlocked.Read(ref providerRevision);
+                }
+                return Task.CompletedTask;
+            }))
+            {
+                var timers = new ConcurrentDictionary<SequencedTimer, bool>();
+                var revisions = new ConcurrentQueue<long>();
+                int disconnects = 0;
+                var client = RpcHubClient.GetClientInstance("revisions-client");
+                client.ServersListReceivedAsync += e => { revisions.Enqueue(e.ServersListRevision); return Task.CompletedTask; };
+                client.ClientDisconnectedAsync += e => { Interlocked.Increment(ref disconnects); return Task.CompletedTask; };
+                try
+                {
+                    await client.StartClientAsync("revisions-client", e => { timers[e.Timer] = true; return Uris(hubs.ServerHostId, hubs.Url)(e); },
+                        new RpcHubClientOptions { CheckConnectionsIntervalSequencer = new FibonacciIntervalSequencer(TimeSpan.FromMilliseconds(50), TimeSpan.FromMilliseconds(200)) }, true);
+                    await Until(() => revisions.Contains(5));
+
+                    // The provider restarts at revision 1: a forced refresh takes it, and later checks keep the connection.
+                    Interlocked.Exchange(ref providerRevision, 1);
+                    await hubs.Server.RefreshServersListAsync(1, force: true);
+                    await Until(() => revisions.Contains(1));
+                    var checks = Volatile.Read(ref queries);
+                    await Until(() => Volatile.Read(ref queries) >= checks + 3);
+                    Assert.Equal(0, Volatile.Read(ref disconnects));
+
+                    // Revision 7 is announced and never delivered: the next check restarts the connections on a new timer,
+                    // and the first one stops.
+                    var first = timers.Keys.Single();
+                    await hubs.Server.RefreshServersListAsync(7);
+                    await Until(() => first.IsDisposed);
+                    await client.StopAsync();
+                    Assert.All(timers.Keys, t => Assert.True(t.IsDisposed));
+                }
+                finally
+                {
+                    client.Dispose();
+                }
+            }
+        }
+
+        private sealed class RoundtripClient : RpcHubClient
+        {
+            // Completed on the connection's receive loop, so the test does not go on (and stop) there.
+            public readonly TaskCompletionSource<Tuple<IDictionary<string, string>, TimeSpan[]>> Roundtrip =
+                new TaskCompletionSource<Tuple<IDictionary<string, string>, TimeSpan[]>>(TaskCreationOptions.RunContinuationsAsynchronously);
+
+            private RoundtripClient(string instanceName) : base(instanceName)
+            {
+            }
+
+            public static RoundtripClient Get(string instanceName) => GetInstance(instanceName, () => new RoundtripClient(instanceName));
+
+            protected override void OnRpcRoundtrip(IRpcHubRoundtripArgs args, TimeSpan localElapsed, TimeSpan remoteElapsed, TimeSpan sendLatency, TimeSpan networkLatency, TimeSpan dispatchLatency, TimeSpan totalLatency)
+            {
+                if (args.RequestInfo.OperationId == nameof(ICalculator.EchoHeaderAsync))
+                {
+                    Roundtrip.TrySetResult(Tuple.Create(args.ReplyInfo.ReplyHeaders, new[] { sendLatency, networkLatency, dispatchLatency, totalLatency }));
+                }
+            }
+        }
+
+        [Fact]
+        public async Task ServiceReadsRequestHeaderSetsReplyHeaderAndRoundtripLatenciesAddUp()
+        {
+            using (var hubs = new Hubs())
+            {
+                var client = RoundtripClient.Get("roundtrip-client");
+                try
+                {
+                    await client.StartClientAsync("roundtrip-client", Uris(hubs.ServerHostId, hubs.Url), new RpcHubClientOptions(), true);
+                    var calculator = client.TryGetChannelByIndex<ICalculator>(typeof(ICalculator).FullName, out _);
+                    RpcContext.CallerSide.SetOutboundRequestHeader("X-Test", "ada");
+                    Assert.Equal("ada", await calculator.EchoHeaderAsync("X-Test", 300));
+
+                    Assert.Same(client.Roundtrip.Task, await Task.WhenAny(client.Roundtrip.Task, Task.Delay(5000)));
+                    Assert.Equal("ada!", client.Roundtrip.Task.Result.Item1["X-Test"]);
+                    var times = client.Roundtrip.Task.Result.Item2;
+                    // SendTime is read when the send's continuation runs on the pool, so on a busy
+                    // machine NetworkLatency can dip a little below zero; counting the 300 ms method
+                    // twice gave about -300 ms.
+                    Assert.InRange(times[1].TotalMilliseconds, -50, 5000);
+                    Assert.InRange((times[0] + times[1] + times[2] - times[3]).TotalMilliseconds, -50, 50);
+                }
+                finally
+                {
+                    client.Dispose();
+                }
             }
         }
     }

@@ -494,9 +494,9 @@ namespace Obrotro.Networking.WebSocket.Hub
         {
             lock (ThisLock)
             {
-                // Force zeroes the known revision so that any positive newRevision above the
-                // pending fetch triggers a refresh.
-                if (force) { m_serversListRevision = 0L; }
+                // Force zeroes the known and the pending revisions so that any positive
+                // newRevision, even a lower one, triggers a refresh.
+                if (force) { m_serversListRevision = m_serversListRevisionToFetch = 0L; }
 
                 // A refresh is scheduled only for a revision newer than both the held and the
                 // pending revisions. Repeated notices for the same revision therefore schedule a

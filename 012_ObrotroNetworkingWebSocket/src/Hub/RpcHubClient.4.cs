@@ -38,8 +38,9 @@ namespace Obrotro.Networking.WebSocket.Hub
                         // the old array or an empty one, never a partly cleared one.
                         Interlocked.Exchange(ref m_connections, Array.Empty<RpcHubConnection>());
                     }
-                    // A new timer is created on each restart. When no sequencer is configured, a
-                    // FibonacciIntervalSequencer is used.
+                    // A new timer is created on each restart and the old one is disposed. When no
+                    // sequencer is configured, a FibonacciIntervalSequencer is used.
+                    m_sequencedTimer?.Dispose();
                     m_sequencedTimer = new SequencedTimer(m_clientOptions.CheckConnectionsIntervalSequencer ?? new FibonacciIntervalSequencer(null, null), m_tcms);
                     m_sequencedTimer.DispatchAsync += OnSequencedTimerAsync;
                     Log.Hub.TraceInformation(new TC(m_tcms), nameof(RpcHubClient) + "." + nameof(RpcClient_RestartedAsync) + " - Scheduling timer run...");
@@ -112,9 +113,8 @@ namespace Obrotro.Networking.WebSocket.Hub
                     if (instance.GetType() != typeof(T))
                         throw new InvalidOperationException("Plymorphism not allowed. Instance must be of exactly the same type as typeof(T).");
 
-                    // Add throws on a duplicate key. This happens when a dead weak reference is
-                    // still stored under the same key.
-                    s_instances.Add(instanceKey, new WeakReference(instance, trackResurrection: true));
+                    // A dead weak reference still stored under the same key is replaced.
+                    s_instances[instanceKey] = new WeakReference(instance, trackResurrection: true);
                 }
 
                 return instance;

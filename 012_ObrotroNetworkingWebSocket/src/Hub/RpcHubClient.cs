@@ -276,11 +276,8 @@ namespace Obrotro.Networking.WebSocket.Hub
 				throw new InvalidOperationException("No channels are aavailable.");
 			}
 			// The service ID is chosen by which side opened the connection. If this side is the
-			// client, it calls the server's hub service; otherwise it calls the client's. A
-			// round-robin channel is fetched again here, so it can belong to a different
-			// connection than the one checked above, and the IsClient test uses that checked
-			// connection.
-			Properties result = await GetChannelRoundRobin<IRpcHub>(
+			// client, it calls the server's hub service; otherwise it calls the client's.
+			Properties result = await rpcHubConnection.Connection.GetChannel<IRpcHub>(
 				rpcHubConnection.Connection.IsClient
 					? RpcHubServerServiceId
 					: RpcHubClientServiceId
@@ -325,7 +322,7 @@ namespace Obrotro.Networking.WebSocket.Hub
 			{
 				throw new InvalidOperationException("No channels are aavailable.");
 			}
-			GetChannelRoundRobin<IRpcHub>(
+			rpcHubConnection.Connection.GetChannel<IRpcHub>(
 				rpcHubConnection.Connection.IsClient
 					? RpcHubServerServiceId
 					: RpcHubClientServiceId

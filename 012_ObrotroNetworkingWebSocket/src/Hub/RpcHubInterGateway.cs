@@ -50,9 +50,7 @@ namespace Obrotro.Networking.WebSocket.Hub
       {
          using (Log.RpcDebug.TraceEntryExit("RpcHubInterGateway.InternalStopAsync"))
          {
-            // The minimum time left is set to infinite, so the base stop gets whatever time
-            // remains.
-            var timeoutTracker = new TimeoutTracker(timeout) { MinTimeLeft = Timeout.InfiniteTimeSpan };
+            var timeoutTracker = new TimeoutTracker(timeout);
             List<Exception> exceptions = null;
 
             // The Interlocked swap takes the monitor exactly once, even if stop runs concurrently

@@ -1905,7 +1905,7 @@ namespace Obrotro.Networking.WebSocket.Hub
                 return false;
             }
 
-            var groups = new Dictionary<string, IEnumerable<RpcHubConnection>>();
+            var groups = new Dictionary<string, Func<RpcHubConnection, bool>>();
 
             foreach( var group in m_serverOptions.RebalanceGroups )
             {
@@ -1967,7 +1967,7 @@ namespace Obrotro.Networking.WebSocket.Hub
                                 Log.Hub.TraceInformation($"RpcHubServer.RebalanceGatewayClients - [Group='{group.Key}'] [MeshClients={mesh.Clients}, MeshServers={total}, MyGatewayClients={count}] need REBALANCE.");
                             }
 
-                            groups.Add(group.Key, matches);
+                            groups.Add(group.Key, group.Value);
                         }
                         else
                         {
@@ -2029,9 +2029,10 @@ namespace Obrotro.Networking.WebSocket.Hub
                     {
                         try
                         {
-                            // Recounted because the group's matches are a deferred query over the
-                            // connections at the time it is enumerated, not a snapshot.
-                            var count = group.Value.Count(c => c.IsGatewayClient);
+                            // Recounted over the connections as they are now: the array is
+                            // replaced on every change, so the one seen ten seconds ago is stale.
+                            var matches = m_connections.Where(group.Value);
+                            var count = matches.Count(c => c.IsGatewayClient);
                             if( count < 2 )
                             {
                                 continue;
@@ -2077,7 +2078,7 @@ namespace Obrotro.Networking.WebSocket.Hub
                                     // Exactly one gateway client is asked to move per group per
                                     // run. Further moves wait for later calls after
                                     // RebalanceInterval has passed.
-                                    var interGatewayConnection = group.Value.First(c => c.IsGatewayClient);
+                                    var interGatewayConnection = matches.First(c => c.IsGatewayClient);
 
                                     // Extra request properties are only attached when a callback
                                     // is configured and the suggested host is a currently

@@ -259,9 +259,17 @@ namespace Obrotro.Networking.WebSocket.Rpc
             }
         }
 
+        /// <summary>
+        /// A request being dispatched: its DispatchSide (request and reply headers) is itself.
+        /// </summary>
+        private sealed class DispatchWorkItem : RpcWorkItem
+        {
+            public override RpcSemantics Semantic => RpcSemantics.Asynchronows;
+        }
+
         private async Task DispatchAsync(RpcItem request)
         {
-            var workItem = new RpcWorkItem
+            var workItem = new DispatchWorkItem
             {
                 Connection = this,
                 Request = request,

@@ -282,10 +282,9 @@ namespace Obrotro.Networking.WebSocket.Rpc
             {
                 if (Reply == null)
                     return TimeSpan.Zero;
-                // What remains after removing method, dispatch and send time, for example 50 - 9 -
-                // 12 - 5 = 24 ms. The result can go negative because MethodTime is also part of
-                // DispatchTime.
-                return SendStopwatch.Elapsed - Reply.MethodTime - Reply.DispatchTime - SendTime;
+                // What remains after removing dispatch and send time (MethodTime is part of
+                // DispatchTime), for example 50 - 12 - 5 = 33 ms.
+                return SendStopwatch.Elapsed - Reply.DispatchTime - SendTime;
             }
         }
 
