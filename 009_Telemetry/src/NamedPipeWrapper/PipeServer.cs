@@ -113,7 +113,15 @@ namespace Telemetry.NamedPipeWrapper
         private void SendCallback(IAsyncResult iar)
         {
             var serverStream = (NamedPipeServerStream)iar.AsyncState;
-            serverStream.EndWrite(iar);
+            try
+            {
+                serverStream.EndWrite(iar);
+            }
+            catch (ObjectDisposedException)
+            {
+                // Under Mono the write can complete after a client that has read its reply has gone and the
+                // stream is closed; the reply is out, so there is nothing left to end.
+            }
         }
 
         private void CreateServerStream()
