@@ -576,7 +576,7 @@ namespace Obrotro.UpdateServices.UpdateAgent
                         }
                         else if (install_manager.UpgradeInfo.ComponentType == ComponentType.Plugins)
                         {
-                            installation_errors = install_manager.Error.ToString();
+                            installation_errors = install_manager.Error;
                             CustomLogger.EventLogManager.DetectedError(EventSourceName, EventIds.RunUpdater_PluginUpdateError_Err,
                                 Utility.GetMemberName(this),
                                 "Machine ID: " + MachineId + " Upgrade ID: " + upgradeInfo.UpgradeId + " Error Log: " + installation_errors);
@@ -598,7 +598,7 @@ namespace Obrotro.UpdateServices.UpdateAgent
                     if (install_manager.State == InstallManager.InstallManagerState.DownloadFailure ||
                         install_manager.State == InstallManager.InstallManagerState.ValidationFailure)
                     {
-                        string installation_errors = install_manager.Error.ToString();
+                        string installation_errors = install_manager.Error;
                         CustomLogger.TraceInfo("Machine ID: " + MachineId + " Upgrade ID: " + upgradeInfo.UpgradeId + " Error Log: " + installation_errors);
 
                         if (install_manager.UpgradeInfo.ComponentType == ComponentType.VDA)
@@ -674,14 +674,22 @@ namespace Obrotro.UpdateServices.UpdateAgent
         public void ReportStatus(string upgradeId, MachineScheduleState machineScheduleState, string statusMessage)
         {
             //Post status to core with the given status code.
-            var response = m_UpdateController.PutScheduledUpdatesStateAsync(MachineId, upgradeId, machineScheduleState, statusMessage).GetAwaiter().GetResult();
+            HttpStatusCode? status = null;
+            try
+            {
+                status = m_UpdateController.PutScheduledUpdatesStateAsync(MachineId, upgradeId, machineScheduleState, statusMessage).GetAwaiter().GetResult().Item2;
+            }
+            catch (Exception ex)
+            {
+                CustomLogger.TraceError($"{ex}");
+            }
             //Check if core reported back successfully
             // Prefer to cache state in agent if core is unavailable or unable to correlate upgrade Id
-            if (response.Item2 != HttpStatusCode.OK && response.Item2 != HttpStatusCode.NoContent)
+            if (status != HttpStatusCode.OK && status != HttpStatusCode.NoContent)
             {
-                // Only non-OK and non-NoContent responses are cached, so a status is retried on
-                // later updater ticks instead of being lost; the cache lives in memory only and
-                // starts empty with each new instance.
+                // A status that could not be sent or got neither OK nor NoContent is cached, so it
+                // is retried on later updater ticks instead of being lost; the cache lives in
+                // memory only and starts empty with each new instance.
                 unreportedStatusCache.Add(
                     new StatusCacheModel()
                     {
