@@ -347,15 +347,15 @@ namespace Obrotro.UpdateServices.UpdateAgent
         {
             string customDownloadLocation = null;
 
-            // For anything other than "TS" with a server location set, the workstation location is
-            // used if present, so a "TS" machine with only a workstation location gets the
-            // workstation package.
+            // A "TS" machine takes the server location and a "WS" machine the workstation location;
+            // without its own location a machine uses the default path.
             if (productType.Equals("TS", StringComparison.InvariantCulture) &&
                 !string.IsNullOrEmpty(upgradeInfo.VDAPackageInfo.InstallerCustomerLocations?.VdaServerUri))
             {
                 customDownloadLocation = upgradeInfo.VDAPackageInfo.InstallerCustomerLocations?.VdaServerUri;
             }
-            else if (!string.IsNullOrEmpty(upgradeInfo.VDAPackageInfo.InstallerCustomerLocations?.VdaWorkstationUri))
+            else if (productType.Equals("WS", StringComparison.InvariantCulture) &&
+                !string.IsNullOrEmpty(upgradeInfo.VDAPackageInfo.InstallerCustomerLocations?.VdaWorkstationUri))
             {
                 customDownloadLocation = upgradeInfo.VDAPackageInfo.InstallerCustomerLocations?.VdaWorkstationUri;
             }
