@@ -76,11 +76,11 @@ namespace Obrotro.UpdateServices.UpdateAgent.Tests
         }
 
         /// <summary>
-        /// Starts the service exe under mono-service, waits until done() or 60 s, stops it with
+        /// Starts the service exe under mono-service, waits until done() or the given seconds, stops it with
         /// SIGTERM (the service's OnStop) and returns its trace output. Certificates given as PEM are
         /// trusted for this run only, in a user store of its own (cert-sync --user).
         /// </summary>
-        public static string RunService(Func<bool> done, string trustedPem = null)
+        public static string RunService(Func<bool> done, string trustedPem = null, int seconds = 60)
         {
             var configHome = NewFolder();
             if (trustedPem != null)
@@ -107,7 +107,7 @@ namespace Obrotro.UpdateServices.UpdateAgent.Tests
             {
                 service.OutputDataReceived += (sender, e) => { lock (output) output.AppendLine(e.Data); };
                 service.BeginOutputReadLine();
-                var deadline = DateTime.UtcNow.AddSeconds(60);
+                var deadline = DateTime.UtcNow.AddSeconds(seconds);
                 while (!done() && DateTime.UtcNow < deadline)
                 {
                     Thread.Sleep(200);

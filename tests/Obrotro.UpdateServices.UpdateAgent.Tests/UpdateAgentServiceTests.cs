@@ -21,7 +21,7 @@ namespace Obrotro.UpdateServices.UpdateAgent.Tests
         private readonly int m_port = AgentHost.FreePort();
         private readonly int m_httpsPort = AgentHost.FreePort();
         private readonly string m_data = AgentHost.NewFolder();
-        private readonly UpdateControllerServer m_controller;
+        private UpdateControllerServer m_controller;
 
         public UpdateAgentServiceTests()
         {
@@ -74,10 +74,40 @@ namespace Obrotro.UpdateServices.UpdateAgent.Tests
         }
 
         [Fact]
-        public void VdaPackage_DownloadedOverHttps_FailsOnlyAtSignatureCheck()
+        public void ControllerStoppedDuringDownloadRetries_LaterStartReportsFailure_AndFetchesSchedules()
+        {
+            // The CDN is down, so the download retries for about 156 s and fails; the controller is stopped
+            // meanwhile, so the failure report retries too, and the service is stopped while it does.
+            WriteVdaSchedule($"https://127.0.0.1:{AgentHost.FreePort()}/cdn", new byte[1], null);
+            DateTime? stopped = null;
+            AgentHost.RunService(() =>
+            {
+                if (stopped == null && m_controller.Calls("GET /", "/schedules ").Any())
+                {
+                    m_controller.Dispose();
+                    stopped = DateTime.UtcNow;
+                }
+                return DateTime.UtcNow > stopped?.AddSeconds(165);
+            }, TrustedPem(), 240);
+            m_controller = new UpdateControllerServer(m_port, m_data);
+
+            var output = AgentHost.RunService(() => m_controller.Calls("PUT", "/schedules/upgrade-1/state").Any(), TrustedPem()) +
+                AgentHost.RunService(() => m_controller.Calls("GET /", "/schedules ").Any(), TrustedPem());
+
+            var state = m_controller.Calls("PUT", "/schedules/upgrade-1/state").Single();
+            Assert.Contains("\"State\":" + (int)MachineScheduleState.UpgradeFailure, state);
+            Assert.Contains("Upgrade failed: No error details", state);
+            Assert.NotEmpty(m_controller.Calls("GET /", "/schedules "));
+            Assert.DoesNotContain("NullReferenceException", output);
+        }
+
+        [Fact]
+        public void ServerVdaWithOnlyWorkstationLocation_DownloadsServerPackageOverHttps_FailsOnlyAtSignatureCheck()
         {
             var package = File.ReadAllBytes(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "TestData", "VDAServerSetup_signed.exe"));
-            WriteVdaSchedule($"https://127.0.0.1:{m_httpsPort}/cdn", package, "F4FCD0784B624A3A477EF3BADF3632932ECEF1DE");
+            File.WriteAllBytes(Path.Combine(m_data, "cdn", "VDAWorkstationSetup_2212.exe"), new byte[1]);
+            WriteVdaSchedule($"https://127.0.0.1:{m_httpsPort}/cdn", package, "F4FCD0784B624A3A477EF3BADF3632932ECEF1DE",
+                $"https://127.0.0.1:{m_httpsPort}/cdn/VDAWorkstationSetup_2212.exe");
 
             AgentHost.RunService(() => m_controller.Calls("PUT", "/schedules/upgrade-1/state").Any(), TrustedPem());
 
@@ -90,9 +120,10 @@ namespace Obrotro.UpdateServices.UpdateAgent.Tests
             "-----BEGIN CERTIFICATE-----\n" + Convert.ToBase64String(Signer.RawData) + "\n-----END CERTIFICATE-----\n";
 
         /// <summary>
-        /// A VDA 2212 schedule whose metadata Signer signs, with the package put in the stand-in's cdn/.
+        /// A VDA 2212 schedule whose metadata Signer signs, with the package put in the stand-in's cdn/
+        /// and, if given, a customer's workstation download location.
         /// </summary>
-        private void WriteVdaSchedule(string downloadLink, byte[] package, string thumbprint)
+        private void WriteVdaSchedule(string downloadLink, byte[] package, string thumbprint, string workstationUri = null)
         {
             Directory.CreateDirectory(Path.Combine(m_data, "cdn", "vda"));
             File.WriteAllBytes(Path.Combine(m_data, "cdn", "vda", "VDAServerSetup_2212.exe"), package);
@@ -109,6 +140,7 @@ namespace Obrotro.UpdateServices.UpdateAgent.Tests
                 VDAPackageInfo = new VDAPackageInfo
                 {
                     Installers = installers,
+                    InstallerCustomerLocations = new InstallerCustomerLocations { VdaWorkstationUri = workstationUri },
                     Signature = Convert.ToBase64String(Signer.GetRSAPrivateKey().SignData(Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(installers)), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1))
                 }
             };
