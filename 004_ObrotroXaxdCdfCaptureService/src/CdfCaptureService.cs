@@ -147,8 +147,10 @@ namespace Obrotro.Xaxd.CdfCapture.Service
             try
             {
                 // Switching to CDF logging happens only after the session has started without
-                // error. A failure here is traced and rethrown, so the start fails.
-                Log.UseCdf();
+                // error, and not in a console run, which keeps its private log. A failure here is
+                // traced and rethrown, so the start fails.
+                if (!Program.UserInteractive)
+                    Log.UseCdf();
             }
             catch (Exception ex)
             {
@@ -296,8 +298,8 @@ namespace Obrotro.Xaxd.CdfCapture.Service
                 try
                 {
                     // Logging moves to the private log while the session reapplies its
-                    // configuration and returns to CDF afterwards. Either switch may fail without
-                    // stopping the reapply.
+                    // configuration and returns to CDF afterwards (a console run stays on its
+                    // private log). Either switch may fail without stopping the reapply.
                     Obrotro.Xaxd.CdfCapture.Service.CaptureSessions.Tracing.Log.UsePrivateLog();
                 }
 
@@ -313,7 +315,8 @@ namespace Obrotro.Xaxd.CdfCapture.Service
 
                 try
                 {
-                    CaptureSessions.Tracing.Log.UseCdf();
+                    if (!Program.UserInteractive)
+                        CaptureSessions.Tracing.Log.UseCdf();
                 }
 
                 // NoThrow

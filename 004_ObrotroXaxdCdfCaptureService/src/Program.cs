@@ -17,6 +17,11 @@ namespace Obrotro.Xaxd.CdfCapture.Service
     {
         private static bool s_userInteractive;
 
+        /// <summary>
+        /// Started with arguments (a console run), not by the service control manager.
+        /// </summary>
+        internal static bool UserInteractive => s_userInteractive;
+
         [ThreadStatic]
         private static bool inAppDomainAssemblyResolve;
 

@@ -139,14 +139,14 @@ namespace Obrotro.Xaxd.CdfCapture.Service.CaptureSessions
             }
         }
 
-        private void ConfigEtwCapture()
+        private void ConfigEtwCapture(long traceNumber = 1)
         {
             using (_traceModule.TraceEntryExit($"{nameof(CsvSession)}.{nameof(ConfigEtwCapture)}"))
             {
                 TraceProvidersInfo traceProvidersInfo = new TraceProvidersInfo(_traceModule);
                 _etwTraceEventHandler = new EtwTraceEventhandler(_cdfCaptureService, _traceModule, _csvProvider,
                                                                  traceProvidersInfo.CdfCaptureConfig, traceProvidersInfo.SplunkFiltersByName,
-                                                                 traceProvidersInfo.SplunkEventFiltersByName, _dataStoreReader != null && _dataStoreReader.GrafanaLokiForwarding);
+                                                                 traceProvidersInfo.SplunkEventFiltersByName, _dataStoreReader != null && _dataStoreReader.GrafanaLokiForwarding, traceNumber);
                 _etwCapture = EtwCapture.Start(_etwTraceEventHandler, _traceModule, traceProvidersInfo.TraceProviderInfosByName, traceProvidersInfo.CdfCaptureConfig.DockerEtwEnabled.GetValueOrDefault());
             }
         }
@@ -419,8 +419,11 @@ namespace Obrotro.Xaxd.CdfCapture.Service.CaptureSessions
                 }
             }
 
+            // The new handler numbers on from the records already in the live file.
+            long traceNumber = 1;
             try
             {
+                traceNumber = _etwTraceEventHandler?.FlushSortingHandler() ?? 1;
                 DisposeEtwTraceEventHandler();
             }
             catch (Exception e)
@@ -436,7 +439,7 @@ namespace Obrotro.Xaxd.CdfCapture.Service.CaptureSessions
 
             try
             {
-                ConfigEtwCapture();
+                ConfigEtwCapture(traceNumber);
             }
             catch (Exception e)
             {

@@ -48,13 +48,6 @@ namespace Obrotro.Xaxd.CdfCapture.Service.CaptureSessions
             _captureSession = captureSession ?? throw new ArgumentNullException("captureSession");
             _traceModule = traceModule ?? throw new ArgumentNullException("traceModule");
 
-            // The first poll runs here, before the timer exists and before _readDataStore is read
-            // from app settings, so it still sees false and returns before reading any config.
-            PollDataStore(null);
-
-            // The first timer callback fires 60 seconds after construction, by which time
-            // _readDataStore holds its configured value.
-            _dataStoreTimer = new Timer(PollDataStore, null, TimeSpan.FromSeconds(60), TimeSpan.FromSeconds(60));
             // A missing or unparsable CsvSession.ReadDataStore setting counts as false, which
             // disables reading from the store.
             if (!bool.TryParse(ConfigurationManager.AppSettings["CsvSession.ReadDataStore"], out _readDataStore))
@@ -63,6 +56,11 @@ namespace Obrotro.Xaxd.CdfCapture.Service.CaptureSessions
             }
 
             _traceModule.TraceInformation("DataStoreReader.Ctor - ReadDataStore = {0}", _readDataStore);
+
+            // The first poll runs here, before the timer exists.
+            PollDataStore(null);
+
+            _dataStoreTimer = new Timer(PollDataStore, null, TimeSpan.FromSeconds(60), TimeSpan.FromSeconds(60));
         }
 
         public void Dispose()
@@ -189,8 +187,10 @@ namespace Obrotro.Xaxd.CdfCapture.Service.CaptureSessions
                             // save NEW provider info to file
                             File.WriteAllText(TraceProvidersNewJsonFileName, ddcCdfConfigStr);
 
-                            // tell provider manager new configs are ready
-                            _captureSession.ApplyConfig(false);
+                            // tell provider manager new configs are ready; before OnStart has built
+                            // the capture (the first poll), that build reads them
+                            if (_captureSession.CanApplyConfig)
+                                _captureSession.ApplyConfig(true);
 
                             // The revision is recorded only after the file write and ApplyConfig
                             // succeed, so a failure causes a retry on the next poll.

@@ -37,6 +37,7 @@ namespace Obrotro.Xaxd.CdfCapture.Service.CaptureSessions
         LoggerServiceClient _loggerServiceClient;
         FileSystemWatcher _fileSystemWatcher;
         bool _localOnly;
+        string _basename;
         Dictionary<string, TraceProviderInfo> _traceProviderInfosByName;
 
         volatile bool _disposing;
@@ -66,7 +67,7 @@ namespace Obrotro.Xaxd.CdfCapture.Service.CaptureSessions
             _traceModule.TraceInformation("EtlSession.OnStart - BaseFilename = \"{0}\"", baseFilename);
 
             string dirname = Path.GetDirectoryName(baseFilename);
-            string basename = Path.GetFileNameWithoutExtension(baseFilename);
+            string basename = _basename = Path.GetFileNameWithoutExtension(baseFilename);
 
             // clean up session left by a previous process that has crashed
             using (CdfCapture cdfCapture = CdfCapture.TryGetSession(SessionName))
@@ -129,20 +130,19 @@ namespace Obrotro.Xaxd.CdfCapture.Service.CaptureSessions
         }
 
         /// <summary>
-        /// Expects names like "CdfCapture-12.etl": the character at index 10 is '-' and the digits
-        /// run up to the 4-character ".etl" suffix, so "CdfCapture-12.etl" gives 12. Other names
-        /// sort as 0. A name shorter than 11 characters throws.
+        /// Expects names like "CdfCapture-12.etl": the base name, '-', and the digits up to the
+        /// 4-character ".etl" suffix, so "CdfCapture-12.etl" gives 12. Other names sort as 0.
         /// </summary>
-        static int EtlFileSequenceNumber(string etlFile)
+        static int EtlFileSequenceNumber(string etlFile, string basename)
         {
             etlFile = Path.GetFileName(etlFile);
-            if (etlFile[10] != '-')
+            if (etlFile[basename.Length] != '-')
             {
                 return 0;
             }
 
             int seqNumber;
-            if (!int.TryParse(etlFile.Substring(11, etlFile.Length - 15), out seqNumber))
+            if (!int.TryParse(etlFile.Substring(basename.Length + 1, etlFile.Length - basename.Length - 5), out seqNumber))
             {
                 return 0;
             }
@@ -164,7 +164,7 @@ namespace Obrotro.Xaxd.CdfCapture.Service.CaptureSessions
                 string[] etlFiles = Directory.GetFiles(fsWatcher.Path, _fileSystemWatcher.Filter);
 
                 // Sorting by number puts "-10" after "-9", which a plain string sort would not do.
-                etlFiles = etlFiles.OrderBy(f => EtlFileSequenceNumber(f)).ToArray();
+                etlFiles = etlFiles.OrderBy(f => EtlFileSequenceNumber(f, _basename)).ToArray();
 
                 // The last file in the sorted order is taken to be the one still being written, so
                 // it is never zipped.
@@ -200,14 +200,14 @@ namespace Obrotro.Xaxd.CdfCapture.Service.CaptureSessions
                         using (_traceModule.TraceEntryExit("EtlSession.OnNewEtlFile - EtlFileName='{0}'", etlFile))
                         {
                             FileInfo fi = new FileInfo(etlFile);
-                            string capName = "CdfCapture." + fi.LastWriteTime.ToString("yyyy-MM-dd.HH.mm.ss", CultureInfo.InvariantCulture);
+                            string capName = _basename + "." + fi.LastWriteTime.ToString("yyyy-MM-dd.HH.mm.ss", CultureInfo.InvariantCulture);
                             string zipFilename = Path.Combine(Path.GetDirectoryName(etlFile), capName + ".zip");
                             // When two files share a last-write second, milliseconds are added to
                             // keep the zip name unique. Beyond that, Create mode throws if the
                             // file exists.
                             if (File.Exists(zipFilename))
                             {
-                                capName = "CdfCapture." + fi.LastWriteTime.ToString("yyyy-MM-dd.HH.mm.ss.fff", CultureInfo.InvariantCulture);
+                                capName = _basename + "." + fi.LastWriteTime.ToString("yyyy-MM-dd.HH.mm.ss.fff", CultureInfo.InvariantCulture);
                                 zipFilename = Path.Combine(Path.GetDirectoryName(etlFile), capName + ".zip");
                             }
 

@@ -75,7 +75,8 @@ namespace Obrotro.Xaxd.CdfCapture.Service.CaptureSessions
             CdfCaptureConfig cdfCaptureConfig,
             Dictionary<string, CdfFilter> splunkFiltersByName,
             Dictionary<string, CdfFilter> splunkEventFiltersByName,
-            bool grafanaLokiForwarding
+            bool grafanaLokiForwarding,
+            long traceNumber = 1
             )
         {
             // The only argument checked eagerly. Every later failure in the constructor is logged
@@ -129,6 +130,7 @@ namespace Obrotro.Xaxd.CdfCapture.Service.CaptureSessions
             }
 
             _cdfCaptureService = cdfCaptureService;
+            _traceNumber = traceNumber;
             _splunkFiltersByName = splunkFiltersByName;
             _splunkEventFiltersByName = splunkEventFiltersByName;
             if (cdfCaptureConfig.DockerEtwEnabled == true)
@@ -145,7 +147,7 @@ namespace Obrotro.Xaxd.CdfCapture.Service.CaptureSessions
                     _traceModule.TraceInformation($"EtwTraceEventhandler.Ctor - DockerEtwEnabled = true, CsvSession.SortingHeapSize = {sortingHeapSize}");
                     // From here on _csvProvider is the sorting handler. FlushSortingHandler casts
                     // it back and relies on _sortingHeapEnabled being set together with it.
-                    _csvProvider = new CdfTraceRecordSortingHandler(cvsProvider, sortingHeapSize, 1);
+                    _csvProvider = new CdfTraceRecordSortingHandler(cvsProvider, sortingHeapSize, traceNumber);
                     _sortingHeapEnabled = true;
                 }
                 else
@@ -463,8 +465,6 @@ namespace Obrotro.Xaxd.CdfCapture.Service.CaptureSessions
                     }
                 }
 
-                // All tuning is applied only when a Splunk sender exists. A Loki-only setup keeps
-                // its defaults and skips the proxy setup.
                 if (_splunkSender != null)
                 {
                     if (int.TryParse(ConfigurationManager.AppSettings["CsvSession.Splunk.MaxMessageCharLength"], out int maxMessageCharLength))
@@ -552,64 +552,67 @@ namespace Obrotro.Xaxd.CdfCapture.Service.CaptureSessions
                     {
                         _splunkSender.EmbedJsonAlways = cdfCaptureConfig.SplunkEmbedJsonAlways.Value;
                     }
+                }
 
-                    if (_grafanaLokiSender != null)
+                if (_grafanaLokiSender != null)
+                {
+                    if (int.TryParse(ConfigurationManager.AppSettings["CsvSession.GrafanaLoki.MaxMessageCharLength"], out int grafanaLokiMaxMessageCharLength))
                     {
-                        if (int.TryParse(ConfigurationManager.AppSettings["CsvSession.GrafanaLoki.MaxMessageCharLength"], out int grafanaLokiMaxMessageCharLength))
-                        {
-                            _grafanaLokiSender.MaxMessageCharLength = grafanaLokiMaxMessageCharLength;
-                            _traceModule.TraceInformation($"Grafana Loki sender MaxMessageCharLength: {_grafanaLokiSender.MaxMessageCharLength}");
-                        }
-
-                        if (int.TryParse(ConfigurationManager.AppSettings["CsvSession.GrafanaLoki.MaxEventCharLength"], out int grafanaLokiMaxEventCharLength))
-                        {
-                            _grafanaLokiSender.MaxEventCharLength = grafanaLokiMaxEventCharLength;
-                            _traceModule.TraceInformation($"Grafana Loki sender MaxEventCharLength: {_grafanaLokiSender.MaxEventCharLength}");
-                        }
-
-                        if (int.TryParse(ConfigurationManager.AppSettings["CsvSession.GrafanaLoki.MaxBatchCharLength"], out int grafanaLokiMaxBatchCharLength))
-                        {
-                            _grafanaLokiSender.MaxBatchCharLength = grafanaLokiMaxBatchCharLength;
-                            _traceModule.TraceInformation($"Grafana Loki sender MaxBatchCharLength: {_grafanaLokiSender.MaxBatchCharLength}");
-                        }
-
-                        if (TimeSpan.TryParse(ConfigurationManager.AppSettings["GrafanaLokiSender.Default.AutoFlushInterval"], out TimeSpan grafanaLokiAutoFlushInterval))
-                        {
-                            _grafanaLokiSender.AutoFlushInterval = grafanaLokiAutoFlushInterval;
-                            _traceModule.TraceInformation($"Grafana Loki sender AutoFlushInterval: {_grafanaLokiSender.AutoFlushInterval}");
-                        }
-
-                        if (int.TryParse(ConfigurationManager.AppSettings["GrafanaLokiSender.Default.ThrottlingThreshold"], out int grafanaLokiThrottlingThreshold))
-                        {
-                            _grafanaLokiSender.ThrottlingThreshold = grafanaLokiThrottlingThreshold;
-                            _traceModule.TraceInformation($"Grafana Loki sender ThrottlingThreshold: {_grafanaLokiSender.ThrottlingThreshold}");
-                        }
-
-                        // custom serialization support
-                        if (!string.IsNullOrEmpty(cdfCaptureConfig.SplunkPropertiesWrapper))
-                        {
-                            _grafanaLokiSender.PropertiesWrapper = cdfCaptureConfig.SplunkPropertiesWrapper;
-                        }
-
-                        if (cdfCaptureConfig.SplunkPropertiesWrapperExclude != null && cdfCaptureConfig.SplunkPropertiesWrapperExclude.Length > 0)
-                        {
-                            _grafanaLokiSender.PropertiesWrapperExclude = cdfCaptureConfig.SplunkPropertiesWrapperExclude;
-                        }
-
-                        _grafanaLokiSender.ExcludedProperties = new[] { "TraceNumber" }; // default exclution
-                        if (cdfCaptureConfig.SplunkExcludedProperties != null && cdfCaptureConfig.SplunkExcludedProperties.Length > 0)
-                        {
-                            _grafanaLokiSender.ExcludedProperties = _grafanaLokiSender.ExcludedProperties.Concat(cdfCaptureConfig.SplunkExcludedProperties.Except(_grafanaLokiSender.ExcludedProperties));
-                        }
-
-                        if (cdfCaptureConfig.SplunkEmbedJsonAlways.HasValue)
-                        {
-                            _grafanaLokiSender.EmbedJsonAlways = cdfCaptureConfig.SplunkEmbedJsonAlways.Value;
-                        }
+                        _grafanaLokiSender.MaxMessageCharLength = grafanaLokiMaxMessageCharLength;
+                        _traceModule.TraceInformation($"Grafana Loki sender MaxMessageCharLength: {_grafanaLokiSender.MaxMessageCharLength}");
                     }
 
-                    // Changes the process-wide WebRequest.DefaultWebProxy, which affects every
-                    // WebRequest-based client in the process.
+                    if (int.TryParse(ConfigurationManager.AppSettings["CsvSession.GrafanaLoki.MaxEventCharLength"], out int grafanaLokiMaxEventCharLength))
+                    {
+                        _grafanaLokiSender.MaxEventCharLength = grafanaLokiMaxEventCharLength;
+                        _traceModule.TraceInformation($"Grafana Loki sender MaxEventCharLength: {_grafanaLokiSender.MaxEventCharLength}");
+                    }
+
+                    if (int.TryParse(ConfigurationManager.AppSettings["CsvSession.GrafanaLoki.MaxBatchCharLength"], out int grafanaLokiMaxBatchCharLength))
+                    {
+                        _grafanaLokiSender.MaxBatchCharLength = grafanaLokiMaxBatchCharLength;
+                        _traceModule.TraceInformation($"Grafana Loki sender MaxBatchCharLength: {_grafanaLokiSender.MaxBatchCharLength}");
+                    }
+
+                    if (TimeSpan.TryParse(ConfigurationManager.AppSettings["GrafanaLokiSender.Default.AutoFlushInterval"], out TimeSpan grafanaLokiAutoFlushInterval))
+                    {
+                        _grafanaLokiSender.AutoFlushInterval = grafanaLokiAutoFlushInterval;
+                        _traceModule.TraceInformation($"Grafana Loki sender AutoFlushInterval: {_grafanaLokiSender.AutoFlushInterval}");
+                    }
+
+                    if (int.TryParse(ConfigurationManager.AppSettings["GrafanaLokiSender.Default.ThrottlingThreshold"], out int grafanaLokiThrottlingThreshold))
+                    {
+                        _grafanaLokiSender.ThrottlingThreshold = grafanaLokiThrottlingThreshold;
+                        _traceModule.TraceInformation($"Grafana Loki sender ThrottlingThreshold: {_grafanaLokiSender.ThrottlingThreshold}");
+                    }
+
+                    // custom serialization support
+                    if (!string.IsNullOrEmpty(cdfCaptureConfig.SplunkPropertiesWrapper))
+                    {
+                        _grafanaLokiSender.PropertiesWrapper = cdfCaptureConfig.SplunkPropertiesWrapper;
+                    }
+
+                    if (cdfCaptureConfig.SplunkPropertiesWrapperExclude != null && cdfCaptureConfig.SplunkPropertiesWrapperExclude.Length > 0)
+                    {
+                        _grafanaLokiSender.PropertiesWrapperExclude = cdfCaptureConfig.SplunkPropertiesWrapperExclude;
+                    }
+
+                    _grafanaLokiSender.ExcludedProperties = new[] { "TraceNumber" }; // default exclution
+                    if (cdfCaptureConfig.SplunkExcludedProperties != null && cdfCaptureConfig.SplunkExcludedProperties.Length > 0)
+                    {
+                        _grafanaLokiSender.ExcludedProperties = _grafanaLokiSender.ExcludedProperties.Concat(cdfCaptureConfig.SplunkExcludedProperties.Except(_grafanaLokiSender.ExcludedProperties));
+                    }
+
+                    if (cdfCaptureConfig.SplunkEmbedJsonAlways.HasValue)
+                    {
+                        _grafanaLokiSender.EmbedJsonAlways = cdfCaptureConfig.SplunkEmbedJsonAlways.Value;
+                    }
+                }
+
+                // Changes the process-wide WebRequest.DefaultWebProxy, which affects every
+                // WebRequest-based client in the process.
+                if (_splunkSender != null || _grafanaLokiSender != null)
+                {
                     ConfigWebProxy(traceModule);
                 }
             }
@@ -767,8 +770,10 @@ namespace Obrotro.Xaxd.CdfCapture.Service.CaptureSessions
                             }
                             else
                             {
-                                // This record reaches the CSV capture without a number assigned
-                                // here, unlike the event branch.
+                                if (!_sortingHeapEnabled)
+                                {
+                                    cdfTraceRecord.TraceNumber = _traceNumber++;
+                                }
                                 _csvProvider.OnHandleRecord(cdfTraceRecord);
                             }
 

@@ -218,10 +218,7 @@ namespace Obrotro.Xaxd.CdfCapture.Service.CaptureSessions
                             Name = i.Key,
                         }).ToArray();
                     }
-                    // traceProviderInfosByName is usually still empty here (only the DockerEtw
-                    // entry can be present), so the count in this message is not the number of
-                    // registry providers.
-                    traceModule.TraceWarning("TraceProviders.json and TraceProviders.new.json have no providers. Will capture all {0} providers from the registry.", traceProviderInfosByName.Count);
+                    traceModule.TraceWarning("TraceProviders.json and TraceProviders.new.json have no providers. Will capture all {0} providers from the registry.", allTraceModulesFromRegistry.Count);
                 }
                 else
                 {
@@ -273,7 +270,7 @@ namespace Obrotro.Xaxd.CdfCapture.Service.CaptureSessions
                         cdfCaptureConfig.NeedRegGuids = false;
                         // Sorted by name so the saved file has a stable order. Providers can be
                         // null here only in the json branch, where the base file had no providers.
-                        cdfCaptureConfig.Providers = Enumerable2.EnumerableToVector(cdfCaptureConfig.Providers.OrderBy(prov => prov.Name));
+                        cdfCaptureConfig.Providers = Enumerable2.EnumerableToVector((cdfCaptureConfig.Providers ?? new TraceProviderSetting[0]).OrderBy(prov => prov.Name));
                         using (MemoryStream ms = new MemoryStream())
                         {
                             serializer.WriteObject(ms, cdfCaptureConfig);
@@ -285,9 +282,8 @@ namespace Obrotro.Xaxd.CdfCapture.Service.CaptureSessions
                                 json = JsonTextFormatter.Format(reader.ReadToEnd(), 2);
 
                             string bakJsonFile = Path.ChangeExtension(fileInfo.FullName, ".bak.json");
-                            // File.Copy throws if TraceProviders.json does not exist. The catch
-                            // then logs the error and the merged settings are not saved.
-                            File.Copy(fileInfo.FullName, bakJsonFile, true);
+                            if (fileInfo.Exists)
+                                File.Copy(fileInfo.FullName, bakJsonFile, true);
                             using (var writer = new StreamWriter(fileInfo.FullName, /*append*/ false, new UTF8Encoding(encoderShouldEmitUTF8Identifier: false, throwOnInvalidBytes: true), 4096))
                                 writer.Write(json);
                         }
