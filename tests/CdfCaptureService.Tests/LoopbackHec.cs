@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Net;
-using System.Net.Sockets;
 using System.Threading.Tasks;
 
 namespace CdfCaptureService.Tests
@@ -12,16 +11,28 @@ namespace CdfCaptureService.Tests
     /// </summary>
     internal sealed class LoopbackHec : IDisposable
     {
-        private readonly HttpListener _listener = new HttpListener();
+        private readonly HttpListener _listener;
 
+        /// <summary>
+        /// Listens on the first free port of this project's loopback range, 40500-40599.
+        /// </summary>
         public LoopbackHec()
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            Url = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}/";
-            probe.Stop();
-            _listener.Prefixes.Add(Url);
-            _listener.Start();
+            for (var port = 40500; ; port++)
+            {
+                Url = $"http://127.0.0.1:{port}/";
+                _listener = new HttpListener();
+                _listener.Prefixes.Add(Url);
+                try
+                {
+                    _listener.Start();
+                    break;
+                }
+                catch (Exception) when (port < 40599)
+                {
+                    _listener.Close();
+                }
+            }
             Task.Run(() =>
             {
                 while (_listener.IsListening)

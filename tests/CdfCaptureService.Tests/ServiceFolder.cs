@@ -40,6 +40,19 @@ namespace CdfCaptureService.Tests
             config.Save(path);
         }
 
+        /// <summary>
+        /// Sets values in the service's own file-backed registry (MONO_REGISTRY_PATH of its runs),
+        /// in Mono's layout: a lower-case folder per key under LocalMachine, its values in values.xml.
+        /// Each value is (name, type, data): type "string" or "bytearray" (data in base64).
+        /// </summary>
+        public void SetRegistryValues(string key, params string[][] values)
+        {
+            var folder = Path.Combine(Folder, "registry", "LocalMachine", key.ToLowerInvariant().Replace('\\', '/'));
+            Directory.CreateDirectory(folder);
+            new XElement("values", values.Select(v => new XElement("value", new XAttribute("name", v[0]), new XAttribute("type", v[1]), v[2])))
+                .Save(Path.Combine(folder, "values.xml"));
+        }
+
         public void AddEvent(string json) => File.AppendAllText(Events, json + "\n");
 
         public string[] LogFiles(string pattern) => Directory.Exists(Logs) ? Directory.GetFiles(Logs, pattern) : new string[0];

@@ -4,7 +4,9 @@ using System.IO.Compression;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
 using System.Threading.Tasks;
+using Obrotro.Xaxd.CdfCapture.Service.CaptureSessions;
 using Xunit;
 
 namespace CdfCaptureService.Tests
@@ -17,6 +19,8 @@ namespace CdfCaptureService.Tests
     {
         private const string SampleEvent = "{\"ProviderName\":\"Obrotro-Sample-EventSource\",\"EventName\":\"OrderPlaced\",\"ID\":7,\"Level\":4,\"ProcessID\":4242,\"ThreadID\":7,\"FormattedMessage\":\"Order 17 placed\",\"Payload\":{\"OrderId\":17}}";
         private const string CdfRecordEvent = "{\"ProviderName\":\"CdfCaptureService\",\"EventName\":\"CdfRecord\",\"Payload\":{\"ModuleName\":\"CdfCaptureService\",\"Class\":\"Error\",\"Level\":1,\"Message\":\"Disk almost full\",\"TC\":\"Drive=C\"}}";
+        private const string ForwardCdfCaptureService = "{\"Version\":\"1.0\",\"SplunkEnabled\":true,\"Providers\":[{\"Name\":\"CdfCaptureService\",\"Capture\":true," +
+            "\"CaptureFilter\":{\"Class\":4294967295,\"Level\":255},\"SplunkFilter\":{\"Class\":4294967295,\"Level\":255}}]}";
 
         [Fact]
         public void Help_PrintsUsage()
@@ -88,35 +92,115 @@ namespace CdfCaptureService.Tests
         }
 
         /// <summary>
-        /// A provider that a DataStore "ddc" config adds (written to TraceProviders.new.json beside
-        /// the exe) is captured after the reader's first timed poll (60 s).
+        /// With ReadDataStore on, the reader's first poll at start applies the DataStore's "ddc"
+        /// provider config (written to TraceProviders.new.json beside the exe), so that provider's
+        /// events are captured at once; a later "ddc" revision without a "splunk" node is applied
+        /// by the next timed poll (60 s).
         /// </summary>
         [Fact]
         public void MonoService_AppliesDataStoreProviderConfig()
         {
             using (var service = new ServiceFolder())
             {
-                var store = Path.Combine(service.Folder, "store");
-                foreach (var node in new[] { new[] { "splunk", "{}" }, new[] { "ddc", "{\"Providers\":[{\"Name\":\"Obrotro-Other\",\"Capture\":true,\"CaptureFilter\":{\"Class\":4294967295,\"Level\":255}}]}" } })
+                var cdf = Path.Combine(service.Folder, "store", "services", "xdcdfcaptureservice");
+                void SetNode(string node, string values, int revision)
                 {
-                    Directory.CreateDirectory(Path.Combine(store, "services/xdcdfcaptureservice", node[0]));
-                    File.WriteAllText(Path.Combine(store, "services/xdcdfcaptureservice", node[0], "values.json"), node[1]);
-                    File.WriteAllText(Path.Combine(store, "services/xdcdfcaptureservice", node[0], "revision.txt"), "5");
+                    Directory.CreateDirectory(Path.Combine(cdf, node));
+                    File.WriteAllText(Path.Combine(cdf, node, "values.json"), values);
+                    File.WriteAllText(Path.Combine(cdf, node, "revision.txt"), revision.ToString());
                 }
+                string Providers(string name) => "{\"Providers\":[{\"Name\":\"" + name + "\",\"Capture\":true,\"CaptureFilter\":{\"Class\":4294967295,\"Level\":255}}]}";
+                string Ping(string name) => "{\"ProviderName\":\"" + name + "\",\"EventName\":\"Ping\",\"FormattedMessage\":\"Ping\"}";
+                bool Captured(string name) => service.ReadLog("CdfCaptureService.2*.csv").Contains("," + name + ",Information,0,Ping,");
+                SetNode("splunk", "{}", 5);
+                SetNode("ddc", Providers("Obrotro-Other"), 5);
                 service.SetAppSetting("Site", "ObrotroCloud");
                 service.SetAppSetting("CsvSession.ReadDataStore", "true");
-                service.SetAppSetting("DataStoreClient.Folder", store);
+                service.SetAppSetting("DataStoreClient.Folder", Path.Combine(service.Folder, "store"));
+                service.AddEvent(Ping("Obrotro-Other"));
                 service.StartMonoService();
                 try
                 {
-                    Assert.True(ServiceFolder.WaitFor(() => File.Exists(Path.Combine(service.Folder, "TraceProviders.new.json")), 90));
-                    service.AddEvent("{\"ProviderName\":\"Obrotro-Other\",\"EventName\":\"Ping\",\"FormattedMessage\":\"Other provider\"}");
-                    Assert.True(ServiceFolder.WaitFor(() => service.ReadLog("CdfCaptureService.2*.csv").Contains(",Obrotro-Other,Information,0,Other provider,")));
+                    Assert.True(ServiceFolder.WaitFor(() => Captured("Obrotro-Other"), 30));
+                    Directory.Delete(Path.Combine(cdf, "splunk"), true);
+                    SetNode("ddc", Providers("Obrotro-Third"), 6);
+                    Assert.True(ServiceFolder.WaitFor(() => { service.AddEvent(Ping("Obrotro-Third")); return Captured("Obrotro-Third"); }, 90));
                 }
                 finally
                 {
                     service.StopMonoService();
                 }
+            }
+        }
+
+        /// <summary>
+        /// A first start without TraceProviders.json saves the merged provider file: from the
+        /// registry's trace modules (the warning counts them) or from TraceProviders.new.json alone.
+        /// </summary>
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void MonoService_FirstStartWithoutProviderFile_SavesIt(bool newProviders)
+        {
+            using (var service = new ServiceFolder())
+            {
+                var saved = Path.Combine(service.Folder, "TraceProviders.json");
+                File.Delete(saved);
+                if (newProviders)
+                    File.WriteAllText(Path.Combine(service.Folder, "TraceProviders.new.json"), "{\"Providers\":[{\"Name\":\"Obrotro-Other\",\"Capture\":true,\"CaptureFilter\":{\"Class\":1,\"Level\":4}}]}");
+                else
+                    service.SetRegistryValues(@"SOFTWARE\Obrotro\CDF\Modules", new[] { "CdfCaptureService", "string", "" }, new[] { "Obrotro-Other", "string", "6d1f0c43-1111-4222-8333-444455556666" });
+                service.StartMonoService();
+                try
+                {
+                    Assert.True(ServiceFolder.WaitFor(() => File.Exists(saved) && File.ReadAllText(saved).Contains("\"NeedRegGuids\": false")));
+                    if (!newProviders)
+                    {
+                        Assert.Contains("\"Guid\": \"6d1f0c43-1111-4222-8333-444455556666\"", File.ReadAllText(saved));
+                        Assert.True(ServiceFolder.WaitFor(() => service.ReadLog("CdfCaptureService.2*.csv").Contains("Will capture all 2 providers from the registry.")));
+                    }
+                }
+                finally
+                {
+                    service.StopMonoService();
+                }
+            }
+        }
+
+        /// <summary>
+        /// The ETL session (Site CSSDev) under another base name: closed files are zipped in
+        /// sequence order (-10 after -9, the newest left open), named after the base name, and
+        /// handed to the Logger Service's upload, which takes "&lt;base&gt;*.zip".
+        /// </summary>
+        [Fact]
+        public void MonoService_EtlSessionWithOtherBaseName_ZipsAndUploadsInOrder()
+        {
+            using (var service = new ServiceFolder())
+            {
+                var etl = Path.Combine(service.Folder, "etl");
+                var upload = Path.Combine(service.Folder, "upload");
+                Directory.CreateDirectory(etl);
+                foreach (var n in new[] { 2, 9, 10, 11 })
+                {
+                    var file = Path.Combine(etl, $"CdfTrace-{n}.etl");
+                    File.WriteAllBytes(file, new byte[600000]);
+                    File.SetLastWriteTime(file, new DateTime(2024, 5, 1, 10, 0, n));
+                }
+                service.SetAppSetting("Site", "CSSDev");
+                service.SetAppSetting("EtlSession.BaseFilename", Path.Combine(etl, "CdfTrace"));
+                service.SetAppSetting("LoggerService.Token", "{}");
+                service.SetAppSetting("LoggerService.UploadFolder", upload);
+                service.StartMonoService();
+                try
+                {
+                    Assert.True(ServiceFolder.WaitFor(() => Directory.Exists(upload) && Directory.GetFiles(upload).Length == 3));
+                }
+                finally
+                {
+                    service.StopMonoService();
+                }
+                Assert.Equal(new[] { "CdfTrace.2024-05-01.10.00.02.zip", "CdfTrace.2024-05-01.10.00.09.zip", "CdfTrace.2024-05-01.10.00.10.zip" }, Directory.GetFiles(upload).Select(Path.GetFileName).OrderBy(f => f, StringComparer.Ordinal));
+                Assert.True(File.Exists(Path.Combine(etl, "CdfTrace-11.etl")));
             }
         }
 
@@ -204,6 +288,67 @@ namespace CdfCaptureService.Tests
                 Assert.Contains("\"index\":\"cdf\"", hec.Body);
                 Assert.Contains("\"sourcetype\":\"XaXd:CdfCapture.ETW\"", hec.Body);
                 Assert.DoesNotContain("Order 17 placed", hec.Body);
+            }
+        }
+
+        /// <summary>
+        /// /debug with CDF records forwarded to Splunk: the service keeps tracing to the console
+        /// (also after A), the forwarded rows are numbered, and after A R still rotates them.
+        /// </summary>
+        [Fact]
+        public void DebugInConsole_NumbersForwardedRecords_RotatesAfterApply()
+        {
+            using (var service = new ServiceFolder())
+            using (var hec = new LoopbackHec())
+            {
+                File.WriteAllText(Path.Combine(service.Folder, "TraceProviders.json"), ForwardCdfCaptureService);
+                service.SetAppSetting("SplunkSender.Default.Token", "hec-token");
+                service.SetAppSetting("SplunkSender.Default.HostUrl", hec.Url);
+                service.SetAppSetting("CsvSession.UseDefaultWebProxy", "false");
+                service.AddEvent(CdfRecordEvent);
+                service.AddEvent(CdfRecordEvent.Replace("Disk almost full", "Disk full"));
+                service.Run("script", "-qec \"mono CdfCaptureService.exe /debug\" /dev/null", out var output, "     a   r   \u001b  ");
+                Assert.Contains("Press the [Esc] key to exit...", output);
+                Assert.Contains("Entry: OnCustomCommand(CustomRotateLog)", output);
+                var rotated = File.ReadAllLines(Assert.Single(service.LogFiles("*.!---ROTATE---!.csv")));
+                Assert.StartsWith("1,", rotated.Single(l => l.Contains("Disk almost full")));
+                Assert.StartsWith("2,", rotated.Single(l => l.Contains("Disk full")));
+                Assert.True(ServiceFolder.WaitFor(() => hec.Body.Contains("Disk full"), 10));
+            }
+        }
+
+        /// <summary>
+        /// A connector (Site PrimarySiteId) whose protected DataStore config enables Loki only: the
+        /// forwarded record reaches Loki without TraceNumber, tuned by CsvSession.GrafanaLoki.* and
+        /// GrafanaLokiSender.Default.* (messages cut to 4 characters, flushed every second).
+        /// </summary>
+        [Fact]
+        public void MonoService_LokiOnlyConnector_DropsTraceNumber_HonoursSettings()
+        {
+            using (var service = new ServiceFolder())
+            using (var loki = new LoopbackHec())
+            {
+                var config = "{\"grafanaLokiToken\":\"tok\",\"grafanaLokiTenantId\":\"tenant-1\",\"grafanaLokiHost\":\"" + loki.Url + "\",\"grafanaLokiForwardingConnector\":true}";
+                var blob = new DpapiDataProtector("CdfCaptureService", "eastcp1", "tenant-1").Protect(Encoding.UTF8.GetBytes(config));
+                service.SetRegistryValues(@"SOFTWARE\Obrotro\XaXdCloudProxy", new[] { "ControlPlaneId", "string", "eastcp1" }, new[] { "TenantId", "string", "tenant-1" }, new[] { "SplunkConfig", "bytearray", Convert.ToBase64String(blob) });
+                File.WriteAllText(Path.Combine(service.Folder, "TraceProviders.json"), ForwardCdfCaptureService);
+                service.SetAppSetting("Site", "PrimarySiteId");
+                service.SetAppSetting("CsvSession.GrafanaLoki.MaxMessageCharLength", "4");
+                service.SetAppSetting("GrafanaLokiSender.Default.AutoFlushInterval", "00:00:01");
+                service.SetAppSetting("CsvSession.UseDefaultWebProxy", "false");
+                service.AddEvent(CdfRecordEvent);
+                service.StartMonoService();
+                try
+                {
+                    Assert.True(ServiceFolder.WaitFor(() => loki.Body.Contains("Disk")));
+                }
+                finally
+                {
+                    service.StopMonoService();
+                }
+                Assert.Equal("tenant-1", loki.OrgId);
+                Assert.DoesNotContain("Disk almost", loki.Body);
+                Assert.DoesNotContain("TraceNumber", loki.Body);
             }
         }
     }
