@@ -320,7 +320,8 @@ namespace CdfCaptureService.Tests
         /// <summary>
         /// A connector (Site PrimarySiteId) whose protected DataStore config enables Loki only: the
         /// forwarded record reaches Loki without TraceNumber, tuned by CsvSession.GrafanaLoki.* and
-        /// GrafanaLokiSender.Default.* (messages cut to 4 characters, flushed every second).
+        /// GrafanaLokiSender.Default.* (messages cut to 4 characters, flushed every second), and
+        /// the web proxy is set up.
         /// </summary>
         [Fact]
         public void MonoService_LokiOnlyConnector_DropsTraceNumber_HonoursSettings()
@@ -349,6 +350,7 @@ namespace CdfCaptureService.Tests
                 Assert.Equal("tenant-1", loki.OrgId);
                 Assert.DoesNotContain("Disk almost", loki.Body);
                 Assert.DoesNotContain("TraceNumber", loki.Body);
+                Assert.Contains("ConfigWebProxy - CsvSession.UseDefaultWebProxy=False", service.ReadLog("CdfCaptureService.2*.csv"));
             }
         }
     }
