@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Net;
+using System.Net.Sockets;
 using System.Threading.Tasks;
 
 namespace CdfCaptureService.Tests
@@ -11,28 +12,16 @@ namespace CdfCaptureService.Tests
     /// </summary>
     internal sealed class LoopbackHec : IDisposable
     {
-        private readonly HttpListener _listener;
+        private readonly HttpListener _listener = new HttpListener();
 
-        /// <summary>
-        /// Listens on the first free port of this project's loopback range, 40500-40599.
-        /// </summary>
         public LoopbackHec()
         {
-            for (var port = 40500; ; port++)
-            {
-                Url = $"http://127.0.0.1:{port}/";
-                _listener = new HttpListener();
-                _listener.Prefixes.Add(Url);
-                try
-                {
-                    _listener.Start();
-                    break;
-                }
-                catch (Exception) when (port < 40599)
-                {
-                    _listener.Close();
-                }
-            }
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            Url = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}/";
+            probe.Stop();
+            _listener.Prefixes.Add(Url);
+            _listener.Start();
             Task.Run(() =>
             {
                 while (_listener.IsListening)
