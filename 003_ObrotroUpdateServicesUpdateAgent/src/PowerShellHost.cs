@@ -234,8 +234,8 @@ namespace Obrotro.UpdateServices.UpdateAgent
         {
             string results = String.Empty;
             var paramList = new List<string>();
-            // Out-String is added as a parameter name only once, even when the caller also passes
-            // it in any letter case.
+            // Out-String is added to the pipeline as a command only once, even when the caller
+            // also passes it in any letter case.
             if (parameters == null || !parameters.Contains("Out-String", StringComparer.OrdinalIgnoreCase))
             {
                 paramList.Add("Out-String");
@@ -245,7 +245,15 @@ namespace Obrotro.UpdateServices.UpdateAgent
                 paramList.AddRange(parameters);
             }
 
-            var output = Run(command, paramList, out errorMsg);
+            var output = Run(ps =>
+            {
+                ps.AddScript(command);
+                foreach (string param in paramList.Where(p => !String.Equals(p, "Out-String", StringComparison.OrdinalIgnoreCase)))
+                {
+                    ps.AddParameter(param);
+                }
+                ps.AddCommand("Out-String");
+            }, out errorMsg);
             if (output != null)
             {
                 var sb = new StringBuilder();
