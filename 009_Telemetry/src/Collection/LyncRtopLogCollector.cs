@@ -163,10 +163,9 @@ namespace Telemetry.Collection
             var connectorFolders = tempFolders.Select(f => Path.Combine(f, "Obrotro")).Where(Directory.Exists).ToList();
 
             var nonRDSSHFolder = new List<string>();
-            // Loops over every temp folder, not only the existing ones. GetDirectories throws
-            // DirectoryNotFoundException for a profile with no such folder, and that aborts the
-            // run.
-            foreach (var connectorFolder in tempFolders)
+            // Loops over the existing temp folders only, so a profile with no such folder is
+            // skipped and the run goes on.
+            foreach (var connectorFolder in tempFolders.Where(Directory.Exists))
             {
                 var regex = new System.Text.RegularExpressions.Regex(@"^\d+$");
                 // Keeps only subfolders with all-digit names, for example "Temp\2". The name is
