@@ -117,9 +117,21 @@ namespace Telemetry.Collection
                         // All classes beginning with __ are internal
                         if (!name.StartsWith("__"))
                         {
-                            foreach (var em in mcli.GetInstances())
+                            var dictionaries = new List<IDictionary>();
+                            try
                             {
-                                var dictionary = AddProperties(em);
+                                foreach (var em in mcli.GetInstances())
+                                {
+                                    dictionaries.Add(AddProperties(em));
+                                }
+                            }
+                            catch (ManagementException e)
+                            {
+                                _journal.AddMessage("WMI", "Encountered an exception enumerating the class '{0}' in '{1}': {2}", name, _nameSpace, e.ToString());
+                            }
+
+                            foreach (var dictionary in dictionaries)
+                            {
                                 yield return new DictionaryEntry(name, dictionary);
                             }
                         }
