@@ -40,6 +40,7 @@ namespace Telemetry.NamedPipeWrapper
             this.CreateServerStream();
 
             this.cancellationTokenSource = new CancellationTokenSource();
+            this.cancellationToken = this.cancellationTokenSource.Token;
         }
 
         /// <summary>
@@ -74,7 +75,14 @@ namespace Telemetry.NamedPipeWrapper
         {
             var state = (PipeServerState)ar.AsyncState;
             // The connection must be completed before the first read is started.
-            state.PipeServer.EndWaitForConnection(ar);
+            try
+            {
+                state.PipeServer.EndWaitForConnection(ar);
+            }
+            catch (ObjectDisposedException)
+            {
+                return;
+            }
 
             state.PipeServer.BeginRead(state.Buffer, 0, state.Buffer.Length,
                 ReadCallback, state);
@@ -165,7 +173,7 @@ namespace Telemetry.NamedPipeWrapper
                 {
                     if (state.PipeServer.IsMessageComplete)
                     {
-                        this.OnMessageReceived(new MessageReceivedEventArgs<TMessageType>(state.Message.ToArray()));
+                        this.DispatchMessage(state.Message.ToArray());
                         state.Message.Clear();
                     }
                 }
@@ -174,7 +182,7 @@ namespace Telemetry.NamedPipeWrapper
                     while (state.Message.Count >= 4 && state.Message.Count - 4 >= BitConverter.ToInt32(state.Message.Take(4).ToArray(), 0))
                     {
                         var length = BitConverter.ToInt32(state.Message.Take(4).ToArray(), 0);
-                        this.OnMessageReceived(new MessageReceivedEventArgs<TMessageType>(state.Message.Skip(4).Take(length).ToArray()));
+                        this.DispatchMessage(state.Message.Skip(4).Take(length).ToArray());
                         state.Message.RemoveRange(0, 4 + length);
                     }
                 }
@@ -204,6 +212,24 @@ namespace Telemetry.NamedPipeWrapper
                 state.PipeServer = this.ServerStream;
                 state.PipeServer.BeginWaitForConnection(this.ConnectionCallback, state);
             }
+        }
+
+        /// <summary>
+        /// A message that does not deserialize as a WireMsg is dropped, so it cannot end the
+        /// process from the read callback.
+        /// </summary>
+        private void DispatchMessage(byte[] message)
+        {
+            MessageReceivedEventArgs<TMessageType> args;
+            try
+            {
+                args = new MessageReceivedEventArgs<TMessageType>(message);
+            }
+            catch (InvalidOperationException)
+            {
+                return;
+            }
+            this.OnMessageReceived(args);
         }
 
         private void OnMessageReceived(MessageReceivedEventArgs<TMessageType> e)
