@@ -462,7 +462,7 @@ namespace Telemetry.ScoutCollector
             foreach (Dictionary<string, string> element in data)
             {
                 var header = ConstantStrings.StrRegistryHeaderArray;
-                string line = string.Format("\"{0}\",\"{1}\",\"{2}\",\"{3}\",\"{4}\"", element[header[0]], element[header[1]], element[header[2]], element[header[3]], element[header[4]]);
+                string line = string.Format("\"{0}\",\"{1}\",\"{2}\",\"{3}\",\"{4}\"", element[header[0]].Replace("\"", "\"\""), element[header[1]].Replace("\"", "\"\""), element[header[2]].Replace("\"", "\"\""), element[header[3]].Replace("\"", "\"\""), element[header[4]].Replace("\"", "\"\""));
                 writer.WriteLine(line);
             }
             writer.Flush();
@@ -505,6 +505,10 @@ namespace Telemetry.ScoutCollector
             else
             {
                 //Fail to collect registry.
+                return;
+            }
+            if (regKey == null)
+            {
                 return;
             }
             WriteRegValue(regKey, baseType, recurse, data);
@@ -633,7 +637,7 @@ namespace Telemetry.ScoutCollector
             {
                 // Each item is expected to hold exactly a header line and a value line. The pairs
                 // are joined side by side into one wide header row and one wide value row.
-                string[] splitLines = item.ToString().Split('\n');
+                string[] splitLines = item.ToString().Replace("\r\n", "\n").Split('\n');
                 headers.Append(splitLines[0] + ",");
                 values.Append(splitLines[1] + ",");
             }
@@ -688,7 +692,7 @@ namespace Telemetry.ScoutCollector
             List<string> lineBuilder = new List<string>();
             foreach (PSObject item in data)
             {
-                string[] splitLines = item.ToString().Split('\n');
+                string[] splitLines = item.ToString().Replace("\r\n", "\n").Split('\n');
 
                 // The last element of the split is skipped because Out-String ends with a newline,
                 // which leaves an empty piece after it. A header is appended only if the
