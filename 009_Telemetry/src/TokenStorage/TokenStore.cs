@@ -73,9 +73,12 @@ namespace Telemetry.TokenStorage
             {
                 using (var scoutTokenKey = EnsureScoutTokenKey(false))
                 {
-                    var data = (byte[])scoutTokenKey.GetValue(ScoutUploadTokenName, string.Empty);
-                    // Reading fails when the value is missing, because the empty-string default
-                    // cannot be cast to byte[].
+                    var data = scoutTokenKey.GetValue(ScoutUploadTokenName) as byte[];
+                    // A missing value reads as an empty token.
+                    if (data == null)
+                    {
+                        return string.Empty;
+                    }
                     var unprotectedToken = System.Security.Cryptography.ProtectedData.Unprotect(data, null, DataProtectionScope.CurrentUser);
                     return System.Text.Encoding.UTF8.GetString(unprotectedToken);
                 }
@@ -88,8 +91,8 @@ namespace Telemetry.TokenStorage
 
                     if (string.IsNullOrEmpty(value))
                     {
-                        // DeleteValue without a false flag throws if the value does not exist.
-                        scoutTokenKey.DeleteValue(ScoutUploadTokenName);
+                        // With the false flag, DeleteValue does nothing if the value does not exist.
+                        scoutTokenKey.DeleteValue(ScoutUploadTokenName, false);
                     }
                     else
                     {
@@ -172,8 +175,7 @@ namespace Telemetry.TokenStorage
 
         /// <summary>
         /// Exchanges a grant token for an upload token once and keeps the result. The grant is
-        /// deleted before the new token is saved, so a failure between the two steps leaves neither
-        /// token.
+        /// deleted only after the new token is saved, so a failed save keeps the grant.
         /// </summary>
         public static async Task<string> GetUploadTokenPromoteIfNecessaryAsync()
         {
@@ -181,8 +183,8 @@ namespace Telemetry.TokenStorage
             {
                 var client = new CisClient(null, null, false);
                 var uploadToken = await client.GetUploadTokenAsync(UploadGrantToken);
-                DeleteUploadGrantToken();
                 UploadToken = uploadToken;
+                DeleteUploadGrantToken();
             }
 
             return UploadToken;
