@@ -75,9 +75,8 @@ namespace Telemetry.Tracing
 
             // Ensure we don't use more than max log size to minimize disk usage
             long currentTraceSize = 0;
-            // The product is computed in uint before widening to long, so values of 4096 MB and
-            // above wrap around.
-            long maxUsedBytes = maxTraceSizeInMB * 1024 * 1024;
+            // The product is computed in long, so values of 4096 MB and above keep their size.
+            long maxUsedBytes = (long)maxTraceSizeInMB * 1024 * 1024;
             foreach (var traceFile in files)
             {
                 try
