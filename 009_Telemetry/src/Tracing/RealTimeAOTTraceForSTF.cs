@@ -213,6 +213,7 @@ namespace Telemetry.Tracing
             {
                 TraceLogging.Error($"StartSTFSession: exception : " + ex.Message + ". Cancel related sending task now.");
                 _cancellationTokenSource?.Cancel();
+                isSessionStarted = false;
             }
         }
 
