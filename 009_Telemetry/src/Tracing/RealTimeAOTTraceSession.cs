@@ -1,3 +1,4 @@
+using Newtonsoft.Json;
 using System;
 using System.Collections.Concurrent;
 using System.Net.Http;
@@ -27,12 +28,18 @@ namespace Telemetry.Tracing
         }
 
         /// <summary>
-        /// Field values are inserted without JSON escaping. A quote or backslash in Message
-        /// produces invalid JSON.
+        /// Field values are JSON-escaped before they are inserted.
         /// </summary>
         public string ToJson()
         {
-            return $"{{\"TimeStamp\":\"{TimeStamp}\",\"Source\":\"{Source}\",\"Message\":\"{Message}\",\"Level\":\"{Level}\",\"Module\":\"{Module}\",\"ProcessName\":\"{ProcessName}\",\"ProcessId\":\"{ProcessId}\",\"Thread\":\"{Thread}\",\"Cpu\":\"{Cpu}\",\"SessionId\":\"{SessionId}\",\"Class\":\"{Class}\"}}";
+            return $"{{\"TimeStamp\":\"{EscapeJson(TimeStamp)}\",\"Source\":\"{EscapeJson(Source)}\",\"Message\":\"{EscapeJson(Message)}\",\"Level\":\"{EscapeJson(Level)}\",\"Module\":\"{EscapeJson(Module)}\",\"ProcessName\":\"{EscapeJson(ProcessName)}\",\"ProcessId\":\"{EscapeJson(ProcessId)}\",\"Thread\":\"{EscapeJson(Thread)}\",\"Cpu\":\"{EscapeJson(Cpu)}\",\"SessionId\":\"{EscapeJson(SessionId)}\",\"Class\":\"{EscapeJson(Class)}\"}}";
+        }
+
+        private static string EscapeJson(string s)
+        {
+            // JsonConvert.ToString quotes as well as escapes; the template already has the quotes.
+            string quoted = JsonConvert.ToString(s ?? string.Empty);
+            return quoted.Substring(1, quoted.Length - 2);
         }
     }
 
