@@ -60,7 +60,7 @@ namespace Telemetry.Tracing
         public void SaveTraceToFile(string cacheLocation, CompressedBufferSegment bufferSegment, bool isCompressed, long maxSizePerFile)
         {
             //Calc trace file name to write
-            bool newFileCreated = CalcTraceFilePathToWrite(cacheLocation, maxSizePerFile);
+            CalcTraceFilePathToWrite(cacheLocation, maxSizePerFile);
             // The batch is first built in memory and copied only after parsing succeeds, so a
             // malformed batch adds nothing to the file.
             MemoryStream tracesMemStream = new MemoryStream();
@@ -73,12 +73,13 @@ namespace Telemetry.Tracing
                         JsonTextWriter jsonWriter = new JsonTextWriter(tracesWriter);
                         JsonSerializer jsonSerializer = new JsonSerializer();
 
-                        if (!newFileCreated)
+                        bool leadingComma = false;
+                        if (fsTracesWriting.Length > 0)
                         {
                             // Files hold a comma-joined sequence of objects with no surrounding
-                            // array brackets; this comma joins the batch to what the file already
-                            // holds.
-                            jsonWriter.WriteRaw(",");
+                            // array brackets; a comma joins the batch to what the file already
+                            // holds, written before the batch's first object.
+                            leadingComma = true;
                         }
 
                         bufferSegment.Seek(0, SeekOrigin.Begin);
@@ -98,7 +99,7 @@ namespace Telemetry.Tracing
                         // input must be a JSON array of trace objects.
                         jsonReader.Read();
                         jsonReader.Read();
-                        bool withJsonComma = false;
+                        bool withJsonComma = leadingComma;
                         //Only write each trace for reabability in logs             
                         while (jsonReader.TokenType != JsonToken.EndArray)
                         {
