@@ -588,8 +588,9 @@ namespace Telemetry.Tracing
                 using (var proc = Process.Start(psi))
                 {
                     TraceLogging.Info("PowerShell process started. Waiting for output...");
+                    var errorTask = proc.StandardError.ReadToEndAsync();
                     output = proc.StandardOutput.ReadToEnd();
-                    error = proc.StandardError.ReadToEnd();
+                    error = errorTask.Result;
                     proc.WaitForExit();
                     exitCode = proc.ExitCode;
                     TraceLogging.Info($"PowerShell process exited with code {exitCode}.");
