@@ -132,11 +132,12 @@ namespace Telemetry.Tracing
             // order is kept.
             if (_buffer != null)
             {
-                if (TryFillBuffer(_buffer))
+                byte[] heldOver = _buffer;
+                _buffer = null;
+                if (TryFillBuffer(heldOver))
                 {
                     return read;
                 }
-                _buffer = null;
             }
 
             //Output MetaData
@@ -181,10 +182,11 @@ namespace Telemetry.Tracing
 
             while (items.MoveNext())
             {
-                // The separator can itself fill the buffer, in which case the item is already
-                // consumed by MoveNext but is not yet written.
+                // The separator can itself fill the buffer, in which case the item, already
+                // consumed by MoveNext, is held in _buffer for the next Read.
                 if (_hasItemWritten && TryFillBuffer(_encoding.GetBytes(",")))
                 {
+                    _buffer = _encoding.GetBytes(JsonConvert.SerializeObject(items.Current));
                     return true;
                 }
 
@@ -220,6 +222,10 @@ namespace Telemetry.Tracing
                 if (_fileStream == null)
                 {
                     return false;
+                }
+                if (_count == 0)
+                {
+                    return true;
                 }
                 currentRead = _fileStream.Read(_outputBuffer, _offset, _count);
                 _count -= currentRead;
