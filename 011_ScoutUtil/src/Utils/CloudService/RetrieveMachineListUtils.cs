@@ -49,16 +49,21 @@ namespace ScoutUtil.Utils.CloudService
         public static void RemoveMachineFromLocalFile(string machineName, string type, string jsonFileDirPath = null)
         {
             List<MachineInfo> machineList = LoadMachineListFromLocalFile(jsonFileDirPath);
+            bool removed = false;
 
             foreach(MachineInfo machine in machineList)
             {
                 if (machine.MachineName.Equals(machineName) && machine.MachineType.Equals(type))
                 {
                     machineList.Remove(machine);
+                    removed = true;
                     break;
                 }
             }
-            SaveMachineInfoListToLocal(machineList, jsonFileDirPath);
+            if (removed)
+            {
+                SaveMachineInfoListToLocal(machineList, jsonFileDirPath);
+            }
         }
 
         private static void SaveMachineInfoListToLocal(List<MachineInfo> machineList, string jsonFileDirPath = null)
