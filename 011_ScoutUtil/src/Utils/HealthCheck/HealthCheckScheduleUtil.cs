@@ -453,6 +453,15 @@ namespace ScoutUtil.Utils.HealthCheck
                 using (PowerShell PowerShellInstance = PowerShell.Create())
                 {
                     PowerShellInstance.Streams.Progress.DataAdded += healthCheckProcessHandler;
+                    int? runStatusCode = null;
+                    PowerShellInstance.Streams.Progress.DataAdded += (s, e) =>
+                    {
+                        ProgressRecord record = ((PSDataCollection<ProgressRecord>)s)[e.Index];
+                        if (record.PercentComplete == 100 && int.TryParse(record.StatusDescription, out int code))
+                        {
+                            runStatusCode = code;
+                        }
+                    };
                     PSCommand cmd = new PSCommand();
 
                     cmd.AddCommand(scriptfile)
@@ -485,13 +494,12 @@ namespace ScoutUtil.Utils.HealthCheck
                     Logging.Debug("Begin to execute Command line : " + scriptfile + " -fqdn " + healthCheckMachine.MachineFqdn + " -machineType " + healthCheckMachine.MachineType + " -timestamp " + timestamp + " -version " + healthCheckMachine.ScriptVersion);
                     PowerShellInstance.Invoke();
 
-                    // Status is taken from CheckStatusCode, which the progress handler sets when
-                    // the script reports 100 percent. If no such record arrived, the value left by
-                    // an earlier check is used.
+                    // Status is taken from this run's own progress record at 100 percent. If no
+                    // such record arrived, the machine is marked Failed.
                     lock (_lock)
                     {
-                        machineReport.Status = CheckStatusCode;
-                        Logging.Info("End to execute Command line, please find report here : " + machineReport.HtmlReportPath + ", statuscode: " + CheckStatusCode);
+                        machineReport.Status = runStatusCode ?? (int)CheckStatus.Failed;
+                        Logging.Info("End to execute Command line, please find report here : " + machineReport.HtmlReportPath + ", statuscode: " + machineReport.Status);
                     }
                 }
             }
