@@ -128,7 +128,7 @@ namespace ScoutUtil.Utils
             }
 
             // The socket is IPv4 only. Connecting to an IPv6 address throws, and the catch then
-            // returns false at once without trying the remaining addresses.
+            // moves on to the remaining addresses.
             foreach (IPAddress ip in addresses)
             {
                 try
@@ -168,7 +168,6 @@ namespace ScoutUtil.Utils
                 catch (Exception ex)
                 {
                     Logging.Error("VerifyStatus() - Exception caught in starting linux vda telemetry service: " + ex.Message);
-                    return false;
                 }
             }
             // Reached when DNS returns no addresses or no connect reports Connected.
