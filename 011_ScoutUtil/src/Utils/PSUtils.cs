@@ -1196,9 +1196,8 @@ namespace ScoutUtil.Utils
             try
             {
                 // Any existing local folder at this path is deleted recursively before being
-                // recreated. This check uses the local file system even when remoteMachineName is
-                // set.
-                if (Directory.Exists(outputPath))
+                // recreated. This check only runs when no remoteMachineName is set.
+                if (remoteMachineName == null && Directory.Exists(outputPath))
                 {
                     Directory.Delete(outputPath, true);
                 }
