@@ -75,8 +75,8 @@ namespace Obrotro.Networking.WebSocket.Core
         public static bool Equals(TimeoutTracker left, TimeoutTracker right) => left.m_timeout == right.m_timeout
                                                                                 && left.m_minTimeLeft ==
                                                                                 right.m_minTimeLeft &&
-                                                                                left.m_stopwatch.Elapsed ==
-                                                                                right.m_stopwatch.Elapsed;
+                                                                                object.ReferenceEquals(left.m_stopwatch,
+                                                                                right.m_stopwatch);
 
         public override bool Equals(object obj) => obj is TimeoutTracker other && Equals(this, other);
 
