@@ -316,7 +316,23 @@ namespace Obrotro.Networking.WebSocket.Hub
                   wakeUpList.TryAdd(uriInfo.HostId, uriInfo);
                }
 
-               if (await WakeUpPeersAsync(wakeUpList).ConfigureAwait(false))
+               bool retryWakeUp;
+               try
+               {
+                  retryWakeUp = await WakeUpPeersAsync(wakeUpList).ConfigureAwait(false);
+               }
+               catch (Exception ex)
+               {
+                  if (IsDisposed)
+                  {
+                     return;
+                  }
+
+                  Log.Hub.TraceWarning("RpcHubInterGateway.StartInterGatewayAsync - Initial wake-up failed. Retrying later. Error: {0}", ex);
+                  retryWakeUp = true;
+               }
+
+               if (retryWakeUp)
                {
                   // The retry runs detached and is not awaited, so startup does not block on slow
                   // peers. Its failures are only logged inside the retry loop.
@@ -798,7 +814,7 @@ namespace Obrotro.Networking.WebSocket.Hub
             // A peer that sorts lower than us should be dialled by us rather than dial us. Its
             // attempt is refused with 409 and treated as a wake-up, so our timer fires at once and
             // we dial it back.
-            if (String.Compare(eventArgs.HostId, m_hostId, StringComparison.OrdinalIgnoreCase) < 0)
+            if (String.CompareOrdinal(eventArgs.HostId, m_hostId) < 0)
             {
                eventArgs.Reject(409, RpcGatewayServerAcceptConnectionRejectedDescription);
 
