@@ -78,9 +78,11 @@ namespace Obrotro.Networking.WebSocket.Rpc
 			if (Interlocked.CompareExchange(ref Target, String.Empty, null) != null)
 				return false;
 			Reply = reply;
-			// The cast happens before any inspector runs. A result of the wrong type throws here
-			// with Target already set, so the task is never completed.
-			var result = (TResult)reply.Result;
+			// The cast happens before any inspector runs. A result of the wrong type faults the
+			// task here, since Target is already set.
+			TResult result;
+			try { result = (TResult)reply.Result; }
+			catch (Exception e) { Tcs.SetException(e); return true; }
 			if (Connection.m_replyInInspector != null)
 			{
 				// Result and the exception below are filled only when some inspector will read
