@@ -404,7 +404,7 @@ namespace Obrotro.Networking.WebSocket.Rpc
 
                 foreach (var kvp in sources)
                 {
-                    if (kvp.Key.Contains(@"..\") || kvp.Key.Contains("../"))
+                    if (Path.IsPathRooted(kvp.Key) || kvp.Key.Contains(@"..\") || kvp.Key.Contains("../"))
                     {
                         throw new InvalidOperationException("Invalid source: '" + kvp.Key + "'. Path traversal (two dots) not allowed.");
                     }
