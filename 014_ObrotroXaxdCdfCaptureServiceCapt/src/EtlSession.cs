@@ -212,17 +212,19 @@ namespace Obrotro.Xaxd.CdfCapture.Service.CaptureSessions
                             }
 
                             string entryName = capName + ".etl";
+                            bool zipped = false;
 
                             using (var archive = ZipFile.Open(zipFilename, ZipArchiveMode.Create))
                             {
                                 // Up to 10 tries, one second apart, only for sharing violations.
-                                // If every try fails, the zip holds no entry, but the .etl file is
-                                // still deleted.
+                                // If every try fails, the empty zip is removed and the .etl file is
+                                // kept for a later pass.
                                 for (int retries = 1; retries <= 10; retries++)
                                 {
                                     try
                                     {
                                         archive.CreateEntryFromFile(etlFile, entryName, CompressionLevel.Optimal);
+                                        zipped = true;
                                         break;
                                     }
                                     catch (IOException exception) when (exception.HResult == unchecked((int)0x80070020))
@@ -237,7 +239,14 @@ namespace Obrotro.Xaxd.CdfCapture.Service.CaptureSessions
                                     }
                                 }
                             }
-                            File.Delete(etlFile);
+                            if (zipped)
+                            {
+                                File.Delete(etlFile);
+                            }
+                            else
+                            {
+                                File.Delete(zipFilename);
+                            }
                         }
                     }
                     catch (Exception exception)
