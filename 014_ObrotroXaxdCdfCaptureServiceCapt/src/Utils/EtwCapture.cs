@@ -22,6 +22,7 @@ namespace Obrotro.Xaxd.CdfCapture.Service.CaptureSessions.Utils
         private TraceEventSession _traceEventSession;
         private readonly TraceModule _traceModule;
         private readonly bool _dockerEtwEnabled;
+        private int _stopRequested;
 
         public IEtwTraceEventHandler TraceEventHandler
         {
@@ -90,10 +91,15 @@ namespace Obrotro.Xaxd.CdfCapture.Service.CaptureSessions.Utils
                 // The session is named after the process, so a second instance of the same
                 // executable uses the same session name. StopOnDispose ends the session when it is
                 // disposed.
-                _traceEventSession = new TraceEventSession(sessionName, null)
+                Interlocked.Exchange(ref _traceEventSession, new TraceEventSession(sessionName, null)
                 {
                     StopOnDispose = true
-                };
+                });
+                if (Volatile.Read(ref _stopRequested) != 0)
+                {
+                    Interlocked.Exchange(ref _traceEventSession, null)?.Dispose();
+                    return;
+                }
 
                 // QuantumSize - configurable; the bigger the value, the less frequent the disk syncs
                 int bufferQuantumKB;
@@ -291,6 +297,7 @@ namespace Obrotro.Xaxd.CdfCapture.Service.CaptureSessions.Utils
         {
             try
             {
+                Interlocked.Exchange(ref _stopRequested, 1);
                 if (_traceEventSession != null)
                     Interlocked.Exchange(ref _traceEventSession, null)?.Dispose(); // Interrupts the blocking ETWTraceEventSource.Process()
 
