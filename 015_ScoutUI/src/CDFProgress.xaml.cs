@@ -61,6 +61,8 @@ namespace ScoutUI
 
         private DateTime startTime;
 
+        private Task startTask;
+
         private DispatcherTimer dispatcherTimer;
 
         private List<RowCDFData> SelectedMachines;
@@ -81,7 +83,7 @@ namespace ScoutUI
 
             // Collection runs off the UI thread because starting blocks on PowerShell calls and
             // Task.WaitAll.
-            Task.Run(() =>
+            startTask = Task.Run(() =>
             {
                 StartCollectCDF();
             });
@@ -129,6 +131,13 @@ namespace ScoutUI
 
             if (!isSuccess)
             {
+                for (int i = 0; i < SelectedMachines.Count; i++)
+                {
+                    if (CDCCollectTasks[i].Result)
+                    {
+                        StopCDCOnLocalMachine(SelectedMachines[i]);
+                    }
+                }
                 popupErrorDialog();
             }
             else
@@ -565,6 +574,7 @@ namespace ScoutUI
 
         private void StopCDFCollecting()
         {
+            startTask?.Wait();
             // A default startTime means no CDF start succeeded, so the timer never ran and there
             // is nothing to stop.
             if (startTime == null || startTime == default(DateTime)) return;
