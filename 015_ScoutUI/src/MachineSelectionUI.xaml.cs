@@ -64,10 +64,13 @@ namespace ScoutUI
             set
             {
                 SetValue(ShowPVSSiteNameProperty, value);
-                if (value)
+                if (data.Count == 0)
                 {
-                    // Site mode assumes data[0] is the PVS row with pvsSiteName set; it throws if
-                    // data is empty when this runs.
+                    GlobalContext.IsPVSSiteCollection = value;
+                }
+                else if (value)
+                {
+                    // Site mode assumes data[0] is the PVS row with pvsSiteName set.
                     data[0].nameUI = data[0].pvsSiteName;
                     GlobalContext.IsPVSSiteCollection = true;
                 }
@@ -174,6 +177,8 @@ namespace ScoutUI
         private int doneCount;
 
         private object _lock = new object();
+
+        private Dictionary<RowCDFData, object> checkTokens = new Dictionary<RowCDFData, object>();
 
         public Visibility AddMachineVis { get; set; }
 
@@ -606,6 +611,8 @@ namespace ScoutUI
 
         private void CheckMachine(RowCDFData row)
         {
+            object checkToken = new object();
+            this.checkTokens[row] = checkToken;
             // The checks run off the UI thread and short-circuit, so the first failing step leaves
             // its status and fix on the row. The continuation runs on the UI scheduler captured in
             // the constructor.
@@ -646,6 +653,13 @@ namespace ScoutUI
             {
                 // A faulted task counts as a failure. Result is read only when the task did not
                 // fault, because reading it on a faulted task would rethrow.
+                object latestToken;
+                if (!this.checkTokens.TryGetValue(row, out latestToken) || latestToken != checkToken)
+                {
+                    return;
+                }
+                this.checkTokens.Remove(row);
+
                 bool success = !previousTask.IsFaulted && previousTask.Result;
 
                 this.UpdateUIForCheckMachine(row, success);
@@ -1078,7 +1092,7 @@ namespace ScoutUI
         {
             // Only rows still marked select are passed on, which excludes failed and unchecked
             // rows.
-            UploadContext.SelectedMachines = this.data.Where(m => m.select).ToList();
+            UploadContext.SelectedMachines = this.data.Where(m => m.select && !m.IsChecking).ToList();
             this.setParent(new ReviewPage(this));
         }
 
