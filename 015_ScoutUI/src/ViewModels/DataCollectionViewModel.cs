@@ -54,6 +54,8 @@ namespace ScoutUI.ViewModels
         private readonly ActionBlock<RowData> doCollectAction;
         private readonly ConcurrentDictionary<string, RowData> collectedMachines = new ConcurrentDictionary<string, RowData>();
         private int processingCount;
+        private readonly HashSet<RowData> queuedRows = new HashSet<RowData>();
+        private readonly ConcurrentDictionary<string, string> pvsSharedNames = new ConcurrentDictionary<string, string>();
         private int failedCount;
         private int doneCount;
         private readonly object _lock = new object();
@@ -63,7 +65,6 @@ namespace ScoutUI.ViewModels
         private bool _isSiteInfoCollectionStart = false;
         public Action DoContinue;
         public Action DoBack;
-        private string pvsSharedName;
         private const string PVS_SHARED_NAME_PREFIX = "PVS_SHARED_NAME";
 
         public string SearchText { get; set; }
@@ -330,6 +331,10 @@ namespace ScoutUI.ViewModels
                 row.IsCollecting = true;
                 row.ForegroundColor = WindowTextColor.grayText;
                 row.StatusImageSource = "";
+                lock (_lock)
+                {
+                    queuedRows.Add(row);
+                }
             }, CancellationToken.None, TaskCreationOptions.DenyChildAttach, uiTaskScheduler)
             .ContinueWith((previousTask) =>
             {
@@ -348,6 +353,13 @@ namespace ScoutUI.ViewModels
             UploadContext.journal.AddMessage(this.GetType().Name, "{0} collection or schedule request get.", row.name);
             // A row cancelled while it was still queued is skipped here. No status update runs
             // afterwards, and cancelRow has already adjusted the counters.
+            lock (_lock)
+            {
+                if (!queuedRows.Remove(row))
+                {
+                    return;
+                }
+            }
             if (row.cancelToken.IsCancellationRequested)
             {
                 return;
@@ -1108,8 +1120,8 @@ namespace ScoutUI.ViewModels
         /// <summary>
         /// Builds a script that creates an SMB share over the local collection folder and points
         /// Start-PvsReportBug at its UNC path. For the row "pvs1.dom" with suffix 42, the path is
-        /// \\pvs1\PVS_SHARED_NAME42. The share name is stored in a field, so concurrent PVS rows
-        /// overwrite each other's name, and CleanUpPVSSmbShare removes whichever was set last.
+        /// \\pvs1\PVS_SHARED_NAME42. The share name is recorded for each row, so
+        /// CleanUpPVSSmbShare removes the share created for that row.
         /// </summary>
         public string CreatePVSCommandString(RowData row, string snapInLocation)
         {
@@ -1119,17 +1131,18 @@ namespace ScoutUI.ViewModels
             Random rd = new Random();
             // Random.Next(1000) gives a suffix from 0 to 999. New-SmbShare is given -ErrorAction
             // Stop, so a name collision fails the whole script.
-            pvsSharedName = PVS_SHARED_NAME_PREFIX + rd.Next(1000);
-            var uncOutputPath = string.Format(@"\\{0}\{1}", pvsServerShortName, pvsSharedName);
+            string sharedName = PVS_SHARED_NAME_PREFIX + rd.Next(1000);
+            pvsSharedNames[row.name] = sharedName;
+            var uncOutputPath = string.Format(@"\\{0}\{1}", pvsServerShortName, sharedName);
 
-            var command = string.Format("Import-Module \"{0}\\Obrotro.PVS.SnapIn.dll\"; New-SmbShare -Name \"{5}\" -Path \"{3}\" -FullAccess \"Authenticated Users\",\"NETWORK SERVICE\" -ErrorAction Stop | Out-Null; Start-PvsReportBug -ServerName {1} -Summary {2} -Path \"{4}\"", snapInLocation, pvsServerShortName, "Scout-PVS-Collection", outputPath, uncOutputPath, pvsSharedName);
+            var command = string.Format("Import-Module \"{0}\\Obrotro.PVS.SnapIn.dll\"; New-SmbShare -Name \"{5}\" -Path \"{3}\" -FullAccess \"Authenticated Users\",\"NETWORK SERVICE\" -ErrorAction Stop | Out-Null; Start-PvsReportBug -ServerName {1} -Summary {2} -Path \"{4}\"", snapInLocation, pvsServerShortName, "Scout-PVS-Collection", outputPath, uncOutputPath, sharedName);
             // In site collection mode the bug report targets the PVS site, not the single server,
             // and the site name is looked up locally (null remote).
             if (GlobalContext.IsPVSSiteCollection)
             {
                 // get pvs site name here.
                 string pvsSiteName = PSUtils.GetPVSSiteName(null, snapInLocation, pvsServerShortName);
-                command = string.Format("Import-Module \"{0}\\Obrotro.PVS.SnapIn.dll\"; New-SmbShare -Name \"{5}\" -Path \"{3}\" -FullAccess \"Authenticated Users\",\"NETWORK SERVICE\" -ErrorAction Stop | Out-Null; Start-PvsReportBug -SiteName {1} -Summary {2} -Path \"{4}\"", snapInLocation, pvsSiteName, "Scout-PVS-Collection", outputPath, uncOutputPath, pvsSharedName);
+                command = string.Format("Import-Module \"{0}\\Obrotro.PVS.SnapIn.dll\"; New-SmbShare -Name \"{5}\" -Path \"{3}\" -FullAccess \"Authenticated Users\",\"NETWORK SERVICE\" -ErrorAction Stop | Out-Null; Start-PvsReportBug -SiteName {1} -Summary {2} -Path \"{4}\"", snapInLocation, pvsSiteName, "Scout-PVS-Collection", outputPath, uncOutputPath, sharedName);
             }
 
             return command;
@@ -1299,7 +1312,7 @@ namespace ScoutUI.ViewModels
                 string runCommand = string.Format("if ( Test-Path \"{0}\" ) {{ Move-Item \"{0}\" \"{1}\" }}", sourcePath, destPath);
                 if (File.Exists(destPath))
                 {
-                    runCommand += " -force";
+                    runCommand = runCommand.Insert(runCommand.Length - 1, "-force ");
                 }
                 if (!PSUtils.ExecutePSScript(runCommand, token))
                 {
@@ -1717,9 +1730,15 @@ namespace ScoutUI.ViewModels
         }
         private void CleanUpPVSSmbShare(RowData row)
         {
-            Logging.Info("Clean up PVS SMB Share " + pvsSharedName + " started.");
+            // Only the share created for this row is removed; a row that created none has none.
+            string sharedName;
+            if (!pvsSharedNames.TryRemove(row.name, out sharedName))
+            {
+                return;
+            }
+            Logging.Info("Clean up PVS SMB Share " + sharedName + " started.");
 
-            string runCommand = string.Format("Remove-SmbShare -Name \"{0}\" -Force -ErrorAction SilentlyContinue", pvsSharedName);
+            string runCommand = string.Format("Remove-SmbShare -Name \"{0}\" -Force -ErrorAction SilentlyContinue", sharedName);
             if (row.isLocalMachine)
             {
                 PSUtils.ExecutePSScript(runCommand);
@@ -1733,7 +1752,7 @@ namespace ScoutUI.ViewModels
             }
 
 
-            Logging.Info("Clean up PVS SMB Share " + pvsSharedName + " end.");
+            Logging.Info("Clean up PVS SMB Share " + sharedName + " end.");
         }
 
         // Clean up temp folders in telemetry module.
@@ -2075,8 +2094,8 @@ namespace ScoutUI.ViewModels
         }
         /// <summary>
         /// Only a row whose action is Cancel and whose token has not fired is affected.
-        /// processingCount is reduced here so the page can finish even though the worker may still
-        /// be running.
+        /// processingCount is reduced here for a row that has left the queue, so the page can finish
+        /// even though the worker may still be running.
         /// </summary>
         private void cancelRow(RowData row)
         {
@@ -2086,7 +2105,10 @@ namespace ScoutUI.ViewModels
                 {
                     lock (_lock)
                     {
-                        --processingCount;
+                        if (!queuedRows.Remove(row))
+                        {
+                            --processingCount;
+                        }
                         ++failedCount;
                     }
                     row.IsCollecting = false;
