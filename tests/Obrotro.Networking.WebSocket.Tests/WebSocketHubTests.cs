@@ -255,19 +255,20 @@ namespace Obrotro.Networking.WebSocket.Tests
 
         /// <summary>
         /// Gateway b starts first (it dials the lower id a, which is not up yet); a then wakes b.
+        /// The letters name a and b.
         /// </summary>
-        private static async Task<(RpcHubServer A, RpcHubServer B, string[] Urls, Task[] Meshed)> StartMeshAsync(string n)
+        private static async Task<(RpcHubServer A, RpcHubServer B, string[] Urls, Task[] Meshed)> StartMeshAsync(string n, string letters = "ab")
         {
             var urls = Enumerable.Range(0, 4).Select(i => "http://127.0.0.1:" + Hubs.FreePort() + "/hub/").ToArray();
             var meshed = new[] { new TaskCompletionSource<bool>(), new TaskCompletionSource<bool>() };
             var gateways = new RpcHubServer[2];
             foreach (var i in new[] { 1, 0 })
             {
-                var hostId = "gw" + "ab"[i] + "-" + n;
+                var hostId = "gw" + letters[i] + "-" + n;
                 var interGateway = RpcHubInterGateway.GetInterGatewayInstance("ig-" + hostId);
                 interGateway.MeshChangedAsync += e => { if (e.Nodes == 1) meshed[i].TrySetResult(true); return Task.CompletedTask; };
                 gateways[i] = RpcHubServer.GetServerInstance(hostId).AddServices(new RpcService<ICalculator, Calculator>());
-                await gateways[i].StartServerAsync(hostId, new RpcHubServerOptions { Urls = new[] { urls[i] } }, interGateway, Uris("gw" + "ba"[i] + "-" + n, urls[3 - i]),
+                await gateways[i].StartServerAsync(hostId, new RpcHubServerOptions { Urls = new[] { urls[i] } }, interGateway, Uris("gw" + letters[1 - i] + "-" + n, urls[3 - i]),
                     new RpcHubInterGatewayOptions { Urls = new[] { urls[2 + i] }, MeshMonitorEnabled = true, MeshMonitorInitialDelay = TimeSpan.Zero, MeshMonitorNodeAddedDelay = TimeSpan.FromMilliseconds(100) });
             }
             return (gateways[0], gateways[1], urls, meshed.Select(m => (Task)m.Task).ToArray());
@@ -411,6 +412,23 @@ namespace Obrotro.Networking.WebSocket.Tests
                     await Assert.ThrowsAnyAsync<SocketException>(() => probe.ConnectAsync(IPAddress.Loopback, new Uri(mesh.Urls[2]).Port));
                 }
                 await Until(() => mesh.B.InterGateway.Connections.Count == 0);
+            }
+            finally
+            {
+                mesh.A.Dispose();
+                mesh.B.Dispose();
+            }
+        }
+
+        [Fact]
+        public async Task GatewayStartsWhileThePeerToWakeIsDownAndLinksWithPeerWhoseIdDiffersInCase()
+        {
+            // "gwB" sorts before "gwa" ordinally, so B must wake a, which is not up when B starts,
+            // and a then dials B.
+            var mesh = await StartMeshAsync("c", "aB");
+            try
+            {
+                await Until(() => mesh.A.InterGateway.Connections.Count == 1 && mesh.B.InterGateway.Connections.Count == 1);
             }
             finally
             {
