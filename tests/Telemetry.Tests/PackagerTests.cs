@@ -116,11 +116,13 @@ namespace Telemetry.Tests
             var tracing = Directory.CreateDirectory(Path.Combine(profile, "AppData/Local/Microsoft/Office/16.0/Lync/Tracing")).FullName;
             File.WriteAllText(Path.Combine(tracing, "a.UccApilog"), "log");
             Directory.CreateDirectory(Path.Combine(profile, "AppData/Local/Temp"));
+            // A second profile has no Temp folder; it is passed over and the run goes on.
+            var noTemp = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "sfb-" + Guid.NewGuid().ToString("N"))).FullName;
             var collector = new LyncRtopLogCollector();
             var flags = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic;
             try
             {
-                ((System.Collections.Generic.List<string>)typeof(LyncRtopLogCollector).GetField("_targetUserProfiles", flags).GetValue(collector)).Add(profile);
+                ((System.Collections.Generic.List<string>)typeof(LyncRtopLogCollector).GetField("_targetUserProfiles", flags).GetValue(collector)).AddRange(new[] { profile, noTemp });
                 typeof(LyncRtopLogCollector).GetMethod("InitLyncLogList", flags).Invoke(collector, null);
                 typeof(LyncRtopLogCollector).GetMethod("InitRtopLogList", flags).Invoke(collector, null);
 
@@ -130,6 +132,7 @@ namespace Telemetry.Tests
             finally
             {
                 Directory.Delete(profile, true);
+                Directory.Delete(noTemp, true);
             }
         }
 
