@@ -70,7 +70,7 @@ namespace TelemetryModule.Commands
             set;
         }
 
-        private void setFrequencyValue()
+        private void storeScheduleValues()
         {
             if (TimeOfDay.HasValue)
             {
@@ -112,7 +112,7 @@ namespace TelemetryModule.Commands
             }
             // Parameters are stored first so that the reads below pick up either the new value or
             // the one already in the registry.
-            setFrequencyValue();
+            storeScheduleValues();
 
             // Defaults when nothing is stored: Sunday, 180 minutes (03:00), weekly.
             DayOfWeek day = RegistryHelpers.Get(DayOfWeekValue, System.DayOfWeek.Sunday);
@@ -143,12 +143,12 @@ namespace TelemetryModule.Commands
             // format does not depend on the machine's locale.
             RegistryHelpers.SetString(NextUploadValue, nextDate.ToString("yyyyMMdd-HHmmss", CultureInfo.InvariantCulture));
 
-            setScheduleValues();
+            storeCollectionFlags();
 
             base.ProcessRecord();
         }
 
-        private void setScheduleValues()
+        private void storeCollectionFlags()
         {
             if (Streaming.HasValue)
             {

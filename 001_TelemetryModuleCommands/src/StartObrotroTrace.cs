@@ -153,13 +153,12 @@ namespace TelemetryModule.Commands
             {
                 string hostName = Dns.GetHostName();
 
-                // Despite the variable name this is local time, with milliseconds, to keep default
-                // file names distinct.
-                string utcNow = DateTime.Now.ToString("yyyyMMddHHmmssfff");
+                // Local time, with milliseconds, keeps default file names distinct.
+                string localTimestamp = DateTime.Now.ToString("yyyyMMddHHmmssfff");
 
                 // Example: host PC1 at 14:05:09.123 on a given day gives
                 // Trace_PC1_<date>140509123.etl in the temp folder.
-                string filename = string.Format("Trace_{0}_{1}.etl", hostName, utcNow);
+                string filename = string.Format("Trace_{0}_{1}.etl", hostName, localTimestamp);
 
                 mOutput = Path.Combine(Path.GetTempPath(), filename);
 
