@@ -32,16 +32,16 @@ namespace AotListener
 
         private static void AddDefaultGuids()
         {
-            foreach (var m_aot in ProviderWhiteList.WppProviders)
+            foreach (var provider in ProviderWhiteList.WppProviders)
             {
-                TraceLogging.Warning($"Adding provider {m_aot.guid}");
-                guids.Add(m_aot.guid);
+                TraceLogging.Warning($"Adding provider {provider.guid}");
+                guids.Add(provider.guid);
             }
 
-            foreach (var m_aot in ProviderWhiteList.HDXProviders)
+            foreach (var provider in ProviderWhiteList.HDXProviders)
             {
-                TraceLogging.Warning($"Adding provider {m_aot.guid}");
-                guids.Add(m_aot.guid);
+                TraceLogging.Warning($"Adding provider {provider.guid}");
+                guids.Add(provider.guid);
             }
         }
 
