@@ -187,12 +187,12 @@ namespace Telemetry
 
         #region collect data
         /// <summary>
-        /// Dispose and collect the data in parallel
+        /// Collect the data in parallel
         /// </summary>
         /// <param name="enabledCollectors">List of enabled collector</param>
         /// <param name="context">Package Context</param>
         /// <param name="bundleZip">bundle archive</param>
-        private void DisposeParallelCollection(List<ICollector> enabledCollectors, PackageContext context,
+        private void CollectInParallel(List<ICollector> enabledCollectors, PackageContext context,
             ZipArchive bundleZip)
         {
             // The identity and token are captured on the calling thread. Pool threads that run
@@ -249,7 +249,7 @@ namespace Telemetry
                 // Collection gets 60 percent of the bar in integer steps, e.g. 7 collectors give a
                 // stride of 8, for 56 in total. With more than 60 collectors the stride is 0 and
                 // the bar does not move.
-                stride = 60 / enabledCollectors.Count;
+                stride = (int)ActionEffort.Collection / enabledCollectors.Count;
                 // Boxing the stride gives a fresh object that updateProgress can lock on.
                 lockUpdate = stride;
             }
@@ -261,7 +261,7 @@ namespace Telemetry
             {
                 if (context.isParallel)
                 {
-                    DisposeParallelCollection(enabledCollectors, context, bundleZip);
+                    CollectInParallel(enabledCollectors, context, bundleZip);
                 }
                 else
                 {
@@ -297,12 +297,9 @@ namespace Telemetry
                         Path.GetFileNameWithoutExtension(context["TargetFile"]) + ".json";
                     string uploadJsonFileName =
                         Path.GetFileNameWithoutExtension(context["TargetFile"]) + ".upload.json";
-                    // Path.Combine with one argument returns it unchanged, so the entry sits at
-                    // the archive root.
-                    var machineJsonPath = Path.Combine(machineJsonFileName);
-                    var uploadJsonPath = Path.Combine(uploadJsonFileName);
-                    WriteMachineJson(context, new PackageArchiveWriter(bundleZip), machineJsonPath);
-                    WriteMachineUploadJson(context, new PackageArchiveWriter(bundleZip), uploadJsonPath);
+                    // Both entries sit at the archive root.
+                    WriteMachineJson(context, new PackageArchiveWriter(bundleZip), machineJsonFileName);
+                    WriteMachineUploadJson(context, new PackageArchiveWriter(bundleZip), uploadJsonFileName);
                 }
             }
         }
@@ -377,10 +374,10 @@ namespace Telemetry
                     var paramDict = context.GetParamDictFromContext(_output.Length);
 
                     // the request body for CIS is "headers" and "params".
-                    var headerDictVal = (context.CollectType == CollectTypeEnum.Ceip)
+                    var productKey = (context.CollectType == CollectTypeEnum.Ceip)
                         ? Configuration.Current.CEIPProductKey
                         : Configuration.Current.CisProductKey;
-                    var headerDict = new Dictionary<string, string>() { { "pk", headerDictVal } };
+                    var headerDict = new Dictionary<string, string>() { { "pk", productKey } };
 
                     var finalDict = new Dictionary<string, Dictionary<string, string>>()
                         {{"headers", headerDict}, {"params", paramDict}};
