@@ -108,11 +108,11 @@ namespace Telemetry.Collection
             {
                 // For CEIP runs only header and the VDA CEIP collectors run; any other collect
                 // type enables nothing.
-                return context.CollectType == CollectTypeEnum.Ceip && IsCollector(collectorId);
+                return context.CollectType == CollectTypeEnum.Ceip && IsCeipCollector(collectorId);
             }
         }
 
-        internal static bool IsCollector(string collectorId)
+        internal static bool IsCeipCollector(string collectorId)
         {
             // ceip data collecting is available on VDA only
             return collectorId == "header" || (new XenDesktopVdaCollector().GetIsRolePresent() && IsVdaCeipCollector(collectorId));

@@ -82,10 +82,10 @@ namespace Telemetry.Collection
             var rtopLogTargetUsers = CollectorParameterParser.GetRtopLogTargetUsers(context);
             var profiles = new List<string>();
             var searchUserProfiles = new System.Management.ManagementObjectSearcher("Select sid, localpath From win32_userprofile");
-            foreach (var objShare in searchUserProfiles.Get())
+            foreach (var userProfile in searchUserProfiles.Get())
             {
-                var sid = objShare["sid"].ToString();
-                var localpath = objShare["localpath"].ToString();
+                var sid = userProfile["sid"].ToString();
+                var localpath = userProfile["localpath"].ToString();
 
                 // A malformed SID string throws here, outside the try. That ends the whole Collect
                 // run, not just this profile.
@@ -162,26 +162,26 @@ namespace Telemetry.Collection
             var tempFolders = _targetUserProfiles.Select(profile => Path.Combine(profile, @"AppData\Local", Temp)).ToList();
             var connectorFolders = tempFolders.Select(f => Path.Combine(f, "Obrotro")).Where(Directory.Exists).ToList();
 
-            var nonRDSSHFolder = new List<string>();
+            var logRootFolders = new List<string>();
             // Loops over the existing temp folders only, so a profile with no such folder is
             // skipped and the run goes on.
-            foreach (var connectorFolder in tempFolders.Where(Directory.Exists))
+            foreach (var tempFolder in tempFolders.Where(Directory.Exists))
             {
                 var regex = new System.Text.RegularExpressions.Regex(@"^\d+$");
                 // Keeps only subfolders with all-digit names, for example "Temp\2". The name is
                 // the text after the last backslash.
-                var rdsshLogFolders = Directory.GetDirectories(connectorFolder)
+                var rdsshLogFolders = Directory.GetDirectories(tempFolder)
                     .Where(dir => regex.IsMatch(dir.Remove(0, dir.LastIndexOf('\\') + 1)));
-                nonRDSSHFolder.AddRange(rdsshLogFolders);
+                logRootFolders.AddRange(rdsshLogFolders);
             }
 
             // Inside each numbered folder, the logs sit under a further "Obrotro" folder. Those
             // are then joined with the unnumbered connector folders found directly under Temp.
-            nonRDSSHFolder = nonRDSSHFolder.Select(folder => Path.Combine(folder, @"Obrotro")).ToList();
-            nonRDSSHFolder.AddRange(connectorFolders);
+            logRootFolders = logRootFolders.Select(folder => Path.Combine(folder, @"Obrotro")).ToList();
+            logRootFolders.AddRange(connectorFolders);
 
             var rtopLogFolders = new List<string>();
-            foreach (var folder in nonRDSSHFolder)
+            foreach (var folder in logRootFolders)
             {
                 foreach (var pair in _rtopLogFolders)
                 {

@@ -127,12 +127,12 @@ namespace Telemetry.Collection
                                 continue;
                             }
 
-                            using (var iterator = new RegistryDictionaryFacade(subKey, _journal))
+                            using (var childFacade = new RegistryDictionaryFacade(subKey, _journal))
                             {
                                 // The name is the full key path, and the child is serialized while
                                 // this yield is suspended. Its key closes once the enumerator
                                 // moves past it.
-                                yield return new DictionaryEntry(subKey.ToString(), iterator);
+                                yield return new DictionaryEntry(subKey.ToString(), childFacade);
                             }
                         }
                     }

@@ -76,11 +76,11 @@ namespace Telemetry.Collection
             var bundleResultDict = new Dictionary<string, object>();
             try
             {
-                var result = RegistryHelpers.GetString(VDAInstallDirRegKey);
-                if(!String.IsNullOrEmpty(result))
+                var vdaInstallDir = RegistryHelpers.GetString(VDAInstallDirRegKey);
+                if(!String.IsNullOrEmpty(vdaInstallDir))
                 {
-                    var formatter = new IniFile(System.IO.Path.Combine(result, UPMCEIPConfigIniPath), ";");
-                    var upmuid = formatter.GetValue("Config", "UpmUid", "");
+                    var iniFile = new IniFile(System.IO.Path.Combine(vdaInstallDir, UPMCEIPConfigIniPath), ";");
+                    var upmuid = iniFile.GetValue("Config", "UpmUid", "");
                     if(!String.IsNullOrEmpty(upmuid))
                         bundleResultDict["UpmUid"] = upmuid;
                 }
@@ -202,13 +202,13 @@ namespace Telemetry.Collection
             bool bRunTAPTask = ShouldCollectVDAMachineData(context);
             // Data points come from the PowerShell collector's configuration. Without it, no
             // sysinfo.json is written, but the per-machine record is still sent.
-            var powershell = RootNode.Instance.GetCollector(Telemetry.Collection.CollectorID.PowerShell);
+            var powerShellCollector = RootNode.Instance.GetCollector(Telemetry.Collection.CollectorID.PowerShell);
             var resultDict = SetResultDict(context);
 
-            if (powershell != null)
+            if (powerShellCollector != null)
             {
                 var bGetOutputNameForTAP = false;
-                foreach (var dataPoint in powershell.DataPoints)
+                foreach (var dataPoint in powerShellCollector.DataPoints)
                 {
                     if (bRunTAPTask)
                     {
@@ -249,7 +249,7 @@ namespace Telemetry.Collection
                     "vda-basicinfo",
                     basicInfoStr,
                     GarbeRia.CEIP_GROUPING.CEIP_GROUP_UNDEFINED,
-                    0);
+                    GarbeRia.CeipConstants.CEIP_GROUPING_NO_HINT);
                 context.Journal.AddMessage(CollectorID, @"Send the per-machine datapoint to TAP");
             }
             context.Journal.AddMessage(CollectorID, @"SysInfo collection complelted.");

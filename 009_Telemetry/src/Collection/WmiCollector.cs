@@ -102,12 +102,12 @@ namespace Telemetry.Collection
                     foreach (ManagementBaseObject ns in results)
                     {
                         string subnamespace = _nameSpace + @"\" + ns["Name"];
-                        using (WmiDictionaryFacade iterator = new WmiDictionaryFacade(subnamespace, _journal))
+                        using (WmiDictionaryFacade childFacade = new WmiDictionaryFacade(subnamespace, _journal))
                         {
                             // Disposal happens when the iterator resumes, after the serializer has
                             // consumed the nested facade. Its Dispose is a no-op, so the object
                             // still works either way.
-                            yield return new DictionaryEntry(subnamespace, iterator);
+                            yield return new DictionaryEntry(subnamespace, childFacade);
                         }
                     }
 
@@ -122,7 +122,7 @@ namespace Telemetry.Collection
                             {
                                 foreach (var em in mcli.GetInstances())
                                 {
-                                    dictionaries.Add(AddProperties(em));
+                                    dictionaries.Add(ToPropertyDictionary(em));
                                 }
                             }
                             catch (ManagementException e)
@@ -139,10 +139,10 @@ namespace Telemetry.Collection
                 }
             }
 
-            private IDictionary AddProperties(ManagementBaseObject ns)
+            private IDictionary ToPropertyDictionary(ManagementBaseObject instance)
             {
                 IDictionary dictionary = new Dictionary<string, string>();
-                foreach (var propertyData in ns.Properties)
+                foreach (var propertyData in instance.Properties)
                 {
                     // Null values become the literal string "null"; all other values use ToString,
                     // so types are lost in the JSON.

@@ -30,7 +30,7 @@ namespace Telemetry.HeaderGeneration
             const string NullGuid = "00000000-0000-0000-0000-000000000000";
             const string BiosErrorGuid = "FFFFFFFF-FFFF-FFFF-FFFF-FFFFFFFFFFFF";
 
-            var errancyGuids = new[] { NullGuid, BiosErrorGuid };
+            var invalidGuids = new[] { NullGuid, BiosErrorGuid };
             var wmiUuid = GetWmiObjectProperties<string>(
                "localhost",
                "uuid",
@@ -39,7 +39,7 @@ namespace Telemetry.HeaderGeneration
             if (wmiUuid != null)
             {
                 // Only the first WMI result is used.
-                if (errancyGuids.All(s => s != wmiUuid[0]))
+                if (invalidGuids.All(s => s != wmiUuid[0]))
                 {
                     header.Add("Environment.ComputerSystemUUID", wmiUuid[0]);
                 }
@@ -54,7 +54,7 @@ namespace Telemetry.HeaderGeneration
                     var machineGuid = cryptographyKey.GetValue("MachineGuid") as string;
                     if (machineGuid != null)
                     {
-                        if (errancyGuids.All(s => s != machineGuid))
+                        if (invalidGuids.All(s => s != machineGuid))
                         {
                             header.Add("Environment.CryptographyMachineGuid", machineGuid);
                         }

@@ -54,10 +54,10 @@ namespace Telemetry.ScoutCollector
                         context.Journal.AddMessage(ConstantStrings.Scout, "Manifest Created.");
                     }
 
-                    XmlElement docElement2 = util.dataPoints.DocumentElement;
+                    XmlElement rootElement = util.dataPoints.DocumentElement;
                     string parentDir = "";
                     List<XmlElement> nodeList =
-                                docElement2.Cast<XmlElement>().Where(innerElement => innerElement.GetAttribute("DataPoint").Equals("TRUE")).ToList();
+                                rootElement.Cast<XmlElement>().Where(innerElement => innerElement.GetAttribute("DataPoint").Equals("TRUE")).ToList();
 
                     try
                     {

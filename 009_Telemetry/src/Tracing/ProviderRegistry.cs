@@ -31,12 +31,12 @@ namespace Telemetry.Tracing
         {
             List<AotProvider> trace_providers = new List<AotProvider>();
 
-            var providersTemp1 = GetProvidersFromMultiStrRegKey(MultiStrAOTRegPath, MultiStrAotRegTraceLevel);
+            var multiStringProviders = GetProvidersFromMultiStrRegKey(MultiStrAOTRegPath, MultiStrAotRegTraceLevel);
 
-            var providersTemp2 = GetAOTGuidsFromComponentRegistry(TraceModulesRegistryRoot);
+            var moduleProviders = GetAOTGuidsFromComponentRegistry(TraceModulesRegistryRoot);
 
-            trace_providers.AddRange(providersTemp1);
-            trace_providers.AddRange(providersTemp2);
+            trace_providers.AddRange(multiStringProviders);
+            trace_providers.AddRange(moduleProviders);
 
             return trace_providers.ToArray();
         }

@@ -20,8 +20,7 @@ namespace Telemetry.Tracing
         /// for the first time starts at its current end, so only content written after that first
         /// sighting is ever sent.
         /// </summary>
-        private static readonly Dictionary<string, long> dictionary = new Dictionary<string, long>();
-        private static readonly Dictionary<string, long> filePositions = dictionary;
+        private static readonly Dictionary<string, long> filePositions = new Dictionary<string, long>();
         protected bool _isRealTimeAOTEnabled;
         private Task _collectionTask;
         private Task _eventsSendTask;
@@ -421,13 +420,13 @@ namespace Telemetry.Tracing
                 // "Store20240101.svclog" gives "Store". With no digit, only the extension is
                 // dropped.
                 int digitIndex = fileName.IndexOfAny("0123456789".ToCharArray());
-                string cleanFileName = digitIndex >= 0 ? fileName.Substring(0, digitIndex) : Path.GetFileNameWithoutExtension(fileName);
+                string traceClass = digitIndex >= 0 ? fileName.Substring(0, digitIndex) : Path.GetFileNameWithoutExtension(fileName);
 
                 foreach (var e2eTraceEvent in e2etraceEvents)
                 {
                     // One bad event throws out of the loop, so later events in the same read are
                     // lost while the offset still moves past them.
-                    ProcessE2ETraceEvent(e2eTraceEvent, storeName, cleanFileName);
+                    ProcessE2ETraceEvent(e2eTraceEvent, storeName, traceClass);
                     successCount++;
                 }
             }
@@ -445,7 +444,7 @@ namespace Telemetry.Tracing
         /// Elements are matched by local name because the trace log puts its own namespaces on Root
         /// and System. Child values are looked up under System's default namespace.
         /// </summary>
-        private static void ProcessE2ETraceEvent(string e2eTraceEvent, string storeName, string cleanFileName)
+        private static void ProcessE2ETraceEvent(string e2eTraceEvent, string storeName, string traceClass)
         {
             var xmlDoc = XDocument.Parse(e2eTraceEvent);
             XNamespace defaultNs = xmlDoc.Root.GetDefaultNamespace();
@@ -473,7 +472,7 @@ namespace Telemetry.Tracing
                 Thread = systemElem.Element(sysNs + "Execution")?.Attribute("ThreadID")?.Value,
                 SessionId = systemElem.Element(sysNs + "Correlation")?.Attribute("ActivityID")?.Value,
                 Cpu = "",
-                Class = cleanFileName
+                Class = traceClass
             };
             instance.AddMsgToQueue(msg);
         }
