@@ -38,7 +38,7 @@ namespace Telemetry.Collection
             // Cast<XmlElement> throws if the root has a non-element child such as a comment or
             // whitespace node; the outer catch in Collect then logs it and no data point is
             // collected.
-            return ((IEnumerable)util.dataPoints.DocumentElement).Cast<XmlElement>()
+            return util.dataPoints.DocumentElement.Cast<XmlElement>()
                     .Where(innerElement => innerElement.GetAttribute("DataPoint").Equals("TRUE")).ToList();
         }
 

@@ -39,8 +39,7 @@ namespace Telemetry.NamedPipeWrapper
             using (MemoryStream stream = new MemoryStream(buffer))
             {
                 var serializer = new XmlSerializer(typeof(TSource));
-                TSource returnObj = (TSource)serializer.Deserialize(stream);
-                return returnObj;
+                return (TSource)serializer.Deserialize(stream);
             }
         }
 

@@ -143,9 +143,9 @@ namespace Telemetry.NamedPipeWrapper
                 pipeSecurity = new PipeSecurity();
 
                 // Grant Everyone read and write access.
-                pipeSecurity.AddAccessRule(new PipeAccessRule((IdentityReference)new SecurityIdentifier(WellKnownSidType.WorldSid, null), PipeAccessRights.ReadData | PipeAccessRights.WriteData | PipeAccessRights.ReadAttributes | PipeAccessRights.WriteAttributes | PipeAccessRights.ReadExtendedAttributes | PipeAccessRights.WriteExtendedAttributes | PipeAccessRights.ReadPermissions | PipeAccessRights.Synchronize, AccessControlType.Allow));
+                pipeSecurity.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.WorldSid, null), PipeAccessRights.ReadData | PipeAccessRights.WriteData | PipeAccessRights.ReadAttributes | PipeAccessRights.WriteAttributes | PipeAccessRights.ReadExtendedAttributes | PipeAccessRights.WriteExtendedAttributes | PipeAccessRights.ReadPermissions | PipeAccessRights.Synchronize, AccessControlType.Allow));
                 // Grant the current user all rights.
-                pipeSecurity.AddAccessRule(new PipeAccessRule((IdentityReference)System.Security.Principal.WindowsIdentity.GetCurrent().User, PipeAccessRights.FullControl, AccessControlType.Allow));
+                pipeSecurity.AddAccessRule(new PipeAccessRule(System.Security.Principal.WindowsIdentity.GetCurrent().User, PipeAccessRights.FullControl, AccessControlType.Allow));
             }
 
             // Message mode makes IsMessageComplete mark message boundaries; without it messages

@@ -341,18 +341,18 @@ namespace Telemetry.ScoutCollector
 
         private void GetDataFromWMI(XmlElement command, StreamWriter writer, StreamWriter jsonWriter, string format)
         {
-            using (ManagementObjectCollection searcher = GetWmiValue(command))
+            using (ManagementObjectCollection wmiResults = GetWmiValue(command))
             {
-                if (searcher != null)
+                if (wmiResults != null)
                 {
                     if (format.Equals("JSON"))
                     {
-                        WriteWmiCollection(jsonWriter, searcher);
+                        WriteWmiCollection(jsonWriter, wmiResults);
                     }
                     else
                     {
                         bool reqCsv = format.Equals("CSV");
-                        WriteWmiCollection(writer, searcher, reqCsv);
+                        WriteWmiCollection(writer, wmiResults, reqCsv);
                     }
                 }
             }
@@ -705,26 +705,26 @@ namespace Telemetry.ScoutCollector
                     {
                         if (!headers.ToString().Contains(splitLines[0]))
                         {
-                            headers.Append(splitLines[0].ToString());
+                            headers.Append(splitLines[0]);
                         }
                     }
                     else
                     {
-                        lineBuilder.Add(splitLines[i].ToString());
+                        lineBuilder.Add(splitLines[i]);
                     }
                 }
             }
             writer.WriteLine(headers.ToString());
             foreach (var line in lineBuilder)
             {
-                writer.WriteLine(line.ToString());
+                writer.WriteLine(line);
             }
             writer.Flush();
         }
 
         public void WriteWmiCollection(StreamWriter jsonWriter, ManagementObjectCollection data)
         {
-            List<Dictionary<string, object>> registryData = new List<Dictionary<string, object>>();
+            List<Dictionary<string, object>> wmiObjects = new List<Dictionary<string, object>>();
             foreach (ManagementBaseObject mo in data)
             {
                 var subData = new Dictionary<string, object>();
@@ -732,10 +732,10 @@ namespace Telemetry.ScoutCollector
                 {
                     subData[property.Name] = property.Value;
                 }
-                registryData.Add(subData);
+                wmiObjects.Add(subData);
             }
 
-            string jresult = JsonConvert.SerializeObject(registryData);
+            string jresult = JsonConvert.SerializeObject(wmiObjects);
             jsonWriter.Write(jresult);
             jsonWriter.Flush();
         }
@@ -875,7 +875,7 @@ namespace Telemetry.ScoutCollector
                 root.AppendChild(element);
 
                 element = doc.CreateElement("ScoutVersion");
-                element.InnerText = element.InnerText = Assembly.GetExecutingAssembly().GetName().Version.ToString();
+                element.InnerText = Assembly.GetExecutingAssembly().GetName().Version.ToString();
                 root.AppendChild(element);
 
                 element = doc.CreateElement("Computer");
@@ -967,16 +967,12 @@ namespace Telemetry.ScoutCollector
 
         public static bool IsLocalMachineDDC()
         {
-            var c = new XenDesktopDdcCollector();
-            var ddcpresent = c.GetIsRolePresent();
-            return ddcpresent;
+            return new XenDesktopDdcCollector().GetIsRolePresent();
         }
 
         public static bool IsLocalMachineStoreFront()
         {
-            var c = new XenDesktopStoreFrontCollector();
-            var sfpresent = c.GetIsRolePresent();
-            return sfpresent;
+            return new XenDesktopStoreFrontCollector().GetIsRolePresent();
         }
 
         public void EndPSSession()
@@ -1097,22 +1093,22 @@ namespace Telemetry.ScoutCollector
 
         public string getOutputName(string prefix, XmlElement element)
         {
-            string temp = string.Empty;
+            string outputName = string.Empty;
             // An explicit FileName takes precedence over Text. For example, prefix "Logs/", Text
             // "Sites" and FileType "CSV" give "Logs/Sites.csv".
             if (element.HasAttribute("FileName"))
             {
-                temp = prefix + element.GetAttribute("FileName");
+                outputName = prefix + element.GetAttribute("FileName");
             }
             else
             {
-                temp = prefix + element.GetAttribute("Text");
+                outputName = prefix + element.GetAttribute("Text");
             }
             if (element.HasAttribute("FileType"))
             {
-                temp = temp + "." + element.GetAttribute("FileType").ToLower();
+                outputName = outputName + "." + element.GetAttribute("FileType").ToLower();
             }
-            return temp;
+            return outputName;
         }
 
         /// <summary>

@@ -114,7 +114,7 @@ namespace Telemetry.Tracing
             // Zero or a negative value means no real window: 700000 seconds, about 8 days.
             TimeSpan duration = traceDurationSeconds > 0
                 ? TimeSpan.FromSeconds(traceDurationSeconds)
-                : TimeSpan.FromSeconds(700000);
+                : TimeSpan.FromSeconds(ScoutCollector.ConstantStrings.AOTTraceAgeLimit);
 
             var bundledFiles = new List<FileInfo>();
             try

@@ -62,7 +62,7 @@ namespace Telemetry.Tracing
         /// 700000 seconds is about 8.1 days. This is the default age limit and also the maximum
         /// slice duration.
         /// </summary>
-        private TimeSpan _dataAgeLimit = TimeSpan.FromSeconds(700000f);
+        private TimeSpan _dataAgeLimit = TimeSpan.FromSeconds(ScoutCollector.ConstantStrings.AOTTraceAgeLimit);
         private readonly Queue<CompressedBufferSegment> _bufferQueue = new Queue<CompressedBufferSegment>();
 
         private bool _isCachingEnabled;
@@ -265,8 +265,8 @@ namespace Telemetry.Tracing
             if (traceListenerParameter == null)
             {
                 traceListenerParameter = new TraceListenerParameter();
-                string localAppData = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
-                string persistDirectory = Path.Combine(localAppData, @"Obrotro\TelemetryService\ObrotroAOT");
+                string commonAppData = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
+                string persistDirectory = Path.Combine(commonAppData, @"Obrotro\TelemetryService\ObrotroAOT");
                 if (!Directory.Exists(persistDirectory))
                 {
                     Directory.CreateDirectory(persistDirectory);

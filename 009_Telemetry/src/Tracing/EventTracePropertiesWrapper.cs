@@ -83,9 +83,9 @@ namespace Telemetry.Tracing
             _wrappedProperties.Wnode.Guid = Guid.NewGuid();
             _wrappedProperties.LogFileMode = TraceEventNativeMethods.EVENT_TRACE_FILE_MODE_SEQUENTIAL;
             _wrappedProperties.MaximumFileSize = _maximumFileSize;
-            _wrappedProperties.BufferSize = 64;
-            _wrappedProperties.MinimumBuffers = 12;
-            _wrappedProperties.MaximumBuffers = 256;
+            _wrappedProperties.BufferSize = ScoutCollector.ConstantStrings.EventTracePerpertyBufferSize;
+            _wrappedProperties.MinimumBuffers = ScoutCollector.ConstantStrings.EventTracePerpertyMinimumBuffers;
+            _wrappedProperties.MaximumBuffers = ScoutCollector.ConstantStrings.EventTracePerpertyMaximumBuffers;
             _wrappedProperties.LogFileNameOffset = (uint)fileNameOffset;
             _wrappedProperties.LoggerNameOffset = (uint)loggerNameOffset;
 

@@ -6,7 +6,7 @@ namespace Telemetry.Tracing
     /// </summary>
     public class HDXAotTraceCache : AotTraceCache
     {
-        public HDXAotTraceCache(string cacheLocation, string filePrefix = "HDXTrace", uint maxTraceSizeInMB = 30)
+        public HDXAotTraceCache(string cacheLocation, string filePrefix = "HDXTrace", uint maxTraceSizeInMB = ScoutCollector.ConstantStrings.HDXTraceSizeLimitInMB)
             : base(cacheLocation, filePrefix, maxTraceSizeInMB)
         { }
 

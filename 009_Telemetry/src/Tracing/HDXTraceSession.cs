@@ -16,7 +16,7 @@ namespace Telemetry.Tracing
                                              @"Obrotro\TelemetryService\ObrotroAOT");
             // HDX traces share the folder with other caches but use their own prefix. Cleanup only
             // matches files with this cache's prefix and a 30 MB cap.
-            _aotTraceCache = new HDXAotTraceCache(cacheParentFolder, filePrefix: "HDXTrace", maxTraceSizeInMB: 30);
+            _aotTraceCache = new HDXAotTraceCache(cacheParentFolder, filePrefix: "HDXTrace", maxTraceSizeInMB: ScoutCollector.ConstantStrings.HDXTraceSizeLimitInMB);
         }
 
         protected override bool GetAndSetListenerEnabled()

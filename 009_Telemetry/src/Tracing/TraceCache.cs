@@ -175,9 +175,7 @@ namespace Telemetry.Tracing
             //Sort by file name order reverse, that means new file first
             FileInfo[] tracesFilesSorted = new DirectoryInfo(cacheLocation).GetFiles("traces-" + this.MachineName + "*.json").OrderByDescending(f => f.FullName).ToArray();
             // Empty files are left out of the result.
-            FileInfo[] tracesFilesNotEmpty = tracesFilesSorted.Where(f => f.Length > 0).ToArray();
-
-            return tracesFilesNotEmpty;
+            return tracesFilesSorted.Where(f => f.Length > 0).ToArray();
         }
 
         public void SetCurrentTraceSize(string cacheLocation)

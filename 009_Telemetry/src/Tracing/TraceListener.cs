@@ -639,13 +639,11 @@ namespace Telemetry.Tracing
 
                 if (resultObj == null) return null;
 
-                var result = new LogServerStores
+                return new LogServerStores
                 {
                     LogServer = resultObj["LogServer"]?.ToString(),
                     Stores = ParseStores(resultObj["Stores"])
                 };
-
-                return result;
             }
             catch (Exception ex)
             {
@@ -693,11 +691,10 @@ namespace Telemetry.Tracing
                 }
             }
 
-            var storeObj = store;
             return new StoreInfo
             {
-                StoreName = storeObj["StoreName"]?.ToString(),
-                FileList = ParseFileList(storeObj["FileList"])
+                StoreName = store["StoreName"]?.ToString(),
+                FileList = ParseFileList(store["FileList"])
             };
         }
 

@@ -119,7 +119,7 @@ namespace Telemetry.Tracing
                                 sessionHandle,
                                 ref guidProvider,
                                 1,
-                                (byte)providers[i].traceLevel,
+                                providers[i].traceLevel,
                                 providers[i].classFlags,
                                 0ul,
                                 0,

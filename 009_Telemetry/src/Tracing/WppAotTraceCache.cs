@@ -6,7 +6,7 @@ namespace Telemetry.Tracing
     {
         private readonly uint _constructorTraceSizeInMB;
 
-        public WppAotTraceCache(string cacheLocation, string filePrefix = "AOTTrace", uint maxTraceSizeInMB = 100)
+        public WppAotTraceCache(string cacheLocation, string filePrefix = "AOTTrace", uint maxTraceSizeInMB = ScoutCollector.ConstantStrings.AOTTraceSizeLimitInMB)
             : base(cacheLocation, filePrefix, maxTraceSizeInMB)
         {
             _constructorTraceSizeInMB = maxTraceSizeInMB;
