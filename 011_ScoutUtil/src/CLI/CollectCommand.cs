@@ -130,11 +130,11 @@ namespace ScoutUtil.CLI
             var pscmd = NewPSCommand(cmd);
             // Turns the remote local path into an admin share path, e.g. "C:\Temp\x.tmp" on host1
             // becomes "\\host1\C$\Temp\x.tmp".
-            var privatePath = "\\\\" + remote + "\\" + outPath.Replace(":\\", "$\\");
+            var adminSharePath = "\\\\" + remote + "\\" + outPath.Replace(":\\", "$\\");
 
             // The paths are passed as arguments, not spliced into the script text, so no quoting
             // is needed.
-            pscmd.AddParameter("ArgumentList", new object[] { privatePath, outLocal });
+            pscmd.AddParameter("ArgumentList", new object[] { adminSharePath, outLocal });
             return PSUtils.GetPSCommandOutput(pscmd) == "OK";
         }
 

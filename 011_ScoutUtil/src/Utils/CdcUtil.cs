@@ -93,13 +93,13 @@ namespace ScoutUtil.Utils
         public static bool CheckInstalledviaRegistry(string c_name)
         {
             string displayName;
-            var key = string.Format("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Uninstall");
-            var reg_key_32 = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(key);
-            if (reg_key_32 != null)
+            var key = "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Uninstall";
+            var uninstallKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(key);
+            if (uninstallKey != null)
             {
                 // Each subkey opened here is left open, and an early return also skips the Close
                 // below.
-                foreach (RegistryKey k in reg_key_32.GetSubKeyNames().Select(keyName => reg_key_32.OpenSubKey(keyName)))
+                foreach (RegistryKey k in uninstallKey.GetSubKeyNames().Select(keyName => uninstallKey.OpenSubKey(keyName)))
                 {
                     displayName = k.GetValue("DisplayName") as string;
                     if (displayName != null && displayName.ToLower().Contains(c_name))
@@ -108,16 +108,16 @@ namespace ScoutUtil.Utils
                     }
                 }
 
-                reg_key_32.Close();
+                uninstallKey.Close();
             }
 
             // The Wow6432Node view holds 32-bit programs on 64-bit Windows; both views are
             // searched.
-            key = string.Format("SOFTWARE\\Wow6432Node\\Microsoft\\Windows\\CurrentVersion\\Uninstall");
-            var reg_key_64 = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(key);
-            if (reg_key_64 != null)
+            key = "SOFTWARE\\Wow6432Node\\Microsoft\\Windows\\CurrentVersion\\Uninstall";
+            var wow6432UninstallKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(key);
+            if (wow6432UninstallKey != null)
             {
-                foreach (RegistryKey k in reg_key_64.GetSubKeyNames().Select(keyName => reg_key_64.OpenSubKey(keyName)))
+                foreach (RegistryKey k in wow6432UninstallKey.GetSubKeyNames().Select(keyName => wow6432UninstallKey.OpenSubKey(keyName)))
                 {
                     displayName = k.GetValue("DisplayName") as string;
                     if (displayName != null && displayName.ToLower().Contains(c_name))
@@ -126,7 +126,7 @@ namespace ScoutUtil.Utils
                     }
                 }
 
-                reg_key_64.Close();
+                wow6432UninstallKey.Close();
             }
 
             return false;
@@ -332,10 +332,10 @@ namespace ScoutUtil.Utils
             {
                 try
                 {
-                    var installLogPath = RegistryHelpers.Get<string>("HKLM:Software\\Obrotro\\Install\\TelemetryService[InstallLocation]");
-                    if (installLogPath != null)
+                    var installLocation = RegistryHelpers.Get<string>("HKLM:Software\\Obrotro\\Install\\TelemetryService[InstallLocation]");
+                    if (installLocation != null)
                     {
-                        return Path.Combine(installLogPath, "Telemetry Service\\CDC", Constants.CdcZipName);
+                        return Path.Combine(installLocation, "Telemetry Service\\CDC", Constants.CdcZipName);
                     }
                 }
                 catch

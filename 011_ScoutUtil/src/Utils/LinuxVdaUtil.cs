@@ -30,10 +30,10 @@ namespace ScoutUtil.Utils
             {
                 string bundleNamePrefix = "Scout3-LVDA-";
                 string currentTime = DateTime.UtcNow.ToString("yyyy-MM-dd-HHmmss");
-                string customerName = TelemetryService.EnvironmentDetector.GetSiteName();
+                string siteName = TelemetryService.EnvironmentDetector.GetSiteName();
                 // With site "lab" this gives "Scout3-LVDA-2024-01-02-030405-lab.tar.bz2". When the
                 // site name is blank, the dash and suffix are dropped.
-                string bundleName = string.Format("{0}{1}{2}.tar.bz2", bundleNamePrefix, currentTime, string.IsNullOrWhiteSpace(customerName) ? "" : "-" + customerName);
+                string bundleName = string.Format("{0}{1}{2}.tar.bz2", bundleNamePrefix, currentTime, string.IsNullOrWhiteSpace(siteName) ? "" : "-" + siteName);
                 return Path.Combine(Path.GetTempPath(), bundleName);
             }
         }

@@ -85,8 +85,8 @@ namespace ScoutUtil.Utils
                         ps.Commands = command;
                     }
                     // Rresults will be discarded.
-                    var pso = ps.BeginInvoke();
-                    ps.EndInvoke(pso);
+                    var asyncResult = ps.BeginInvoke();
+                    ps.EndInvoke(asyncResult);
                     // Check if there was any error
                     if (ps.Streams.Error.Count > 0)
                     {
@@ -499,10 +499,10 @@ namespace ScoutUtil.Utils
                     }
                     // Only the first matching DisplayVersion is used when the service appears
                     // under both registry views.
-                    PSObject naosaver = ps.Invoke().FirstOrDefault();
-                    if (naosaver != null)
+                    PSObject displayVersion = ps.Invoke().FirstOrDefault();
+                    if (displayVersion != null)
                     {
-                        output = naosaver.ToString();
+                        output = displayVersion.ToString();
                         return output;
                     }
                 }
@@ -941,29 +941,29 @@ namespace ScoutUtil.Utils
 
         public static bool RenameFile(string sourcePath, string targetName, string machineName = null)
         {
-            PSCommand cmdText = new PSCommand();
+            PSCommand moveCommand = new PSCommand();
             try
             {
                 if (machineName == null)                            //local
                 {
-                    cmdText.AddCommand("Move-Item");                
+                    moveCommand.AddCommand("Move-Item");                
                     // Force lets the move overwrite an existing target file.
-                    cmdText.AddParameter("Force");                      //to override the existing csv(most recent analysis) 
-                    cmdText.AddParameter("Path", sourcePath);
-                    cmdText.AddParameter("Destination", targetName);
+                    moveCommand.AddParameter("Force");                      //to override the existing csv(most recent analysis) 
+                    moveCommand.AddParameter("Path", sourcePath);
+                    moveCommand.AddParameter("Destination", targetName);
                 }
                 else
                 {
                     // The paths are passed through ArgumentList instead of being spliced into the
                     // script text, so quotes in the paths cannot alter the script.
                     ScriptBlock scriptBlock = ScriptBlock.Create("param($sourcePath, $targetName) Move-Item -Force -Path $sourcePath -Destination $targetName");
-                    cmdText.AddCommand("Invoke-Command").AddParameter("ComputerName", machineName)
+                    moveCommand.AddCommand("Invoke-Command").AddParameter("ComputerName", machineName)
                         .AddParameter("ArgumentList", new object[] { sourcePath, targetName }).AddArgument(scriptBlock);
                 }
 
                 using (var ps = PowerShell.Create())
                 {
-                    ps.Commands = cmdText;
+                    ps.Commands = moveCommand;
                     // Non-terminating errors from Move-Item do not throw, so true is returned
                     // whenever Invoke completes.
                     ps.Invoke();
@@ -1131,22 +1131,22 @@ namespace ScoutUtil.Utils
                         }
 
                         // Determine roles
-                        Dictionary<string, InstallationType> roleDelimiters = new Dictionary<string, InstallationType>();
-                        roleDelimiters.Add("DDC", InstallationType.XDDDC);
-                        roleDelimiters.Add("VDA", InstallationType.XDVDA);
-                        roleDelimiters.Add("SF", InstallationType.StoreFront);
-                        roleDelimiters.Add("PVS", InstallationType.PVS);
-                        roleDelimiters.Add("Connector", InstallationType.XDConnector); // Self-service Plugin or NetScaler or CEC
-                        roleDelimiters.Add("SPA", InstallationType.SPA);
-                        roleDelimiters.Add("FAS", InstallationType.FAS);
+                        Dictionary<string, InstallationType> roleKeywords = new Dictionary<string, InstallationType>();
+                        roleKeywords.Add("DDC", InstallationType.XDDDC);
+                        roleKeywords.Add("VDA", InstallationType.XDVDA);
+                        roleKeywords.Add("SF", InstallationType.StoreFront);
+                        roleKeywords.Add("PVS", InstallationType.PVS);
+                        roleKeywords.Add("Connector", InstallationType.XDConnector); // Self-service Plugin or NetScaler or CEC
+                        roleKeywords.Add("SPA", InstallationType.SPA);
+                        roleKeywords.Add("FAS", InstallationType.FAS);
                         // Keys are matched as substrings, so one result can produce several roles.
                         // For example, "DDC,VDA" yields XDDDC and XDVDA. Any role text that
                         // contains a key also matches it.
-                        foreach (string key in roleDelimiters.Keys)
+                        foreach (string key in roleKeywords.Keys)
                         {
                             if (machineRole.Contains(key))
                             {
-                                MachineRoles.Add(roleDelimiters[key]);
+                                MachineRoles.Add(roleKeywords[key]);
                             }
                         }
                     }

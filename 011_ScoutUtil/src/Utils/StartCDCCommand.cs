@@ -93,7 +93,6 @@ namespace ScoutUtil.Utils
 
         private bool SubstituteLogPathInConfigFile(string configFile, string outputPath)
         {
-            string sCDCDirPath = outputPath;
 
             Dictionary<string, object> configData = JsonConvert.DeserializeObject<Dictionary<string, object>>(File.ReadAllText(configFile));
             // Counts keys starting with "Collect" whose value reads "true" in any case. For
@@ -117,15 +116,15 @@ namespace ScoutUtil.Utils
             
             // Once the config is read and checked, any existing output folder is deleted
             // recursively with all its contents; a config inside it is written back below.
-            if (Directory.Exists(sCDCDirPath))
+            if (Directory.Exists(outputPath))
             {
-                Directory.Delete(sCDCDirPath, true);
+                Directory.Delete(outputPath, true);
             }
 
             // Without -p the config keeps its own LogsLocation.
-            if (!string.IsNullOrEmpty(sCDCDirPath))
+            if (!string.IsNullOrEmpty(outputPath))
             {
-                configData["LogsLocation"] = sCDCDirPath;
+                configData["LogsLocation"] = outputPath;
             }
             string sUpdatedConfig = JsonConvert.SerializeObject(configData, Formatting.Indented);
             // Overwrites the caller's config file in place with the new LogsLocation.

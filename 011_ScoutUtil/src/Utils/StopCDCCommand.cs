@@ -69,16 +69,16 @@ namespace ScoutUtil.Utils
         {
             //there is time for cdc should be start and finish config file preparation 
             int n = 0;
-            // Counts polls, not seconds: each poll sleeps 5 seconds, and the loop exits once n
-            // exceeds 6, so the wait is about 35 seconds plus read time.
-            int maxWaitedInSeconds = 6;
+            // Each poll sleeps 5 seconds, and the loop exits once n exceeds 6, so the wait is about
+            // 35 seconds plus read time.
+            int maxPolls = 6;
             while (!CheckStartComplete())
             {
                 Console.WriteLine("CheckStartStatus() - Sleep for 5 seconds.");
                 System.Threading.Thread.Sleep(5000);
                 n = n + 1;
 
-                if (n > maxWaitedInSeconds)
+                if (n > maxPolls)
                 {
                     Console.WriteLine("CheckStartScriptStatus() - Start script timed out after 1 minute.");
                     break;

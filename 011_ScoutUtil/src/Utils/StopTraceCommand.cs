@@ -160,7 +160,7 @@ namespace ScoutUtil.Utils
 
             // For the local machine, a source equal to the destination is skipped, because moving
             // a file onto itself would fail.
-            if (fqdn.ToLower().ToLower() == "localhost" || fqdn.ToLower() == Dns.GetHostName().ToLower())
+            if (fqdn.ToLower() == "localhost" || fqdn.ToLower() == Dns.GetHostName().ToLower())
             {
                 if (localOutputPath.ToLower() == remoteOutputPath.ToLower())
                 {

@@ -17,10 +17,9 @@ namespace ScoutUtil.Utils
         public override int Execute()
         {
             string dllFilePath = Assembly.GetExecutingAssembly().Location;
-            // Location points to the loaded assembly file; the variable name has no relation to
-            // the value.
-            FileVersionInfo outlookVersion = FileVersionInfo.GetVersionInfo(dllFilePath);
-            Console.WriteLine(outlookVersion.ProductVersion);
+            // Location points to the loaded assembly file.
+            FileVersionInfo versionInfo = FileVersionInfo.GetVersionInfo(dllFilePath);
+            Console.WriteLine(versionInfo.ProductVersion);
 
             return 0;
         }

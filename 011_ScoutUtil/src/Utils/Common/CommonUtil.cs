@@ -228,7 +228,7 @@ namespace ScoutUtil.Utils.Common
         /// </summary>
         public static T[] GetWmiObjectProperties<T>(string host, string name, string query)
         {
-            List<T> foundMethods = new List<T>();
+            List<T> values = new List<T>();
 
             try
             {
@@ -237,9 +237,9 @@ namespace ScoutUtil.Utils.Common
 
                 ObjectQuery objectQuery = new ObjectQuery(query);
                 ManagementObjectSearcher searcher = new ManagementObjectSearcher(managementScope, objectQuery);
-                foreach (ManagementObject moUpdateMgr in searcher.Get())
+                foreach (ManagementObject managementObject in searcher.Get())
                 {
-                    foundMethods.Add((T)moUpdateMgr[name]);
+                    values.Add((T)managementObject[name]);
                 }
             }
             catch (Exception ex)
@@ -247,11 +247,11 @@ namespace ScoutUtil.Utils.Common
                 Logging.Error("GetWmiObjectProperties failed: " + ex.Message);
             }
 
-            if (!foundMethods.Any())
+            if (!values.Any())
             {
                 return null;
             }
-            return foundMethods.ToArray();
+            return values.ToArray();
 
         }
 

@@ -419,7 +419,7 @@ namespace ScoutUtil.Utils.UsageCollection
         {
             // Seconds are rounded to a whole number before sending, so 2.5 becomes "2" under .NET
             // banker's rounding and 3.5 becomes "4".
-            TrackCeipEvent("HealthCheckCLI", HEALTH_CHECK_CLI_TIMING, statusCode, Math.Round(totalSeconds).ToString(), null);
+            TrackCeipEvent(HEALTH_CHECK_CLI, HEALTH_CHECK_CLI_TIMING, statusCode, Math.Round(totalSeconds).ToString(), null);
         }
 
         /// <summary>
