@@ -516,7 +516,7 @@ namespace ScoutUI
             // resource exactly, including the mixed-case duration token.
             return traceText.Replace("__MAXSIZE_PLACEHOLDER__", Convert.ToString(maxSize))
             .Replace("__MAXDURATION_PLaceHOLDER__", Convert.ToString(maxDuration))
-            .Replace("__CTLLOCATIONS_PLACEHOLDER__", Convert.ToString(additionalCtlPaths));
+            .Replace("__CTLLOCATIONS_PLACEHOLDER__", additionalCtlPaths);
         }
 
         private bool CollectCDFOnLocalMachine(RowCDFData row)
@@ -582,7 +582,7 @@ namespace ScoutUI
             if (Stopped) return;
             Stopped = true;
 
-            Task<bool>[] CDFCollectTasks = SelectedMachines.Select((RowCDFData row) =>
+            Task<bool>[] cdfStopTasks = SelectedMachines.Select((RowCDFData row) =>
             {
                 return Task.Run(() =>
                 {
@@ -591,9 +591,9 @@ namespace ScoutUI
             }).ToArray<Task<bool>>();
 
             // CDF is stopped on all machines before CDC is stopped, the same order as the start.
-            Task.WaitAll(CDFCollectTasks);
+            Task.WaitAll(cdfStopTasks);
 
-            Task<bool>[] CDCCollectTasks = SelectedMachines.Select((RowCDFData row) =>
+            Task<bool>[] cdcStopTasks = SelectedMachines.Select((RowCDFData row) =>
             {
                 return Task.Run(() =>
                 {
@@ -601,10 +601,10 @@ namespace ScoutUI
                 });
             }).ToArray<Task<bool>>();
 
-            Task.WaitAll(CDCCollectTasks);
+            Task.WaitAll(cdcStopTasks);
 
             // Only the CDF stop results decide the outcome. CDC stop failures are only logged.
-            bool isSuccess = CDFCollectTasks.Any((Task<bool> task) =>
+            bool isSuccess = cdfStopTasks.Any((Task<bool> task) =>
             {
                 return task.Result == true;
             });

@@ -634,7 +634,7 @@ namespace ScoutUI
                 // A null LicenseServerName would throw here. The caller's catch then stops the
                 // rest of discovery.
                 string license_machine_name = (outobj.Properties["LicenseServerName"].Value as string).ToLower();
-                //STD2212PREACC-188 - Exclude IP address which is input for license 
+                // A license server given as an IPv4 address is skipped.
                 Regex validateIPRegex = new Regex("^(([0-9]|[1-9][0-9]|1[0-9]{2}|2[0-4][0-9]|25[0-5])\\.){3}([0-9]|[1-9][0-9]|1[0-9]{2}|2[0-4][0-9]|25[0-5])$");
                 string machine = license_machine_name + "|License Server";
                 if (license_machine_name != "" && !validateIPRegex.IsMatch(license_machine_name.Trim()))
@@ -718,7 +718,7 @@ namespace ScoutUI
             HealthCheckContext.SelectedHealthCheckMachines.Clear();
             try
             {
-                Dictionary<string, RowHealthCheckReviewData> tempMap = new Dictionary<string, RowHealthCheckReviewData>();
+                Dictionary<string, RowHealthCheckReviewData> reviewRowsByName = new Dictionary<string, RowHealthCheckReviewData>();
                 foreach (var row in data)
                 {
                     // Rows still being verified are left out even when checked.
@@ -728,9 +728,9 @@ namespace ScoutUI
                         RowHealthCheckReviewData reviewRow;
 
                         string machineNameLower = row.name.ToLower();
-                        if (tempMap.ContainsKey(machineNameLower))
+                        if (reviewRowsByName.ContainsKey(machineNameLower))
                         {
-                            reviewRow = tempMap[machineNameLower];
+                            reviewRow = reviewRowsByName[machineNameLower];
                             reviewRow.type = string.Format("{0}, {1}", reviewRow.type, row.type);
                         }
                         else
@@ -743,7 +743,7 @@ namespace ScoutUI
                                 IsManuallyAdded = row.IsManuallyAdded,
                                 AllowedToRemove = row.AllowedToRemove
                             };
-                            tempMap.Add(machineNameLower, reviewRow);
+                            reviewRowsByName.Add(machineNameLower, reviewRow);
                             HealthCheckContext.SelectedHealthCheckMachines.Add(reviewRow);
                         }
 
@@ -1060,10 +1060,10 @@ namespace ScoutUI
             {
                 //update machine count
 
-                string ccfId = string.Empty;
-                string listOfDDCs = string.Empty;
-                PSUtils.GetMachineInfo(ref ccfId, ref listOfDDCs, row.name);
-                UsageCollectionContext.OnMachineCount(row.type, ccfId, listOfDDCs);
+                string osInfo = string.Empty;
+                string hardwareSpec = string.Empty;
+                PSUtils.GetMachineInfo(ref osInfo, ref hardwareSpec, row.name);
+                UsageCollectionContext.OnMachineCount(row.type, osInfo, hardwareSpec);
             }
             else
             {
@@ -1171,8 +1171,7 @@ namespace ScoutUI
                 ListCollectionView lcv = (ListCollectionView)CollectionViewSource.GetDefaultView(dataGrid.ItemsSource);
 
                 // Apply the sorting to Machine name
-                IComparer sort = new HealthCheckSortWithManualFirst(direction, column);
-                lcv.CustomSort = sort;
+                lcv.CustomSort = new HealthCheckSortWithManualFirst(direction, column);
             }
             catch (Exception ex)
             {
@@ -1369,9 +1368,8 @@ namespace ScoutUI
 
                     if (!String.IsNullOrEmpty(getVdaErrorMessage))
                     {
-                        string content = ScoutUtil.Properties.Resources.CHC_DiscoveryErrorMessage;
                         HealthCheckShowErrorDialog dialog = new HealthCheckShowErrorDialog();
-                        dialog.MessageContent = content;
+                        dialog.MessageContent = ScoutUtil.Properties.Resources.CHC_DiscoveryErrorMessage;
                         dialog.Owner = Application.Current.MainWindow;
                         dialog.ShowDialog();
                         getVdaErrorMessage = string.Empty;
@@ -1392,10 +1390,10 @@ namespace ScoutUI
         }
 
         /// <summary>
-        /// Returns result1 for one distinct host, ignoring case. Otherwise it fills result2 with
-        /// the count, e.g. rows "A", "a", "B" give 2. An empty list gives 0 and uses result2.
+        /// Returns singleText for one distinct host, ignoring case. Otherwise it fills pluralFormat with
+        /// the count, e.g. rows "A", "a", "B" give 2. An empty list gives 0 and uses pluralFormat.
         /// </summary>
-        private string GetStatusText(string result1, string result2, List<RowHealthCheckData> rowList)
+        private string GetStatusText(string singleText, string pluralFormat, List<RowHealthCheckData> rowList)
         {
             //Error is not on single machine, check for hostname
 
@@ -1408,11 +1406,11 @@ namespace ScoutUI
             int hostsCount = machineList.Distinct().Count();
             if (hostsCount == 1)
             {
-                return result1;
+                return singleText;
             }
             else
             {
-                return string.Format(result2, hostsCount);
+                return string.Format(pluralFormat, hostsCount);
             }
         }
 

@@ -111,8 +111,7 @@ namespace ScoutUI.DialogControls
             Logging.Info("Cancelled adding Health Check machine!");
             // Null marks a cancel, as distinct from an empty list.
             this.MachineFQDNList = null;
-            Window w = Window.GetWindow(this);
-            w.Close();
+            Window.GetWindow(this).Close();
         }
 
         private void OnContinue(object sender, RoutedEventArgs e)
@@ -150,8 +149,7 @@ namespace ScoutUI.DialogControls
             else
             {
                 UsageCollectionContext.OnElementClick("AddMachine");
-                Window w = Window.GetWindow(this);
-                w.Close();
+                Window.GetWindow(this).Close();
             }
         }
 
@@ -258,8 +256,7 @@ namespace ScoutUI.DialogControls
                     + "Failed imported machine count:" + FailedMachineList.Count);
                     Logging.Info("Machines failed to imported: " + string.Join(", ", FailedMachineList));
                     UsageCollectionContext.OnElementClick("ImportMachine");
-                    Window w = Window.GetWindow(this);
-                    w.Close();
+                    Window.GetWindow(this).Close();
                 }
             }
             catch (Exception err)

@@ -20,15 +20,13 @@ namespace ScoutUI.DialogControls
         private void OnCancel(object sender, RoutedEventArgs e)
         {
             ContinueClicked = false;
-            Window w = Window.GetWindow(this);
-            w.Close();
+            Window.GetWindow(this).Close();
         }
 
         private void OnContinue(object sender, RoutedEventArgs e)
         {
             ContinueClicked = true;
-            Window w = Window.GetWindow(this);
-            w.Close();
+            Window.GetWindow(this).Close();
         }
 
     }

@@ -251,9 +251,9 @@ namespace ScoutUI.Pages
 
         private void loadSelectedMahines()
         {
-            List<HealthCheckMachine> selectedMachineFQDNs = HealthCheckScheduleUtil.GetMachineListFromFile(null);
+            List<HealthCheckMachine> savedMachines = HealthCheckScheduleUtil.GetMachineListFromFile(null);
             List<string> identityList = new List<string>();
-            foreach (var machine in selectedMachineFQDNs)
+            foreach (var machine in savedMachines)
             {
                 string identity = machine.MachineFqdn + "|" + machine.MachineType;
                 // Lower-cased to match the lower-cased Identity of each row; if the saved type
@@ -411,8 +411,7 @@ namespace ScoutUI.Pages
                 ListSortDirection nextSortingDirection = (column.SortDirection != ListSortDirection.Ascending) ? ListSortDirection.Ascending : ListSortDirection.Descending;
                 column.SortDirection = nextSortingDirection;
                 ListCollectionView lcv = (ListCollectionView)System.Windows.Data.CollectionViewSource.GetDefaultView(dataGrid.ItemsSource);
-                IComparer hcsmp = new HealthCheckSortWithManualFirst(nextSortingDirection, column);
-                lcv.CustomSort = hcsmp;
+                lcv.CustomSort = new HealthCheckSortWithManualFirst(nextSortingDirection, column);
             }
             catch (Exception ex)
             {
@@ -497,7 +496,7 @@ namespace ScoutUI.Pages
         /// <summary>
         /// used to update status bar when after selection, first get the overall status, then rearrange each machine status
         /// </summary>
-        private string GetStatusText(string result1, string result2, List<RowHealthCheckData> rowList)
+        private string GetStatusText(string singleText, string pluralFormat, List<RowHealthCheckData> rowList)
         {
             List<string> machineNameList = new List<string>();
             foreach (RowHealthCheckData row in rowList)
@@ -506,14 +505,14 @@ namespace ScoutUI.Pages
             }
             // This counts distinct names, not duplicates. The same name listed under two types
             // counts once, so two such rows use the single-machine text.
-            int duplicateCount = machineNameList.Distinct().Count();
-            if (duplicateCount == 1)
+            int distinctNameCount = machineNameList.Distinct().Count();
+            if (distinctNameCount == 1)
             {
-                return result1;
+                return singleText;
             }
             else
             {
-                return string.Format(result2, duplicateCount);
+                return string.Format(pluralFormat, distinctNameCount);
             }
         }
 
@@ -680,7 +679,7 @@ namespace ScoutUI.Pages
 
         private void ResetButton_Click(object sender, RoutedEventArgs e)
         {
-            MessageBoxWindow confirmfix = new MessageBoxWindow()
+            MessageBoxWindow resetConfirmDialog = new MessageBoxWindow()
             {
                 ImagePath = "/Images/Alert_32x32.png",
                 MessageTitle = ScoutUtil.Properties.Resources.CHC_TriggerScriptResetTitle,
@@ -688,7 +687,7 @@ namespace ScoutUI.Pages
                 Owner = System.Windows.Application.Current.MainWindow
             };
 
-            bool? res = confirmfix.ShowDialog();
+            bool? res = resetConfirmDialog.ShowDialog();
             // A closed or cancelled dialog returns null or false, and in both cases the script is
             // left untouched.
             if (!res.HasValue || !(bool)res)

@@ -50,13 +50,11 @@ namespace ScoutUI.Pages
             // first to upload method selection, with this page as its Back target.
             if (arg.IsOFF)
             {
-                UserControl nextPage = new DataCollectionUI(this);
-                SetParent(nextPage);
+                SetParent(new DataCollectionUI(this));
             }
             else
             {
-                var page = new UploadSelectionPage(this);
-                SetParent(page);
+                SetParent(new UploadSelectionPage(this));
             }
         }
     }

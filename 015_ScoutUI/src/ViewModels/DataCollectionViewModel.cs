@@ -184,9 +184,8 @@ namespace ScoutUI.ViewModels
         /// The row button serves as Cancel while a row is running, and as Retry or Again
         /// afterwards.
         /// </summary>
-        public void OnRowActionClick(RowData currentRow)
+        public void OnRowActionClick(RowData row)
         {
-            RowData row = currentRow;
             if (row.action == ScoutUtil.Properties.Resources.RowActionCancel)
             {
                 cancelRow(row);
@@ -1569,11 +1568,11 @@ namespace ScoutUI.ViewModels
                 string aotMetadata = string.Format(@"\\{0}\{1}\Obrotro\Scout\collection\{2}", row.name, remoteLocalAppDataPath, "AOTListener.json");
                 if (File.Exists(aotMetadata))
                 {
-                    Dictionary<string, object> aotList = null;
+                    Dictionary<string, object> aotSettings = null;
                     try
                     {
                         var serializer = new JavaScriptSerializer();
-                        aotList = serializer.Deserialize<Dictionary<string, object>>(File.ReadAllText(aotMetadata));
+                        aotSettings = serializer.Deserialize<Dictionary<string, object>>(File.ReadAllText(aotMetadata));
                     }
                     catch(Exception e)
                     {
@@ -1583,10 +1582,10 @@ namespace ScoutUI.ViewModels
 
                     // Missing keys or unexpected types throw here, outside the read try. That
                     // aborts CollectMachineByTelemetry through its catch, which rethrows.
-                    var persistDirectory = aotList["PersistDirectory"].ToString();
-                    var interval = (int)aotList["TraceInterval"];
-                    var isNetworkShareDirectory = (bool)aotList["IsNetworkShareDirectory"];
-                    var machineName = aotList["MachineName"].ToString();
+                    var persistDirectory = aotSettings["PersistDirectory"].ToString();
+                    var interval = (int)aotSettings["TraceInterval"];
+                    var isNetworkShareDirectory = (bool)aotSettings["IsNetworkShareDirectory"];
+                    var machineName = aotSettings["MachineName"].ToString();
 
                     // The non-short-circuit & evaluates both operands; the result matches && here
                     // because both are already plain values.
@@ -2081,14 +2080,14 @@ namespace ScoutUI.ViewModels
         #region collectionEndProcess
         private void cancelCollections()
         {
-            foreach (RowData RowData in data)
+            foreach (RowData row in data)
             {
-                cancelRow(RowData);
+                cancelRow(row);
                 // cancelRow has already replaced a Cancel action with Retry, so this only applies
                 // to rows it left untouched.
-                if (RowData.action == ScoutUtil.Properties.Resources.RowActionCancel)
+                if (row.action == ScoutUtil.Properties.Resources.RowActionCancel)
                 {
-                    RowData.statusText = ScoutUtil.Properties.Resources.RowStatusUser;
+                    row.statusText = ScoutUtil.Properties.Resources.RowStatusUser;
                 }
             }
         }

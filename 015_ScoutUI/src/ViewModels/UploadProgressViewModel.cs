@@ -174,7 +174,7 @@ namespace ScoutUI.ViewModels
 
                 //Upload Segment happens here
                 var contextProperties = UploadHeader.GetUploadParams(fileLength, UploadContext.userInput.uploadName, UploadContext.userInput.serviceRequest, UploadContext.userInput.description);
-                var package_context = PackageContext.createContextFromSavedFile(contextProperties["params"] as Dictionary<string, string>);
+                var package_context = PackageContext.createContextFromSavedFile(contextProperties["params"]);
                 package_context.CollectType = CollectTypeEnum.scout_bundle;
                 package_context.Header = new Header();
 
