@@ -218,10 +218,10 @@ namespace Obrotro.Networking.WebSocket.Core
                     if (isLongInterval)
                     {
                         // Adjust for time spent processing so the timer is running with consistent intervals.
-                        TimeSpan actualInterval = DateTime.Now - now;
+                        TimeSpan processingTime = DateTime.Now - now;
                         // Handler time is subtracted only on long-interval runs. For example, a
                         // next interval of 60s with a 3s handler gives a 57s wait.
-                        nextInterval -= actualInterval;
+                        nextInterval -= processingTime;
                         // Never schedule with a negative delay.
                         if (nextInterval < TimeSpan.Zero)
                         {

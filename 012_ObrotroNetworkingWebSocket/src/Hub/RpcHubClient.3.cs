@@ -2,7 +2,6 @@ using Obrotro.Diagnostics.Tracing;
 using Obrotro.Networking.WebSocket.Core;
 using Obrotro.Networking.WebSocket.Rpc;
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Threading;
@@ -26,15 +25,14 @@ namespace Obrotro.Networking.WebSocket.Hub
             try
             {
                 long nexConnectionsRevision = 0L;
-                RpcHubConnection[] currentConnectionsSnapshot = null;
+                RpcHubConnection[] previousConnectionsSnapshot = null;
 
                 try
                 {
                     RpcHubConnection rpcHubConnection = (RpcHubConnection)eventArgs.Connection.Tag;
                     Tracing.Log.Hub.TraceEntry("RpcHubClient.RpcClient_ClientDisconnectedAsync - [{0}]", rpcHubConnection);
 
-                    ConcurrentDictionary<string, RpcHubConnection> connectionsByHostId = m_connectionsByHostId;
-                    lock (connectionsByHostId)
+                    lock (m_connectionsByHostId)
                     {
                         // The Tag cast above yields null for a connection that never got a hub
                         // connection attached. That check happens here, after the entry trace has
@@ -64,27 +62,27 @@ namespace Obrotro.Networking.WebSocket.Hub
                                     // therefore see an array that matches one revision. Exchange
                                     // returns the previous array, which still includes the
                                     // departing connection.
-                                    currentConnectionsSnapshot = Interlocked.Exchange(ref m_connections, m_connectionsByHostId.Select(i => i.Value).ToArray());
+                                    previousConnectionsSnapshot = Interlocked.Exchange(ref m_connections, m_connectionsByHostId.Select(i => i.Value).ToArray());
                                     nexConnectionsRevision = ++m_connectionsRevision;
                                 }
                                 else
                                 {
                                     m_connectionsByHostId.TryRemove(rpcHubConnection.HostId, out existingRpcHubConnection);
-                                    currentConnectionsSnapshot = Interlocked.Exchange(ref m_connections, m_connectionsByHostId.Select(i => i.Value).ToArray());
+                                    previousConnectionsSnapshot = Interlocked.Exchange(ref m_connections, m_connectionsByHostId.Select(i => i.Value).ToArray());
                                     nexConnectionsRevision = ++m_connectionsRevision;
                                     Tracing.Log.Hub.TraceWarning(TC.Add("*Event").Add("Guid", "45DBFF1A-32E7-4919-93BB-E4BA14E1D56A"), "RpcHubClient.RpcClient_ClientDisconnectedAsync - UNEXPECTED: disconnected connection: {0} \nis not the same as existing connection: {1}", rpcHubConnection, existingRpcHubConnection);
                                 }
                             }
                             else
                             {
-                                currentConnectionsSnapshot = null;
+                                previousConnectionsSnapshot = null;
                                 nexConnectionsRevision = rpcHubConnection.GetConnectionsRevision();
                                 Tracing.Log.Hub.TraceWarning(TC.Add("*Event").Add("Guid", "45DBFF1A-32E7-4919-93BB-E4BA14E1D56A"), "RpcHubClient.RpcClient_ClientDisconnectedAsync - UNEXPECTED: Failed to lookup disconnected connection: {0}", rpcHubConnection);
                             }
                         }
                         else
                         {
-                            currentConnectionsSnapshot = null;
+                            previousConnectionsSnapshot = null;
                             nexConnectionsRevision = rpcHubConnection.GetConnectionsRevision();
                         }
                     }
@@ -93,7 +91,7 @@ namespace Obrotro.Networking.WebSocket.Hub
                     // actually removed an entry from m_connectionsByHostId. A non-null snapshot
                     // marks that case. A replaced or unknown connection leaves the snapshot null,
                     // so nothing is cleaned up twice.
-                    if (m_isGatewayClient && rpcHubConnection.IsGatewayClient && currentConnectionsSnapshot != null)
+                    if (m_isGatewayClient && rpcHubConnection.IsGatewayClient && previousConnectionsSnapshot != null)
                     {
                         // The gateway reference is cleared only if it still points at this
                         // connection. A newer gateway connection stored concurrently is left
@@ -101,7 +99,7 @@ namespace Obrotro.Networking.WebSocket.Hub
                         Interlocked.CompareExchange(ref m_gatewayConnection, null, rpcHubConnection);
 
                         RpcHubConnection[] removedClients =
-                            currentConnectionsSnapshot
+                            previousConnectionsSnapshot
                                 .Where(c => object.ReferenceEquals(c.Connection.Gateway, eventArgs.Connection))
                                 .EnumerableToVector();
 
@@ -134,7 +132,7 @@ namespace Obrotro.Networking.WebSocket.Hub
                             UpdateVirtualConnections(m_rpcClient, true, rpcHubConnection, request);
                         }
                     }
-                    else if (currentConnectionsSnapshot == null)
+                    else if (previousConnectionsSnapshot == null)
                     {
                         // A connection that was replaced or not found reports the revision it
                         // recorded; a removed one keeps the revision incremented above.

@@ -231,7 +231,7 @@ namespace Obrotro.Networking.WebSocket.Hub
                 try
                 {
                     RpcConnection gatewayConnection = gatewayHubConnection.Connection;
-                    var base32Uri = new Uri(gatewayConnection.ConnectionId, UriKind.Relative);
+                    var gatewayRelativeUri = new Uri(gatewayConnection.ConnectionId, UriKind.Relative);
 
                     lock (m_connectionsByHostId)
                     {
@@ -265,7 +265,7 @@ namespace Obrotro.Networking.WebSocket.Hub
                                 {
                                     // Verify it's the same connection.
                                     isMatchingConnection = (existing.ConnectionId == removedVirtualConnection.ConnectionId)
-                                        && (base32Uri == existing.RequestUri);
+                                        && (gatewayRelativeUri == existing.RequestUri);
                                 }
 
                                 if (isMatchingConnection)
@@ -326,7 +326,7 @@ namespace Obrotro.Networking.WebSocket.Hub
                         // ignored. Removals above still apply.
                         if (rpcOwner != null && request.Added != null)
                         {
-                            bool enoughToContinue;
+                            bool canAddConnections;
                             // Adding connections that would route through a gateway link that is
                             // shutting down would create entries that fail at once, so the whole
                             // batch is dropped.
@@ -335,46 +335,46 @@ namespace Obrotro.Networking.WebSocket.Hub
                                 Log.Hub.TraceWarning(new TC(m_tcms), nameof(RpcHubClient) + "." + nameof(UpdateVirtualConnections) + " - Not adding any virtual connections " +
                                     "because calling Gateway connection: [{0}] is closed or closing. " +
                                     "\nNot added: {{\n   {1}\n}}", gatewayHubConnection, String.Join(",\n   ", request.Added.Select(c => "[" + c + "]")));
-                                enoughToContinue = false;
+                                canAddConnections = false;
                             }
                             else if (m_isGatewayClient)
                             {
                                 // We're calling in Gateway to Gateway; the caller must be the current
                                 // connection registered for its HostId.
 
-                                if (!m_connectionsByHostId.TryGetValue(gatewayHubConnection.HostId, out var callerConnectionObj))
+                                if (!m_connectionsByHostId.TryGetValue(gatewayHubConnection.HostId, out var registeredConnection))
                                 {
                                     Log.Hub.TraceWarning(new TC(m_tcms), nameof(RpcHubClient) + "." + nameof(UpdateVirtualConnections) + " - Not adding any virtual connections " +
                                         "because GatewayClient connection: [{0}] cannot be looked up by HostId. " +
                                         "\nNot added: {{\n   {1}\n}}", gatewayHubConnection, String.Join(",\n   ", request.Added.Select(c => "[" + c + "]")));
-                                    enoughToContinue = false;
+                                    canAddConnections = false;
                                 }
-                                else if (gatewayHubConnection != callerConnectionObj)
+                                else if (gatewayHubConnection != registeredConnection)
                                 {
                                     // m_connectionsByHostId should have a single connection per HostId, and the connection we look up should be
                                     // the connection that Rpc called us on. If it's a different RpcHubConnection object, we only log this
                                     // information and add nothing.
                                     Log.Hub.TraceWarning(new TC(m_tcms), nameof(RpcHubClient) + "." + nameof(UpdateVirtualConnections) + " - Not adding any virtual connections " +
                                         "because the current GatewayClient connection: [{0}] (with Hashcode={1}) \nis is not the same as the caller: [{2}] (with Hashcode={3}). " +
-                                        "\nNot added: {{\n   {4}\n}}", callerConnectionObj, callerConnectionObj.GetHashCode(), gatewayHubConnection, gatewayHubConnection.GetHashCode(),
+                                        "\nNot added: {{\n   {4}\n}}", registeredConnection, registeredConnection.GetHashCode(), gatewayHubConnection, gatewayHubConnection.GetHashCode(),
                                         String.Join(",\n   ", request.Added.Select(c => "[" + c + "]")));
-                                    enoughToContinue = false;
+                                    canAddConnections = false;
                                 }
                                 else
                                 {
                                     // The caller is the current GatewayClient connection.
-                                    enoughToContinue = true;
+                                    canAddConnections = true;
                                 }
                             }
                             else
                             {
                                 // The remote Gateway is a normal Gateway with default settings.
-                                enoughToContinue = true;
+                                canAddConnections = true;
                             }
 
                             // From here on, each added host is registered, replacing any existing
                             // entry for the same HostId when the incoming one is newer.
-                            if (enoughToContinue)
+                            if (canAddConnections)
                             {
                                 addedVirtualConnections = new List<RpcHubConnection>();
                                 foreach (var addedVirtualConnection in request.Added)
@@ -388,7 +388,7 @@ namespace Obrotro.Networking.WebSocket.Hub
                                         // An existing entry is kept only when it came through this
                                         // same gateway and is not older than the incoming one. An
                                         // entry from a different gateway is always replaced.
-                                        if ((base32Uri == existingRpcHubConnection.RequestUri) &&
+                                        if ((gatewayRelativeUri == existingRpcHubConnection.RequestUri) &&
                                             !IncomingConnectionIsNewer(addedVirtualConnection.HostId,
                                                 existingRpcHubConnection.ConnectSequence, existingRpcHubConnection.ConnectTime,
                                                 addedVirtualConnection.ConnectSequence, addedVirtualConnection.ConnectTime))
@@ -417,7 +417,7 @@ namespace Obrotro.Networking.WebSocket.Hub
                                     var hubConnection = new RpcHubConnection(
                                         new Version(addedVirtualConnection.RpcHubVersion ?? "1.0"),
                                         this, rpcConnection,
-                                        addedVirtualConnection.HostId, base32Uri, null,
+                                        addedVirtualConnection.HostId, gatewayRelativeUri, null,
                                         addedVirtualConnection.ConnectSequence, addedVirtualConnection.ConnectTime);
 
                                     // The tag links the RPC connection back to its hub connection.

@@ -291,7 +291,7 @@ namespace Obrotro.Networking.WebSocket.Hub
                interGatewayOptions.ListenerThreads = Math.Max(2, Environment.ProcessorCount / 4);
             }
 
-            // Task 2: StartServerAsync
+            // StartServerAsync
             await StartServerAsync(hostId, interGatewayOptions).ConfigureAwait(false);
 
             RpcHubGetUrisToConnectTo getUrisToConnectTo = async (sequencedTimerEventArgs) =>
@@ -301,10 +301,10 @@ namespace Obrotro.Networking.WebSocket.Hub
                // are woken instead and dial us, so each pair of servers keeps a single link.
                return interGatewayUris.Where(uriInfo => string.CompareOrdinal(uriInfo.HostId, hostId) < 0);
             };
-            // Task 3: StartClientAsync
+            // StartClientAsync
             await StartClientAsync(hostId, getUrisToConnectTo, interGatewayOptions, interGatewayOptions.WaitForFirstClientRun).ConfigureAwait(false);
 
-            // Task 4: RetryWakeUpPeersAsync
+            // RetryWakeUpPeersAsync
             if (uriInfos.Length != 0)
             {
                var wakeUpList = new ConcurrentDictionary<string, RpcHubUriInfo>(StringComparer.OrdinalIgnoreCase);
@@ -348,7 +348,7 @@ namespace Obrotro.Networking.WebSocket.Hub
 
             if (Options.MeshMonitorEnabled)
             {
-               // Last task: Start mesh monitor
+               // Start mesh monitor
                MeshMonitor.DelayedStart(this,
                   Options.MeshMonitorInitialDelay,
                   Options.MeshMonitorNodeAddedDelay,
@@ -453,7 +453,7 @@ namespace Obrotro.Networking.WebSocket.Hub
             try
             {
                RpcConnection rpcConnection = null;
-               object exObject = null;
+               Exception caughtException = null;
                try
                {
                   bool connected;
@@ -482,7 +482,7 @@ namespace Obrotro.Networking.WebSocket.Hub
                       connectionRejectedException.Message == RpcGatewayServerAcceptConnectionRejectedDescription &&
                       connectionRejectedException.InnerException is WebSocketException webSocketException &&
                       webSocketException.HResult == -2147467259 &&
-                      (int)webSocketException.WebSocketErrorCode == (int)WebSocketError.Success &&
+                      webSocketException.WebSocketErrorCode == WebSocketError.Success &&
                       webSocketException.InnerException is WebException webException &&
                       webException.HResult == -2146233079 &&
                       webException.Message.Contains("(409)"))
@@ -498,7 +498,7 @@ namespace Obrotro.Networking.WebSocket.Hub
                         return;
                      }
 
-                     exObject = ex;
+                     caughtException = ex;
                   }
                }
 
@@ -509,12 +509,12 @@ namespace Obrotro.Networking.WebSocket.Hub
                   await rpcConnection.DisconnectAsync().ConfigureAwait(false);
                }
 
-               if (exObject != null)
+               if (caughtException != null)
                {
                   // Rethrowing through ExceptionDispatchInfo keeps the original stack trace. The
                   // exception surfaces from Task.WhenAll and goes back to the caller, which is the
                   // retry loop's catch.
-                  ExceptionDispatchInfo.Capture((Exception)exObject).Throw();
+                  ExceptionDispatchInfo.Capture(caughtException).Throw();
                }
             }
             finally
@@ -1178,15 +1178,15 @@ namespace Obrotro.Networking.WebSocket.Hub
       /// not report the group are skipped. This server's count is 0 if the group is missing. For
       /// example, peer loads of 3 and 5 with a local count of 2 give (10, 2).
       /// </summary>
-      internal (int Clients, int Servers) GetTotalGatewayClients(string groupName)
+      internal (int Clients, int SmallestLoad) GetTotalGatewayClients(string groupName)
       {
           Log.Hub.TraceEntry("RpcHubInterGateway.GetTotalGatewayClients - [GroupName={0}]", groupName);
           int peersTotal = 0;
           int smallestLoad = Int32.MaxValue;
           var connections = m_connections;
-          foreach (var rpcConnection in connections)
+          foreach (var peerConnection in connections)
           {
-              var items = rpcConnection.GatewayClientsByGroup;
+              var items = peerConnection.GatewayClientsByGroup;
               if (items != null)
               {
                   foreach (var keyValuePair in items)
@@ -1199,7 +1199,7 @@ namespace Obrotro.Networking.WebSocket.Hub
                               smallestLoad = keyValuePair.Value;
                           }
                           Log.Hub.TraceVerbose("RpcHubInterGateway.GetTotalGatewayClients - [GroupName={0}, HostId='{1}, Load={2}, PeersTotal={3}, SmallestLoad={4}]",
-                                                  groupName, rpcConnection.HostId, keyValuePair.Value, peersTotal, smallestLoad);
+                                                  groupName, peerConnection.HostId, keyValuePair.Value, peersTotal, smallestLoad);
                           // Each peer reports a group only once, so the scan stops at the first
                           // match.
                           break;
@@ -1232,9 +1232,9 @@ namespace Obrotro.Networking.WebSocket.Hub
           string leastLoadedServer = null;
           int smallestLoad = Int32.MaxValue;
           var connections = m_connections;
-          foreach(var rpcConnection in connections)
+          foreach(var peerConnection in connections)
           {
-              var items = rpcConnection.GatewayClientsByGroup;
+              var items = peerConnection.GatewayClientsByGroup;
               if (items != null)
               {
                   foreach (var keyValuePair in items)
@@ -1244,9 +1244,9 @@ namespace Obrotro.Networking.WebSocket.Hub
                           if (keyValuePair.Value < smallestLoad)
                           {
                               smallestLoad = keyValuePair.Value;
-                              leastLoadedServer = rpcConnection.HostId;
+                              leastLoadedServer = peerConnection.HostId;
                           }
-                          Log.Hub.TraceVerbose("RpcHubInterGateway.GetLeastLoadedServer - [GroupName={0}, HostId='{1}, Load={2}, Min={3}]", groupName, rpcConnection.HostId, keyValuePair.Value, smallestLoad);
+                          Log.Hub.TraceVerbose("RpcHubInterGateway.GetLeastLoadedServer - [GroupName={0}, HostId='{1}, Load={2}, Min={3}]", groupName, peerConnection.HostId, keyValuePair.Value, smallestLoad);
                           break;
                       }
                   }
@@ -1311,10 +1311,10 @@ namespace Obrotro.Networking.WebSocket.Hub
           lock (ThisLock)
           {
               now = DateTime.UtcNow;
-              var prv = now - m_lastRebalance;
-              if (prv < m_ownerRpcHubServer.Options.RebalanceInterval)
+              var sinceLastRebalance = now - m_lastRebalance;
+              if (sinceLastRebalance < m_ownerRpcHubServer.Options.RebalanceInterval)
               {
-                  Log.Hub.TraceVerbose("RpcHubInterGateway.CanRebalance - Return: '{0}' because it advertised at {1} ({2} seconds ago)", m_lastRebalanceHostId, m_lastRebalance, prv.TotalSeconds);
+                  Log.Hub.TraceVerbose("RpcHubInterGateway.CanRebalance - Return: '{0}' because it advertised at {1} ({2} seconds ago)", m_lastRebalanceHostId, m_lastRebalance, sinceLastRebalance.TotalSeconds);
                   return m_lastRebalanceHostId;
               }
               // The turn is recorded under the lock before the announcement, so two local callers
@@ -1324,12 +1324,12 @@ namespace Obrotro.Networking.WebSocket.Hub
           }
 
           var connections = m_connections;
-          foreach(var rpcConnection in connections)
+          foreach(var peerConnection in connections)
           {
               try
               {
-                 Log.Hub.TraceVerbose("RpcHubInterGateway.CanRebalance - Advertising rebalance intent to: '{0}'", rpcConnection.HostId);
-                 rpcConnection.GetChannel<IRpcInterGateway>(RpcInterGatewayServiceId).BeforeRebalanceOneWay(new RpcGatewayBeforeRebalanceRequest
+                 Log.Hub.TraceVerbose("RpcHubInterGateway.CanRebalance - Advertising rebalance intent to: '{0}'", peerConnection.HostId);
+                 peerConnection.GetChannel<IRpcInterGateway>(RpcInterGatewayServiceId).BeforeRebalanceOneWay(new RpcGatewayBeforeRebalanceRequest
                     {
                         Timestamp = now
                     });
@@ -1359,7 +1359,7 @@ namespace Obrotro.Networking.WebSocket.Hub
           return elapsed;
       }
 
-      internal string CanRebalance()
+      internal string GetRebalancingPeerHostId()
       {
           lock(ThisLock)
           {

@@ -1939,13 +1939,13 @@ namespace Obrotro.Networking.WebSocket.Hub
 
                         // Rebalance when this gateway holds more than the threshold. It also
                         // rebalances when the clients do not divide evenly, this gateway sits
-                        // exactly at the rounded-up threshold, and the mesh server count is below
-                        // the floor average. Example: 10 clients, 3 gateways, count 4 and
-                        // mesh.Servers 2 all qualify.
+                        // exactly at the rounded-up threshold, and the mesh's smallest load is
+                        // below the floor average. Example: 10 clients, 3 gateways, count 4 and
+                        // mesh.SmallestLoad 2 all qualify.
                         if(
                             ( count > averageClientsPerGatewayThreshold ) ||
                             ( 
-                                actualAverageClientsCarry > 0 && count == averageClientsPerGatewayThreshold && mesh.Servers < actualAverageClientsPerGateway ) // subtle...
+                                actualAverageClientsCarry > 0 && count == averageClientsPerGatewayThreshold && mesh.SmallestLoad < actualAverageClientsPerGateway ) // subtle...
                             )
                         {
                             // Only the first group that needs rebalancing advertises intent. If a
@@ -1992,7 +1992,7 @@ namespace Obrotro.Networking.WebSocket.Hub
                 {
                     //  Yield if any peer is also rebalancing
 
-                    var rebalancingPeer = m_interGateway.CanRebalance();
+                    var rebalancingPeer = m_interGateway.GetRebalancingPeerHostId();
 
                     var sb = ThreadStaticStringBuilder.Acquire().AppendLine("RpcHubServer.RebalanceGatewayClients - Load summary: \n");
 
@@ -2058,7 +2058,7 @@ namespace Obrotro.Networking.WebSocket.Hub
                             if(
                                 (count > averageClientsPerGatewayThreshold ) ||
                                 (
-                                    actualAverageClientsCarry > 0 && count == averageClientsPerGatewayThreshold && mesh.Servers < actualAverageClientsPerGateway) // subtle...
+                                    actualAverageClientsCarry > 0 && count == averageClientsPerGatewayThreshold && mesh.SmallestLoad < actualAverageClientsPerGateway) // subtle...
                                 )
                             {
                                 var suggestion = m_interGateway.GetLeastLoadedServer(group.Key);
@@ -2078,7 +2078,7 @@ namespace Obrotro.Networking.WebSocket.Hub
                                     // Exactly one gateway client is asked to move per group per
                                     // run. Further moves wait for later calls after
                                     // RebalanceInterval has passed.
-                                    var interGatewayConnection = matches.First(c => c.IsGatewayClient);
+                                    var gatewayClientConnection = matches.First(c => c.IsGatewayClient);
 
                                     // Extra request properties are only attached when a callback
                                     // is configured and the suggested host is a currently
@@ -2088,7 +2088,7 @@ namespace Obrotro.Networking.WebSocket.Hub
                                         m_interGateway.m_connectionsByHostId.TryGetValue(suggestion.Key, out var peerConnection)
                                         )
                                     {
-                                        rebalanceRequest.Properties = (Dictionary<string, object>)m_serverOptions.GetRebalanceRequestProperties(interGatewayConnection, peerConnection);
+                                        rebalanceRequest.Properties = (Dictionary<string, object>)m_serverOptions.GetRebalanceRequestProperties(gatewayClientConnection, peerConnection);
 
                                         Log.Hub.TraceInformation
                                         (
@@ -2100,7 +2100,7 @@ namespace Obrotro.Networking.WebSocket.Hub
                                                 $"[Group='{group.Key}'] " +
                                                 $"SuggestedServer:'{rebalanceRequest.SuggestedServer}', " +
                                                 $"Properties: [{ (DynamicProperties)rebalanceRequest.Properties }], " +
-                                                $"Calling RebalanceOneWay on [{ interGatewayConnection }]"
+                                                $"Calling RebalanceOneWay on [{ gatewayClientConnection }]"
                                         );
                                     }
                                     else
@@ -2114,11 +2114,11 @@ namespace Obrotro.Networking.WebSocket.Hub
                                             $"RpcHubServer.RebalanceGatewayClients - " +
                                                 $"[Group='{group.Key}'] " +
                                                 $"SuggestedServer:'{rebalanceRequest.SuggestedServer}', " +
-                                                $"Calling RebalanceOneWay on [{ interGatewayConnection }]"
+                                                $"Calling RebalanceOneWay on [{ gatewayClientConnection }]"
                                         );
                                     }
 
-                                    interGatewayConnection.GetChannel<IRpcGatewayClient>(RpcGatewayClientServiceId).RebalanceOneWay(rebalanceRequest);
+                                    gatewayClientConnection.GetChannel<IRpcGatewayClient>(RpcGatewayClientServiceId).RebalanceOneWay(rebalanceRequest);
                                 }
                                 else
                                 {

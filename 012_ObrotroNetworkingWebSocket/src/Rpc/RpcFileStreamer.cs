@@ -420,8 +420,7 @@ namespace Obrotro.Networking.WebSocket.Rpc
                     receiveBatchSize = RpcFileStreamer.DefaultReceiveBatchSize;
                 }
 
-                var rpcProxy = (IRpcProxy)rpcStreamer;
-                var connection = rpcProxy.Connection;
+                var connection = ((IRpcProxy)rpcStreamer).Connection;
 
                 /*
                  * Normalize targetPath
