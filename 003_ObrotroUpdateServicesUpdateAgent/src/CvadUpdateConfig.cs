@@ -196,8 +196,8 @@ namespace Obrotro.UpdateServices.UpdateAgent
 
                 // TotalMinutes is rounded to whole minutes; a 40-second download logs as 1, a
                 // 20-second one as 0.
-                var downloadTimeInSecondsPerMB = Convert.ToInt32(DateTime.UtcNow.Subtract(downloadStartTime).TotalMinutes);
-                CustomLogger.TraceInfo($"Download completed in {downloadTimeInSecondsPerMB} minutes: {manager.UpdateFile}");
+                var downloadTimeInMinutes = Convert.ToInt32(DateTime.UtcNow.Subtract(downloadStartTime).TotalMinutes);
+                CustomLogger.TraceInfo($"Download completed in {downloadTimeInMinutes} minutes: {manager.UpdateFile}");
 
                 if (wasCustomDownloadLocationUsed)
                 {

@@ -29,9 +29,8 @@ namespace Obrotro.UpdateServices.UpdateAgent
         {
             get
             {
-                string baseDownloadPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
+                return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
                                                   "Obrotro", "UpgradeServices", "Downloads");
-                return baseDownloadPath;
             }
         }
 
@@ -149,8 +148,8 @@ namespace Obrotro.UpdateServices.UpdateAgent
 
         private static string PrepareDestinationFile(string destFolder, string fileName)
         {
-            var symbolFileDestinationFolder = CreateDestinationFolder(destFolder);
-            var destinationFile = Path.Combine(symbolFileDestinationFolder, fileName);
+            var destinationFolder = CreateDestinationFolder(destFolder);
+            var destinationFile = Path.Combine(destinationFolder, fileName);
             // An existing file is removed so a stale package is never mistaken for a new download.
             if (File.Exists(destinationFile))
                 File.Delete(destinationFile);
@@ -252,7 +251,7 @@ namespace Obrotro.UpdateServices.UpdateAgent
                 // 3. Separate the ACE's into 5 categories (denied, denied object, non-inherited allow, allowed object, inherited)
                 var newDeniedEntries = new List<CommonAce>();
                 var newNoninheritedAllowEntries = new List<CommonAce>();
-                var newInheritableAllowEntries = new List<CommonAce>();
+                var newDeniedObjectEntries = new List<CommonAce>();
                 var newInheritedEntries = new List<CommonAce>();
                 var newAllowedObjectEntries = new List<CommonAce>();
 
@@ -293,7 +292,7 @@ namespace Obrotro.UpdateServices.UpdateAgent
                                 {
                                     // Denied-object entries go into the list written right after
                                     // plain denies, which keeps every deny ahead of every allow.
-                                    newInheritableAllowEntries.Add(ace);
+                                    newDeniedObjectEntries.Add(ace);
                                     CustomLogger.TraceInfo($"CanonicalizeDacl: DeniedObject Add");
                                     break;
                                 }
@@ -313,7 +312,7 @@ namespace Obrotro.UpdateServices.UpdateAgent
                 // Insertion order is deny, denied-object, explicit allow, allowed-object, then
                 // inherited; changing this order would break canonical ordering.
                 newDeniedEntries.ForEach(x => newDacl.InsertAce(aceIndex++, x));
-                newInheritableAllowEntries.ForEach(x => newDacl.InsertAce(aceIndex++, x));
+                newDeniedObjectEntries.ForEach(x => newDacl.InsertAce(aceIndex++, x));
                 newNoninheritedAllowEntries.ForEach(x => newDacl.InsertAce(aceIndex++, x));
                 newAllowedObjectEntries.ForEach(x => newDacl.InsertAce(aceIndex++, x));
                 newInheritedEntries.ForEach(x => newDacl.InsertAce(aceIndex++, x));

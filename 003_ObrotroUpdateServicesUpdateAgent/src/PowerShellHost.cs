@@ -33,8 +33,7 @@ namespace Obrotro.UpdateServices.UpdateAgent
             {
                 try
                 {
-                    var isPowershellInstalled = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\PowerShell") != null;
-                    return isPowershellInstalled;
+                    return Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\PowerShell") != null;
                 }
                 catch (Exception e)
                 {

@@ -340,15 +340,15 @@ namespace Obrotro.UpdateServices.UpdateAgent
                 }
                 // Every collected version is sent in one call first. Any status other than OK
                 // falls back to posting each component one at a time.
-                var (string1, HttpcomponentsVersion) = m_UpdateController.PostAdditionalComponentVersionsAsync(MachineId, postBodyComponentsVersion).GetAwaiter().GetResult();
-                CustomLogger.TraceInfo($"PostAdditionalComponents API returned {HttpcomponentsVersion} ");
+                var (_, postStatus) = m_UpdateController.PostAdditionalComponentVersionsAsync(MachineId, postBodyComponentsVersion).GetAwaiter().GetResult();
+                CustomLogger.TraceInfo($"PostAdditionalComponents API returned {postStatus} ");
                 //controller is not yet updated. Use the existing API
-                if (HttpcomponentsVersion != HttpStatusCode.OK)
+                if (postStatus != HttpStatusCode.OK)
                 {
-                    CustomLogger.TraceInfo($"PostAdditionalComponents API returned {HttpcomponentsVersion} Try Previous API");
+                    CustomLogger.TraceInfo($"PostAdditionalComponents API returned {postStatus} Try Previous API");
                     CustomLogger.EventLogManager.DetectedWarning(EventSourceName, EventIds.ReportVersion_ApiCall_Wrn,
                         Utility.GetMemberName(this),
-                        $"PostAdditionalComponents API returned {HttpcomponentsVersion} Try Previous API");
+                        $"PostAdditionalComponents API returned {postStatus} Try Previous API");
                     foreach (CompVersion postBodyComponentVersion in postBodyComponentsVersion)
                     {
                         // Per-component results are only logged. A failure here is not retried and

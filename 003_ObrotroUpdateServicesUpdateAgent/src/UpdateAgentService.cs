@@ -93,10 +93,10 @@ namespace Obrotro.UpdateServices.UpdateAgent
             _ServiceCollection.AddHttpClient("ProxyForRest")
                                                .ConfigurePrimaryHttpMessageHandler(() =>
                                                {
-                                                   var proxyStr = _ServiceProvider.GetService<IApiClient>().GetUpdateControllerAddress();
+                                                   var updateControllerAddress = _ServiceProvider.GetService<IApiClient>().GetUpdateControllerAddress();
                                                    return new System.Net.Http.HttpClientHandler
                                                    {
-                                                       Proxy = Proxy.ReadProxyInformation(proxyStr),
+                                                       Proxy = Proxy.ReadProxyInformation(updateControllerAddress),
                                                    };
                                                });
 

@@ -49,8 +49,7 @@ namespace Obrotro.UpdateServices.UpdateAgent
                 {
                     if (serviceKey != null)
                     {
-                        var authHeader = handle.CreateAuthorizationHeader(null, serviceKey);
-                        return authHeader;
+                        return handle.CreateAuthorizationHeader(null, serviceKey);
                     }
                 }
             }
@@ -281,11 +280,11 @@ namespace Obrotro.UpdateServices.UpdateAgent
                 // total.
                 AsyncRetryPolicy<HttpResponseMessage> retryPolicy = Policy.Handle<HttpRequestException>().
                     OrTransientHttpError().
-                    WaitAndRetryAsync(3, retryAttempt => TimeSpan.FromSeconds(Math.Pow(5, retryAttempt) / 5), (i, delay, retryCount, context) =>
+                    WaitAndRetryAsync(3, retryAttempt => TimeSpan.FromSeconds(Math.Pow(5, retryAttempt) / 5), (outcome, delay, retryCount, context) =>
                     {
                         // The outcome holds either a response or an exception, so exactly one
                         // branch is non-null.
-                        TraceModule<VdaUpdateServiceTraceModuleInstaller>.TraceInformation("Making request to {0}, Retry Attempt {1} , Response :{2} , WaitTime : {3}", request.RequestUri, retryCount, i.Result != null ? (object)i.Result.StatusCode : i.Exception.Message, delay.ToString());
+                        TraceModule<VdaUpdateServiceTraceModuleInstaller>.TraceInformation("Making request to {0}, Retry Attempt {1} , Response :{2} , WaitTime : {3}", request.RequestUri, retryCount, outcome.Result != null ? (object)outcome.Result.StatusCode : outcome.Exception.Message, delay.ToString());
                     });
                 TraceModule<VdaUpdateServiceTraceModuleInstaller>.TraceInformation("GetResponseFromRequestAsync: Invoking Request with retry policy");
                 response = await retryPolicy.ExecuteAsync(() =>
