@@ -309,7 +309,7 @@ namespace Obrotro.Xaxd.CdfCapture.Service
         /// </summary>
         static void Debug(string[] args)
         {
-            bool ExecuteStop = true;
+            bool logFailure = true;
             try {
                 // The process-name count includes this process, so more than one match means
                 // another instance is already running under the same exe name.
@@ -325,7 +325,7 @@ namespace Obrotro.Xaxd.CdfCapture.Service
                         catch (Exception) {
                             // Clearing the flag keeps the outer catch from logging the start
                             // failure a second time. The finally below still calls ExecuteStop.
-                            ExecuteStop = false;
+                            logFailure = false;
                             throw;
                         }
                         Log.Default.TraceInformation(new TC(), "Press the [Esc] key to exit...");
@@ -433,14 +433,14 @@ namespace Obrotro.Xaxd.CdfCapture.Service
                         catch (Exception) {
                             // A failure in ExecuteStop is rethrown, and the cleared flag
                             // suppresses the outer error log.
-                            ExecuteStop = false;
+                            logFailure = false;
                             throw;
                         }
                     }
                 }
             }
             catch (Exception ex) {
-                if (ExecuteStop)
+                if (logFailure)
                     Log.Default.TraceError(new TC(), "CdfCaptureService.Debug - Error: {0}", ex);
             }
         }

@@ -332,7 +332,6 @@ namespace Obrotro.Xaxd.CdfCapture.Service.CaptureSessions
         /// </summary>
         private static void WaitForFileToBeUnlocked(string filePathName)
         {
-            int triedCount = 1;
             while (true)
             {
                 try
@@ -344,8 +343,6 @@ namespace Obrotro.Xaxd.CdfCapture.Service.CaptureSessions
                 catch
                 {
                 }
-
-                ++triedCount;
             }
         }
 
@@ -531,22 +528,22 @@ namespace Obrotro.Xaxd.CdfCapture.Service.CaptureSessions
             {
                 if (subKey == null)
                     return -1;
-                int i;
+                int refreshCount;
                 object o = subKey.GetValue(ConfigRefreshCountName);
                 if (o is int iConfigRefreshCount)
                 {
                     if (iConfigRefreshCount >= 0)
-                        i = iConfigRefreshCount + 1;
+                        refreshCount = iConfigRefreshCount + 1;
                     else
-                        i = 1;
+                        refreshCount = 1;
                 }
                 else
                 {
-                    i = 0;
+                    refreshCount = 0;
                 }
 
-                subKey.SetValue(ConfigRefreshCountName, i, RegistryValueKind.DWord);
-                return i;
+                subKey.SetValue(ConfigRefreshCountName, refreshCount, RegistryValueKind.DWord);
+                return refreshCount;
             }
         }
 
@@ -848,7 +845,7 @@ namespace Obrotro.Xaxd.CdfCapture.Service.CaptureSessions
                 string logFolderPath = _csvProvider.FolderPath;
                 string logFileBaseName = _csvProvider.BaseFileNameWithoutExtension;
 
-                string customerId = null;
+                string controlPlaneId = null;
                 string tenantId = null;
                 AzureSasCredential credentials = null; // created when we have the SAS Token
 
@@ -863,10 +860,10 @@ namespace Obrotro.Xaxd.CdfCapture.Service.CaptureSessions
 
                             if (_cdfCaptureService.SiteId == SiteIds.ObrotroCloud)
                             {
-                                if (customerId == null)
+                                if (controlPlaneId == null)
                                 {
-                                    customerId = Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Obrotro\Config", "ControlPlaneId", null) as string;
-                                    if (string.IsNullOrEmpty(customerId))
+                                    controlPlaneId = Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Obrotro\Config", "ControlPlaneId", null) as string;
+                                    if (string.IsNullOrEmpty(controlPlaneId))
                                     {
                                         _traceModule.TraceVerbose($"{nameof(CsvSession)}.{nameof(AzureStorageUploadThread)} - ControlPlaneId not available");
                                         // Each missing value skips to the next wake-up; the values
@@ -895,7 +892,7 @@ namespace Obrotro.Xaxd.CdfCapture.Service.CaptureSessions
                                         // data: the tenant id, plus the edge server id only when
                                         // it is set.
                                         string[] entropy = edgeServerId != null ? new[] {tenantId, edgeServerId} : new string[] {tenantId};
-                                        DpapiDataProtector dataProtector = new DpapiDataProtector("CdfCaptureService", customerId, entropy);
+                                        DpapiDataProtector dataProtector = new DpapiDataProtector("CdfCaptureService", controlPlaneId, entropy);
                                         byte[] data = dataProtector.Unprotect(protectedData);
                                         using (MemoryStream memoryStream = new MemoryStream(data))
                                         {
@@ -1056,13 +1053,13 @@ namespace Obrotro.Xaxd.CdfCapture.Service.CaptureSessions
             }
         }
 
-        private static string GetLogsContainerName(string customerId)
+        private static string GetLogsContainerName(string tenantId)
         {
             // Ids longer than 2 characters are used as the container name directly; shorter ones
             // get "-logs" appended. A null id throws here.
-            if (customerId.Length > 2)
-                return customerId;
-            return customerId + "-logs";
+            if (tenantId.Length > 2)
+                return tenantId;
+            return tenantId + "-logs";
         }
 
         private void SetAzureStorageUploadEvent()

@@ -138,13 +138,13 @@ namespace Obrotro.Xaxd.CdfCapture.Service.CaptureSessions
             try
             {
                 var cdfCapturePrefix = "services/xdcdfcaptureservice";
-                var xapply = dataStoreClient.GetKeyValue(cdfCapturePrefix, 1, 100);
+                var cdfCaptureNode = dataStoreClient.GetKeyValue(cdfCapturePrefix, 1, 100);
 
-                if (xapply != null && xapply.Children.Count > 0)
+                if (cdfCaptureNode != null && cdfCaptureNode.Children.Count > 0)
                 {
                     string splunkConfig = null;
 
-                    var splunk = xapply.Children.FirstOrDefault(item => item.Self.Equals("splunk", StringComparison.OrdinalIgnoreCase));
+                    var splunk = cdfCaptureNode.Children.FirstOrDefault(item => item.Self.Equals("splunk", StringComparison.OrdinalIgnoreCase));
                     if (splunk != null)
                     {
                         splunkConfig = splunk.Values.ToString();
@@ -161,7 +161,7 @@ namespace Obrotro.Xaxd.CdfCapture.Service.CaptureSessions
                         }
                     }
 
-                    var ddcCdfConfig = xapply.Children.FirstOrDefault(item => item.Self.Equals("ddc", StringComparison.OrdinalIgnoreCase));
+                    var ddcCdfConfig = cdfCaptureNode.Children.FirstOrDefault(item => item.Self.Equals("ddc", StringComparison.OrdinalIgnoreCase));
 
 
                     if (ddcCdfConfig != null && _ddcCdfConfigRevision < ddcCdfConfig.Revision)

@@ -71,7 +71,7 @@ namespace Obrotro.Xaxd.CdfCapture.Service.CaptureSessions
 
 
         public EtwTraceEventhandler(ICdfCaptureService cdfCaptureService, TraceModule traceModule,
-            CsvProvider cvsProvider,
+            CsvProvider csvProvider,
             CdfCaptureConfig cdfCaptureConfig,
             Dictionary<string, CdfFilter> splunkFiltersByName,
             Dictionary<string, CdfFilter> splunkEventFiltersByName,
@@ -97,7 +97,7 @@ namespace Obrotro.Xaxd.CdfCapture.Service.CaptureSessions
             }
 
             // Only in ORT
-            if (cdfCaptureService.SiteId == 0)
+            if (cdfCaptureService.SiteId == SiteIds.ORT)
             {
                 // Entries are separated by ';'. The value is lower-cased and wrapped below so that
                 // the ";state;" search in ObtainProvisioningState can only hit complete entries.
@@ -147,19 +147,19 @@ namespace Obrotro.Xaxd.CdfCapture.Service.CaptureSessions
                     _traceModule.TraceInformation($"EtwTraceEventhandler.Ctor - DockerEtwEnabled = true, CsvSession.SortingHeapSize = {sortingHeapSize}");
                     // From here on _csvProvider is the sorting handler. FlushSortingHandler casts
                     // it back and relies on _sortingHeapEnabled being set together with it.
-                    _csvProvider = new CdfTraceRecordSortingHandler(cvsProvider, sortingHeapSize, traceNumber);
+                    _csvProvider = new CdfTraceRecordSortingHandler(csvProvider, sortingHeapSize, traceNumber);
                     _sortingHeapEnabled = true;
                 }
                 else
                 {
                     _traceModule.TraceInformation($"EtwTraceEventhandler.Ctor - DockerEtwEnabled = true, SortingHeap DISABLED because CsvSession.SortingHeapSize is less than 1 ({sortingHeapSize})");
-                    _csvProvider = cvsProvider;
+                    _csvProvider = csvProvider;
                 }
             }
             else
             {
                 _traceModule.TraceInformation($"EtwTraceEventhandler.Ctor - DockerEtwEnabled = false");
-                _csvProvider = cvsProvider;
+                _csvProvider = csvProvider;
             }
 
             bool useCcAgentLogger = cdfCaptureConfig.UseCcAgentLogger ?? true;
@@ -261,7 +261,7 @@ namespace Obrotro.Xaxd.CdfCapture.Service.CaptureSessions
                             _traceModule.TraceError($"CdfCaptureService.EtwTraceEventhandler.Ctor - Unable to obtain SplunkConfig. Error: {ex}");
                         }
 
-                        var ddcLocalAppDataPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Obrotro\\WorkspaceCloud\\Logs\\Plugins\\CdfCaptureService");
+                        var connectorLogFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Obrotro\\WorkspaceCloud\\Logs\\Plugins\\CdfCaptureService");
 
                         // On a connector, Loki is created from the blob only when its token is
                         // present and connector forwarding is flagged. This does not depend on the
@@ -293,10 +293,10 @@ namespace Obrotro.Xaxd.CdfCapture.Service.CaptureSessions
                             // may be used.
                             if (useCcAgentLogger || string.IsNullOrWhiteSpace(eventConfigParam.Token))
                             {
-                                if (Directory.Exists(ddcLocalAppDataPath))
+                                if (Directory.Exists(connectorLogFolder))
                                 {
                                     _splunkSender = SplunkSender.GetInstance(eventConfigParam.Index,
-                                        Path.Combine(ddcLocalAppDataPath, "CdfCaptureService.log"),
+                                        Path.Combine(connectorLogFolder, "CdfCaptureService.log"),
                                         saveSasTokenInfo: true,
                                         traceModule: _traceModule);
 
@@ -446,14 +446,14 @@ namespace Obrotro.Xaxd.CdfCapture.Service.CaptureSessions
                             var controlPlaneCluster = !string.IsNullOrEmpty(this.ControlPlaneIdValue) ? Regex.Replace(this.ControlPlaneIdValue, @"cp\d", string.Empty) : string.Empty;
                             // When Geo is unset, the region is taken from the registry. The
                             // Environment setting read above is not used here.
-                            var envior = !string.IsNullOrEmpty(geo) ? geo : Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Obrotro\Config", "Region", string.Empty) as string;
-                            var prodt = !string.IsNullOrEmpty(product) ? product : "CVAD";
-                            var compt = !string.IsNullOrEmpty(component) ? component : $"CdfCapture:{_cdfCaptureService.SiteId}";
+                            var lokiEnvironment = !string.IsNullOrEmpty(geo) ? geo : Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Obrotro\Config", "Region", string.Empty) as string;
+                            var lokiProduct = !string.IsNullOrEmpty(product) ? product : "CVAD";
+                            var lokiComponent = !string.IsNullOrEmpty(component) ? component : $"CdfCapture:{_cdfCaptureService.SiteId}";
                             _grafanaLokiSender = GrafanaLokiSender.GetInstance(
                                 controlPlaneCluster,
-                                envior,
-                                prodt,
-                                compt,
+                                lokiEnvironment,
+                                lokiProduct,
+                                lokiComponent,
                                 grafanaLokiTenantId,
                                 grafanaLokiToken,
                                 new Uri(grafanaLokiHostUrl), _traceModule);
@@ -856,8 +856,8 @@ namespace Obrotro.Xaxd.CdfCapture.Service.CaptureSessions
                         CdfClassFromTraceEventLevel(traceEvent.Level),
                         0,
                         traceEvent.FormattedMessage,
-                        (string)null,
-                        (string)null,
+                        null,
+                        null,
                         0,
                         tc.ToString());
 

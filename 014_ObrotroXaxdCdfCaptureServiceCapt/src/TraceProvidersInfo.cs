@@ -146,7 +146,7 @@ namespace Obrotro.Xaxd.CdfCapture.Service.CaptureSessions
             {
                 // The indexer is used rather than Add. A json provider also named "DockerEtw"
                 // would still make the Add calls below throw.
-                traceProviderInfosByName["DockerEtw"] = new TraceProviderInfo(TraceEvents.DockerTraceEvent.ProviderGuid, (CdfClass)CdfClass.All, 255);
+                traceProviderInfosByName["DockerEtw"] = new TraceProviderInfo(TraceEvents.DockerTraceEvent.ProviderGuid, CdfClass.All, 255);
             }
 
             // If we have providers in a json file(s), get their GUIDs, then the filters to capture
@@ -240,7 +240,7 @@ namespace Obrotro.Xaxd.CdfCapture.Service.CaptureSessions
                 }
 
                 // Always trace to own log
-                traceProviderInfosByName[Tracing.Log.CdfModuleName] = new TraceProviderInfo(Guid.Parse(Tracing.Log.CdfModuleGuid), (CdfClass)CdfClass.All, 255);
+                traceProviderInfosByName[Tracing.Log.CdfModuleName] = new TraceProviderInfo(Guid.Parse(Tracing.Log.CdfModuleGuid), CdfClass.All, 255);
             }
 
             // Update the provider settings with the GUID, class and level that will be captured
@@ -311,7 +311,7 @@ namespace Obrotro.Xaxd.CdfCapture.Service.CaptureSessions
         public readonly Guid Guid;
         public readonly CdfClass Class;
         public readonly int Level;
-        public TraceProviderInfo(Guid guid, CdfClass cdfClass = (CdfClass)CdfClass.All, int level = 255)
+        public TraceProviderInfo(Guid guid, CdfClass cdfClass = CdfClass.All, int level = 255)
         {
             Guid = guid;
             Class = cdfClass;

@@ -50,15 +50,15 @@ namespace Obrotro.Xaxd.CdfCapture.Service.CaptureSessions.Utils
             if (traceRecordHandler == null)
                 throw new ArgumentNullException("traceRecordHandler");
 
-            var sutoEventMonitorCapture = new EtwCapture(traceRecordHandler, traceModule, traceProviderInfosByName, dockerEtwEnabled);
+            var capture = new EtwCapture(traceRecordHandler, traceModule, traceProviderInfosByName, dockerEtwEnabled);
             try
             {
-                sutoEventMonitorCapture.InternalStart();
-                return sutoEventMonitorCapture;
+                capture.InternalStart();
+                return capture;
             }
             catch
             {
-                try { sutoEventMonitorCapture.Dispose(); } catch { }
+                try { capture.Dispose(); } catch { }
                 throw;
             }
         }
@@ -146,7 +146,7 @@ namespace Obrotro.Xaxd.CdfCapture.Service.CaptureSessions.Utils
                                 // Level is cast straight to TraceEventLevel, and the class goes
                                 // through uint into ulong, so only the low 32 keyword bits can be
                                 // set.
-                                _traceEventSession.EnableProvider(traceProviderInfo.Guid, (TraceEventLevel)traceProviderInfo.Level, (ulong)(uint)(CdfClass)traceProviderInfo.Class);
+                                _traceEventSession.EnableProvider(traceProviderInfo.Guid, (TraceEventLevel)traceProviderInfo.Level, (ulong)(uint)traceProviderInfo.Class);
                             }
                             catch (Exception ex)
                             {
