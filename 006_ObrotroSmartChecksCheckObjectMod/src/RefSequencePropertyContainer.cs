@@ -16,15 +16,14 @@ namespace Obrotro.SmartChecks.CheckObjectModel
             object rawvalue = null;
             if (value != null)
             {
-                var tempValueContainer = value;
                 // Count() may enumerate the whole sequence. An empty RefSequence falls through
                 // both branches and yields a null raw value.
-                if (tempValueContainer.Count() == 1)
+                if (value.Count() == 1)
 
                 {
-                    rawvalue = (tempValueContainer.First());
+                    rawvalue = (value.First());
                 }
-                else if (tempValueContainer.Count() > 1)
+                else if (value.Count() > 1)
                 {
                     rawvalue = (value);
                 }

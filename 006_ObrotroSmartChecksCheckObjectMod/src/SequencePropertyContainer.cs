@@ -17,15 +17,14 @@ namespace Obrotro.SmartChecks.CheckObjectModel
             object rawvalue = null;
             if (value != null)
             {
-                var tempValueContainer = value;
                 // The sequence is enumerated up to twice here. With zero elements, neither branch
                 // runs and the raw value stays null, so empty and null store the same thing.
-                if (tempValueContainer.Count() == 1)
+                if (value.Count() == 1)
 
                 {
-                    rawvalue = (tempValueContainer.First());
+                    rawvalue = (value.First());
                 }
-                else if (tempValueContainer.Count() > 1)
+                else if (value.Count() > 1)
                 {
                     rawvalue = (value);
                 }

@@ -66,9 +66,9 @@ namespace Obrotro.MachineCreation.ImagePreparation
         {
             // A null value is written as an empty body.
             using (var content = new StringContent(value ?? string.Empty, Encoding.UTF8, "text/plain"))
-            using (var rm = Client.PutAsync($"{_metadataUri?.ToString()}{key}", content).Result)
+            using (var response = Client.PutAsync($"{_metadataUri?.ToString()}{key}", content).Result)
             {
-                if (rm.IsSuccessStatusCode)
+                if (response.IsSuccessStatusCode)
                 {
                     return true;
                 }
@@ -83,9 +83,9 @@ namespace Obrotro.MachineCreation.ImagePreparation
 
         private bool TestGcpMetadataAccess()
         {
-            using (var rm = Client.GetAsync(_metadataUri).Result)
+            using (var response = Client.GetAsync(_metadataUri).Result)
             {
-                if (rm.StatusCode == HttpStatusCode.OK)
+                if (response.StatusCode == HttpStatusCode.OK)
                 {
                     // A successful GET only shows the service is reachable; writes are enabled
                     // only if the test PUT succeeds.
