@@ -1,7 +1,7 @@
 // Stands in for GarbeRiaProv, the client of the local CEIP/TAP agent that SysinfoCollector sends the
 // per-machine VDA record to (only on a VDA during a CEIP run). No such agent exists here: each value is
-// written to the trace listeners instead. Compiled into Telemetry (009_Telemetry/Telemetry.csproj links
-// this file), next to the agent's CEIP_GROUPING enum in 009's src/Obrotro/GarbeRia.
+// written to the trace listeners instead. Compiled into Telemetry (Telemetry/Telemetry.csproj links
+// this file), next to the agent's CEIP_GROUPING enum in Telemetry's src/Obrotro/GarbeRia.
 using System.Diagnostics;
 
 namespace Obrotro.GarbeRia

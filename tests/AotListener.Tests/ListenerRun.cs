@@ -13,7 +13,7 @@ namespace AotListener.Tests
     /// </summary>
     internal sealed class ListenerRun : IDisposable
     {
-        private static readonly string Exe = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../017_AotListener/bin/Debug/AotListener.exe"));
+        private static readonly string Exe = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../AotListener/bin/Debug/AotListener.exe"));
 
         internal readonly string Machine = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "aot-" + Guid.NewGuid().ToString("N"))).FullName;
         internal string PipeName = "aot-" + Guid.NewGuid().ToString("N");

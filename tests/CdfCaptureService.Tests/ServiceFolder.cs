@@ -8,14 +8,14 @@ using System.Xml.Linq;
 namespace CdfCaptureService.Tests
 {
     /// <summary>
-    /// A private copy of 004's bin/Debug (so each test has its own config, Logs folder and
+    /// A private copy of CdfCaptureService's bin/Debug (so each test has its own config, Logs folder and
     /// replay file) and the ways its start commands are run.
     /// </summary>
     internal sealed class ServiceFolder : IDisposable
     {
         public ServiceFolder()
         {
-            var bin = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../004_ObrotroXaxdCdfCaptureService/bin/Debug"));
+            var bin = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../Obrotro.Xaxd.CdfCapture.Service/bin/Debug"));
             Folder = Path.Combine(Path.GetTempPath(), "cdf-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Folder);
             foreach (var file in Directory.GetFiles(bin))

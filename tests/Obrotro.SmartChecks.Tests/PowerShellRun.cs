@@ -5,7 +5,7 @@ using System.IO;
 namespace Obrotro.SmartChecks.Tests
 {
     /// <summary>
-    /// Runs the stand-in powershell.exe -Command as callers do, with PSModulePath naming 016's module
+    /// Runs the stand-in powershell.exe -Command as callers do, with PSModulePath naming LicenseServerCheck's module
     /// folder and the licensing-script stand-ins' module folder, and the stand-in site's licence
     /// server ports set.
     /// </summary>
@@ -25,7 +25,7 @@ namespace Obrotro.SmartChecks.Tests
                 RedirectStandardOutput = true,
                 RedirectStandardError = true
             };
-            psi.EnvironmentVariables["PSModulePath"] = Path.Combine(Root, "016_ObrotroSmartChecksLicenseServerC/bin/Debug") + Path.PathSeparator + Path.Combine(Root, "stubs/LicenseServerScripts/bin/Debug");
+            psi.EnvironmentVariables["PSModulePath"] = Path.Combine(Root, "Obrotro.SmartChecks.LicenseServerCheck/bin/Debug") + Path.PathSeparator + Path.Combine(Root, "stubs/LicenseServerScripts/bin/Debug");
             psi.EnvironmentVariables["LICENSESERVER_PORT"] = licenseServerPort.ToString();
             psi.EnvironmentVariables["LICENSESERVER_WEB_PORT"] = webServicePort.ToString();
             psi.EnvironmentVariables["MONO_IOMAP"] = "all";

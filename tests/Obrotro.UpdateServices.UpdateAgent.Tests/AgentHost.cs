@@ -91,7 +91,7 @@ namespace Obrotro.UpdateServices.UpdateAgent.Tests
                 Process.Start(sync).WaitForExit(30000);
             }
             var exe = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..",
-                "003_ObrotroUpdateServicesUpdateAgent", "bin", "Debug", "Obrotro.UpdateServices.UpdateAgent.exe"));
+                "Obrotro.UpdateServices.UpdateAgent", "bin", "Debug", "Obrotro.UpdateServices.UpdateAgent.exe"));
             var lockFile = Path.Combine(Path.GetTempPath(), "ua-tests-" + Guid.NewGuid().ToString("N") + ".lock");
             var startInfo = new ProcessStartInfo("mono-service", $"--debug -l:{lockFile} \"{exe}\"")
             {

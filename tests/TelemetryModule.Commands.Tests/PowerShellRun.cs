@@ -31,7 +31,7 @@ namespace TelemetryModule.Commands.Tests
                 RedirectStandardOutput = true,
                 RedirectStandardError = true
             };
-            psi.EnvironmentVariables["PSModulePath"] = Path.Combine(Root, "001_TelemetryModuleCommands/bin/Debug");
+            psi.EnvironmentVariables["PSModulePath"] = Path.Combine(Root, "TelemetryModule.Commands/bin/Debug");
             psi.EnvironmentVariables["PATH"] = Path.Combine(Root, "stubs/logman/bin/Debug") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH");
             psi.EnvironmentVariables["MONO_REGISTRY_PATH"] = Path.Combine(machine, "registry");
             psi.EnvironmentVariables["LOGMAN_STATE_FILE"] = Path.Combine(machine, "logman.json");

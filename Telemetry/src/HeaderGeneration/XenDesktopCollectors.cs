@@ -70,7 +70,7 @@ namespace Telemetry.HeaderGeneration
     }
 
     /// <summary>
-    /// Not in HeaderCatalog, so it adds to no header; 011 uses it for role detection.
+    /// Not in HeaderCatalog, so it adds to no header; ScoutUtil uses it for role detection.
     /// </summary>
     [Export(typeof(IHeaderProvider))]
     public class XenDesktopPVSCollector : UpgradeCodeDetection

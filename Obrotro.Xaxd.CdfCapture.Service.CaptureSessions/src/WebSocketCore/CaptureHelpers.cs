@@ -6,8 +6,8 @@ using System.Text;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
-// These helpers belong to 012's namespace (Obrotro.Networking.WebSocket.Core), which
-// TraceProvidersInfo imports; 012 is not built, so the ones 014 calls live here.
+// These helpers belong to Obrotro.Networking.WebSocket's namespace (Obrotro.Networking.WebSocket.Core), which
+// TraceProvidersInfo imports; this assembly does not reference that library, so the ones it calls live here.
 namespace Obrotro.Networking.WebSocket.Core
 {
     /// <summary>
