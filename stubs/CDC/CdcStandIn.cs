@@ -1,4 +1,4 @@
-// Stands in for the vendor's CDC tool behind CDC.ps1, as ScoutCLI's startcdc/stopcdc (011 StartCDCCommand,
+// Stands in for the vendor's CDC tool behind CDC.ps1, as ScoutCLI's startcdc/stopcdc (ScoutUtil StartCDCCommand,
 // StopCDCCommand, CdcUtil) use it. Its state is CDCConfig.json beside the script (Constants.tempCdcConfigFile):
 //  - validate (-ConfigFilePath <config>): copies the config there with Status "Success" when its JSON parses and
 //    names a LogsLocation, else "Failure"; says "Status of config file is set to <Status>";

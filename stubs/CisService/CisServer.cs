@@ -1,4 +1,4 @@
-// Stands in for the CIS upload service that 009's CisClient calls at HKLM\Software\Obrotro\Telemetry[CisUploadUri].
+// Stands in for the CIS upload service that Telemetry's CisClient calls at HKLM\Software\Obrotro\Telemetry[CisUploadUri].
 // Loopback only: listens on http://127.0.0.1:<port>/. Works in a data folder:
 //   tokens.txt           the upload tokens it issued, one a line (read again when it starts)
 //   <correlation id>/    one folder per accepted upload: metadata.json and the package file as sent

@@ -1,4 +1,4 @@
-// Stands in for the cloud (GCP) metadata service's guest attributes, which 007 MetadataAccess reads and writes
+// Stands in for the cloud (GCP) metadata service's guest attributes, which ImagePreparation's MetadataAccess reads and writes
 // at http://169.254.169.254/computeMetadata/v1/instance/guest-attributes/. Loopback only:
 //   mono MetadataService.exe <port>   serves http://127.0.0.1:<port>/ until the process is ended.
 // Every request needs the header "Metadata-Flavor: Google" (403 otherwise). PUT <path> stores the body under that

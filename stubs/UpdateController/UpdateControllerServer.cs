@@ -1,5 +1,5 @@
 // Stands in for the update controller (the cloud VDA update service) and the CDN that the update agent
-// (003/013) calls at <scheme>://<host>[:port]/obrotro/vdaupdateservice/api. Loopback only: listens on
+// (Obrotro.UpdateServices.UpdateAgent) calls at <scheme>://<host>[:port]/obrotro/vdaupdateservice/api. Loopback only: listens on
 // http://127.0.0.1:<port>/ and, given an https port, the same on https://127.0.0.1:<https port>/ with a
 // self-signed certificate for 127.0.0.1 that it makes at start. Works from a data folder:
 //   schedule.json   an UpgradeInfo served to every registered machine until that machine reports a state for

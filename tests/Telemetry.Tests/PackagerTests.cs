@@ -30,7 +30,7 @@ namespace Telemetry.Tests
         [Fact]
         public void CollectJsonWithoutSitedataDisablesItAndKeepsTraceOn()
         {
-            // The -Collect JSON that 011 CollectCommand builds has no sitedata section.
+            // The -Collect JSON that ScoutUtil's CollectCommand builds has no sitedata section.
             var context = ManualContext();
             context["Collect"] = "{\"wmi\":{\"enabled\":false},\"process\":{\"enabled\":true},\"msi\":{\"enabled\":true}}";
 
