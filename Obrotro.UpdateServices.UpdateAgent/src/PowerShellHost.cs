@@ -232,22 +232,12 @@ namespace Obrotro.UpdateServices.UpdateAgent
         public string RunScalar(string command, string[] parameters, out string errorMsg)
         {
             string results = String.Empty;
-            var paramList = new List<string>();
             // Out-String is added to the pipeline as a command only once, even when the caller
             // also passes it in any letter case.
-            if (parameters == null || !parameters.Contains("Out-String", StringComparer.OrdinalIgnoreCase))
-            {
-                paramList.Add("Out-String");
-            }
-            if (parameters != null)
-            {
-                paramList.AddRange(parameters);
-            }
-
             var output = Run(ps =>
             {
                 ps.AddScript(command);
-                foreach (string param in paramList.Where(p => !String.Equals(p, "Out-String", StringComparison.OrdinalIgnoreCase)))
+                foreach (string param in (parameters ?? new string[0]).Where(p => !String.Equals(p, "Out-String", StringComparison.OrdinalIgnoreCase)))
                 {
                     ps.AddParameter(param);
                 }

@@ -73,15 +73,6 @@ namespace Telemetry.Tracing
                         JsonTextWriter jsonWriter = new JsonTextWriter(tracesWriter);
                         JsonSerializer jsonSerializer = new JsonSerializer();
 
-                        bool leadingComma = false;
-                        if (fsTracesWriting.Length > 0)
-                        {
-                            // Files hold a comma-joined sequence of objects with no surrounding
-                            // array brackets; a comma joins the batch to what the file already
-                            // holds, written before the batch's first object.
-                            leadingComma = true;
-                        }
-
                         bufferSegment.Seek(0, SeekOrigin.Begin);
                         StreamReader tracesReader = null;
                         if (isCompressed)
@@ -99,7 +90,10 @@ namespace Telemetry.Tracing
                         // input must be a JSON array of trace objects.
                         jsonReader.Read();
                         jsonReader.Read();
-                        bool withJsonComma = leadingComma;
+                        // Files hold a comma-joined sequence of objects with no surrounding array
+                        // brackets; a comma joins the batch to what the file already holds,
+                        // written before the batch's first object.
+                        bool withJsonComma = fsTracesWriting.Length > 0;
                         //Only write each trace for reabability in logs             
                         while (jsonReader.TokenType != JsonToken.EndArray)
                         {

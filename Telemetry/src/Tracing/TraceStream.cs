@@ -182,18 +182,17 @@ namespace Telemetry.Tracing
 
             while (items.MoveNext())
             {
+                byte[] buffer = _encoding.GetBytes(JsonConvert.SerializeObject(items.Current));
+
                 // The separator can itself fill the buffer, in which case the item, already
                 // consumed by MoveNext, is held in _buffer for the next Read.
                 if (_hasItemWritten && TryFillBuffer(_encoding.GetBytes(",")))
                 {
-                    _buffer = _encoding.GetBytes(JsonConvert.SerializeObject(items.Current));
+                    _buffer = buffer;
                     return true;
                 }
 
                 _hasItemWritten = true;
-
-                string jsonOutput = JsonConvert.SerializeObject(items.Current);
-                byte[] buffer = _encoding.GetBytes(jsonOutput);
 
                 if (TryFillBuffer(buffer))
                 {

@@ -456,8 +456,7 @@ namespace ScoutUtil.Utils.HealthCheck
                     int? runStatusCode = null;
                     PowerShellInstance.Streams.Progress.DataAdded += (s, e) =>
                     {
-                        ProgressRecord record = ((PSDataCollection<ProgressRecord>)s)[e.Index];
-                        if (record.PercentComplete == 100 && int.TryParse(record.StatusDescription, out int code))
+                        if (TryGetFinalStatus(((PSDataCollection<ProgressRecord>)s)[e.Index], out int code))
                         {
                             runStatusCode = code;
                         }
@@ -522,7 +521,7 @@ namespace ScoutUtil.Utils.HealthCheck
         {
             ProgressRecord newRecord = ((PSDataCollection<ProgressRecord>)sender)[e.Index];
             Logging.Debug("Activity: " + newRecord.Activity + " , CurrentOperation: " + newRecord.CurrentOperation + " , Status: " + newRecord.StatusDescription + " , PercentComplete: " + newRecord.PercentComplete + "%.");
-            if (newRecord.PercentComplete == 100 && int.TryParse(newRecord.StatusDescription, out int statuscode))
+            if (TryGetFinalStatus(newRecord, out int statuscode))
             {
                 lock (_lock)
                 {
@@ -530,6 +529,12 @@ namespace ScoutUtil.Utils.HealthCheck
                 }
                 Logging.Info("CheckStatusCode is: " + CheckStatusCode);
             }
+        }
+
+        private static bool TryGetFinalStatus(ProgressRecord record, out int statusCode)
+        {
+            statusCode = 0;
+            return record.PercentComplete == 100 && int.TryParse(record.StatusDescription, out statusCode);
         }
 
         /// <summary>
