@@ -165,6 +165,30 @@ namespace Obrotro.Networking.WebSocket.Tests
             {
                 var sources = new Dictionary<string, RpcFileStreamerFileInfo> { { "../escape.txt", new RpcFileStreamerFileInfo() } };
                 await Assert.ThrowsAsync<InvalidOperationException>(() => streamer.ReceiveAsync(hubs.Client.TryGetConnectionByIndex(), Path.GetTempPath(), sources, Path.GetTempPath()));
+
+                // The sending side keeps a requested key inside the source path too.
+                var source = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "rpcfs-src-" + Guid.NewGuid())).FullName;
+                var outside = source + ".txt";
+                File.WriteAllText(outside, "outside");
+                try
+                {
+                    var connection = hubs.Client.TryGetConnectionByIndex().Connection;
+                    var received = new MemoryStream();
+                    var target = connection.AddTargetStream(received);
+                    var request = new RpcStreamingSendStreamsRequest
+                    {
+                        Targets = new List<RpcStreamingTarget> { new RpcStreamingTarget { Key = "../" + Path.GetFileName(outside), Id = target.Id } },
+                        Properties = new RpcFileStreamerSendStreamsProperties { SourcePath = source }
+                    };
+                    await Assert.ThrowsAnyAsync<Exception>(() => connection.GetChannel<IRpcStreamer>(streamer.Outbound.ServiceId).SendStreamsAsync(request));
+                    Assert.Equal(0, received.Length);
+                    connection.TryRemoveTargetStream(target.Id);
+                }
+                finally
+                {
+                    Directory.Delete(source);
+                    File.Delete(outside);
+                }
             }
         }
 

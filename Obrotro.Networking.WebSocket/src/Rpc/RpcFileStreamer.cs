@@ -630,6 +630,15 @@ namespace Obrotro.Networking.WebSocket.Rpc
                 }
 
                 var rpcFileStreamerSendStreamsProperties = (RpcFileStreamerSendStreamsProperties)eventArgs.Request.Properties;
+                var sourceRoot = Path.GetFullPath(rpcFileStreamerSendStreamsProperties.SourcePath).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar;
+
+                foreach (var rpcStreamingTarget in eventArgs.Request.Targets)
+                {
+                    if (!Path.GetFullPath(Path.Combine(sourceRoot, rpcStreamingTarget.Key)).StartsWith(sourceRoot, StringComparison.Ordinal))
+                    {
+                        throw new InvalidOperationException("Invalid source: '" + rpcStreamingTarget.Key + "'. A source outside the source path is not allowed.");
+                    }
+                }
 
                 using (var semaphore = new SemaphoreSlim(this.MaxSendConcurrency))
                 {
