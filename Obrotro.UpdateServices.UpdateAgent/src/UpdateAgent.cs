@@ -242,12 +242,11 @@ namespace Obrotro.UpdateServices.UpdateAgent
         {
             CustomLogger.TraceVerb("OnTimerTickKeydataRefresher Entry");
 
-            // Takes the reporter lock and then the updater lock. RunUpdater takes the reporter
-            // lock while it already holds the updater lock, so these two paths take the same pair
-            // of locks in opposite orders.
-            lock (m_timerLockReporter)
+            // Takes the updater lock and then the reporter lock, the same order as RunUpdater,
+            // which takes the reporter lock while it already holds the updater lock.
+            lock (m_timerLockUpdater)
             {
-                lock (m_timerLockUpdater)
+                lock (m_timerLockReporter)
                 {
                     CustomLogger.TraceVerb("OnTimerTickKeydataRefresher reporter and updater lock acquired. Refreshing Keydata.json");
                     RefreshKeys();
@@ -437,8 +436,8 @@ namespace Obrotro.UpdateServices.UpdateAgent
                     //report versions once if m_UpdateController is null
                     CustomLogger.TraceInfo("Reporting Versions once from RunUpdater");
                     // This runs under m_timerLockUpdater, so the reporter lock is taken second
-                    // here, the reverse of the keydata refresher. ReportVersions must not run at
-                    // the same moment as a reporter tick.
+                    // here, as in the keydata refresher. ReportVersions must not run at the same
+                    // moment as a reporter tick.
                     lock (m_timerLockReporter)
                     {
                         CustomLogger.TraceInfo("Acquired lock: Invoking ReportVersions");
