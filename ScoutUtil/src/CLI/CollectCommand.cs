@@ -148,9 +148,9 @@ namespace ScoutUtil.CLI
         {
             var p = new ProcessStartInfo();
             p.FileName = "powershell.exe";
-            // The command is wrapped in double quotes, so a double quote inside it ends the
-            // argument early.
-            p.Arguments = "-Command \"" + command + "\"";
+            // The command is wrapped in double quotes; a double quote inside it (the collector
+            // JSON) is escaped with a backslash so that it reaches the script.
+            p.Arguments = "-Command \"" + command.Replace("\"", "\\\"") + "\"";
             p.UseShellExecute = false;
             p.RedirectStandardOutput = true;
             p.RedirectStandardError = true;
