@@ -50,10 +50,9 @@ namespace Obrotro.Networking.WebSocket.Hub
                             if (m_connectionsByHostId.TryGetValue(rpcHubConnection.HostId, out RpcHubConnection existingRpcHubConnection))
                             {
                                 // The normal case is that the map still holds this exact
-                                // connection. The else branch removes whatever entry is stored
-                                // under the HostId even when it is a different object, so the host
-                                // always ends up absent from the map after a non-replaced
-                                // disconnect.
+                                // connection. When the map holds a different connection under the
+                                // HostId, that live entry is left alone and, as for a connection
+                                // that is not found, its own revision is reported.
                                 if (object.ReferenceEquals(existingRpcHubConnection, rpcHubConnection))
                                 {
                                     m_connectionsByHostId.TryRemove(rpcHubConnection.HostId, out existingRpcHubConnection);
@@ -67,9 +66,8 @@ namespace Obrotro.Networking.WebSocket.Hub
                                 }
                                 else
                                 {
-                                    m_connectionsByHostId.TryRemove(rpcHubConnection.HostId, out existingRpcHubConnection);
-                                    previousConnectionsSnapshot = Interlocked.Exchange(ref m_connections, m_connectionsByHostId.Select(i => i.Value).ToArray());
-                                    nexConnectionsRevision = ++m_connectionsRevision;
+                                    previousConnectionsSnapshot = null;
+                                    nexConnectionsRevision = rpcHubConnection.GetConnectionsRevision();
                                     Tracing.Log.Hub.TraceWarning(TC.Add("*Event").Add("Guid", "45DBFF1A-32E7-4919-93BB-E4BA14E1D56A"), "RpcHubClient.RpcClient_ClientDisconnectedAsync - UNEXPECTED: disconnected connection: {0} \nis not the same as existing connection: {1}", rpcHubConnection, existingRpcHubConnection);
                                 }
                             }
