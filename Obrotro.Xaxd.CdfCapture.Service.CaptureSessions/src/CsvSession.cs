@@ -265,8 +265,8 @@ namespace Obrotro.Xaxd.CdfCapture.Service.CaptureSessions
             string zipFilePathName = Path.ChangeExtension(destinationFilePathName, ".zip");
             // The zip entry is named after the uncompressed flush name, so unzipping gives back
             // the ".!---FLUSH---!" file.
-            CreateZipFile(filePathName, zipFilePathName, Path.GetFileName(destinationFilePathName));
-            return zipFilePathName;
+            // Null when the zip could not be made, so Flush does not wait for it.
+            return CreateZipFile(filePathName, zipFilePathName, Path.GetFileName(destinationFilePathName)) ? zipFilePathName : null;
         }
 
         public void Rotate()
@@ -663,7 +663,9 @@ namespace Obrotro.Xaxd.CdfCapture.Service.CaptureSessions
                             {
                                 string zipFilePathName = Path.ChangeExtension(filePathName, ".zip");
                                 string entryName = Path.GetFileNameWithoutExtension(filePathName) + _csvProvider.FileExtension;
-                                CreateZipFile(filePathName, zipFilePathName, entryName);
+                                // A file that could not be zipped is kept for the next pass.
+                                if (!CreateZipFile(filePathName, zipFilePathName, entryName))
+                                    continue;
 
                                 if (_archiverThread != null)
                                     Thread.Sleep(1000);
@@ -700,7 +702,8 @@ namespace Obrotro.Xaxd.CdfCapture.Service.CaptureSessions
                             {
                                 string zipFilePathName = Path.ChangeExtension(filePathName, ".zip");
                                 string entryName = Path.GetFileNameWithoutExtension(filePathName) + _csvProvider.FileExtension;
-                                CreateZipFile(filePathName, zipFilePathName, entryName);
+                                if (!CreateZipFile(filePathName, zipFilePathName, entryName))
+                                    continue;
                                 try
                                 {
                                     _traceModule.TraceInformation($"{nameof(CsvSession)}.{nameof(ArchiverThread)} - Delete: \"{{0}}\"...", filePathName);
@@ -733,7 +736,10 @@ namespace Obrotro.Xaxd.CdfCapture.Service.CaptureSessions
             }
         }
 
-        private void CreateZipFile(string sourceFilePathName, string zipFilePathname, string entryName)
+        /// <summary>
+        /// True when the zip was written; a failure is logged (or lowers the trail count on a full disk) and gives false.
+        /// </summary>
+        private bool CreateZipFile(string sourceFilePathName, string zipFilePathname, string entryName)
         {
             try
             {
@@ -754,6 +760,7 @@ namespace Obrotro.Xaxd.CdfCapture.Service.CaptureSessions
                 // Each finished zip wakes the upload thread, which is a no-op when uploading is
                 // not running.
                 SetAzureStorageUploadEvent();
+                return true;
             }
             catch (Exception e)
             {
@@ -783,6 +790,7 @@ namespace Obrotro.Xaxd.CdfCapture.Service.CaptureSessions
                     {
                     }
                 }
+                return false;
             }
         }
 

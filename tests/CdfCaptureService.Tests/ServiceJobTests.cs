@@ -92,6 +92,29 @@ namespace CdfCaptureService.Tests
         }
 
         /// <summary>
+        /// A zip that cannot be written (a folder stands at its name) keeps the rotated file that was
+        /// to go into it, and a compressed flush whose zip fails returns instead of waiting for it.
+        /// </summary>
+        [Fact]
+        public void RunInConsole_ZipFailure_KeepsTheLogAndFlushGoesOn()
+        {
+            using (var service = new ServiceFolder())
+            {
+                service.SetAppSetting("TraceProvider.Csv.CompressionLevel", "Optimal");
+                service.AddEvent(SampleEvent);
+                var archiving = Path.Combine(service.Logs, "CdfCaptureService.2024-05-01.10.00.01.!---ROTATE---!.archiving");
+                Directory.CreateDirectory(Path.ChangeExtension(archiving, ".zip"));
+                File.WriteAllText(archiving, "kept");
+                Task.Delay(3000).ContinueWith(t => Directory.CreateDirectory(Path.ChangeExtension(
+                    service.LogFiles("CdfCaptureService.20*.csv").Single(), ".!---FLUSH---!.zip")));
+                service.Run("script", "-qec \"mono CdfCaptureService.exe /run /noconsole\" /dev/null", out var output, "      f   \u001b  ", 30);
+                Assert.Contains("Flushing...", output);
+                Assert.Contains("Done.", output);
+                Assert.Equal("kept", File.ReadAllText(archiving));
+            }
+        }
+
+        /// <summary>
         /// With ReadDataStore on, the reader's first poll at start applies the DataStore's "ddc"
         /// provider config (written to TraceProviders.new.json beside the exe), so that provider's
         /// events are captured at once; a later "ddc" revision without a "splunk" node is applied
