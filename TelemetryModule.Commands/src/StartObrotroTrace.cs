@@ -113,7 +113,9 @@ namespace TelemetryModule.Commands
                 return true;
             }
 
-            if (!File.Exists(Guids))
+            // A relative path is taken from the current PowerShell location.
+            string guidsPath = GetUnresolvedProviderPathFromPSPath(Guids);
+            if (!File.Exists(guidsPath))
             {
                 WriteError(new ErrorRecord(
                                  new ArgumentException("The GUID configuration file was not found."),
@@ -122,7 +124,7 @@ namespace TelemetryModule.Commands
             }
             // Only a file that exists at validation time is added; GetGuids later reads only this
             // list when Guids is set.
-            mGuidFiles.Add(Guids);
+            mGuidFiles.Add(guidsPath);
 
             return true;
         }
@@ -336,7 +338,8 @@ namespace TelemetryModule.Commands
                             // it are treated as providers here.
                             if (pComponent != null && pComponent.GetValue("AOT") == null)
                             {
-                                String guidStr = pComponent.GetValue("GUID").ToString().Replace(",", "-");
+                                // A component without a GUID value gives null, which the catch below skips.
+                                String guidStr = pComponent.GetValue("GUID")?.ToString().Replace(",", "-");
                                 try
                                 {
                                     set.Add(new Guid(guidStr));
@@ -534,7 +537,7 @@ namespace TelemetryModule.Commands
         {
             try
             {
-                if (ValidateOptions())
+                if (ValidateOptions() && ShouldProcess(Name, "Start trace session"))
                 {
                     StartSession();
                 }

@@ -34,5 +34,7 @@ namespace System.Management.Automation
 
     public abstract class PSCmdlet : Cmdlet
     {
+        /// <summary>The engine has no location of its own: a relative path is taken from the process's current folder.</summary>
+        public string GetUnresolvedProviderPathFromPSPath(string path) => IO.Path.GetFullPath(path);
     }
 }

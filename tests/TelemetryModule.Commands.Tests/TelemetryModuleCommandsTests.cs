@@ -73,8 +73,11 @@ namespace TelemetryModule.Commands.Tests
             File.WriteAllText(Path.Combine(ica, "IcaClientTraceProviders.ctl"), "0a1b2c3d-0000-1111-2222-abcdefabcdef  IcaModule");
             string icaKey = Directory.CreateDirectory(Path.Combine(machine, "registry/LocalMachine/software/obrotro/install/ica client")).FullName;
             File.WriteAllText(Path.Combine(icaKey, "values.xml"), "<values><value name=\"InstallFolder\" type=\"string\">" + ica + "</value></values>");
+            // A tracing component with neither a GUID nor an AOT value is passed over.
+            string component = Directory.CreateDirectory(Path.Combine(machine, "registry/LocalMachine/system/currentcontrolset/control/obrotro/tracing/modules/noguid")).FullName;
+            File.WriteAllText(Path.Combine(component, "values.xml"), "<values><value name=\"Level\" type=\"string\">4</value></values>");
 
-            var run = PowerShellRun.Run($"Start-ObrotroTrace -Name t1 -Guids '{ctl}' -Level 4 -Max 10 -Output '{etl}'; logman query -n Scout_t1 -ets; logman -ets; Start-ObrotroTrace -Name t2; logman query -n Scout_t2 -ets", machine);
+            var run = PowerShellRun.Run($"Start-ObrotroTrace -Name t1 -Guids '{ctl}' -Level 4 -Max 10 -Output '{etl}'; logman query -n Scout_t1 -ets; logman -ets; Start-ObrotroTrace -Name t2; logman query -n Scout_t2 -ets; Start-ObrotroTrace -Name t3 -Guids '{ctl}' -WhatIf; logman -ets", machine);
 
             Assert.True(run.ExitCode == 0, run.Errors);
             Assert.Contains("The tracing session has started successfully.", run.Output);
@@ -83,6 +86,8 @@ namespace TelemetryModule.Commands.Tests
             Assert.Contains("{0a1b2c3d-0000-1111-2222-666677778888}  0xfffffff 4", run.Output);
             Assert.Matches(new Regex(@"^Scout_t1\s+Trace\s+Running", RegexOptions.Multiline), run.Output);
             Assert.Contains("{0a1b2c3d-0000-1111-2222-abcdefabcdef}  0xfffffff 16", run.Output);
+            Assert.Contains("What if: Performing the operation \"Start trace session\" on target \"t3\".", run.Output);
+            Assert.DoesNotContain("Scout_t3", run.Output);
         }
     }
 }

@@ -66,7 +66,8 @@ namespace ScoutUtil.Utils
         {   
             string commandString;
 
-            commandString = "Start-ObrotroTrace"; 
+            // Start-ObrotroTrace asks for confirmation (high impact); running this command is the user's confirmation.
+            commandString = "Start-ObrotroTrace -Confirm:$false"; 
             if (!string.IsNullOrEmpty(name))
             {
                 // The name and the two paths are quoted and escaped; level and max are inserted raw.
