@@ -131,11 +131,11 @@ namespace ScoutCLI.Tests
             bool created = !Directory.Exists(cdc);
             Directory.CreateDirectory(cdc);
             File.Copy(Path.Combine(ScoutCLIRun.Root, "stubs/CDC/bin/Debug/CDC.ps1"), Path.Combine(cdc, "CDC.ps1"), true);
-            string config = Path.Combine(run.Machine, "cdc.json"), logs = Path.Combine(run.Machine, "cdc logs");
+            string config = Path.Combine(run.Machine, "cdc config.json"), logs = Path.Combine(run.Machine, "cdc logs");
             try
             {
                 File.WriteAllText(config, "{\"CollectPerfmon\":false,\"CollectCDF\":false,\"CollectReceiverLogs\":false}");
-                Assert.Equal(23, run.Run($"startcdc -config {config} -p \"{logs}\"").ExitCode); // ErrInvalidConfig: no tools
+                Assert.Equal(23, run.Run($"startcdc -config \"{config}\" -p \"{logs}\"").ExitCode); // ErrInvalidConfig: no tools
                 // The help's example with the config inside the -p folder: the config survives the clearing.
                 string dir = Path.Combine(run.Machine, "cdc"), inside = Path.Combine(dir, "tools.json");
                 Directory.CreateDirectory(dir);
@@ -145,9 +145,9 @@ namespace ScoutCLI.Tests
                 Assert.True(run.Run("stopcdc").ExitCode == 0, run.Output);
                 Assert.True(File.Exists(inside));
                 Assert.Contains("Perfmon stopped", File.ReadAllText(Path.Combine(dir, "Perfmon.log")));
-                // Without -p the config's own LogsLocation is kept.
+                // Without -p the config's own LogsLocation is kept; the config's path has a space.
                 File.WriteAllText(config, "{\"CollectPerfmon\":true,\"CollectCDF\":false,\"CollectReceiverLogs\":false,\"LogsLocation\":\"" + logs + "\"}");
-                run.Run($"startcdc -config {config}");
+                run.Run($"startcdc -config \"{config}\"");
                 Assert.True(run.ExitCode == 0, run.Output);
                 Assert.True(run.Run("stopcdc").ExitCode == 0, run.Output);
                 Assert.Contains("Perfmon stopped", File.ReadAllText(Path.Combine(logs, "Perfmon.log")));

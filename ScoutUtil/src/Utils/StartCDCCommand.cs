@@ -144,7 +144,7 @@ namespace ScoutUtil.Utils
 
         private string GenerateCdcValidateConfigFileScript(string configFile)
         {
-            return string.Format("{0} -ConfigFilePath {1}", CdcUtil.CdcScriptPath, configFile);
+            return string.Format("{0} -ConfigFilePath \"{1}\"", CdcUtil.CdcScriptPath, EscapeForPowerShell(configFile));
         }
 
         private string GenerateCdcCollectScriptAsConfigFile()
